@@ -1,0 +1,7 @@
+namespace Wellano.Common
+{
+	interface IHasName
+	{
+		string Name { get; set; }
+	}
+}

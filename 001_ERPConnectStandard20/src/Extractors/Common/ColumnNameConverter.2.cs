@@ -1,0 +1,10 @@
+namespace Wellano.Extractors.Common
+{
+	internal enum ColumnNameStyle
+	{
+		Code,
+		PrefixedCode,
+		CodeAndText,
+		TextAndCode
+	}
+}

@@ -1,0 +1,7 @@
+namespace Wellano.Extractors.Common
+{
+	interface IDeepCopyable
+	{
+		object ObjectCopyDeep();
+	}
+}

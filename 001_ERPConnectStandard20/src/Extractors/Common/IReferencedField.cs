@@ -1,0 +1,9 @@
+using Wellano.Common;
+
+namespace Wellano.Extractors.Common
+{
+	interface IReferencedField : IHasName
+	{
+		string CreateGuiReferenceHint();
+	}
+}

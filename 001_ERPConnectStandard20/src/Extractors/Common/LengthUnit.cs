@@ -1,0 +1,10 @@
+namespace Wellano.Extractors.Common
+{
+	internal enum LengthUnit
+	{
+		None,
+		Byte,
+		Character,
+		Digit
+	}
+}

@@ -1,0 +1,9 @@
+namespace Wellano.Extractors.Table
+{
+	internal enum IndexDirection
+	{
+		None,
+		Ascending,
+		Descending
+	}
+}

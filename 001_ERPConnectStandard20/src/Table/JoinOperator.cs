@@ -1,0 +1,8 @@
+namespace Wellano.Extractors.Table
+{
+	internal enum JoinOperator
+	{
+		Inner,
+		Outer
+	}
+}

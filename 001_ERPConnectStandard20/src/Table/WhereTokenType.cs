@@ -1,0 +1,9 @@
+namespace Wellano.Extractors.Table
+{
+    internal enum WhereTokenType
+    {
+        Other,
+        StringLiteral,
+        InKeyword
+    }
+}

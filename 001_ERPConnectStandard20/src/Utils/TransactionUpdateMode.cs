@@ -1,0 +1,9 @@
+namespace ERPConnect.Utils
+{
+	public enum TransactionUpdateMode
+	{
+		Asynchronous,
+		Synchronous,
+		Local
+	}
+}

@@ -1,0 +1,12 @@
+namespace Wellano.Xml
+{
+	internal enum SlimXmlReadResult
+	{
+		None,
+		StartTag,
+		Content,
+		EndTag,
+		EOF,
+		EmptyElementTag
+	}
+}

@@ -1,0 +1,40 @@
+using FluentScheduler;
+using System.Collections.Generic;
+
+namespace RENLAREL.Services.Schedulers
+{
+    public static class FluentSchedulerHelper
+    {
+        private static readonly Dictionary<string, Schedule> allSchedules = [];
+
+        public static Dictionary<string, Schedule> GetAllSchedules() => allSchedules;
+
+        public static void SetSchedule(string scheduleName, Schedule schedule)
+        {
+            RemoveJobFromScheduler(scheduleName);
+            schedule.UseUtc();
+            allSchedules.Add(scheduleName, schedule);
+            allSchedules[scheduleName].Start();
+        }
+
+        public static void RemoveJobFromScheduler(string scheduleName)
+        {
+            if (allSchedules.ContainsKey(scheduleName))
+            {
+                allSchedules[scheduleName].Stop();
+                allSchedules.Remove(scheduleName);
+            }
+        }
+
+        public static Schedule GetSchedule(string scheduleName)
+        {
+            allSchedules.TryGetValue(scheduleName, out Schedule schedule);
+            return schedule;
+        }
+
+        public static void RemoveAllSchedules()
+        {
+            allSchedules.Clear();
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace RENLAREL.DTOs
+{
+    public class Icon : IconBase
+    {
+        public string IconPath { get; set; }
+    }
+}

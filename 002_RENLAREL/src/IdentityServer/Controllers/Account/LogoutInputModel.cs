@@ -1,0 +1,7 @@
+namespace RENLAREL.IdentityServer.Controllers.Account
+{
+    public class LogoutInputModel
+    {
+        public string LogoutId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace RENLAREL.IdentityServer.Controllers.Account
+{
+    public class RedirectViewModel
+    {
+        public string RedirectUrl { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+using System.Linq.Expressions;
+using FluentValidation;
+using RENLAREL.Models.Integration.Pipelines;
+using RENLAREL.Models.Integration.StepDetails;
+namespace RENLAREL.Validators.Integration.StepDetails;
+
+public class PentahoJobStepValidator : AbstractValidator<PipelineStep> {
+  public PentahoJobStepValidator(ValidationPayload payload) {
+    this.RuleFor<PentahoJobStepDetails>((Expression<Func<PipelineStep, PentahoJobStepDetails>>) (step => step.StepDetails as PentahoJobStepDetails)).SetValidator((IValidator<PentahoJobStepDetails>) new PentahoJobStepDetailsValidator(payload));
+  }
+}

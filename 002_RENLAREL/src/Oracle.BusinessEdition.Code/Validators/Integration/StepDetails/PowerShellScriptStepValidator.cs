@@ -1,0 +1,11 @@
+using System.Linq.Expressions;
+using FluentValidation;
+using RENLAREL.Models.Integration.Pipelines;
+using RENLAREL.Models.Integration.StepDetails;
+namespace RENLAREL.Validators.Integration.StepDetails;
+
+public class PowerShellScriptStepValidator : AbstractValidator<PipelineStep> {
+  public PowerShellScriptStepValidator(ValidationPayload payload) {
+    this.RuleFor<PowerShellScriptStepDetails>((Expression<Func<PipelineStep, PowerShellScriptStepDetails>>) (step => step.StepDetails as PowerShellScriptStepDetails)).SetValidator((IValidator<PowerShellScriptStepDetails>) new PowerShellScriptStepDetailsValidator(payload));
+  }
+}

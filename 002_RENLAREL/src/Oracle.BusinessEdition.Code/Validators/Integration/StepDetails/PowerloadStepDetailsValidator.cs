@@ -1,0 +1,9 @@
+using System.Linq.Expressions;
+using FluentValidation;
+using RENLAREL.Models.Integration.StepDetails;
+namespace RENLAREL.Validators.Integration.StepDetails;
+
+public class PowerloadStepDetailsValidator : AbstractValidator<PowerloadStepDetails>
+{
+    public PowerloadStepDetailsValidator(ValidationPayload payload) => ((AbstractValidator<PowerloadStepDetails>) this).RuleFor<string>((Expression<Func<PowerloadStepDetails, string>>) (details => details.Cluster)).NotEmpty<PowerloadStepDetails, string>();
+}

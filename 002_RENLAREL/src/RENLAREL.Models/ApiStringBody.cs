@@ -1,0 +1,7 @@
+namespace RENLAREL.Models
+{
+    public class ApiStringBody
+    {
+        public string String { get; set; }
+    }
+}

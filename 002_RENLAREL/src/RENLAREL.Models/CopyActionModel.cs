@@ -1,0 +1,8 @@
+namespace RENLAREL.Models
+{
+    public class CopyActionModel
+    {
+        public string SourceActionID { get; set; }
+        public string TargetActionID { get; set; }
+    }
+}

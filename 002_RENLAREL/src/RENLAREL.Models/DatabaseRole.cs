@@ -1,0 +1,7 @@
+namespace RENLAREL.Models
+{
+    public class DatabaseRole
+    {
+        public string DatabaseRoleName { get; set; }
+    }
+}

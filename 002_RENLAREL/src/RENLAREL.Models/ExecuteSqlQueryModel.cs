@@ -1,0 +1,7 @@
+namespace RENLAREL.Models
+{
+    public class ExecuteSqlQueryModel
+    {
+        public string SqlQuery { get; set; }
+    }
+}

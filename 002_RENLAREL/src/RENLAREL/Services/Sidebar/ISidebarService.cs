@@ -1,0 +1,9 @@
+using RENLAREL.Models;
+
+namespace RENLAREL.Services.Sidebar
+{
+    public interface ISidebarService
+    {
+        Task<string> GetSidebarUrl(ConnectionCredentials connectionCredentials);
+    }
+}

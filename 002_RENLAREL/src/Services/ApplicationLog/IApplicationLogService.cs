@@ -1,0 +1,10 @@
+using System.Threading.Tasks;
+
+namespace RENLAREL.Services.ApplicationLog
+{
+	public interface IApplicationLogService
+	{
+		Task<string[]> GetApplicationLogFileNames();
+		Task<string> GetApplicationLogFileContent(string logFileName);
+	}
+}

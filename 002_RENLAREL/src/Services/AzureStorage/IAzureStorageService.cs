@@ -1,0 +1,9 @@
+using RENLAREL.Models.AzureStorage;
+
+namespace RENLAREL.Services.AzureStorage
+{
+	public interface IAzureStorageService
+	{
+		string GetConnectionStringOrUrl(AzureStorageConnectionDetails azureStorageConnectionDetails);
+	}
+}

@@ -1,0 +1,8 @@
+namespace RENLAREL.Services
+{
+	public interface IRepositoryConnector
+	{
+		string GetSharedSkeletonJob();
+		string GetTransformationContent(string transformation);
+	}
+}

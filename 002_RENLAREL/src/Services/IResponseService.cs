@@ -1,0 +1,7 @@
+namespace RENLAREL.Services
+{
+	public interface IResponseService
+	{
+		bool IsSuccessStatusCode(int statusCode);
+	}
+}

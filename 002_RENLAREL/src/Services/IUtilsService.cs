@@ -1,0 +1,7 @@
+namespace RENLAREL.Services
+{
+	public interface IUtilsService
+	{
+		string ConvertWildCardToRegex(string value);
+	}
+}

@@ -1,0 +1,7 @@
+namespace RENLAREL.Services
+{
+	public interface IWindowsService
+	{
+		string GetWindowsServiceUser();
+	}
+}

@@ -1,0 +1,7 @@
+namespace RENLAREL.Services.Integration
+{
+	public interface IMdbService
+	{
+		string ReadMdbPassword(string mdbFilePath);
+	}
+}

@@ -1,0 +1,11 @@
+using RENLAREL.Models;
+
+namespace RENLAREL.Services.Schedulers
+{
+    public interface IScheduler
+    {
+        Task RunInitialJob(ConnectionCredentials connectionCredentials);
+
+        void RegisterPeriodicJob();
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Concurrent;
+
+namespace RENLAREL.Services.Schedulers.PipelineScheduler
+{
+    public interface IPipelineSchedulerFactory
+    {
+        PipelineScheduler GetPipelineScheduler();
+    }
+}

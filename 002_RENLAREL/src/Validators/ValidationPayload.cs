@@ -1,0 +1,15 @@
+using RENLAREL.Models.Connectors;
+namespace RENLAREL.Validators
+{
+    public class ValidationPayload
+    {
+        public IEnumerable<string> DataSourceIds { get; set; }
+        public IEnumerable<Connector> Connectors { get; set; }
+
+        public ValidationPayload()
+        {
+            DataSourceIds = new List<string>();
+            Connectors = new List<Connector>();
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace RENLAREL.Services.Integration.BulkLoad
+{
+    public interface IFileFetcher
+    {
+        List<string> GetFilePathList(string jsonExecutionParameter);
+    }
+}

@@ -1,0 +1,7 @@
+namespace RENLAREL.Services.Integration.DataSources
+{
+    public interface IDataSourceResolverFactory
+    {
+        IDataSourceResolver GetDataSourceResolver();
+    }
+}

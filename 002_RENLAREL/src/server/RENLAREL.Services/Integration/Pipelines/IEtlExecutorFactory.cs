@@ -1,0 +1,7 @@
+namespace RENLAREL.Services.Integration.Pipelines
+{
+    public interface IEtlExecutorFactory
+    {
+        IProcessService GetEtlExecutor();
+    }
+}

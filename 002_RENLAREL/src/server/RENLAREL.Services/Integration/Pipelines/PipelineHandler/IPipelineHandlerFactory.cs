@@ -1,0 +1,7 @@
+namespace RENLAREL.Services.Integration.Pipelines.PipelineHandler
+{
+    public interface IPipelineHandlerFactory
+    {
+        IPipelineHandler GetPipelineHandler();
+    }
+}

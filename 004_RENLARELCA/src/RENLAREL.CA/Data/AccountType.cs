@@ -1,0 +1,8 @@
+namespace RENLAREL.CA.Data
+{
+    public enum AccountType
+    {
+        LocalUser,
+        ADManagedServiceAccount
+    }
+}

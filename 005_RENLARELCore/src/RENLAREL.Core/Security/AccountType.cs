@@ -1,0 +1,12 @@
+namespace RENLAREL.Core.Security
+{
+    public enum AccountType
+    {
+        LocalComputerAccount,
+        DomainUser,
+        ManagedServiceAccount,
+        NetworkServiceAccount,
+        LocalSystemAccount,
+        LocalServiceAccount
+    }
+}

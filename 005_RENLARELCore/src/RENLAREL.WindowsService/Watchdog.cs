@@ -1,0 +1,96 @@
+namespace RENLAREL.WindowsService;
+
+using System;
+using System.Threading;
+using Microsoft.Extensions.Logging;
+using RENLAREL.WindowsService.Data;
+using RENLAREL.WindowsService.Services;
+
+public class Watchdog : IDisposable
+{
+    private IWebService webService;
+    private ILogger logger;
+    private Timer timer;
+    private int watchdogMiliseconds;
+    private int counter = 1;
+    private int maxRetry = 4;
+    private bool isExecutingOnTimerFired = false;
+
+    public Watchdog(IServiceOptions options, IWebService webService, ILogger logger)
+    {
+        this.webService = webService;
+        this.logger = logger;
+        this.watchdogMiliseconds = options.WatchdogSeconds * 1000;
+    }
+
+    private void OnTimerFiredCallback(object state)
+    {
+        Watchdog watchdog = state as Watchdog;
+
+        if (!watchdog.isExecutingOnTimerFired)
+        {
+            watchdog.isExecutingOnTimerFired = true;
+
+            var isAlive = watchdog.webService.CheckIsAliveAsync().Result;
+
+            if (!isAlive)
+            {
+                watchdog.logger.LogWarning("Web service is not responding.");
+
+                if (watchdog.counter < watchdog.maxRetry)
+                {
+                    watchdog.logger.LogWarning($"Trying to restart web service. count: {watchdog.counter} ");
+
+                    isAlive = watchdog.webService.RestartAsync().Result;
+
+                    if (!isAlive)
+                    {
+                        watchdog.logger.LogError("Web service restart failed.");
+
+                        this.counter++;
+                    }
+                    else
+                    {
+                        this.counter = 1;
+
+                        watchdog.logger.LogError("Web service restart success.");
+                    }
+                }
+                else
+                {
+                    watchdog.webService.Stop();
+
+                    // clean up timer
+                    watchdog.timer?.Dispose();
+                    watchdog.timer = null;
+                }
+            }
+            else
+                watchdog.counter = 0;
+
+            watchdog.isExecutingOnTimerFired = false;
+        }
+    }
+
+    public void Stop()
+    {
+        this.timer?.Dispose();
+        this.timer = null;
+    }
+
+    public void Start()
+    {
+        this.counter = 0;
+        this.timer = new Timer(this.OnTimerFiredCallback, this, this.watchdogMiliseconds, this.watchdogMiliseconds);
+    }
+
+    public void Dispose()
+    {
+        this.webService = null;
+
+        this.timer?.Dispose();
+        this.timer = null;
+
+        this.logger = null;
+    }
+}
