@@ -3,6 +3,7 @@ namespace RENLAREL.CA.Data
     public enum AccountType
     {
         LocalUser,
-        ADManagedServiceAccount
+        ADManagedServiceAccount,
+        None
     }
 }

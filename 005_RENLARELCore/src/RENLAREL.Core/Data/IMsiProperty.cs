@@ -11,6 +11,8 @@ namespace RENLAREL.Core.Data
 
         string ApplicationName { get; set; }
 
+        string AppVersion { get; set; }
+
         string InstallPath { get; set; }
 
         string ProgramDataPath { get; set; }

@@ -10,7 +10,7 @@ namespace RENLAREL.Core.Utils
     {
         private const string HTTPSScheme = "https";
 
-        public static Task SetURLReservations(Uri renlarelUrl, string username, string sslCertificateThumbprint)
+        public static System.Threading.Tasks.Task SetURLReservations(Uri renlarelUrl, string username, string sslCertificateThumbprint)
         {
             renlarelUrl = Utils.ParseRENLARELAppUrl(renlarelUrl);
 
@@ -31,7 +31,7 @@ namespace RENLAREL.Core.Utils
                 else
                     Utils.ExecuteCmdCommand($"call netsh http add sslcert hostnameport={renlarelUrl.Host}:{renlarelUrl.Port} certhash={safeThumbprint} appid={{{appId}}} certstore=my");
             }
-            return Task.CompletedTask;
+            return System.Threading.Tasks.Task.CompletedTask;
         }
 
         public static void DeleteURLReservations(Uri renlarelUrl)
