@@ -280,7 +280,7 @@ public class ServiceManager : ServiceBase, IWebService
     {
         string assemblyFolderPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
-        this.baseInstallDirInfo = new DirectoryInfo(Path.Combine(assemblyFolderPath, "..\\"));
+        this.baseInstallDirInfo = new DirectoryInfo(Path.Combine(assemblyFolderPath, ".."));
 
         string appPath = assemblyFolderPath;
 
@@ -338,7 +338,7 @@ public class ServiceManager : ServiceBase, IWebService
 
         this.webHost = new System.Diagnostics.Process();
 
-        this.webHost.StartInfo = new System.Diagnostics.ProcessStartInfo(Path.Combine(webAppDirPath, "RENLAREL.exe"))
+        this.webHost.StartInfo = new System.Diagnostics.ProcessStartInfo(Path.Combine(webAppDirPath, OperatingSystem.IsWindows() ? "RENLAREL.exe" : "RENLAREL"))
         {
             RedirectStandardOutput = true,
             RedirectStandardError = true,
