@@ -2,6 +2,7 @@ using FluentValidation;
 using FluentValidation.Results;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
+using RENLAREL.Core.Enums;
 using RENLAREL.Core.Extensions;
 using RENLAREL.WPF.Commands;
 using RENLAREL.WPF.Helpers;

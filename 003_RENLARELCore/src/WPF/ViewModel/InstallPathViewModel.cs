@@ -169,7 +169,7 @@ namespace RENLAREL.WPF.ViewModel {
                 return new RelayCommand((o) => {
                     /* Be sure to check whether the existing folder is empty or not.
                      */
-                    var hasFiles = !Utils.IsDirectoryNewOrEmpty(InstallPath);
+                    var hasFiles = !RENLAREL.Core.Utils.Utils.IsDirectoryNewOrEmpty(InstallPath);
                     if (hasFiles) {
                         /* Warn user that the installation target folder already contains files.
                          */
@@ -228,7 +228,7 @@ namespace RENLAREL.WPF.ViewModel {
                 InstallPath = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles), "Zenrevex Software", application.MsiProperty.ServiceName);
             if (string.IsNullOrEmpty(ProgramDataPath))
                 // Set the default value of ProgramDataPath.
-                ProgramDataPath = Utils.GetDefaultProgramDataPath(application.MsiProperty.ServiceName);
+                ProgramDataPath = RENLAREL.Core.Utils.Utils.GetDefaultProgramDataPath(application.MsiProperty.ServiceName);
             CheckInstallPath();
             application.Options.TryGetValue("AppInstallSize", out var reqspace);
             requiredSpace = reqspace ?? "100MB";

@@ -435,7 +435,7 @@ namespace RENLAREL.WPF.ViewModel
                                 {
                                     string pentahoUrl = application.Options["PentahoSetupUrl"];
                                     string fileName = Path.GetFileName(pentahoUrl);
-                                    string fullFileName = Path.Combine(path: tmpPath, fileName);
+                                    string fullFileName = Path.Combine(path1: tmpPath, fileName);
                                     int bufferSize = 1024 * 100;
                                     byte[] buffer = new byte[bufferSize];
 
@@ -526,7 +526,7 @@ namespace RENLAREL.WPF.ViewModel
             this.application = application;
             this.logger = logger;
 
-            R = application.Language.GetDeserializeJson<Resource>(resourceFileName: "InstallViewModel");
+            R = application.Language.GetDeserializeJson<Resource>(key: "InstallViewModel");
 
             application.Title = R.Title;
             application.Subtitle = R.Subtitle;
@@ -640,7 +640,7 @@ namespace RENLAREL.WPF.ViewModel
                 Status result = new Status();
                 try
                 {
-                    using (var si = new SummaryInfo(msiFilePath, forWriting: true))
+                    using (var si = new SummaryInfo(msiFilePath, enableWrite: true))
                     {
                         si.LastSavedBy = "RENLAREL.Setup installer";
                         si.RevisionNumber = value;
@@ -684,12 +684,12 @@ namespace RENLAREL.WPF.ViewModel
             });
         }
 
-        private void Validate(Status status, string onFailedMessage = "", string onSuccessMessage = "")
+        private void Validate(Status result, string onFailedMessage = "", string onSuccessMessage = "")
         {
-            if (!status.Success)
+            if (!result.Success)
             {
                 InstallState = InstallStateEnum.Failed;
-                Message = string.IsNullOrEmpty(onFailedMessage) ? status.Message : onFailedMessage;
+                Message = string.IsNullOrEmpty(onFailedMessage) ? result.Message : onFailedMessage;
             }
             else if (!string.IsNullOrEmpty(onSuccessMessage)) Message = onSuccessMessage;
         }
@@ -767,7 +767,7 @@ namespace RENLAREL.WPF.ViewModel
             Status result = new Status();
             try
             {
-                await NetshHelper.SetURLReservations(url: msiProp.Urls.First(), account: msiProp.ServiceAccount.Username, certificateThumbprint: msiProp.CertificateThumbprint);
+                await NetshHelper.SetURLReservations(renlarelUrl: msiProp.Urls.First(), username: msiProp.ServiceAccount.Username, sslCertificateThumbprint: msiProp.CertificateThumbprint);
             }
             catch (Exception e)
             {
