@@ -1,0 +1,111 @@
+// Stand-in for DevExpress Reporting (not served): the report, the report storage base class and the designer and
+// query-builder controllers. The controllers answer 501: this stand-in renders no report and builds no query.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading.Tasks;
+using System.Xml.Linq;
+using DevExpress.AspNetCore.Reporting.QueryBuilder.Native.Services;
+using DevExpress.AspNetCore.Reporting.ReportDesigner.Native.Services;
+using DevExpress.XtraReports.Native;
+using DevExpress.XtraReports.UI;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+
+namespace DevExpress.XtraReports.UI
+{
+    public class XtraReport
+    {
+        /// <summary>
+        /// Writes the report's layout as XML.
+        /// </summary>
+        public void SaveLayoutToXml(Stream stream)
+        {
+            ArgumentNullException.ThrowIfNull(stream);
+            ReportLayout.ToXml(this).Save(stream);
+        }
+    }
+}
+
+namespace DevExpress.XtraReports.Native
+{
+    internal static class ReportLayout
+    {
+        public static XDocument ToXml(XtraReport report) =>
+            new XDocument(new XElement("XtraReportsLayoutSerializer", new XAttribute("ControlType", report.GetType().FullName)));
+    }
+}
+
+namespace DevExpress.XtraReports.Web.Extensions
+{
+    /// <summary>
+    /// Where report layouts are kept, by URL.
+    /// </summary>
+    public abstract class ReportStorageWebExtension
+    {
+        public abstract bool CanSetData(string url);
+
+        public abstract bool IsValidUrl(string url);
+
+        public abstract byte[] GetData(string url);
+
+        public abstract Dictionary<string, string> GetUrls();
+
+        public abstract void SetData(XtraReport report, string url);
+
+        public abstract string SetNewData(XtraReport report, string defaultUrl);
+    }
+}
+
+namespace DevExpress.AspNetCore.Reporting.QueryBuilder.Native.Services
+{
+    public interface IQueryBuilderMvcControllerService
+    {
+    }
+}
+
+namespace DevExpress.AspNetCore.Reporting.ReportDesigner.Native.Services
+{
+    public interface IReportDesignerMvcControllerService
+    {
+    }
+}
+
+namespace DevExpress.AspNetCore.Reporting
+{
+    internal static class NotRendered
+    {
+        public static Task<IActionResult> Result(string what) => Task.FromResult<IActionResult>(
+            new ObjectResult($"The {what} is not available: the DevExpress stand-in renders nothing.") { StatusCode = StatusCodes.Status501NotImplemented });
+    }
+}
+
+namespace DevExpress.AspNetCore.Reporting.QueryBuilder
+{
+    public abstract class QueryBuilderController : Controller
+    {
+        protected QueryBuilderController(IQueryBuilderMvcControllerService controllerService)
+        {
+            this.ControllerService = controllerService;
+        }
+
+        protected IQueryBuilderMvcControllerService ControllerService { get; }
+
+        public virtual Task<IActionResult> Invoke() => NotRendered.Result("query builder");
+    }
+}
+
+namespace DevExpress.AspNetCore.Reporting.ReportDesigner
+{
+    public abstract class ReportDesignerController : Controller
+    {
+        protected ReportDesignerController(IReportDesignerMvcControllerService controllerService)
+        {
+            this.ControllerService = controllerService;
+        }
+
+        protected IReportDesignerMvcControllerService ControllerService { get; }
+
+        public virtual Task<IActionResult> Invoke() => NotRendered.Result("report designer");
+    }
+}
