@@ -83,7 +83,7 @@ internal sealed class TableField : AbapColumn, IReferencedField, Wellano.Common.
     }
     set
     {
-        this.indexDirection = ((value != IndexDirection.NotIndexed) ? new IndexDirection? (value) : new IndexDirection? ());
+        this.indexDirection = ((value != IndexDirection.None) ? new IndexDirection? (value) : new IndexDirection? ());
     }
 }
 	public bool ConversionRoutineEnabled
@@ -213,7 +213,7 @@ internal sealed class TableField : AbapColumn, IReferencedField, Wellano.Common.
 		int num2;
 		if (num == 0)
 		{
-			if (abapType != AbapType.NumericText && abapType != AbapType.BCDPackedNumber)
+			if (abapType != AbapType.NumericCharacterString && abapType != AbapType.PackedNumber)
 			{
 				return null;
 			}

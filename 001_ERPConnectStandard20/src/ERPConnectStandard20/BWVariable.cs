@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
-using ERPConnect.Attributes;
 using ERPConnect.Queries;
 
 namespace ERPConnect.BW;

@@ -529,7 +529,7 @@ namespace ERPConnect
                 case RFC_RC.RFC_CALL:
                     return false;
                 case RFC_RC.RFC_EXCEPTION:
-                    int messageRowLength = NativeMethods.lstrlen(pMessage);
+                    int messageRowLength = (Marshal.PtrToStringAnsi(pMessage) ?? string.Empty).Length;
                     if (0 != messageRowLength)
                     {
                         int maxCharCount = messageRowLength;

@@ -4,7 +4,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.Text;
 using System.Xml;
-using SAP.Middleware.Connector;
 using Wellano.Xml;
 
 namespace ERPConnect

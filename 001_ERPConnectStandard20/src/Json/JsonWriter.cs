@@ -514,7 +514,7 @@ namespace Wellano.Json {
             TextWriter textWriter;
 
             try {
-                textWriter = new StreamWriter(fileStream, Encoding.Utf8NoPreamble.Instance);
+                textWriter = new StreamWriter(fileStream, Wellano.Common.Encoding.Utf8NoPreamble.Instance);
             } catch {
                 fileStream.Dispose();
                 throw;

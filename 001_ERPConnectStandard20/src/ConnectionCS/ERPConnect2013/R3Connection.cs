@@ -298,8 +298,8 @@ namespace ERPConnect
 					logDir = null;
 					return;
 				}
-				if (!value.EndsWith("\\", StringComparison.Ordinal))
-					value += @"\";
+				if (!value.EndsWith(Path.DirectorySeparatorChar.ToString(), StringComparison.Ordinal))
+					value += Path.DirectorySeparatorChar;
 				logDir = value;
 			}
 		}

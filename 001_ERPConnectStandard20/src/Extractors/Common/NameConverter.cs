@@ -40,7 +40,7 @@ namespace Wellano.Extractors.Common
                 throw new ArgumentNullException(nameof(maxLength));
             }
             
-            int exceededBytes = Encoding.Utf8NoPreamble.Instance.GetByteCount(name) - maxLength.Value;
+            int exceededBytes = Wellano.Common.Encoding.Utf8NoPreamble.Instance.GetByteCount(name) - maxLength.Value;
 
             if (0 >= exceededBytes)
             {
@@ -59,7 +59,7 @@ namespace Wellano.Extractors.Common
             do
             {
                 output = name.Substring(0, charactersToKeep) + "__" + name.Substring(originalLength - charactersToKeep);
-                outputUtf8ByteCount = Encoding.Utf8NoPreamble.Instance.GetByteCount(output);
+                outputUtf8ByteCount = Wellano.Common.Encoding.Utf8NoPreamble.Instance.GetByteCount(output);
 
                 charactersToKeep--;
 

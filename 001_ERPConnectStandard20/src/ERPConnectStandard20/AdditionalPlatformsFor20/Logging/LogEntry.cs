@@ -215,7 +215,7 @@ namespace Wellano.Logging
       {
         case (char)LogLevel.Debug:
         case (char)LogLevel.Error:
-        case (char)LogLevel.Information:
+        case (char)LogLevel.Info:
         case (char)LogLevel.Warning:
           // valid
           break;

@@ -129,7 +129,7 @@ namespace Wellano.Extractors.Table
             tableFunction.SelectFields(definition.GetSingleTable().GetSelectedFields());
 
             string whereClause = definition.WhereClause;
-            Log(LogLevel.Debug, string.IsNullOrEmpty(whereClause) ? $"WHERE clause is empty" : $"WHERE {whereClause}");
+            Log(LogLevel.Debug, string.IsNullOrEmpty(whereClause) ? (FormattableString)$"WHERE clause is empty" : $"WHERE {whereClause}");
             tableFunction.SetWhereClause(whereClause);
 
             if (definition.GetSingleTable().GetSelectedFields().Any(f => f.ConversionRoutineEnabled))

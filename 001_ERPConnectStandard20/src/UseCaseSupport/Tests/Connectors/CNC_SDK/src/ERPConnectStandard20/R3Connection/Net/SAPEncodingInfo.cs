@@ -174,6 +174,7 @@ namespace ERPConnect
 		{
 			if (encoding == null) // Priming/caching the return value is cheap and behaves nicer for the common case.
 			{
+				Encoding.RegisterProvider(CodePagesEncodingProvider.Instance); // the SAP codepages beyond Latin-1/UTF on .NET (Core)
 				// Must special-case 6300 because System.Text.Encoding.GetEncoding(65535) primes the Encoding to repeatedly throw itself.
 				if (codepagePair.sapCodepage == 6300) encoding = new SAPCodepage6300();
 				else encoding = Encoding.GetEncoding(codepagePair.netCodepage);
