@@ -271,12 +271,12 @@ namespace ERPConnect
 			function.Exports.Add("TABNAME", RFCTYPE.CHAR, 30 * factor).ParamValue = structureName;
 			var dfies = new RFCTableColumnCollection
 			{
-				{ "FIELDNAME", 30 * factor, RFCTYPE.CHAR },
-				{ "POSITION", 4 * factor, RFCTYPE.NUM },
-				{ "OFFSET", 6 * factor, RFCTYPE.NUM },
-				{ "INTLEN", 6 * factor, RFCTYPE.NUM },
-				{ "DECIMALS", 6 * factor, RFCTYPE.NUM },
-				{ "INTTYPE", 1 * factor, RFCTYPE.CHAR },
+				{ "FIELDNAME", 30 * factor, 0, RFCTYPE.CHAR, 30 * factor },
+				{ "POSITION", 4 * factor, 0, RFCTYPE.NUM, 61 * factor },
+				{ "OFFSET", 6 * factor, 0, RFCTYPE.NUM, 65 * factor },
+				{ "INTLEN", 6 * factor, 0, RFCTYPE.NUM, 167 * factor },
+				{ "DECIMALS", 6 * factor, 0, RFCTYPE.NUM, 179 * factor },
+				{ "INTTYPE", 1 * factor, 0, RFCTYPE.CHAR, 189 * factor },
 			};
 			function.Tables.Add(new RFCTable("DFIES_TAB", dfies));
 			function.Execute();

@@ -1,0 +1,158 @@
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using ERPConnect.BW;
+using ERPConnect.Classic;
+using ERPConnect.NW;
+using ERPConnect.Utils;
+using Wellano.Extractors.Common;
+using Wellano.Extractors.Table;
+using Xunit;
+
+namespace ERPConnect.Tests
+{
+	/// <summary>
+	/// SAP jobs against the SAP stand-in (stubs/SapRfc: libsapnwrfc.so, librfc32.so and SapSystem.txt), begun behind the
+	/// licence check: the client that <see cref="R3Connection.Open()"/> would hand on to (NetWeaver or classic) is logged on directly.
+	/// </summary>
+	public class SapStandInTests
+	{
+		private static R3Connection Logon(string password = "secret", ClientProtocol protocol = ClientProtocol.NWRFC)
+		{
+			var connection = new R3Connection("sap01", 0, "ALICE", password, "EN", "800") { Protocol = protocol };
+			IClient client = protocol == ClientProtocol.NWRFC ? new NwClient(connection) : new ClassicClient(connection);
+			connection.implementation = client;
+			client.Connect(false);
+			return connection;
+		}
+
+		[Theory]
+		[InlineData(ClientProtocol.NWRFC)]
+		[InlineData(ClientProtocol.RFC)]
+		public void ReadTable_FiltersByWhereClause_InPackages(ClientProtocol protocol)
+		{
+			using (var connection = Logon(protocol: protocol))
+			{
+				var packages = new List<int>();
+				var rows = new List<string>();
+				var readTable = new ReadTable(connection) { TableName = "T001", WhereClause = "WAERS = 'EUR' OR ( LAND1 IN ('US', 'GB') AND ORT01 LIKE 'L%' )", PackageSize = 1, RaiseIncomingPackageEvent = true };
+				readTable.AddField("BUKRS");
+				readTable.AddField("ORT01");
+				readTable.IncomingPackage += (sender, package) =>
+				{
+					packages.Add(package.Rows.Count);
+					rows.AddRange(package.Rows.Cast<DataRow>().Select(r => r["BUKRS"] + " " + r["ORT01"]));
+				};
+				readTable.Run();
+
+				Assert.Equal(new[] { "1000 Berlin", "1010 Wien", "2000 London" }, rows);
+				Assert.Equal(new[] { 1, 1, 1 }, packages);
+				Assert.Equal(new[] { "BUKRS", "ORT01" }, readTable.Fields.Select(f => f.FieldName));
+				Assert.Equal(25, readTable.Fields[1].Length);
+			}
+		}
+
+		[Fact]
+		public void RfcReadTableExtractor_ReadsSelectedFields_InPackages_FromRowOffset()
+		{
+			using (var connection = Logon())
+			{
+				var table = new Table("MARA");
+				table.RetrieveAllFields(connection, false);
+				table.Fields["MATNR"].IsSelected = true;
+				table.Fields["BRGEW"].IsSelected = true;
+				var definition = new TableExtractionDefinition(table) { WhereClause = "MTART <> 'HALB' AND BRGEW > 1", RowsPerPackage = 2, RowOffset = 1 };
+				var values = new List<object>();
+
+				definition.NewExtractor(connection).Run(result =>
+				{
+					for (int i = 0; i < result.RowsCount; i++)
+					{
+						result.SelectedRowIndex = i;
+						values.Add(result.GetValue(0));
+						values.Add(result.GetValue(1));
+					}
+				}, null);
+
+				Assert.Equal(new object[] { "100-200", 8.25m }, values);
+			}
+		}
+
+		[Fact]
+		public void RfcFunction_FromDataDictionary_SendsImportsReceivesExportsAndTable()
+		{
+			using (var connection = Logon())
+			{
+				RFCFunction function = connection.CreateFunction("DDIF_FIELDINFO_GET");
+				function.Exports["TABNAME"].ParamValue = "T001";
+				function.Exports["FIELDNAME"].ParamValue = "WAERS";
+				function.Execute();
+
+				Assert.Equal("TRANSP", function.Imports["DDOBJTYPE"].ParamValue);
+				RFCStructure wa = function.Imports["DFIES_WA"].ToStructure();
+				Assert.Equal("CUKY", wa["DATATYPE"]);
+				Assert.Equal("120", wa["OFFSET"].ToString().TrimStart('0')); // bytes: MANDT, BUKRS, BUTXT, ORT01, LAND1 are 60 characters
+				RFCStructure row = function.Tables["DFIES_TAB"].Rows.Cast<RFCStructure>().Single();
+				Assert.Equal("WAERS", row["FIELDNAME"]);
+				Assert.Equal("Currency Key", row["FIELDTEXT"]);
+			}
+		}
+
+		[Fact]
+		public void BWCube_CreateCube_ReadsTheCubesMetadata()
+		{
+			using (var connection = Logon())
+			{
+				var cube = new BWCube(connection);
+				cube.CreateCube("0D_DECU");
+
+				Assert.Equal(new[] { "[0D_CUSTOMER]", "[0D_MATERIAL]", "[0CALYEAR]", "[Measures]" }, cube.Dimensions.Cast<Dimension>().Select(d => d.UniqueName));
+				Assert.Equal(DimensionType.Time, cube.Dimensions["[0CALYEAR]"].Type);
+				Assert.Equal(new[] { "0D_INV_QTY", "0D_NETVAL" }, cube.Measures.Cast<Dimension>().Select(m => m.Name));
+				Assert.Equal(2, cube.Measures["[Measures].[0D_NETVAL]"].Decimals);
+				Assert.Equal("Country", cube.Dimensions["[0D_CUSTOMER]"].Properties[0].Caption);
+				Assert.Equal("Calendar Year", cube.Variables[0].Caption);
+			}
+		}
+
+		[Fact]
+		public void CreateIdoc_BuildsTheSegmentTreeOfTheBasicType()
+		{
+			using (var connection = Logon())
+			{
+				var idoc = connection.CreateIdoc("MATMAS05", "");
+
+				Assert.Equal("Material Master", idoc.Description);
+				var root = Assert.Single(idoc.Segments);
+				Assert.Equal("E1MARAM", root.SegmentName);
+				var child = Assert.Single(root.ChildSegments);
+				Assert.Equal(99, child.MaxOccur);
+				Assert.Equal(4, child.Fields.Single(f => f.FieldName == "MAKTX").Offset);
+				Assert.Contains("OBJECT_UNKNOWN", Assert.ThrowsAny<ERPException>(() => connection.CreateIdoc("NOSUCH01", "")).Message);
+			}
+		}
+
+		[Theory]
+		[InlineData("ZNOTHERE", "BUKRS", "", "TABLE_NOT_AVAILABLE", ClientProtocol.NWRFC)]
+		[InlineData("ZNOTHERE", "BUKRS", "", "TABLE_NOT_AVAILABLE", ClientProtocol.RFC)]
+		[InlineData("T001", "NOFIELD", "", "FIELD_NOT_VALID", ClientProtocol.NWRFC)]
+		[InlineData("T001", "BUKRS", "LAND1 = 'DE", "OPTION_NOT_VALID", ClientProtocol.NWRFC)]
+		public void ReadTable_AbapExceptionOfTheFunctionModule_IsERPException(string tableName, string field, string where, string abapException, ClientProtocol protocol)
+		{
+			using (var connection = Logon(protocol: protocol))
+			{
+				var readTable = new ReadTable(connection) { TableName = tableName, WhereClause = where };
+				readTable.AddField(field);
+
+				var exception = Assert.ThrowsAny<ERPException>(() => readTable.Run());
+				Assert.Equal(abapException, exception.ABAPException);
+			}
+		}
+
+		[Fact]
+		public void Logon_WithWrongPassword_IsLogonException()
+		{
+			Assert.Throws<LogonException>(() => Logon("wrong"));
+		}
+	}
+}
