@@ -62,7 +62,7 @@ public sealed partial class Db
         int at = t.Count > 3 && (t[0].Is("CREATE") || t[0].Is("ALTER")) ? (t[1].Is("OR") ? 3 : 1) : -1;
         if (at < 0 || !(t[at].Is("PROC") || t[at].Is("PROCEDURE"))) return this.ExecuteTokens(t, variables, w, true);
         int i = at + 1;
-        while (i < t.Count && (t[i].IsIdent || t[i].Is("."))) i++;
+        while (i < t.Count && (t[i].IsIdent || t[i].Is(".")) && !t[i].Is("AS")) i++;
         int asAt = FindTop(t, i, "AS");
         var ctx = new Context { Vars = variables, W = w, InProc = true };
         List<Tok> header = t.GetRange(i, asAt - i);
@@ -80,9 +80,10 @@ public sealed partial class Db
             v.Type = declared; // the declared type rules inside the body; the client's type still carries the output value back
             if (v.Value != null && v.Value is not DBNull)
             {
+                bool blank = v.Value is string s && s.Trim().Length == 0; // SQL Server converts '' to 0 for the integer types (and bit), not for decimal
                 v.Value = declared.Type switch
                 {
-                    TypeInfo.IntN => Values.ToLong(v.Value), TypeInfo.BitN => Values.ToLong(v.Value) != 0, TypeInfo.FltN => Values.ToDouble(v.Value),
+                    TypeInfo.IntN => blank ? 0L : Values.ToLong(v.Value), TypeInfo.BitN => !blank && Values.ToLong(v.Value) != 0, TypeInfo.FltN => Values.ToDouble(v.Value),
                     TypeInfo.DecimalN => Values.ToDecimal(v.Value), TypeInfo.DateTimeN or TypeInfo.DateTime2N or TypeInfo.DateN => Values.ToDateTime(v.Value),
                     TypeInfo.GuidN => Values.ToGuid(v.Value), TypeInfo.NVarChar => Values.ToText(v.Value), _ => v.Value,
                 };
@@ -456,6 +457,7 @@ public sealed partial class Db
                 t.InsertRange(i, new[] { new Tok(TokKind.Word, "temp"), new Tok(TokKind.Op, ".") });
                 i += 2;
             }
+            if (t[i].Is("ISNULL") && i + 1 < t.Count && t[i + 1].Is("(")) t[i] = new Tok(TokKind.Word, "IFNULL"); // ISNULL is a postfix operator to SQLite
             if ((t[i].Is("DATEADD") || t[i].Is("DATEDIFF")) && i + 2 < t.Count && t[i + 1].Is("(") && t[i + 2].Kind == TokKind.Word) t[i + 2] = new Tok(TokKind.Str, t[i + 2].Text);
             if (t[i].Kind == TokKind.GlobalVar) t[i] = new Tok(TokKind.Var, "@__" + t[i].Text[2..]);
             if (t[i].Is("MAX") && i > 1 && t[i - 1].Is("(") && t[i - 2].IsIdent && i + 1 < t.Count && t[i + 1].Is(")") && !t[i - 2].Is("MAX"))

@@ -307,7 +307,6 @@ public sealed partial class Db : IDisposable
         c.CreateFunction("GETUTCDATE", () => Now(DateTime.UtcNow), false);
         c.CreateFunction("SYSUTCDATETIME", () => Now(DateTime.UtcNow), false);
         c.CreateFunction("NEWID", () => Guid.NewGuid().ToString().ToUpperInvariant(), false);
-        c.CreateFunction("ISNULL", (object? a, object? b) => a ?? b, true);
         c.CreateFunction("LEN", (string? s) => s?.TrimEnd(' ').Length, true);
         c.CreateFunction("CHARINDEX", (string? find, string? s) => find == null || s == null ? (long?)null : s.IndexOf(find, StringComparison.OrdinalIgnoreCase) + 1, true);
         c.CreateFunction("REPLICATE", (string? s, long? n) => s == null || n == null ? null : string.Concat(Enumerable.Repeat(s, (int)Math.Max(0, n.Value))), true);
@@ -432,11 +431,11 @@ public sealed partial class Db : IDisposable
             this.Run($"RELEASE {savepoint}");
             return status;
         }
-        catch (SqlError e)
+        catch (Exception ex) // a failed conversion too: the savepoint must not stay open
         {
             this.Run($"ROLLBACK TO {savepoint}");
             this.Run($"RELEASE {savepoint}");
-            if (e.Procedure.Length == 0) e.Procedure = $"{schema}.{name}";
+            if (ex is SqlError e && e.Procedure.Length == 0) e.Procedure = $"{schema}.{name}";
             throw;
         }
         finally
