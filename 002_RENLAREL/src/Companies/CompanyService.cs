@@ -1,6 +1,5 @@
 using CsvHelper;
 using CsvHelper.Configuration;
-using RENLAREL.Enumerations.Constants;
 using System.Globalization;
 using System.Text;
 using RENLAREL.Extensions;

@@ -1,8 +1,6 @@
 using System.Data;
 using System.Text.RegularExpressions;
 using Microsoft.Data.SqlClient;
-using RENLAREL.DatabaseObjects;
-using RENLAREL.Enumerations.Constants;
 using RENLAREL.Extensions;
 using RENLAREL.Models;
 using RENLAREL.Models.Integration.Sap;

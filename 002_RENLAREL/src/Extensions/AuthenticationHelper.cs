@@ -1,9 +1,7 @@
-using DevExpress.XtraReports.Native;
 
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http.Features;
 
-using RENLAREL.Models.Configurations;
 
 using System.Net.Http.Headers;
 using System.Web;

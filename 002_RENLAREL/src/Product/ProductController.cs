@@ -18,6 +18,7 @@ using RENLAREL.Services;
 using RENLAREL.Services.Planning.PDT;
 using DirectoryModel = RENLAREL.Models.Planning.DirectoryModel;
 using Product = RENLAREL.Models.Planning.Product;
+using Users = RENLAREL.Models.Users;
 
 namespace RENLAREL.Controllers.Planning;
 
@@ -560,7 +561,7 @@ public class ProductController : RENLARELController
             return BadRequest(ModelState);
         }
 
-        await _fileService.UploadFile(connectionCredentials, factoryId, productLineId, productId, uploadFileModel, filePath, overwriteStatement: null, resource: null);
+        await _fileService.UploadFile(connectionCredentials, factoryId, productLineId, productId, uploadFileModel, filePath);
         return Ok();
     }
 

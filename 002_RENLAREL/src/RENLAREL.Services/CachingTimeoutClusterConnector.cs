@@ -125,7 +125,7 @@ public class CachingTimeoutClusterConnector : IClusterConnector
         return await _decorated.PrepareCommand(connectionCredentials, connection, operation, parameters, await GetRenlarelDatabaseCommandTimeout(connectionCredentials, commandTimeout), ct);
     }
 
-    public async Task<(DbConnection DBConnection, DbDataReader DbDataReader)> GetDBDataReader(BulkCopyModel model, CancellationToken ct)
+    public async Task<(DbConnection connection, DbDataReader dataReader)> GetDBDataReader(BulkCopyModel model, CancellationToken ct)
     {
         return await _decorated.GetDBDataReader(model, ct);
     }

@@ -11,7 +11,7 @@ namespace RENLAREL.Services
 		Task<UserPreferences> GetUserPreferences(ConnectionCredentials connectionCredentials);
 		Task SaveUserPreferences(ConnectionCredentials connectionCredentials, UserPreferences userPreferences);
 
-		Task<bool> GetBooleanSetting(ConnectionCredentials connectionCredentials, string settingId, bool defaultValue);
+		Task<bool> GetBooleanSetting(ConnectionCredentials connectionCredentials, string settingId, bool defaultValue = false);
 		Task<string> GetTextSetting(ConnectionCredentials connectionCredentials, string settingId, string defaultValue);
 		Task<string> GetStringSetting(ConnectionCredentials connectionCredentials, string settingId, string defaultValue);
 		Task<long> GetNumberSetting(ConnectionCredentials connectionCredentials, string settingId, long defaultValue);

@@ -94,7 +94,7 @@ namespace RENLAREL.Services
         {
             var result = new StringBuilder();
             await using SqlConnection connection = await _msSqlService.CreateSqlConnectionAsync(_clusterConnector.GetConnectionString(connectionCredentials));
-            await using SqlCommand command = await _clusterConnector.PrepareCommand(connectionCredentials: connectionCredentials, connection: connection, operation: operation, procedureParameters: parameters, username: connectionCredentials.Username);
+            await using SqlCommand command = await _clusterConnector.PrepareCommand(connectionCredentials: connectionCredentials, connection: connection, operation: operation, parameters: parameters, username: connectionCredentials.Username);
 
             await using SqlDataReader reader = await command.ExecuteReaderAsync(CommandBehavior.SequentialAccess);
             

@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Mvc;
 using RENLAREL.Extensions.StoredProcedures;
 using RENLAREL.Filters.Action;
 using RENLAREL.Models;
-using RENLAREL.Models.Configurations;
 using RENLAREL.Models.Planning;
 using RENLAREL.Models.Visualization;
 using RENLAREL.Services;

@@ -1,7 +1,6 @@
 using RENLAREL.Models.DatabaseModels.SqlModels;
 using System.Data;
 using Azure.Core;
-using RENLAREL.Models.Constants;
 using Azure.Identity;
 using Microsoft.Data.SqlClient;
 using RENLAREL.Models.Integration;

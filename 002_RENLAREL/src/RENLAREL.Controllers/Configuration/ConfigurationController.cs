@@ -166,7 +166,7 @@ namespace RENLAREL.Controllers.Configuration
                     {
                         var renlarelDatabaseCredentials = GetConnectionCredentials(server, database.Name);
 
-                        var dbInfo = await _configurationService.GetDbInfo(renlarelDatabaseCredentials, connectionTimeout: 1);
+                        var dbInfo = await _configurationService.GetDbInfo(renlarelDatabaseCredentials);
                         if (dbInfo.IsActiveUser)
                         {
                             databaseMetadata.DatabaseName = dbInfo.ClusterName;

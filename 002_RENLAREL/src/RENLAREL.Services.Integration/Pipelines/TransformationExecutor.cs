@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using System.Xml;
 using Microsoft.Extensions.Options;
 using Newtonsoft.Json.Linq;
-using RENLAREL.Common.Variables.Pipeline;
 using RENLAREL.Exceptions;
 using RENLAREL.Models;
 using RENLAREL.Models.AppConfiguration;

@@ -2,11 +2,9 @@ using System;
 using System.Threading.Tasks;
 using System.Xml;
 using Newtonsoft.Json.Linq;
-using RENLAREL.Common.Variables.Pipeline;
 using RENLAREL.Exceptions;
 using RENLAREL.Models;
 using RENLAREL.Models.DatabaseSettings;
-using RENLAREL.Services.Interfaces.DataService;
 using Serilog;
 
 namespace RENLAREL.Services.Integration.Pipelines;

@@ -112,8 +112,7 @@ public class ConnectorService(
                 SourceSystemID = sourceSystemId,
                 SourceSystemType = sourceSystemType,
                 ModuleID = moduleId
-            },
-            logCommand: true
+            }
         );
         return result;
     }
@@ -166,8 +165,7 @@ public class ConnectorService(
                 ConnectorShortDescription = connector.ConnectorShortDescription,
                 ConnectorVersion = connector.ConnectorVersion,
                 ConnectorDescriptionURL = connector.ConnectorDescriptionURL
-            },
-            logCommand: true
+            }
         );
         return result;
     }
@@ -188,7 +186,7 @@ public class ConnectorService(
                     ModuleID = model.ModuleId,
                     QueryName = model.QueryName
                 },
-                cancellationToken: ct
+                ct: ct
             );
         return result;
     }
@@ -206,8 +204,7 @@ public class ConnectorService(
                 QueryName = connectorQuery.QueryName,
                 QuerySQL = connectorQuery.QuerySQL,
                 Constraint = ""
-            },
-            logCommand: true
+            }
         );
         return result;
     }
@@ -378,8 +375,7 @@ public class ConnectorService(
                 ModuleID = sourceConnector.ModuleID,
                 NewSourceSystemID = targetConnector.SourceSystemID,
                 NewSourceSystemType = targetConnector.SourceSystemType
-            },
-            logCommand: true
+            }
         );
         return result;
     }

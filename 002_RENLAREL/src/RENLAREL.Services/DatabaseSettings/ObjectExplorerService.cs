@@ -1,6 +1,5 @@
 using RENLAREL.Models;
 using RENLAREL.Models.DatabaseSettings;
-using RENLAREL.Models.Graphs;
 
 namespace RENLAREL.Services.DatabaseSettings;
 

@@ -6,7 +6,6 @@ using RENLAREL.Exceptions;
 using RENLAREL.Models;
 using RENLAREL.Models.AppConfiguration;
 using RENLAREL.Models.Controllers;
-using RENLAREL.Services.Interface;
 using Serilog;
 using System;
 using System.Collections.Generic;

@@ -1,6 +1,5 @@
 using RENLAREL.Exceptions;
 using RENLAREL.Models;
-using RENLAREL.Models.BusinessLogic;
 using RENLAREL.Models.Integration;
 using RENLAREL.Models.Modules;
 using RENLAREL.Models.Modules.ContentServer;
@@ -80,7 +79,7 @@ public class ModuleService : IModuleService
     {
         await _contentServerService.ImportFromContentServer<ContentServerModuleMetadata, ContentServerModulePackage>(
             connectionCredentials,
-            endpoint: "module/download",
+            downloadApiRoute: "module/download",
             lang,
             importModules.Modules,
             module => module.ModuleVersionKey,

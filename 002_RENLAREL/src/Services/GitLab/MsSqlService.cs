@@ -83,7 +83,7 @@ namespace RENLAREL.Services
         private static SqlCommand ApplyRENLARELDatabaseOperationTimeout(SqlCommand sqlCommand, int? commandTimeout)
         {
             sqlCommand.CommandTimeout = commandTimeout ?? 
-                                        ClusterConnector.CommandTimeoutInSeconds;
+                                        Constants.ClusterConnector.CommandTimeoutInSeconds;
             return sqlCommand;
         }
 
@@ -229,7 +229,7 @@ namespace RENLAREL.Services
                 var command = new SqlCommand(sqlCommand, connection);
                 command.CommandTimeout = model.CommandTimeout;
                 await using SqlDataReader reader = await command.ExecuteReaderAsync();
-                using var newReader = new RENLARELDataReader(reader, model: null, columns: model.CustomColumns);
+                using var newReader = new RENLARELDataReader(reader, customColumns: model.CustomColumns);
                 for (int i = 0; i < model.TopRows && newReader.Read(); i++)
                 {
                     IDictionary<string, object?> @object = new ExpandoObject();
@@ -326,11 +326,11 @@ namespace RENLAREL.Services
             return db;
         }
         
-        public string GetConnectionStringToDatabase(ConnectionCredentials connectionCredentials, AppConfiguration.DatabaseServer databaseServer)
+        public string GetConnectionStringToDatabase(ConnectionCredentials connectionCredentials, Models.AppConfiguration.DatabaseServer databaseServer)
         {
             string connectionString = databaseServer?.ConnectionString;
 
-            DatabaseDefinition? database = Array.Find(databaseServer.RegisteredDatabases,
+            Models.AppConfiguration.DatabaseDefinition? database = Array.Find(databaseServer.RegisteredDatabases,
                 db => db.Name.Equals(connectionCredentials.ClusterName, StringComparison.OrdinalIgnoreCase));
 
             string username = database.Username;
@@ -400,7 +400,7 @@ namespace RENLAREL.Services
                 throw new RenlarelException($"Username cannot be empty");
             }
 
-            if (databaseServerAuthorization.AuthenticationType is not AuthenticationType.Password)
+            if (databaseServerAuthorization.AuthenticationType is not DatabaseServerAuthentication.SqlServerAuthentication)
             {
                 return new ServerConnection(sqlConnection);
             }

@@ -18,7 +18,7 @@ namespace RENLAREL.Services.Planning
         {
             var properties = await _clusterConnector.GetCollection<PlanningObjectProperty>(
                 connectionCredentials,
-                sprocName: "sx_pf_GET_ClusterProperties",
+                operation: "sx_pf_GET_ClusterProperties",
                 new { })
                 .ToData();
 
@@ -44,7 +44,7 @@ namespace RENLAREL.Services.Planning
         {
             var result = await _clusterConnector.ExecuteAsync(
                 connectionCredentials,
-                sprocName: "sx_pf_DELETE_ClusterProperty",
+                operation: "sx_pf_DELETE_ClusterProperty",
                 new
                 {
                     ClusterProperty_LinkID = propertyID
@@ -57,7 +57,7 @@ namespace RENLAREL.Services.Planning
         {
             var properties = await _clusterConnector.GetCollection<PlanningObjectProperty>(
                 connectionCredentials,
-                sprocName: "sx_pf_GET_FactoryProperties",
+                operation: "sx_pf_GET_FactoryProperties",
                 new
                 {
                     FactoryID = factoryId
@@ -86,7 +86,7 @@ namespace RENLAREL.Services.Planning
         {
             var result = await _clusterConnector.ExecuteAsync(
                 connectionCredentials,
-                sprocName: "sx_pf_DELETE_FactoryProperty",
+                operation: "sx_pf_DELETE_FactoryProperty",
                 new
                 {
                     FactoryID = factoryId,
@@ -100,7 +100,7 @@ namespace RENLAREL.Services.Planning
         {
             var properties = await _clusterConnector.GetCollection<PlanningObjectProperty>(
                 connectionCredentials,
-                sprocName: "sx_pf_GET_ProductLineProperties",
+                operation: "sx_pf_GET_ProductLineProperties",
                 new
                 {
                     FactoryID = factoryId,
@@ -130,7 +130,7 @@ namespace RENLAREL.Services.Planning
         {
             var result = await _clusterConnector.ExecuteAsync(
                 connectionCredentials,
-                sprocName: "sx_pf_DELETE_ProductLineProperty",
+                operation: "sx_pf_DELETE_ProductLineProperty",
                 new
                 {
                     FactoryID = factoryId,
@@ -145,7 +145,7 @@ namespace RENLAREL.Services.Planning
         {
             var properties = await _clusterConnector.GetCollection<PlanningObjectProperty>(
                 connectionCredentials,
-                sprocName: "sx_pf_GET_ProductProperties",
+                operation: "sx_pf_GET_ProductProperties",
                 new
                 {
                     FactoryID = factoryId,
@@ -176,7 +176,7 @@ namespace RENLAREL.Services.Planning
         {
             var result = await _clusterConnector.ExecuteAsync(
                 connectionCredentials,
-                sprocName: "sx_pf_DELETE_ProductProperty",
+                operation: "sx_pf_DELETE_ProductProperty",
                 new
                 {
                     FactoryID = factoryId,
@@ -194,7 +194,7 @@ namespace RENLAREL.Services.Planning
         {
             var result = await _clusterConnector.ExecuteAsync(
                 connectionCredentials,
-                sprocName: "sx_pf_POST_ClusterProperty",
+                operation: "sx_pf_POST_ClusterProperty",
                 new PostClusterPropertyModel
                 {
                     PropertyID = property.PropertyID,
@@ -219,7 +219,7 @@ namespace RENLAREL.Services.Planning
         {
             var result = await _clusterConnector.ExecuteAsync(
                 connectionCredentials,
-                sprocName: "sx_pf_POST_FactoryProperty",
+                operation: "sx_pf_POST_FactoryProperty",
                 new PostFactoryPropertyModel
                 {
                     FactoryID = factoryId,
@@ -246,7 +246,7 @@ namespace RENLAREL.Services.Planning
         {
             var result = await _clusterConnector.ExecuteAsync(
                 connectionCredentials,
-                sprocName: "sx_pf_POST_ProductLineProperty",
+                operation: "sx_pf_POST_ProductLineProperty",
                 new PostProductLinePropertyModel
                 {
                     FactoryID = factoryId,
@@ -275,7 +275,7 @@ namespace RENLAREL.Services.Planning
         {
             var result = await _clusterConnector.ExecuteAsync(
                 connectionCredentials,
-                sprocName: "sx_pf_POST_ProductProperty",
+                operation: "sx_pf_POST_ProductProperty",
                 new PostProductPropertyModel
                 {
                     FactoryID = factoryId,

@@ -39,7 +39,7 @@ public class FileImportStepController(
 
 	[HttpPost]
 	[Route("file-preview")]
-	public async Task<IActionResult> GetFilePreview([FromBody] FileImportStepDetails.FileImportStepDetails stepDetails)
+	public async Task<IActionResult> GetFilePreview([FromBody] Models.Integration.StepDetails.FileImportStepDetails.FileImportStepDetails stepDetails)
 	{
 		try
 		{
@@ -55,7 +55,7 @@ public class FileImportStepController(
 	[HttpPost]
 	[RequiresDesignerIntegrationRight]
 	[Route("create-target-table/{server}/{cluster}")]
-	public async Task<IActionResult> CreateTargetTable(string server, string cluster, [FromBody] FileImportStepDetails.FileImportStepDetails stepDetails)
+	public async Task<IActionResult> CreateTargetTable(string server, string cluster, [FromBody] Models.Integration.StepDetails.FileImportStepDetails.FileImportStepDetails stepDetails)
 	{
 		var connectionCredentials = GetConnectionCredentials(server, cluster);
 		try
@@ -89,7 +89,7 @@ public class FileImportStepController(
 	[HttpPost]
 	[RequiresDesignerIntegrationRight]
 	[Route("target-table-exist/{server}/{cluster}")]
-	public async Task<IActionResult> TargetTableExist(string server, string cluster, [FromBody] FileImportStepDetails.FileImportStepDetails stepDetails)
+	public async Task<IActionResult> TargetTableExist(string server, string cluster, [FromBody] Models.Integration.StepDetails.FileImportStepDetails.FileImportStepDetails stepDetails)
 	{
 		var connectionCredentials = GetConnectionCredentials(server, cluster);
 		try
@@ -106,7 +106,7 @@ public class FileImportStepController(
 	[HttpPost]
 	[RequiresDesignerIntegrationRight]
 	[Route("get-create-table-statement/{server}/{cluster}")]
-	public async Task<IActionResult> GetCreateTableStatement(string server, string cluster, [FromBody] FileImportStepDetails.FileImportStepDetails stepDetails)
+	public async Task<IActionResult> GetCreateTableStatement(string server, string cluster, [FromBody] Models.Integration.StepDetails.FileImportStepDetails.FileImportStepDetails stepDetails)
 	{
 		var connectionCredentials = GetConnectionCredentials(server, cluster);
 		try
@@ -122,7 +122,7 @@ public class FileImportStepController(
 
 	[HttpPost]
 	[Route("get-initial-file-import-columns")]
-	public async Task<IActionResult> GetInitialFileImportColumns([FromBody] FileImportStepDetails.FileImportStepDetails stepDetails)
+	public async Task<IActionResult> GetInitialFileImportColumns([FromBody] Models.Integration.StepDetails.FileImportStepDetails.FileImportStepDetails stepDetails)
 	{
 		try
 		{
@@ -138,7 +138,7 @@ public class FileImportStepController(
 	[HttpPost]
 	[RequiresDesignerIntegrationRight]
 	[Route("get-target-table-data/{server}/{cluster}")]
-	public async Task<ActionResult<RenlarelHttpResponse<IReadOnlyCollection<IDictionary<string, object>>>>> GetTargetTableData(string server, string cluster, [FromBody] FileImportStepDetails.FileImportStepDetails stepDetails, CancellationToken cancellationToken)
+	public async Task<ActionResult<RenlarelHttpResponse<IReadOnlyCollection<IDictionary<string, object>>>>> GetTargetTableData(string server, string cluster, [FromBody] Models.Integration.StepDetails.FileImportStepDetails.FileImportStepDetails stepDetails, CancellationToken cancellationToken)
 	{
 		var connectionCredentials = GetConnectionCredentials(server, cluster);
 		var response = await _fileImportService.GetTargetTableData(connectionCredentials, stepDetails, cancellationToken);

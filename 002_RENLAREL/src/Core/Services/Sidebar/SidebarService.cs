@@ -24,7 +24,7 @@ namespace RENLAREL.Services.Sidebar
 
         public async Task<string> GetSidebarUrl(ConnectionCredentials connectionCredentials)
         {
-            var defaultSidebarUrl = $"{Constants.RemoteSidebarUrl}/{_appInfoService.GetAppName()}/{_appInfoService.GetAppVersion()}";
+            var defaultSidebarUrl = $"{Constants.Configuration.DefaultSidebarUrlPrefix}/{_appInfoService.GetAppName()}/{_appInfoService.GetAppVersion()}";
 
             var sidebarUrl = await _userPreferenceService.GetTextSetting(connectionCredentials, "SidebarUrl", string.Empty);
             var resultUrl = !string.IsNullOrEmpty(sidebarUrl) ? sidebarUrl : (!string.IsNullOrEmpty(_coreSettings?.SidebarUrl) ? _coreSettings.SidebarUrl : defaultSidebarUrl);

@@ -15,7 +15,7 @@ using RENLAREL.Models.Integration.Pipelines;
 using RENLAREL.Models.Integration.StepDetails;
 using RENLAREL.Services.Integration.Companies;
 using RENLAREL.Services.Integration.DataSources;
-using RENLAREL.Services.Integration.Pipelines.Loader;
+using RENLAREL.Models.Integration.BulkLoad;
 using System.IO;
 
 namespace RENLAREL.Services.Integration

@@ -25,9 +25,9 @@ public interface IClusterConnector
         ConnectionCredentials connectionCredentials, string operation,
         int? commandTimeout = null, CancellationToken ct = default);
 
-    Task<GetStoredProcedureResult<IReadOnlyCollection<IDictionary<string, object>>>> ExecuteQueryAsync(ConnectionCredentials connectionCredentials, string sqlQuery, CancellationToken ct, int? commandTimeout = null);
+    Task<GetStoredProcedureResult<IReadOnlyCollection<IDictionary<string, object>>>> ExecuteQueryAsync(ConnectionCredentials connectionCredentials, string sqlQuery, CancellationToken ct = default, int? commandTimeout = null);
 
-    Task<GetStoredProcedureResult<IReadOnlyCollection<DataSet>>> GetDataSets(ConnectionCredentials connectionCredentials, string sqlQuery, CancellationToken ct, int? commandTimeout = null);
+    Task<GetStoredProcedureResult<IReadOnlyCollection<DataSet>>> GetDataSets(ConnectionCredentials connectionCredentials, string sqlQuery, CancellationToken ct = default, int? commandTimeout = null);
 
     Task<GetStoredProcedureResult<IReadOnlyCollection<IDictionary<string, object>>>> GetDyn(
         ConnectionCredentials connectionCredentials, string operation,

@@ -1,7 +1,7 @@
 using RENLAREL.Models;
 using RENLAREL.Models.Integration;
 using RENLAREL.Models.Tables;
-using RENLAREL.Services.Repositories.Integration;
+using RENLAREL.Services.DatabaseSettings;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;

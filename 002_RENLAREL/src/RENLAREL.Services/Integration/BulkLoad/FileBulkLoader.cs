@@ -19,8 +19,6 @@ using Microsoft.Identity.Client;
 using Newtonsoft.Json.Linq;
 using RENLAREL.Exceptions;
 using RENLAREL.Models.Integration.BulkLoad;
-using RENLAREL.Models.Integration.Fetching;
-using RENLAREL.Models.Integration.PackageTransport;
 using RENLAREL.Models.Integration.StepDetails.FileImportStepDetails;
 using RENLAREL.Services.Excel;
 using Serilog;

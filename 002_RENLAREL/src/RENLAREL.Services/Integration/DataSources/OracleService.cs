@@ -29,7 +29,7 @@ public class OracleService : IOracleService
         };
 
         await using OracleDataReader reader = command.ExecuteReader();
-        using RENLARELDataReader customReader = new RENLARELDataReader(reader, customColumnsModels: model.CustomColumns);
+        using RENLARELDataReader customReader = new RENLARELDataReader(reader, customColumns: model.CustomColumns);
         int rowCount = 0;
 
         while (++rowCount <= model.TopRows && customReader.Read())
@@ -98,12 +98,12 @@ public class OracleService : IOracleService
         return script.ToString();
     }
 
-    public async Task<(DbConnection OracleConnection, DbDataReader DataReader)> GetDBDataReader(BulkCopyModel bulkCopyModel, CancellationToken cancellationToken)
+    public async Task<(DbConnection dbConnection, DbDataReader dbDataReader)> GetDBDataReader(BulkCopyModel bulkCopyModel, CancellationToken cancellationToken)
     {
         OracleTransaction transaction = null;
         try
         {
-            BulkCopyOptions options = bulkCopyModel.Options ?? new() { Timeout = ClusterConnector.CommandTimeoutInSeconds };
+            BulkCopyOptions options = bulkCopyModel.Options ?? new() { Timeout = Constants.ClusterConnector.CommandTimeoutInSeconds };
 
             OracleConnection sourceConnection = new OracleConnection(bulkCopyModel.SourceConnectionString);
 
@@ -158,9 +158,9 @@ public class OracleService : IOracleService
     {
         try
         {
-            var options = bulkCopyModel.Options ?? new() { Timeout = ClusterConnector.CommandTimeoutInSeconds };
+            var options = bulkCopyModel.Options ?? new() { Timeout = Constants.ClusterConnector.CommandTimeoutInSeconds };
 
-            using RENLARELDataReader renlarelDataReader = new RENLARELDataReader(dataReader, customColumnsModels: bulkCopyModel.CustomColumns);
+            using RENLARELDataReader renlarelDataReader = new RENLARELDataReader(dataReader, customColumns: bulkCopyModel.CustomColumns);
 
             var sourceColumnNames = Enumerable.Range(0, renlarelDataReader.FieldCount).Select(renlarelDataReader.GetName).ToList();
 

@@ -109,8 +109,7 @@ namespace RENLAREL.Services.Planning.PDT
                         GlobalAttribute23 = product.GlobalAttribute23 ?? string.Empty,
                         GlobalAttribute24 = product.GlobalAttribute24 ?? string.Empty,
                         GlobalAttribute25 = product.GlobalAttribute25 ?? string.Empty
-                    },
-                    isWriteOperation: true);
+                    });
 
             return executionResult;
         }
@@ -167,8 +166,7 @@ namespace RENLAREL.Services.Planning.PDT
                     model.TargetFactoryID,
                     model.TargetProductLineID,
                     model.TargetProductID
-                },
-                isWriteOperation:true);
+                });
 
             return executionResult;
         }
@@ -312,8 +310,7 @@ namespace RENLAREL.Services.Planning.PDT
                         ProductLineID = context.ProductLine,
                         ProductID = context.Product,
                         ValueSeriesID = vs.ValueSeriesID
-                    },
-                    isWriteOperation: true);
+                    });
 
                 executionResults.Add(executionResult);
             }
@@ -450,8 +447,7 @@ namespace RENLAREL.Services.Planning.PDT
 
             var executionResult = await _clusterConnector.ExecuteAsync(connectionCredentials,
                     "sx_pf_POST_Statement",
-                    userStatement,
-                    isWriteOperation: true);
+                    userStatement);
 
             return executionResult;
         }
@@ -468,8 +464,7 @@ namespace RENLAREL.Services.Planning.PDT
                         FactoryID = timeID.FactoryID,
                         TimeID = timeID.TimeID,
                         FormatID = timeID.FormatID
-                    },
-                    isWriteOperation: true);
+                    });
 
             return executionResult;
         }
@@ -501,8 +496,7 @@ namespace RENLAREL.Services.Planning.PDT
                     Effect = valueSeries.Effect ?? string.Empty,
                     EffectParameter = valueSeries.EffectParameter ?? string.Empty,
                     valueSeries.AllowZero
-                },
-                isWriteOperation: true);
+                });
 
             return executionResult;
         }
@@ -539,8 +533,7 @@ namespace RENLAREL.Services.Planning.PDT
                         ProductID = productContext.Product,
                         SourceValueSerieID = sourceId,
                         TargetValueSerieID = targetId
-                    },
-                    isWriteOperation: true);
+                    });
 
             return executionResult;
         }
@@ -679,8 +672,7 @@ namespace RENLAREL.Services.Planning.PDT
                         model.Context.Product,
                         Strategy = (int)model.Strategy,
                         ValueSeries = sqlTupleString
-                    },
-                    isWriteOperation: true);
+                    });
 
             return result;
         }
@@ -701,8 +693,7 @@ namespace RENLAREL.Services.Planning.PDT
                     model.TargetProductID,
                     model.TargetProductNameShort
                 },
-                new SqlCommandOutputParams[1],
-                isWriteOperation: true);
+                new SqlCommandOutputParams[1]);
 
             return results;
         }
@@ -716,8 +707,7 @@ namespace RENLAREL.Services.Planning.PDT
                     product.FactoryID,
                     product.ProductLineID,
                     product.ProductID
-                },
-                isWriteOperation: true);
+                });
 
             return executionResult;
         }

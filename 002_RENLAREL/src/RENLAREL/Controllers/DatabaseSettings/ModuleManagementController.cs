@@ -261,7 +261,7 @@ namespace RENLAREL.Controllers.DatabaseSettings
             ConnectionCredentials credentials = GetConnectionCredentials(server, cluster);
             GetStoredProcedureResult<IReadOnlyCollection<ModuleContentVersion>> result = await _moduleService.GetContentHistory(credentials, getModuleContent.ModuleID, getModuleContent.ContentID);
 
-            return RenlarelResponse<ModuleContentVersion>(result);
+            return RenlarelResponse(result);
         }
 
         [HttpPost]

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using RENLAREL.Extensions;
 using RENLAREL.Models;
-using RENLAREL.Models.Database;
 using RENLAREL.Models.Emails;
 
 namespace RENLAREL.Services.Emails

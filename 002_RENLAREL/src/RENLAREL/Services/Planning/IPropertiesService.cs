@@ -8,7 +8,7 @@ namespace RENLAREL.Services.Planning
         Task<IReadOnlyCollection<PlanningObjectProperty>> GetClusterProperties(ConnectionCredentials connectionCredentials, PlanningObjectPropertyLevels? level);
         Task<IReadOnlyCollection<PlanningObjectProperty>> GetFactoryProperties(ConnectionCredentials connectionCredentials, string factoryId, PlanningObjectPropertyLevels? level);
 		Task<IReadOnlyCollection<PlanningObjectProperty>> GetProductLineProperties(ConnectionCredentials connectionCredentials, string factoryId, string productLineId, PlanningObjectPropertyLevels? level);
-		Task<IReadOnlyCollection<PlanningObjectProperty>> GetProductProperties(ConnectionCredentials connectionCredentials, string factoryId, string productLineId, string productId, PlanningObjectPropertyLevels? level);
+		Task<IReadOnlyCollection<PlanningObjectProperty>> GetProductProperties(ConnectionCredentials connectionCredentials, string factoryId, string productLineId, string productId, PlanningObjectPropertyLevels? level = null);
         Task UpdateClusterProperties(ConnectionCredentials connectionCredentials, PlanningObjectProperty[] properties);
 		Task UpdateFactoryProperties(ConnectionCredentials connectionCredentials, string factoryId, PlanningObjectProperty[] properties);
         Task UpdateProductLineProperties(ConnectionCredentials connectionCredentials, string factoryId, string productLineId, PlanningObjectProperty[] properties);

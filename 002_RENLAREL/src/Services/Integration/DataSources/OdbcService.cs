@@ -8,7 +8,6 @@ using System.Text;
 using Microsoft.Win32;
 using RENLAREL.Constants;
 using RENLAREL.Extensions;
-using RENLAREL.Services.Interfaces.DataSources;
 using RENLAREL.Models;
 using Serilog;
 
@@ -162,13 +161,13 @@ public class OdbcService : IOdbcService
     /// <param name="cancellationToken"></param>
     /// <returns>A tuple containing open db connection and data reader</returns>
     /// <exception cref="Exception"></exception>
-    public async Task<(DbConnection dbConnection, DbDataReader dataReader)> GetDBDataReader(BulkCopyModel bulkCopyModel, CancellationToken cancellationToken)
+    public async Task<(DbConnection dbConnection, DbDataReader dbDataReader)> GetDBDataReader(BulkCopyModel bulkCopyModel, CancellationToken cancellationToken)
     {
         OdbcTransaction? transaction = null;
 
         try
         {
-            var options = bulkCopyModel.Options ?? new BulkCopyOptions() { Timeout = ClusterConnector.CommandTimeoutInSeconds };
+            var options = bulkCopyModel.Options ?? new BulkCopyOptions() { Timeout = Constants.ClusterConnector.CommandTimeoutInSeconds };
 
             var sourceConnection = new OdbcConnection(bulkCopyModel.SourceConnectionString);
 

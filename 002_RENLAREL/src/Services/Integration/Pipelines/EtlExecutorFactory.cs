@@ -1,5 +1,3 @@
-using RENLAREL.Services.Integration.Storage;
-using RENLAREL.Services.Integration.Resources;
 using RENLAREL.Services.Integration.Companies;
 using RENLAREL.Services.Integration.DataSources;
 

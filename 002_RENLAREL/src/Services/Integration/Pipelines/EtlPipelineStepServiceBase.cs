@@ -2,8 +2,6 @@ using Microsoft.Data.SqlClient;
 using RENLAREL.Models.Integration.Pipelines;
 using RENLAREL.Models.Integration.StepDetails;
 using RENLAREL.Models.Integration.StepDetails.Etl;
-using RENLAREL.Services.Integration.Resources;
-using RENLAREL.Services.Integration.Storage;
 using RENLAREL.Services.Integration.Companies;
 using ExpandoObject = System.Dynamic.ExpandoObject;
 

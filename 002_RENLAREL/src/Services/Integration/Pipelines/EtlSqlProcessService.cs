@@ -6,8 +6,6 @@ using RENLAREL.Models.Integration.DataSources;
 using RENLAREL.Models.Integration.Pipelines;
 using RENLAREL.Models.Integration.StepDetails;
 using RENLAREL.Models.Integration.StepDetails.Etl;
-using RENLAREL.Services.Integration.Resources;
-using RENLAREL.Services.Integration.Storage;
 using RENLAREL.Services.Integration.Companies;
 using RENLAREL.Services.Integration.DataSources;
 using Serilog;

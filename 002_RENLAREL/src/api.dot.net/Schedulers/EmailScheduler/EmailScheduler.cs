@@ -103,7 +103,7 @@ public class EmailScheduler : IEmailScheduler
         {
             await ResendEmailsForCluster(connectionCredentials);
         }
-        catch (Exception ex) when (ex is System.Data.SqlClient.SqlException)
+        catch (Exception ex) when (ex is Microsoft.Data.SqlClient.SqlException)
         {
             Log.Error(ex,
                 "Unable to connect to following 'server/database' during 'Resend email' scheduled job: '{Server}/{ClusterName}'. Error: {GetFullMessage}",

@@ -1,6 +1,5 @@
 using Newtonsoft.Json.Linq;
 using RENLAREL.Models;
-using RENLAREL.Models.Biko;
 using RENLAREL.Models.Integration.Companies;
 using RENLAREL.Models.Parameters;
 

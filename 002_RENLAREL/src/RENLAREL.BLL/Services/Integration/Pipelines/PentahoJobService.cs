@@ -11,7 +11,6 @@ using RENLAREL.Models.AppConfiguration;
 using RENLAREL.Models.Integration.Pipelines;
 using RENLAREL.Models.Integration.StepDetails;
 using RENLAREL.Services.Integration.Companies;
-using RENLAREL.Services.Integration.Events;
 using System.IO.Compression;
 using Serilog;
 using System.Xml;

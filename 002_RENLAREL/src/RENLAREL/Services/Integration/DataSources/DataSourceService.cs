@@ -70,8 +70,7 @@ namespace RENLAREL.Services.Integration.DataSources
                               dataSourceToAdd.SourceType,
                               ConnectionValuesJSON = await _renlarelEncryptionProvider.Encrypt(connectionCredentials, dataSourceToAdd.ConnectionValuesJSON),
                           },
-                          commandTimeout: commandTimeout,
-                          prefixDatabaseName: true);
+                          commandTimeout: commandTimeout);
 
             return targetDataSourceID;
         }
@@ -83,8 +82,7 @@ namespace RENLAREL.Services.Integration.DataSources
                 connectionCredentials,
                 "system.spDELETE_Datasource",
                 new { DataSourceID = dataSourceID },
-                commandTimeout: commandTimeout,
-                prefixDatabaseName: true);
+                commandTimeout: commandTimeout);
 
             return result;
         }

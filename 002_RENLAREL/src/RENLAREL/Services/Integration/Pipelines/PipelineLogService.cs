@@ -433,8 +433,8 @@ public class PipelineLogService : IPipelineLogService
     {
         var result = await _clusterConnector.ExecuteAsync(
             connectionCredentials,
-            spName: "system.spPOST_PipelineLog",
-            args: new
+            operation: "system.spPOST_PipelineLog",
+            parameters: new
             {
                 executionID = log.ExecutionID ?? "*",
                 executionServerName = log.ExecutionServerName,
@@ -468,8 +468,8 @@ public class PipelineLogService : IPipelineLogService
 
         var result = await _clusterConnector.GetCollection<PipelineLog>(
                 connectionCredentials,
-                spName: "system.spGET_PipelineLog",
-                args: new
+                operation: "system.spGET_PipelineLog",
+                parameters: new
                 {
                     dateFrom = dateFromString
                 }

@@ -103,8 +103,8 @@ public class PipelineScheduleService : IPipelineScheduleService
 
         var result = await _clusterConnector.ExecuteAsync(
             connectionCredentials,
-            spName: "system.spPOST_PipelineSchedule",
-            args: new
+            operation: "system.spPOST_PipelineSchedule",
+            parameters: new
             {
                 pipelineID = schedule.PipelineID,
                 scheduleID = schedule.ScheduleID ?? "*",
@@ -134,8 +134,8 @@ public class PipelineScheduleService : IPipelineScheduleService
     {
         var result = await _clusterConnector.ExecuteAsync(
             connectionCredentials,
-            spName: "system.spDELETE_PipelineSchedule",
-            args: new
+            operation: "system.spDELETE_PipelineSchedule",
+            parameters: new
             {
                 pipelineID,
                 scheduleID
@@ -160,8 +160,8 @@ public class PipelineScheduleService : IPipelineScheduleService
     {
         var result = await _clusterConnector.GetCollection<PipelineSchedule>(
             connectionCredentials,
-            spName: "system.spGET_PipelineSchedules",
-            args: new
+            operation: "system.spGET_PipelineSchedules",
+            parameters: new
             {
                 pipelineID = pipelineID ?? string.Empty,
                 scheduleID = scheduleID ?? string.Empty

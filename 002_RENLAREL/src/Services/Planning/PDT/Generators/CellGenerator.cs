@@ -3,7 +3,6 @@ using RENLAREL.Extensions;
 using RENLAREL.Models.Planning;
 using RENLAREL.Models.Planning.Enum;
 using RENLAREL.Models.Planning.PDT;
-using RENLAREL.Services.Planning.PDT.Interfaces;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -17,6 +17,7 @@ using Microsoft.Data.SqlClient;
 using RENLAREL.Models.Integration.BulkLoad;
 using RENLAREL.Models.Integration.StepDetails;
 using Serilog;
+using RENLAREL.Services.Excel;
 using AdditionalColumnType = RENLAREL.Models.Integration.StepDetails.FileImportStepDetails.AdditionalColumnType;
 
 namespace RENLAREL.Services.Integration.BulkLoad

@@ -8,6 +8,8 @@ using RENLAREL.Models;
 using RENLAREL.Models.Integration.BulkLoad;
 using RENLAREL.Models.Integration.Pipelines;
 using RENLAREL.Models.Integration.StepDetails.FileImportStepDetails;
+using RENLAREL.Services.AzureStorage;
+using RENLAREL.Services.Integration.Pipelines;
 using Serilog;
 using System;
 using System.Collections.Generic;

@@ -8,7 +8,7 @@ namespace RENLAREL.Services;
 
 public interface IImportExportService
 {
-    Task<bool> IsExportAvailable(ConnectionCredentials connectionCredentials, string? factory, string? productionLine, string? product);
+    Task<bool> IsExportAvailable(ConnectionCredentials connectionCredentials, string? factoryId = null, string? productLineId = null, string? productId = null);
 
     /*
      * EXPORT METHODS
@@ -33,7 +33,7 @@ public interface IImportExportService
     Task<FileContentResult> ExportActionsToFile(ConnectionCredentials connectionCredentials, string actionIds, ExportObjectFileTypes outputForSqlServer);
     
     Task<FileContentResult> ExportConnector(ConnectionCredentials connectionCredentials, string sourceSystemId, string sourceSystemType, string moduleId, ExportObjectFileTypes outputForSqlServer);
-    Task<string> ExportConnectorToJSON(ConnectionCredentials connectionCredentials, string sourceSystemId, string sourceSystemType, string moduleId, ExportObjectFileTypes outputForSqlServer);
+    Task<string> ExportConnectorToJSON(ConnectionCredentials connectionCredentials, string sourceSystemId, string sourceSystemType, string moduleId, ExportObjectFileTypes outputForSqlServer = ExportObjectFileTypes.JSON);
     Task<FileContentResult> ExportModule(ConnectionCredentials connectionCredentials, string moduleId);
     Task<string> ExportModuleToJSON(ConnectionCredentials connectionCredentials, string moduleId);
     Task<string> ExportActionsToJSON(ConnectionCredentials connectionCredentials, string actionIds);

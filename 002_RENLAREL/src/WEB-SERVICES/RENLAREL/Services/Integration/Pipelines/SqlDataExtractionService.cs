@@ -1,6 +1,5 @@
 using RENLAREL.Models;
 using RENLAREL.Models.Connectors;
-using RENLAREL.Models.Enums;
 using RENLAREL.Models.Integration;
 using RENLAREL.Models.Integration.DataSources;
 using RENLAREL.Models.Integration.Pipelines;

@@ -1,0 +1,12 @@
+namespace RENLAREL.Models.AppConfiguration;
+
+/// <summary>
+/// Licenses of third-party components.
+/// </summary>
+public class ExternalLicenses
+{
+    /// <summary>
+    /// License key of ERPConnect (SAP connectivity).
+    /// </summary>
+    public string WellanoERPConnect { get; set; }
+}

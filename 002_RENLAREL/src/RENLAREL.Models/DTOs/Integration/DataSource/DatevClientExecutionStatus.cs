@@ -1,0 +1,11 @@
+namespace RENLAREL.DTOs.Integration.DataSource;
+
+/// <summary>
+/// State of a DATEV client export.
+/// </summary>
+public enum DatevClientExecutionStatus
+{
+    Queued,
+    Exported,
+    Error
+}

@@ -1,0 +1,14 @@
+namespace RENLAREL.Models.Planning;
+
+/// <summary>
+/// Move of a product.
+/// </summary>
+public class MoveProductModel
+{
+    public string SourceFactoryID { get; set; }
+    public string SourceProductLineID { get; set; }
+    public string SourceProductID { get; set; }
+    public string TargetFactoryID { get; set; }
+    public string TargetProductLineID { get; set; }
+    public string TargetProductID { get; set; }
+}

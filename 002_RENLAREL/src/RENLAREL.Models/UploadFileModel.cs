@@ -1,0 +1,11 @@
+using Microsoft.AspNetCore.Http;
+
+namespace RENLAREL.Models;
+
+/// <summary>
+/// An uploaded file.
+/// </summary>
+public class UploadFileModel
+{
+    public IFormFile File { get; set; }
+}

@@ -1,0 +1,13 @@
+using RENLAREL.Models;
+using RENLAREL.Models.AppConfiguration;
+
+namespace RENLAREL.Services
+{
+    /// <summary>
+    /// The logic server configuration of a database (see <see cref="LogicServerService"/>).
+    /// </summary>
+    public interface ILogicServerService
+    {
+        LogicServerConfig GetLogicServerConfig(ConnectionCredentials connectionCredentials);
+    }
+}
