@@ -409,7 +409,7 @@ namespace RENLAREL.Models.Integration.DataSources
         }
         private void SapReadTableExceptionWrapper(R3Connection connection,
                                                   string tableName,
-                                                  Action sapReadTableOperation)
+                                                  System.Action sapReadTableOperation)
         {
             try
             {
