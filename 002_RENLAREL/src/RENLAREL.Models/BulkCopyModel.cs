@@ -10,27 +10,27 @@ namespace RENLAREL.Models
     public class BulkCopyModel
     {
         public BulkCopyModel(
-            string sourceSystemType,
+            string sourceType,
             string sourceConnectionString,
-            string sourceSqlScript,
-            string targetSystemType,
-            string targetTableName,
+            string sqlScriptWithVariables,
+            string targetType,
+            string targetTable,
             ConnectionCredentials targetConnectionCredentials = null,
             string targetConnectionString = null,
-            BulkCopyOptions options = null,
+            BulkCopyOptions bulkCopyOptions = null,
             CustomColumns customColumns = null,
             Func<SqlInfoMessageEventArgs, Task> sqlInfoMessageHandler = null,
             Func<OracleInfoMessageEventArgs, Task> oracleInfoMessageHandler = null,
             Func<OdbcInfoMessageEventArgs, Task> odbcInfoMessageHandler = null)
         {
-            SourceSystemType = sourceSystemType;
+            SourceSystemType = sourceType;
             SourceConnectionString = sourceConnectionString;
-            SourceSqlScript = sourceSqlScript;
-            TargetSystemType = targetSystemType;
+            SourceSqlScript = sqlScriptWithVariables;
+            TargetSystemType = targetType;
             TargetConnectionCredentials = targetConnectionCredentials;
             TargetConnectionString = targetConnectionString;
-            TargetTableName = targetTableName;
-            Options = options;
+            TargetTableName = targetTable;
+            Options = bulkCopyOptions;
             CustomColumns = customColumns;
             SqlInfoMessageHandler = sqlInfoMessageHandler;
             OracleInfoMessageHandler = oracleInfoMessageHandler;

@@ -369,6 +369,7 @@ namespace RENLAREL
             services.AddTransient<IProcessParamBuilder, ProcessParamBuilder>();
             services.AddTransient<IRepositoryConnector, RepositoryConnector>();
             services.AddTransient<IPipelineHandler, PipelineHandler>();
+            services.AddTransient<PipelineHandler>();
             services.AddTransient<IDataSourceResolver, DataSourceResolver>();
         }
         private void ConfigureHttpClient(IServiceCollection services)
@@ -546,7 +547,7 @@ namespace RENLAREL
 
             schedulerStartupService.InitSchedulers();
         }
-        private Task TokenValidated(TokenValidatedContext context)
+        private Task TokenValidated(Microsoft.AspNetCore.Authentication.JwtBearer.TokenValidatedContext context)
         {
             ClaimsIdentity? ci = (ClaimsIdentity?)context.Principal?.Identity;
             var name = ci.FindFirst("name");
@@ -559,7 +560,7 @@ namespace RENLAREL
 
             return Task.CompletedTask;
         }
-        private Task AuthenticationFailed(AuthenticationFailedContext context)
+        private Task AuthenticationFailed(Microsoft.AspNetCore.Authentication.JwtBearer.AuthenticationFailedContext context)
         {
             var logMsg = "Authentication Failed: " + context.Exception.Message;
             Serilog.Log.Warning(logMsg);
@@ -599,7 +600,7 @@ namespace RENLAREL
         {
             app.UseStaticFiles(new StaticFileOptions()
             {
-                FileProvider = new PhysicalFileProvider(Path.Combine(Directory.GetCurrentDirectory(), @"wwwroot\IdentityServer")),
+                FileProvider = new PhysicalFileProvider(Path.Combine(env.ContentRootPath, "wwwroot", "IdentityServer")),
                 RequestPath = "/IdentityServer"
             });
 
@@ -607,7 +608,7 @@ namespace RENLAREL
 
             if (env.IsProduction())
             {
-                staticFileOptions.FileProvider = new PhysicalFileProvider(Path.Combine(env.ContentRootPath, @"wwwroot\OCTUI"));
+                staticFileOptions.FileProvider = new PhysicalFileProvider(Path.Combine(env.ContentRootPath, "wwwroot", "OCTUI"));
             }
 
             staticFileOptions.OnPrepareResponse = context =>

@@ -27,4 +27,9 @@ public class CoreSettings
     /// Base URL of the Pentaho Carte server that runs ETL jobs.
     /// </summary>
     public string CarteServiceURL { get; set; }
+
+    /// <summary>
+    /// Address of the licence server that confirms the key of the RENLAREL licence file.
+    /// </summary>
+    public string LicenseServerUrl { get; set; }
 }

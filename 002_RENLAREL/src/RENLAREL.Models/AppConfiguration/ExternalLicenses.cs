@@ -9,4 +9,9 @@ public class ExternalLicenses
     /// License key of ERPConnect (SAP connectivity).
     /// </summary>
     public string WellanoERPConnect { get; set; }
+
+    /// <summary>
+    /// License key of Flexmonster (pivot tables in the web client).
+    /// </summary>
+    public string Flexmonster { get; set; }
 }

@@ -54,16 +54,15 @@ public class DashboardService : IDashboardService
 
     public async Task<Dashboard> GetDashboardById(ConnectionCredentials connectionCredentials, string dashboardId)
     {
-        return await _clusterConnector.GetAsync<Dashboard>(connectionCredentials, "system.spGET_Dashboards",
+        return (await _clusterConnector.GetCollection<Dashboard>(connectionCredentials, "system.spGET_Dashboards",
             new { DashboardID = dashboardId }
-        ).FirstOrDefaultAsync();
+        )).Data.FirstOrDefault();
     }
 
     public async Task<IEnumerable<Dashboard>> GetDashboards(ConnectionCredentials connectionCredentials)
     {
-        return await _clusterConnector.GetAsync<Dashboard>(connectionCredentials, "system.spGET_Dashboards",
-            new { })
-            .ToListAsync();
+        return (await _clusterConnector.GetCollection<Dashboard>(connectionCredentials, "system.spGET_Dashboards",
+            new { })).Data.ToList();
     }
     
     public async Task<IEnumerable<DashboardInfo>> GetDashboardsInfo(ConnectionCredentials connectionCredentials)

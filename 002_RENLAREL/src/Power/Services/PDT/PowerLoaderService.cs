@@ -5,7 +5,7 @@ using RENLAREL.Models.Planning;
 using RENLAREL.Models.Planning.PDT;
 using RENLAREL.Models.Planning.ProductLine;
 using RENLAREL.Models.Users;
-using RENLAREL.Services.PlanningService;
+using RENLAREL.Services.Planning;
 using RENLAREL.Services.Planning.PDT.PowerLoader.Extensions;
 using System.Collections.Generic;
 using System.Globalization;

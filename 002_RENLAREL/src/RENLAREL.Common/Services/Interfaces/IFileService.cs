@@ -45,4 +45,14 @@ public interface IFileService
 
     Task<ExecuteSqlCommandResult> DeleteFile(ConnectionCredentials connectionCredentials, string factoryId,
         string productLineId, string productId, string fileId, string filePath);
+
+    Task<FileContentResult> GetFileContent(ConnectionCredentials connectionCredentials, string resource,
+        string categoryName, string profileName, string fileName, string objectKind = null);
+
+    Task<ExecuteSqlCommandResult> UploadFile(ConnectionCredentials connectionCredentials, string resource,
+        string categoryName, string profileName, UploadFileModel uploadFileModel, string comment, string fileName,
+        string objectKind, string filePath = "");
+
+    Task<ExecuteSqlCommandResult> DeleteFile(ConnectionCredentials connectionCredentials, string resource,
+        string categoryName, string profileName, string fileName, string comment, string objectKind = null);
 }

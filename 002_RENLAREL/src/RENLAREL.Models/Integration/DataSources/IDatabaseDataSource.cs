@@ -11,4 +11,9 @@ public interface IDatabaseDataSource : IDataSource
     /// Names of the databases on the data source's server.
     /// </summary>
     Task<List<string>> GetAllDatabasesAsync();
+
+    /// <summary>
+    /// Opens a connection to the data source with the given connection string.
+    /// </summary>
+    Task<System.Data.Common.DbConnection> CreateAndOpenDataSourceConnection(string sourceConnectionString);
 }

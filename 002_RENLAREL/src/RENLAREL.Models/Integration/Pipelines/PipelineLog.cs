@@ -10,6 +10,7 @@ public class PipelineLog
     public string PipelineID { get; set; }
     public string PipelineName { get; set; }
     public string StepID { get; set; }
+    public string StepName { get; set; }
     public string StatusCODE { get; set; }
     public string StartedBy { get; set; }
     public DateTime? StartTime { get; set; }

@@ -130,12 +130,12 @@ namespace RENLAREL.Services.Integration.Pipelines
         private async Task<ExecuteSqlCommandResult> PostPipelineStepLog(ConnectionCredentials connectionCredentials,
             PostPipelineStepLogModel log)
         {
-            var logToPost = (ExecutionID: log.ExecutionID,
-                PipelineID: log.PipelineID,
-                StepID: log.StepID,
-                LogTime: DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture),
-                LogMessage: log.LogMessage,
-                LogLevelCODE: log.LogLevelCODE);
+            var logToPost = new { ExecutionID = log.ExecutionID,
+                PipelineID = log.PipelineID,
+                StepID = log.StepID,
+                LogTime = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture),
+                LogMessage = log.LogMessage,
+                LogLevelCODE = log.LogLevelCODE.ToString() };
 
             var result = await _clusterConnector.ExecuteAsync(connectionCredentials, 
                 "system.spPOST_PipelineStepLog",

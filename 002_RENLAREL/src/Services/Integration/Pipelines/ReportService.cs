@@ -45,8 +45,8 @@ namespace RENLAREL.Services.Reports
 
         public async Task<ReportModel> GetReportById(ConnectionCredentials connectionCredentials, string reportId)
         {
-            return await _clusterConnector.GetAsync<ReportModel>(connectionCredentials, "system.spGET_Reports",
-                new { ReportID = reportId }).FirstOrDefaultAsync();
+            return (await _clusterConnector.GetCollection<ReportModel>(connectionCredentials, "system.spGET_Reports",
+                new { ReportID = reportId })).Data.FirstOrDefault();
         }
 
         public async Task<ReportModel?> GetReportByName(ConnectionCredentials connectionCredentials, string reportName)
@@ -57,8 +57,8 @@ namespace RENLAREL.Services.Reports
 
         public async Task<List<ReportModel>> GetReports(ConnectionCredentials connectionCredentials)
         {
-            return await _clusterConnector.GetAsync<ReportModel>(connectionCredentials, "system.spGET_Reports",
-                new { }).ToListAsync();
+            return (await _clusterConnector.GetCollection<ReportModel>(connectionCredentials, "system.spGET_Reports",
+                new { })).Data.ToList();
         }
 
         public async Task<ExecuteSqlCommandResult> UpdateReport(ConnectionCredentials connectionCredentials, string reportID, string reportName, byte[] layoutDefinition)

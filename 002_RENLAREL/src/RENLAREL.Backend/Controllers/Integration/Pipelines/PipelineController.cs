@@ -79,7 +79,7 @@ public class PipelineController : RENLARELController
         {
             ConnectionCredentials connectionCredentials = GetConnectionCredentials (server, cluster);
 
-            SqlCommandResult sqlCommandResult =
+            ExecuteSqlCommandResult sqlCommandResult =
                 await _pipelineService.PostPipeline (connectionCredentials, pipeline).ConfigureAwait (false);
 
             string pipelineId = sqlCommandResult.Output[SqlCommandOutputParams.OutputID];
@@ -114,7 +114,7 @@ public class PipelineController : RENLARELController
             existingPipeline.PipelineDescriptionIconColor = pipeline.PipelineDescriptionIconColor;
             existingPipeline.PipelineName = pipeline.PipelineName;
 
-            SqlCommandResult sqlCommandResult = await _pipelineService.PostPipeline (connectionCredentials, existingPipeline)
+            ExecuteSqlCommandResult sqlCommandResult = await _pipelineService.PostPipeline (connectionCredentials, existingPipeline)
                                                                       .ConfigureAwait (false);
 
             string pipelineId = sqlCommandResult.Output[SqlCommandOutputParams.OutputID];

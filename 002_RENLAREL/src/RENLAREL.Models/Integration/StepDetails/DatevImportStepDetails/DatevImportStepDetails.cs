@@ -21,15 +21,22 @@ public class DatevImportStepDetails : IStepDetails
     public string KrExportPath { get; set; }
     public AzureStorageConnectionDetails AzureStorageConnectionDetails { get; set; }
 
+    /// <summary>
+    /// First and last financial year to export (e.g. "2024"); empty = the current year.
+    /// </summary>
+    public string PeriodStart { get; set; }
+    public string PeriodEnd { get; set; }
+
     public DatevImportStepDetails()
     {
         this.StepTypeCode = "DatevImport";
     }
 
     /// <summary>
-    /// Export formats of DATEV data (none is named by the code yet).
+    /// Export formats of DATEV data; the value is the KRExport data category (DatenkategorieId).
     /// </summary>
     public enum DatevExportFormat
     {
+        Mandantendaten = 33
     }
 }

@@ -1,0 +1,13 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+namespace RENLAREL.Migrations.ConfigurationDb
+{
+    // The generated half of this partial migration (Up/Down and the model snapshot) is not in the first commit.
+    // The configuration store it migrates (IdentityServer8 stand-in ConfigurationDbContext) holds no tables, so there is nothing to create.
+    public partial class InitialIdentityServerMigration
+    {
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+        }
+    }
+}

@@ -1,0 +1,111 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Security.Claims;
+using System.Text;
+using Microsoft.AspNetCore.Authentication;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
+using RENLAREL.Models.AppConfiguration;
+using RENLAREL.Services;
+using Xunit;
+
+namespace RENLAREL.Tests;
+
+/// <summary>
+/// The web app as <see cref="Program"/> builds it: the ping, the sign-in in front of the rights policies, and the hubs.
+/// </summary>
+public class StartTests : IClassFixture<StartTests.App>
+{
+    /// <summary>
+    /// The app with its own appsettings.json, less the database servers (the schedulers then reach no SQL Server).
+    /// </summary>
+    public class App : WebApplicationFactory<Program>
+    {
+        protected override void ConfigureWebHost(IWebHostBuilder builder)
+        {
+            builder.ConfigureAppConfiguration((context, config) =>
+            {
+                var settings = new ConfigurationBuilder().AddJsonFile(Path.Combine(context.HostingEnvironment.ContentRootPath, "appsettings.json")).Build()
+                    .AsEnumerable().Where(setting => !setting.Key.Contains(":DatabaseServers"));
+                config.Sources.Clear();
+                config.AddInMemoryCollection(settings);
+            });
+            builder.ConfigureTestServices(services => services.AddTransient<IClaimsTransformation, LocalAdministrators>());
+        }
+    }
+
+    /// <summary>
+    /// What Windows sign-in tells of "admin": a member of the local Administrators group.
+    /// </summary>
+    private sealed class LocalAdministrators : IClaimsTransformation
+    {
+        public Task<ClaimsPrincipal> TransformAsync(ClaimsPrincipal principal)
+        {
+            if (principal.Identity?.Name == "admin")
+                ((ClaimsIdentity)principal.Identity).AddClaim(new Claim(ClaimTypes.GroupSid, UserService.AdministratorsGroupSid));
+            return Task.FromResult(principal);
+        }
+    }
+
+    private readonly App app;
+
+    public StartTests(App app)
+    {
+        this.app = app;
+    }
+
+    private HttpClient Client(string user = null)
+    {
+        var client = this.app.CreateClient();
+        if (user != null)
+            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":secret")));
+        return client;
+    }
+
+    [Fact]
+    public async Task PingAnswersAnonymously()
+    {
+        var response = await this.Client().GetAsync("api/ping");
+
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+    }
+
+    [Fact]
+    public void ServiceArgumentsBecomeCoreSettings()
+    {
+        var programData = Path.Combine(Path.GetTempPath(), "renlarel-start-test");
+        using var host = Program.CreateHostBuilder(["--serviceName=RENLAREL-TEST", "--programDataPath=" + programData]).Build();
+
+        var settings = host.Services.GetRequiredService<IOptions<CoreSettings>>().Value;
+
+        Assert.Equal("RENLAREL-TEST", settings.ServiceName);
+        Assert.Equal(programData, settings.ProgramDataPath);
+    }
+
+    [Theory]
+    [InlineData(null, HttpStatusCode.Unauthorized)]
+    [InlineData("anna", HttpStatusCode.Forbidden)]
+    [InlineData("admin", HttpStatusCode.OK)]
+    public async Task ApplicationAdministratorRightDecidesOverTheSignedInUser(string user, HttpStatusCode expected)
+    {
+        var response = await this.Client(user).GetAsync("api/applicationlog");
+
+        Assert.Equal(expected, response.StatusCode);
+    }
+
+    [Theory]
+    [InlineData("maintenancehub")]
+    [InlineData("pdthub")]
+    [InlineData("pipelineloghub")]
+    public async Task HubsNegotiate(string hub)
+    {
+        var response = await this.Client("anna").PostAsync(hub + "/negotiate?negotiateVersion=1", null);
+
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Contains("connectionToken", await response.Content.ReadAsStringAsync());
+    }
+}
