@@ -10,6 +10,8 @@ namespace System.ServiceProcess
     {
         private readonly ManualResetEventSlim stopped = new ManualResetEventSlim();
 
+        private int stopping;
+
         public string ServiceName { get; set; }
 
         public bool CanStop { get; set; }
@@ -30,7 +32,7 @@ namespace System.ServiceProcess
 
         public void Stop()
         {
-            if (this.stopped.IsSet)
+            if (Interlocked.Exchange(ref this.stopping, 1) == 1)
                 return;
             this.OnStop();
             this.stopped.Set();
