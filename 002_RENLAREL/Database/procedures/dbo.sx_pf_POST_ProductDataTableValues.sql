@@ -26,7 +26,7 @@ BEGIN
     INSERT INTO planning.Value (FactoryID, ProductLineID, ProductID, ValueSeriesID, TimeID, ValueInt, ValueText, ValueFormula, ValueComment)
     SELECT @Factory, @ProductLine, @Product, ValueSeriesID, TimeID, CAST(NULLIF(ValueInt, '') AS FLOAT), NULLIF(ValueText, ''),
         NULLIF(ValueFormula, ''), NULLIF(ValueComment, '')
-    FROM #v;
+    FROM #v WHERE COALESCE(ValueInt, '') <> '' OR COALESCE(ValueText, '') <> '' OR COALESCE(ValueFormula, '') <> '' OR COALESCE(ValueComment, '') <> '';
     DROP TABLE #v;
     RETURN 200;
 END

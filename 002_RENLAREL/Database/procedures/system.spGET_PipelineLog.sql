@@ -1,5 +1,5 @@
--- the log entries of pipeline executions and their steps, started at or after @DateFrom ('yyyy-MM-ddTHH:mm:ss.fffZ'; none = all),
--- of one execution or pipeline where given
+-- the log entries of pipeline executions and their steps (with the step's name; '' for the pipeline's own row), started
+-- at or after @DateFrom ('yyyy-MM-ddTHH:mm:ss.fffZ'; none = all), of one execution or pipeline where given
 CREATE PROCEDURE system.spGET_PipelineLog
     @DateFrom NVARCHAR(50) = NULL,
     @ExecutionID NVARCHAR(50) = '',
@@ -8,11 +8,13 @@ AS
 BEGIN
     SET NOCOUNT ON;
     SET @DateFrom = REPLACE(REPLACE(@DateFrom, 'T', ' '), 'Z', '');
-    SELECT ExecutionID, ExecutionServerName, PipelineID, PipelineName, StepID, StatusCODE, StartedBy, StartTime, EndTime
-    FROM system.PipelineLog
-    WHERE (COALESCE(@DateFrom, '') = '' OR StartTime >= @DateFrom)
-        AND (COALESCE(@ExecutionID, '') = '' OR ExecutionID = @ExecutionID)
-        AND (COALESCE(@PipelineID, '') = '' OR PipelineID = @PipelineID)
-    ORDER BY StartTime, ExecutionID, StepID;
+    SELECT l.ExecutionID, l.ExecutionServerName, l.PipelineID, l.PipelineName, l.StepID, COALESCE(s.StepName, '') AS StepName, l.StatusCODE,
+        l.StartedBy, l.StartTime, l.EndTime
+    FROM system.PipelineLog l
+    LEFT JOIN system.PipelineStep s ON s.PipelineID = l.PipelineID AND s.StepID = l.StepID
+    WHERE (COALESCE(@DateFrom, '') = '' OR l.StartTime >= @DateFrom)
+        AND (COALESCE(@ExecutionID, '') = '' OR l.ExecutionID = @ExecutionID)
+        AND (COALESCE(@PipelineID, '') = '' OR l.PipelineID = @PipelineID)
+    ORDER BY l.StartTime, l.ExecutionID, l.StepID;
     RETURN 200;
 END

@@ -1,5 +1,5 @@
 -- planning schema: factories, product lines, products, their properties, lists, formats, time ids, value series and
--- values (the planning data tables), tabs and tab layouts. Rights are not kept per object: every object is writable.
+-- values (the planning data tables), tabs and tab layouts. Rights: per factory or product line (40-users.sql).
 
 CREATE TABLE planning.Factory (
     FactoryID NVARCHAR(255) NOT NULL PRIMARY KEY,
