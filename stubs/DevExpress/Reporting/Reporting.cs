@@ -1,16 +1,19 @@
-// Stand-in for DevExpress Reporting (not served): the report, the report storage base class and the designer and
-// query-builder controllers. The controllers answer 501: this stand-in renders no report and builds no query.
+// Stand-in for DevExpress Reporting (not served): the report, the report storage base class, the designer and
+// query-builder controllers and their controller services (registered by AddDevExpressControls). The controller services
+// answer 501: this stand-in renders no report and builds no query.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
 using System.Xml.Linq;
+using DevExpress.AspNetCore.Reporting;
 using DevExpress.AspNetCore.Reporting.QueryBuilder.Native.Services;
 using DevExpress.AspNetCore.Reporting.ReportDesigner.Native.Services;
 using DevExpress.XtraReports.Native;
 using DevExpress.XtraReports.UI;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace DevExpress.XtraReports.UI
 {
@@ -61,6 +64,12 @@ namespace DevExpress.AspNetCore.Reporting.QueryBuilder.Native.Services
 {
     public interface IQueryBuilderMvcControllerService
     {
+        Task<IActionResult> Invoke();
+    }
+
+    internal sealed class QueryBuilderMvcControllerService : IQueryBuilderMvcControllerService
+    {
+        public Task<IActionResult> Invoke() => NotRendered.Result("query builder");
     }
 }
 
@@ -68,6 +77,12 @@ namespace DevExpress.AspNetCore.Reporting.ReportDesigner.Native.Services
 {
     public interface IReportDesignerMvcControllerService
     {
+        Task<IActionResult> Invoke();
+    }
+
+    internal sealed class ReportDesignerMvcControllerService : IReportDesignerMvcControllerService
+    {
+        public Task<IActionResult> Invoke() => NotRendered.Result("report designer");
     }
 }
 
@@ -77,6 +92,22 @@ namespace DevExpress.AspNetCore.Reporting
     {
         public static Task<IActionResult> Result(string what) => Task.FromResult<IActionResult>(
             new ObjectResult($"The {what} is not available: the DevExpress stand-in renders nothing.") { StatusCode = StatusCodes.Status501NotImplemented });
+    }
+}
+
+namespace DevExpress.AspNetCore
+{
+    public static class DevExpressServiceCollectionExtensions
+    {
+        /// <summary>
+        /// Registers the services the report designer and query builder controllers are created with.
+        /// </summary>
+        public static IServiceCollection AddDevExpressControls(this IServiceCollection services)
+        {
+            services.AddSingleton<IReportDesignerMvcControllerService, ReportDesignerMvcControllerService>();
+            services.AddSingleton<IQueryBuilderMvcControllerService, QueryBuilderMvcControllerService>();
+            return services;
+        }
     }
 }
 
@@ -91,7 +122,7 @@ namespace DevExpress.AspNetCore.Reporting.QueryBuilder
 
         protected IQueryBuilderMvcControllerService ControllerService { get; }
 
-        public virtual Task<IActionResult> Invoke() => NotRendered.Result("query builder");
+        public virtual Task<IActionResult> Invoke() => this.ControllerService.Invoke();
     }
 }
 
@@ -106,6 +137,6 @@ namespace DevExpress.AspNetCore.Reporting.ReportDesigner
 
         protected IReportDesignerMvcControllerService ControllerService { get; }
 
-        public virtual Task<IActionResult> Invoke() => NotRendered.Result("report designer");
+        public virtual Task<IActionResult> Invoke() => this.ControllerService.Invoke();
     }
 }

@@ -73,6 +73,11 @@ using RENLAREL.Services.Planning.PDT.PowerLoader;
 using RENLAREL.Flexmonster.Parsers;
 using RENLAREL.OData.Filters.Action;
 using RENLAREL.IdentityServer.Extensions;
+using DevExpress.AspNetCore;
+using DevExpress.DataAccess.Web;
+using DevExpress.XtraReports.Web.Extensions;
+using RENLAREL.Services.Reports;
+using RENLAREL.Services.Dashboard;
 
 namespace RENLAREL
 {
@@ -371,6 +376,13 @@ namespace RENLAREL
             services.AddTransient<IPipelineHandler, PipelineHandler>();
             services.AddTransient<PipelineHandler>();
             services.AddTransient<IDataSourceResolver, DataSourceResolver>();
+            services.AddDevExpressControls();
+            services.AddScoped<IReportService, ReportService>();
+            services.AddSingleton<IDataConnectionParametersBase, DataConnectionParametersBaseProvider>();
+            services.AddScoped<ReportStorageWebExtension, CustomReportStorageWebExtension>();
+            services.AddScoped<IConnectionProviderFactory, ReportConnectionProviderFactory>();
+            services.AddScoped<IDashboardService, DashboardService>();
+            services.AddScoped<IDashboardConfiguratorService, DashboardConfiguratorService>();
         }
         private void ConfigureHttpClient(IServiceCollection services)
         {
