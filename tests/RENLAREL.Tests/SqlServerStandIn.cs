@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Configuration;
 
 namespace RENLAREL.Tests;
@@ -46,6 +47,17 @@ public sealed class SqlServerStandIn : IDisposable
         [$"AppConfiguration:CoreSettings:DatabaseServers:{Server}:ConnectionString"] = $"Data Source=127.0.0.1,{this.Port};User ID=sa;Password=x;Encrypt=False",
         [$"AppConfiguration:CoreSettings:DatabaseServers:{Server}:RegisteredDatabases:0:Name"] = Cluster
     }).Build();
+
+    /// <summary>
+    /// Runs a plain SQL batch in the cluster database (e.g. to add the first administrator, whom the app cannot add).
+    /// </summary>
+    public void Execute(string sql)
+    {
+        using var connection = new SqlConnection($"Data Source=127.0.0.1,{this.Port};Initial Catalog={Cluster};User ID=sa;Password=x;Encrypt=False");
+        connection.Open();
+        using var command = new SqlCommand(sql, connection);
+        command.ExecuteNonQuery();
+    }
 
     private bool Accepts()
     {

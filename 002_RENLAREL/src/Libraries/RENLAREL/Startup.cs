@@ -373,8 +373,8 @@ namespace RENLAREL
             services.AddTransient<IFileFetcher, FileFetcher>();
             services.AddTransient<IProcessParamBuilder, ProcessParamBuilder>();
             services.AddTransient<IRepositoryConnector, RepositoryConnector>();
-            services.AddTransient<IPipelineHandler, PipelineHandler>();
-            services.AddTransient<PipelineHandler>();
+            services.AddSingleton<IPipelineHandler, PipelineHandler>();
+            services.AddSingleton<PipelineHandler>();
             services.AddTransient<IDataSourceResolver, DataSourceResolver>();
             services.AddDevExpressControls();
             services.AddScoped<IReportService, ReportService>();

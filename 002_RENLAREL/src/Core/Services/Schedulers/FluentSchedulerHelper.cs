@@ -11,18 +11,25 @@ namespace RENLAREL.Services.Schedulers
 
         public static void SetSchedule(string scheduleName, Schedule schedule)
         {
-            RemoveJobFromScheduler(scheduleName);
-            schedule.UseUtc();
-            allSchedules.Add(scheduleName, schedule);
-            allSchedules[scheduleName].Start();
+            // jobs are set from timer threads and from every host of the process at once
+            lock (allSchedules)
+            {
+                RemoveJobFromScheduler(scheduleName);
+                schedule.UseUtc();
+                allSchedules.Add(scheduleName, schedule);
+                allSchedules[scheduleName].Start();
+            }
         }
 
         public static void RemoveJobFromScheduler(string scheduleName)
         {
-            if (allSchedules.ContainsKey(scheduleName))
+            lock (allSchedules)
             {
-                allSchedules[scheduleName].Stop();
-                allSchedules.Remove(scheduleName);
+                if (allSchedules.ContainsKey(scheduleName))
+                {
+                    allSchedules[scheduleName].Stop();
+                    allSchedules.Remove(scheduleName);
+                }
             }
         }
 
