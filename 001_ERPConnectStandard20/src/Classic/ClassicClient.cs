@@ -30,46 +30,8 @@ namespace ERPConnect.Classic
 		{
 			var builder = new StringBuilder(256);
 			AppendToConnectionString(builder, "TYPE", "3");
-			if (useLoadBalancing)
-			{
-				AppendToConnectionString(builder, "MSHOST", connection.MessageServer);
-				AppendToConnectionString(builder, "R3NAME", connection.SID);
-				AppendToConnectionString(builder, "GROUP", connection.LogonGroup);
-			}
-			else
-			{
-				AppendToConnectionString(builder, "ASHOST", connection.Host);
-				AppendToConnectionString(builder, "SYSNR", connection.SystemNumber.ToString("00", CultureInfo.InvariantCulture));
-			}
-			AppendToConnectionString(builder, "CLIENT", connection.Client);
-			AppendToConnectionString(builder, "LANG", connection.Language);
-
-			var snc = connection.SNCSettings;
-			if (!string.IsNullOrEmpty(ticket))
-			{
-				AppendToConnectionString(builder, "MYSAPSSO2", ticket);
-			}
-			else if (connection.X509Certificate != null)
-			{
-				AppendToConnectionString(builder, "X509CERT", Convert.ToBase64String(connection.X509Certificate.RawData));
-			}
-			else if (snc == null || !snc.Enabled)
-			{
-				AppendToConnectionString(builder, "USER", connection.UserName);
-				AppendToConnectionString(builder, "PASSWD", connection.Password);
-			}
-			if (snc != null && snc.Enabled)
-			{
-				AppendToConnectionString(builder, "SNC_MODE", "1");
-				AppendToConnectionString(builder, "SNC_PARTNERNAME", snc.PartnerName);
-				AppendToConnectionString(builder, "SNC_QOP", ((int)snc.QualityOfProtection).ToString(CultureInfo.InvariantCulture));
-				AppendToConnectionString(builder, "SNC_MYNAME", snc.OwnName);
-				AppendToConnectionString(builder, "SNC_LIB", snc.GetLibraryPath());
-			}
-			if (connection.UseGui)
-				AppendToConnectionString(builder, "USE_SAPGUI", "1");
-			if (connection.Logging)
-				AppendToConnectionString(builder, "TRACE", "1");
+			foreach (var parameter in LogonParameters.Of(connection, useLoadBalancing, ticket, "R3NAME"))
+				AppendToConnectionString(builder, parameter.Key, parameter.Value);
 			return builder.ToString();
 		}
 

@@ -24,46 +24,8 @@ namespace ERPConnect.NW
 		private List<RFC_CONNECTION_PARAMETER> MakeParameters(bool useLoadBalancing, string ticket)
 		{
 			var result = new List<RFC_CONNECTION_PARAMETER>();
-			if (useLoadBalancing)
-			{
-				Add(result, "MSHOST", connection.MessageServer);
-				Add(result, "SYSID", connection.SID);
-				Add(result, "GROUP", connection.LogonGroup);
-			}
-			else
-			{
-				Add(result, "ASHOST", connection.Host);
-				Add(result, "SYSNR", connection.SystemNumber.ToString("00", CultureInfo.InvariantCulture));
-			}
-			Add(result, "CLIENT", connection.Client);
-			Add(result, "LANG", connection.Language);
-
-			var snc = connection.SNCSettings;
-			if (!string.IsNullOrEmpty(ticket))
-			{
-				Add(result, "MYSAPSSO2", ticket);
-			}
-			else if (connection.X509Certificate != null)
-			{
-				Add(result, "X509CERT", Convert.ToBase64String(connection.X509Certificate.RawData));
-			}
-			else if (snc == null || !snc.Enabled)
-			{
-				Add(result, "USER", connection.UserName);
-				Add(result, "PASSWD", connection.Password);
-			}
-			if (snc != null && snc.Enabled)
-			{
-				Add(result, "SNC_MODE", "1");
-				Add(result, "SNC_PARTNERNAME", snc.PartnerName);
-				Add(result, "SNC_QOP", ((int)snc.QualityOfProtection).ToString(CultureInfo.InvariantCulture));
-				Add(result, "SNC_MYNAME", snc.OwnName);
-				Add(result, "SNC_LIB", snc.GetLibraryPath());
-			}
-			if (connection.UseGui)
-				Add(result, "USE_SAPGUI", "1");
-			if (connection.Logging)
-				Add(result, "TRACE", "1");
+			foreach (var parameter in LogonParameters.Of(connection, useLoadBalancing, ticket, "SYSID"))
+				Add(result, parameter.Key, parameter.Value);
 			return result;
 		}
 
