@@ -127,7 +127,7 @@ namespace RENLAREL.Services.Integration.Pipelines
             return powershellVersion switch
             {
                 "5.1 - 64bit" => @"powershell.exe",
-                "6+ (Core) - 64bit" => @"pwsh.exe",
+                "6+ (Core) - 64bit" => @"pwsh",
                 "5.1 - 32bit" => @"C:\Windows\SysWOW64\WindowsPowerShell\v1.0\powershell.exe",
                 "6 (Core) - 32bit" => @"C:\Program Files (x86)\PowerShell\6\pwsh.exe",
                 "7 (Core) - 32bit" => @"C:\Program Files (x86)\PowerShell\7\pwsh.exe",
