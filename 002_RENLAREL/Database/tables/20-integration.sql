@@ -109,3 +109,11 @@ CREATE TABLE agent.PostBulkloadLog (
     LoadTime DATETIME NOT NULL,
     LoadedBy NVARCHAR(256)
 );
+
+-- the companies the Companies module's sync agent (agent.pSync_Companies) has provided to its subscribers, by company key
+CREATE TABLE agent.CompanySync (
+    CompanyKey NVARCHAR(101) NOT NULL PRIMARY KEY,
+    CompanyName NVARCHAR(255),
+    ProvidedAt DATETIME NOT NULL,
+    ProvidedBy NVARCHAR(256)
+);

@@ -1,11 +1,13 @@
 using System.Linq.Expressions;
 using System.Text;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.Options;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using RENLAREL.Exceptions;
 using RENLAREL.Extensions;
 using RENLAREL.Models;
+using RENLAREL.Models.AppConfiguration;
 using RENLAREL.Models.Connectors.ContentServer;
 using RENLAREL.Models.Modules.ContentServer;
 using RENLAREL.Services.DatabaseSettings;
@@ -20,7 +22,8 @@ public class BackupService(
     IUserPreferenceService userPreferenceService,
     IOCTLicenseService licenseService,
     IModuleService moduleService,
-    IImportExportService importExportService) : IBackupService
+    IImportExportService importExportService,
+    IOptionsSnapshot<CoreSettings> coreSettings) : IBackupService
 {
     private readonly Encoding DefaultFileEncoding = new UTF8Encoding(false);
 
@@ -44,7 +47,7 @@ public class BackupService(
             var serializedContentServerExport = JsonConvert.SerializeObject(contentServerExport);
             var content = new StringContent(serializedContentServerExport, Encoding.UTF8, "application/json");
 
-            var response = await httpClient.PostAsync("https://api.vendor.example/upload/renlarel", content);
+            var response = await httpClient.PostAsync($"{coreSettings.Value.ContentServerUrl}/upload/renlarel", content);
             if (!response.IsSuccessStatusCode)
             {
                 var message = await response.Content.ReadAsStringAsync();
@@ -54,7 +57,7 @@ public class BackupService(
         catch (TaskCanceledException)
         {
             throw new RenlarelException(
-                "Could not access https://api.vendor.example. Please check your internet connection and your firewall settings.");
+                $"Could not access {coreSettings.Value.ContentServerUrl}. Please check your internet connection and your firewall settings.");
         }
     }
 
@@ -69,7 +72,7 @@ public class BackupService(
             RENLARELVersion = appInfoService.GetAppVersion(),
             DBName = connectionCredentials.ClusterName,
             DBVersion = userPreferences.DBVersion,
-            RENLARELLicenseKey = renlarelLicense.LicenseKey ?? string.Empty
+            RENLARELLicenseKey = renlarelLicense?.LicenseKey ?? string.Empty
         };
 
         if (exportRenlarelObjects.ExportActions)

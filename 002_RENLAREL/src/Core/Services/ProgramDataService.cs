@@ -17,7 +17,7 @@ public class ProgramDataService : IProgramDataService
     private readonly IAppInfoService _appInfoService;
     private readonly IFileSystem _fileSystem;
     private readonly CoreSettings _coreSettings;
-    private readonly string SharedRepositoryFolder = $"{SharedFolder}\\Repository";
+    private readonly string SharedRepositoryFolder = Path.Combine(SharedFolder, "Repository");
 
     public ProgramDataService(IWebHostEnvironment hostingEnvm, IAppInfoService appInfoService, IFileSystem fileSystem, IOptionsSnapshot<CoreSettings> coreSettings)
     {

@@ -29,6 +29,11 @@ public class CoreSettings
     public string CarteServiceURL { get; set; }
 
     /// <summary>
+    /// Base URL of the Content Server that offers modules and connectors and takes backup uploads.
+    /// </summary>
+    public string ContentServerUrl { get; set; }
+
+    /// <summary>
     /// Address of the licence server that confirms the key of the RENLAREL licence file.
     /// </summary>
     public string LicenseServerUrl { get; set; }

@@ -1,11 +1,13 @@
+using Microsoft.Extensions.Options;
 using Newtonsoft.Json;
 using RENLAREL.Exceptions;
 using RENLAREL.Models;
+using RENLAREL.Models.AppConfiguration;
 
 namespace RENLAREL.Services;
 
 /// <summary>
-/// Reads module and connector lists and packages from the Content Server (<see cref="Constants.Configuration.ContentServerUrl"/>)
+/// Reads module and connector lists and packages from the Content Server (<see cref="CoreSettings.ContentServerUrl"/>)
 /// over the application's HTTP client (which goes through the configured proxy).
 /// </summary>
 public class ContentServerService : IContentServerService
@@ -14,11 +16,13 @@ public class ContentServerService : IContentServerService
 
     private readonly IHttpClientFactory _httpClientFactory;
     private readonly IAppInfoService _appInfoService;
+    private readonly string _contentServerUrl;
 
-    public ContentServerService(IHttpClientFactory httpClientFactory, IAppInfoService appInfoService)
+    public ContentServerService(IHttpClientFactory httpClientFactory, IAppInfoService appInfoService, IOptionsSnapshot<CoreSettings> coreSettings)
     {
         _httpClientFactory = httpClientFactory;
         _appInfoService = appInfoService;
+        _contentServerUrl = coreSettings.Value.ContentServerUrl?.TrimEnd('/');
     }
 
     public async Task<T?> FetchFromContentServer<T>(string fetchApiRoute, string lang, string renlarelVersion)
@@ -53,7 +57,7 @@ public class ContentServerService : IContentServerService
 
     private async Task<T?> GetFromContentServer<T>(string apiRoute, string lang, string renlarelVersion)
     {
-        var url = $"{Constants.Configuration.ContentServerUrl}/{apiRoute.TrimStart('/')}?lang={Uri.EscapeDataString(lang ?? string.Empty)}&version={Uri.EscapeDataString(renlarelVersion ?? string.Empty)}";
+        var url = $"{_contentServerUrl}/{apiRoute.TrimStart('/')}?lang={Uri.EscapeDataString(lang ?? string.Empty)}&version={Uri.EscapeDataString(renlarelVersion ?? string.Empty)}";
 
         try
         {
@@ -72,7 +76,7 @@ public class ContentServerService : IContentServerService
         catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException)
         {
             throw new RenlarelException(
-                $"Could not access {Constants.Configuration.ContentServerUrl}. Please check your internet connection and your firewall settings.", exception);
+                $"Could not access {_contentServerUrl}. Please check your internet connection and your firewall settings.", exception);
         }
     }
 }
