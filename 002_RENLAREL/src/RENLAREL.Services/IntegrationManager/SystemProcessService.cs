@@ -57,6 +57,8 @@ public class SystemProcessService : ISystemProcessService
           throw new RenlarelException(error);
         }
       }
+
+      await process.WaitForExitAsync(cancellationToken);
     }
     catch (Exception ex)
     {
