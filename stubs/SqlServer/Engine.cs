@@ -221,6 +221,7 @@ public sealed partial class Db : IDisposable
         this.transaction = null;
         this.noCount = false;
         this.fmtOnly = false;
+        this.columnCache.Clear(); // tables may have been made anew on another connection
     }
 
     public void Begin()
@@ -418,6 +419,10 @@ public sealed partial class Db : IDisposable
         {
             return this.TableCollations(Convert.ToString(parameters.FirstOrDefault()?.Value) ?? "", w);
         }
+        if (name.Equals("sp_columns_managed", StringComparison.OrdinalIgnoreCase))
+        {
+            return this.ColumnsManaged(parameters.Select(p => p.Value is null or DBNull ? null : Convert.ToString(p.Value)).ToList(), w);
+        }
         string? file = this.engine.ProcedureFile(schema, name);
         if (file == null) throw new SqlError(2812, $"Could not find stored procedure '{procName}'.");
         var variables = new Dictionary<string, Variable>(StringComparer.OrdinalIgnoreCase);
@@ -457,6 +462,40 @@ public sealed partial class Db : IDisposable
             w.Row(columns, new object?[] { id++, column.Name, text ? TypeInfo.DefaultCollation : null, text ? "SQL_Latin1_General_CP1_CI_AS" : null });
         }
         w.Done(0xFF, TdsWriter.DoneCount | TdsWriter.DoneMore, id - 1);
+        return 0;
+    }
+
+    /// <summary>
+    /// sys.sp_columns_managed as SqlConnection.GetSchema("Columns") asks it (@Catalog, @Owner, @Table, @Column: null for any):
+    /// catalog, schema, table, column, position and type name of the columns of every table.
+    /// </summary>
+    private int ColumnsManaged(List<string?> restrictions, TdsWriter w)
+    {
+        bool Matches(int i, string value) => restrictions.Count <= i || restrictions[i] == null || string.Equals(restrictions[i], value, StringComparison.OrdinalIgnoreCase);
+        var columns = new List<(string, TypeInfo)> { ("TABLE_CATALOG", TypeInfo.NVarCharOf(128)), ("TABLE_SCHEMA", TypeInfo.NVarCharOf(128)), ("TABLE_NAME", TypeInfo.NVarCharOf(128)),
+            ("COLUMN_NAME", TypeInfo.NVarCharOf(128)), ("ORDINAL_POSITION", TypeInfo.Int(4)), ("DATA_TYPE", TypeInfo.NVarCharOf(128)) };
+        var tables = new List<(string Schema, string Table)>();
+        using (SqliteCommand command = this.Command("SELECT d.name, m.name FROM pragma_database_list d JOIN pragma_table_list m ON m.schema = d.name WHERE m.type = 'table' AND d.name NOT IN ('temp', 'sys') AND m.name NOT LIKE 'sqlite%' ORDER BY 1, 2"))
+        using (SqliteDataReader reader = command.ExecuteReader())
+        {
+            while (reader.Read()) tables.Add((reader.GetString(0) == "main" ? "dbo" : reader.GetString(0), reader.GetString(1)));
+        }
+        w.ColMetadata(columns);
+        int count = 0;
+        foreach ((string schema, string table) in tables.Where(t => Matches(0, this.Name) && Matches(1, t.Schema) && Matches(2, t.Table)))
+        {
+            int position = 1;
+            foreach (var column in this.TableColumns(schema, table))
+            {
+                if (Matches(3, column.Name))
+                {
+                    w.Row(columns, new object?[] { this.Name, schema, table, column.Name, position, Regex.Replace(MapDeclared(column.Type, null).ToString(), @"\(.*\)$", "") });
+                    count++;
+                }
+                position++;
+            }
+        }
+        w.Done(0xFF, TdsWriter.DoneCount | TdsWriter.DoneMore, count);
         return 0;
     }
 

@@ -13,8 +13,8 @@ public class AzureStorageService : IAzureStorageService
         ArgumentNullException.ThrowIfNull(azureStorageConnectionDetails);
         return azureStorageConnectionDetails.AuthenticationType switch
         {
-            "AccessKey" => GetConnectionString(azureStorageConnectionDetails.StorageAccountName, azureStorageConnectionDetails.AccessKey),
-            "SASToken" => GetSasTokenConnectionUrl(azureStorageConnectionDetails.StorageAccountName, azureStorageConnectionDetails.AccessKey),
+            "AccessKey" => GetConnectionString(azureStorageConnectionDetails.StorageAccountName, azureStorageConnectionDetails.AccessKey) + GetEndpoint(azureStorageConnectionDetails),
+            "SASToken" => GetSasTokenConnectionUrl(azureStorageConnectionDetails.StorageAccountName, azureStorageConnectionDetails.AccessKey, azureStorageConnectionDetails.StorageUrl),
             _ => throw new InvalidOperationException("Unsupported authentication type: " + azureStorageConnectionDetails.AuthenticationType)
         };
     }
@@ -24,9 +24,16 @@ public class AzureStorageService : IAzureStorageService
         return $"DefaultEndpointsProtocol=https;AccountName={storageAccountName};AccountKey={accessKey};EndpointSuffix=core.windows.net";
     }
 
-    private static string GetSasTokenConnectionUrl(string storageAccountName, string sasToken)
+    // A storage URL the user enters (e.g. an emulator's) stands for the Azure address of the blob or file service.
+    private static string GetEndpoint(AzureStorageConnectionDetails details)
+    {
+        return string.IsNullOrEmpty(details.StorageUrl) ? "" : $";{(details.AzureStorageType == "FileStorage" ? "FileEndpoint" : "BlobEndpoint")}={details.StorageUrl}";
+    }
+
+    private static string GetSasTokenConnectionUrl(string storageAccountName, string sasToken, string storageUrl)
     {
         var prefix = sasToken.StartsWith('?') ? string.Empty : "?";
-        return $"https://{storageAccountName}.blob.core.windows.net/{prefix}{sasToken}";
+        var serviceUrl = string.IsNullOrEmpty(storageUrl) ? $"https://{storageAccountName}.blob.core.windows.net" : storageUrl.TrimEnd('/');
+        return $"{serviceUrl}/{prefix}{sasToken}";
     }
 }

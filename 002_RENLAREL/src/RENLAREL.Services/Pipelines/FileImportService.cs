@@ -374,7 +374,7 @@ namespace RENLAREL.Services.Integration.Pipelines
                     try
                     {
                         bool isSelected = false;
-                        string[] fileParts = filePath.Split('\\');
+                        string[] fileParts = filePath.Split('\\', '/');
                         string fileName = fileParts[fileParts.Length - 1];
                         MatchCollection matches = Regex.Matches(fileName, fileNamePattern, RegexOptions.IgnoreCase);
                         if (matches.Count.Equals(1)) isSelected = true;
@@ -743,7 +743,7 @@ namespace RENLAREL.Services.Integration.Pipelines
                 return archivePath;
             }
 
-            archivePath = archivePath.EndsWith("\\") ? archivePath : archivePath + "\\";
+            archivePath = Path.EndsInDirectorySeparator(archivePath) ? archivePath : archivePath + Path.DirectorySeparatorChar;
 
             var time = DateTime.Now;
             var regex = new Regex(@"<(.*?)>");
