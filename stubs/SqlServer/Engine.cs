@@ -221,6 +221,7 @@ public sealed partial class Db : IDisposable
         this.transaction = null;
         this.noCount = false;
         this.fmtOnly = false;
+        this.columnCache.Clear(); // tables may have been made anew on another connection
     }
 
     public void Begin()
