@@ -1,9 +1,11 @@
 -- integration: pipelines, their steps and schedules, execution logs, data sources, emails (system schema),
--- companies of the data sources (global schema), post-bulk-load transfers (agent schema).
+-- companies of the data sources (global schema), post-bulk-load transfers (agent schema); the integration schema holds
+-- the tables that ETL steps load (integration.t<ModuleID>_<QueryName>), made with their connectors.
 -- Ids the procedures generate are numbers kept as text ('*' asks for a new one).
 
 CREATE SCHEMA global;
 CREATE SCHEMA agent;
+CREATE SCHEMA integration;
 
 CREATE TABLE system.Pipeline (
     PipelineID NVARCHAR(50) NOT NULL PRIMARY KEY,

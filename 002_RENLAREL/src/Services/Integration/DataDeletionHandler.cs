@@ -31,9 +31,11 @@ namespace RENLAREL.Services.Integration
 				return StatusCodes.Status200OK;
 			}
 
+			// sysobjects and LEFT rather than INFORMATION_SCHEMA and LIKE '..[_]%': the same on SQL Server and its stand-in
+			var prefix = $"t{model.Module}_";
 			var tablesResult = await _clusterConnector.ExecuteQueryAsync(connectionCredentials,
-				"SELECT TABLE_NAME FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_SCHEMA = 'integration' " +
-				$"AND TABLE_NAME LIKE 't{Escape(model.Module)}[_]%'", ct);
+				"SELECT name AS TABLE_NAME FROM sysobjects WHERE xtype = 'U' AND OBJECT_SCHEMA_NAME(id) = 'integration' " +
+				$"AND LEFT(name, {prefix.Length}) = N'{Escape(prefix)}'", ct);
 
 			var condition = string.Join(" OR ", companyKeys.Select(segments =>
 				$"({CustomColumnKeys.DATASOURCEKEY} = N'{Escape(segments[0])}' AND {CustomColumnKeys.COMPANY} = N'{Escape(segments[1])}')"));

@@ -9,17 +9,19 @@ namespace RENLAREL.Services.Integration.BulkLoad
 {
     /// <summary>
     /// Runs the source script of a <see cref="BulkCopyModel"/> on its source system (MSSQL, Oracle or ODBC)
-    /// and copies the rows it returns into the target table (MSSQL, or Oracle).
+    /// and copies the rows it returns into the target table (MSSQL, Oracle or ODBC).
     /// </summary>
     public class SqlBulkCopyExecutor : ISqlBulkCopyExecutor
     {
         private readonly IClusterConnector _clusterConnector;
         private readonly IOracleService _oracleService;
+        private readonly IOdbcService _odbcService;
 
-        public SqlBulkCopyExecutor(IClusterConnector clusterConnector, IOracleService oracleService)
+        public SqlBulkCopyExecutor(IClusterConnector clusterConnector, IOracleService oracleService, IOdbcService odbcService)
         {
             _clusterConnector = clusterConnector;
             _oracleService = oracleService;
+            _odbcService = odbcService;
         }
 
         public async Task<int> ExecuteBulkCopy(BulkCopyModel bulkCopyModel, CancellationToken cancellationToken)
@@ -36,9 +38,12 @@ namespace RENLAREL.Services.Integration.BulkLoad
 
             await using var dataReader = await command.ExecuteReaderAsync(cancellationToken);
 
-            return string.Equals(bulkCopyModel.TargetSystemType, "ORACLE", StringComparison.OrdinalIgnoreCase)
-                ? await _oracleService.ExecuteBulkCopy(bulkCopyModel, dataReader, cancellationToken)
-                : await _clusterConnector.ExecuteBulkCopy(bulkCopyModel, dataReader, cancellationToken);
+            return bulkCopyModel.TargetSystemType?.ToUpperInvariant() switch
+            {
+                "ORACLE" => await _oracleService.ExecuteBulkCopy(bulkCopyModel, dataReader, cancellationToken),
+                "ODBC" => await _odbcService.ExecuteDataTransfer(bulkCopyModel, dataReader, cancellationToken),
+                _ => await _clusterConnector.ExecuteBulkCopy(bulkCopyModel, dataReader, cancellationToken)
+            };
         }
 
         private static DbConnection CreateSourceConnection(BulkCopyModel model)
