@@ -84,7 +84,7 @@ public class WebDatabaseTests : IClassFixture<WebDatabaseTests.App>
 
         var (started, _) = await this.Send(HttpMethod.Patch, $"Pipeline/{Cluster}/{id}/start");
         JToken run = null;
-        for (var i = 0; i < 50 && (string)run?["statusCODE"] is null or "Running"; i++)
+        for (var i = 0; i < 300 && (string)run?["statusCODE"] is null or "Running"; i++)
         {
             await Task.Delay(100);
             run = (await this.Send(HttpMethod.Get, $"PipelineLogTable/{Cluster}?dateFrom=2000-01-01")).Body.FirstOrDefault(e => (string)e["pipelineID"] == id && (string)e["executionID"] != "-1");

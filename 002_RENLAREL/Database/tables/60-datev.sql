@@ -1,8 +1,6 @@
 -- integration: the DATEV data the DatevImport step loads, one table per export format (integration.tDatev_<format>),
 -- columns in the order of the export file's columns.
 
-CREATE SCHEMA integration;
-
 CREATE TABLE integration.tDatev_Mandantendaten (
     Berater NVARCHAR(20) NOT NULL,
     Mandant NVARCHAR(20) NOT NULL,
