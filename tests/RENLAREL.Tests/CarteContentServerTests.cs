@@ -37,13 +37,18 @@ public class CarteContentServerTests : IClassFixture<CarteContentServerTests.Sta
     {
         private readonly List<Process> processes = new();
 
+        /// <summary>The repository's root folder.</summary>
+        private static string Root { get; } = FindRoot(AppContext.BaseDirectory);
+
+        private static string FindRoot(string folder) => File.Exists(Path.Combine(folder, "RENLAREL.sln")) ? folder : FindRoot(Path.GetDirectoryName(folder));
+
         public StandIns()
         {
             this.CarteUrl = this.Start("Carte", "--run-seconds", "3");
             this.ContentServerUrl = this.Start("ContentServer");
             Directory.CreateDirectory(Path.Combine(this.ProgramData, "Shared", "Repository", "Integration"));
-            File.WriteAllText(Path.Combine(this.ProgramData, "Shared", "Repository", "Integration", "Skeleton.kjb"),
-                "<?xml version=\"1.0\" encoding=\"UTF-8\"?><job><name>Skeleton</name><entries><entry><name>Custom job</name><type>JOB</type><filename>${CUSTOM_JOB}</filename></entry></entries></job>");
+            File.Copy(Path.Combine(Root, "002_RENLAREL", "Repository", "Integration", "Skeleton.kjb"),
+                Path.Combine(this.ProgramData, "Shared", "Repository", "Integration", "Skeleton.kjb"));
         }
 
         public SqlServerStandIn Database { get; } = new();
@@ -59,10 +64,7 @@ public class CarteContentServerTests : IClassFixture<CarteContentServerTests.Sta
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
 
-            var root = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "RENLAREL.sln")))
-                root = Path.GetDirectoryName(root);
-            var start = new ProcessStartInfo("dotnet") { ArgumentList = { Directory.GetFiles(Path.Combine(root, "stubs", name, "bin"), name + ".dll", SearchOption.AllDirectories).First(), "--port", port.ToString() } };
+            var start = new ProcessStartInfo("dotnet") { ArgumentList = { Directory.GetFiles(Path.Combine(Root, "stubs", name, "bin"), name + ".dll", SearchOption.AllDirectories).First(), "--port", port.ToString() } };
             arguments.ToList().ForEach(start.ArgumentList.Add);
             this.processes.Add(Process.Start(start));
             for (var i = 0; i < 100; i++)
