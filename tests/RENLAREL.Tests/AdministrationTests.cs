@@ -26,6 +26,7 @@ using RENLAREL.Services.Cache;
 using RENLAREL.Services.Emails;
 using RENLAREL.Services.License;
 using Xunit;
+using static RENLAREL.Tests.StandInApp;
 
 namespace RENLAREL.Tests;
 
@@ -147,15 +148,6 @@ public class AdministrationTests
         var errors = await LicenseService(programData).CheckRENLARELLicense(new ConnectionCredentials { ServerName = "SQL01", ClusterName = "OTHER" });
 
         Assert.Equal(new[] { RENLARELLicenseCheckErrors.DatabaseNotLicensed, RENLARELLicenseCheckErrors.LicenseInvalid }, errors);
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 
     /// <summary>

@@ -1,15 +1,10 @@
 using System.Data.Odbc;
 using System.Net;
 using System.Net.Http.Headers;
-using System.Net.Sockets;
 using System.Text;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Mvc.Testing;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using RENLAREL.Models;
 using RENLAREL.Models.Connectors;
 using RENLAREL.Models.Integration.DataSources;
 using RENLAREL.Models.Integration.Pipelines;
@@ -18,9 +13,8 @@ using RENLAREL.Models.Integration.StepDetails.Etl;
 using RENLAREL.Models.Users;
 using RENLAREL.Services;
 using RENLAREL.Services.Integration.DataSources;
-using RENLAREL.Services.Integration.Pipelines;
-using RENLAREL.Services.Integration.Pipelines.PipelineHandler;
 using Xunit;
+using static RENLAREL.Tests.StandInApp;
 
 namespace RENLAREL.Tests;
 
@@ -31,39 +25,14 @@ namespace RENLAREL.Tests;
 /// </summary>
 public class DataSourceStepTests : IClassFixture<SqlServerStandIn>, IDisposable
 {
-    private static readonly ConnectionCredentials Credentials = new()
-    {
-        ServerName = SqlServerStandIn.Server,
-        ClusterName = SqlServerStandIn.Cluster,
-        Username = "anna"
-    };
-
-    /// <summary>
-    /// The app with its own appsettings.json, its database servers replaced by the stand-in.
-    /// </summary>
-    private sealed class App(SqlServerStandIn database) : WebApplicationFactory<Program>
-    {
-        protected override void ConfigureWebHost(IWebHostBuilder builder)
-        {
-            builder.ConfigureAppConfiguration((context, config) =>
-            {
-                var settings = new ConfigurationBuilder().AddJsonFile(Path.Combine(context.HostingEnvironment.ContentRootPath, "appsettings.json")).Build()
-                    .AsEnumerable().Where(setting => !setting.Key.Contains(":DatabaseServers"));
-                config.Sources.Clear();
-                config.AddInMemoryCollection(settings);
-                config.AddConfiguration(database.Configuration);
-            });
-        }
-    }
-
     private readonly SqlServerStandIn database;
-    private readonly App app;
+    private readonly StandInApp app;
     private readonly string sourceFile = Path.Combine(Path.GetTempPath(), $"renlarel-odbc-{Guid.NewGuid():N}.db");
 
     public DataSourceStepTests(SqlServerStandIn database)
     {
         this.database = database;
-        this.app = new App(database);
+        this.app = new StandInApp(database);
         using var connection = new OdbcConnection(this.OdbcSource);
         connection.Open();
         using var command = new OdbcCommand("CREATE TABLE Ledger (Company TEXT, Account TEXT, Amount REAL);" +
@@ -113,24 +82,15 @@ public class DataSourceStepTests : IClassFixture<SqlServerStandIn>, IDisposable
     /// Stores the data source (if one is given), runs a pipeline with one step of the given details for the given companies
     /// and gives its status and step log.
     /// </summary>
-    private async Task<(string Status, IReadOnlyCollection<PipelineStepLog> Log)> Run(IStepDetails details, IDataSource source = null, params string[] companies)
+    private async Task<(string Status, List<PipelineStepLog> Log)> Run(IStepDetails details, IDataSource source = null, params string[] companies)
     {
-        using var scope = this.app.Services.CreateScope();
-        var services = scope.ServiceProvider;
         if (source != null)
-            await services.GetRequiredService<IDataSourceService>().PostDataSource(Credentials, source);
-        var pipelineID = (await services.GetRequiredService<IPipelineService>().PostPipeline(Credentials, new Pipeline { PipelineName = details.StepTypeCode }))
-            .Output[SqlCommandOutputParams.OutputID];
-        await services.GetRequiredService<IPipelineStepService>().PostPipelineStep(Credentials,
-            new PipelineStep { PipelineID = pipelineID, StepName = details.StepTypeCode, Active = true, StepCompanyIDs = companies, StepDetails = details });
+        {
+            using var scope = this.app.Services.CreateScope();
+            await scope.ServiceProvider.GetRequiredService<IDataSourceService>().PostDataSource(Credentials, source);
+        }
 
-        var status = await services.GetRequiredService<PipelineHandler>()
-            .RunPipeline(TaskSettings.CreateManualTask(Credentials.ServerName, Credentials.ClusterName, pipelineID, "anna"), new CancellationTokenSource());
-
-        var executionID = (await services.GetRequiredService<IPipelineLogService>().GetAllPipelineLogs(Credentials)).First(l => l.PipelineID == pipelineID).ExecutionID;
-        var log = await services.GetRequiredService<IPipelineStepLogService>()
-            .GetPipelineExecutionStepLogs(Credentials, new GetPipelineStepLogsModel { PipelineID = pipelineID, ExecutionID = executionID });
-        return (status, log.Data);
+        return await this.app.RunStep(details, companies: companies);
     }
 
     /// <summary>
@@ -203,13 +163,9 @@ public class DataSourceStepTests : IClassFixture<SqlServerStandIn>, IDisposable
     [Fact]
     public async Task EtlSqlStepFromOracleStopsAtTheConnectionWithTheAppsError()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
         var oracle = new OracleDataSource(null, 0)
         {
-            DataSourceID = "ORA1", DataSourceName = "ORA1", Servername = "127.0.0.1", IsPortSelected = true, PortOrInstance = port.ToString(),
+            DataSourceID = "ORA1", DataSourceName = "ORA1", Servername = "127.0.0.1", IsPortSelected = true, PortOrInstance = FreePort().ToString(),
             Database = "ORCL", Username = "scott", Password = "tiger"
         };
 

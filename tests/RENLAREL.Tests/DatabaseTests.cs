@@ -6,6 +6,7 @@ using RENLAREL.Models.Integration.Companies;
 using RENLAREL.Services;
 using RENLAREL.Services.Integration.Companies;
 using Xunit;
+using static RENLAREL.Tests.StandInApp;
 
 namespace RENLAREL.Tests;
 
@@ -20,13 +21,6 @@ public class DatabaseTests : IClassFixture<SqlServerStandIn>
 
         public ActionResult<RenlarelHttpResponse> Answer(ExecuteSqlCommandResult result) => RenlarelResponse(result);
     }
-
-    private static readonly ConnectionCredentials Credentials = new()
-    {
-        ServerName = SqlServerStandIn.Server,
-        ClusterName = SqlServerStandIn.Cluster,
-        Username = "anna"
-    };
 
     private readonly CompanyService companies;
 

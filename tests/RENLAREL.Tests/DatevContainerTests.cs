@@ -1,19 +1,11 @@
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Data.SqlClient;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using RENLAREL.Models;
 using RENLAREL.Models.Integration.DataSources;
-using RENLAREL.Models.Integration.Pipelines;
-using RENLAREL.Models.Integration.StepDetails;
 using RENLAREL.Models.Integration.StepDetails.ContainerStepDetails;
 using RENLAREL.Models.Integration.StepDetails.DatevImportStepDetails;
-using RENLAREL.Services;
 using RENLAREL.Services.Integration.DataSources;
-using RENLAREL.Services.Integration.Pipelines;
-using RENLAREL.Services.Integration.Pipelines.PipelineHandler;
 using Xunit;
+using static RENLAREL.Tests.StandInApp;
 
 namespace RENLAREL.Tests;
 
@@ -23,36 +15,14 @@ namespace RENLAREL.Tests;
 /// </summary>
 public class DatevContainerTests : IClassFixture<SqlServerStandIn>, IDisposable
 {
-    private static readonly ConnectionCredentials Credentials = new()
-    {
-        ServerName = SqlServerStandIn.Server,
-        ClusterName = SqlServerStandIn.Cluster,
-        Username = "anna"
-    };
-
-    private sealed class App(SqlServerStandIn database) : WebApplicationFactory<Program>
-    {
-        protected override void ConfigureWebHost(IWebHostBuilder builder)
-        {
-            builder.ConfigureAppConfiguration((context, config) =>
-            {
-                var settings = new ConfigurationBuilder().AddJsonFile(Path.Combine(context.HostingEnvironment.ContentRootPath, "appsettings.json")).Build()
-                    .AsEnumerable().Where(setting => !setting.Key.Contains(":DatabaseServers"));
-                config.Sources.Clear();
-                config.AddInMemoryCollection(settings);
-                config.AddConfiguration(database.Configuration);
-            });
-        }
-    }
-
     private readonly SqlServerStandIn database;
-    private readonly App app;
+    private readonly StandInApp app;
     private readonly string folder = Directory.CreateTempSubdirectory("datev-").FullName;
 
     public DatevContainerTests(SqlServerStandIn database)
     {
         this.database = database;
-        this.app = new App(database);
+        this.app = new StandInApp(database);
         database.Execute("DELETE FROM integration.tDatev_Mandantendaten");
     }
 
@@ -62,34 +32,7 @@ public class DatevContainerTests : IClassFixture<SqlServerStandIn>, IDisposable
         Directory.Delete(this.folder, true);
     }
 
-    private static string KrExportPath()
-    {
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "RENLAREL.sln")))
-            root = Path.GetDirectoryName(root);
-        return Directory.GetFiles(Path.Combine(root, "stubs", "KrExport", "bin"), OperatingSystem.IsWindows() ? "KrExport.exe" : "KrExport", SearchOption.AllDirectories).First();
-    }
-
-    /// <summary>
-    /// Runs a pipeline of one step; gives its status and the step log's (level, message) entries.
-    /// </summary>
-    private async Task<(string Status, List<(string Level, string Message)> Log)> Run(IStepDetails details)
-    {
-        using var scope = this.app.Services.CreateScope();
-        var services = scope.ServiceProvider;
-        var pipelineID = (await services.GetRequiredService<IPipelineService>().PostPipeline(Credentials, new Pipeline { PipelineName = details.StepTypeCode }))
-            .Output[SqlCommandOutputParams.OutputID];
-        await services.GetRequiredService<IPipelineStepService>().PostPipelineStep(Credentials,
-            new PipelineStep { PipelineID = pipelineID, StepName = details.StepTypeCode, Active = true, StepDetails = details });
-
-        var status = await services.GetRequiredService<PipelineHandler>()
-            .RunPipeline(TaskSettings.CreateManualTask(Credentials.ServerName, Credentials.ClusterName, pipelineID, "anna"), new CancellationTokenSource());
-
-        var executionID = (await services.GetRequiredService<IPipelineLogService>().GetAllPipelineLogs(Credentials)).First(l => l.PipelineID == pipelineID).ExecutionID;
-        var log = await services.GetRequiredService<IPipelineStepLogService>()
-            .GetPipelineExecutionStepLogs(Credentials, new GetPipelineStepLogsModel { PipelineID = pipelineID, ExecutionID = executionID });
-        return (status, log.Data.Select(entry => (entry.LogLevelCODE, entry.LogMessage)).ToList());
-    }
+    private static string KrExportPath() => Directory.GetFiles(Path.Combine(Root, "stubs", "KrExport", "bin"), OperatingSystem.IsWindows() ? "KrExport.exe" : "KrExport", SearchOption.AllDirectories).First();
 
     private List<string> DatevRows()
     {
@@ -106,7 +49,7 @@ public class DatevContainerTests : IClassFixture<SqlServerStandIn>, IDisposable
     [Fact]
     public async Task DatevDirectExportsTheSelectedCompaniesIntoTheirTable()
     {
-        var (status, log) = await this.Run(new DatevImportStepDetails
+        var (status, log) = await this.app.RunStep(new DatevImportStepDetails
         {
             DatevSourceType = "DatevDirect",
             KrExportPath = KrExportPath(),
@@ -118,7 +61,7 @@ public class DatevContainerTests : IClassFixture<SqlServerStandIn>, IDisposable
 
         Assert.Equal("Success", status);
         Assert.Equal(["29098|10001|Muster GmbH|SKR03|4|01.01.2025", "29098|10002|Bäckerei Süd KG|SKR04|5|01.07.2025"], this.DatevRows());
-        Assert.Contains(log, entry => entry.Message == "Import into target table integration.tDatev_Mandantendaten finished. Imported rows: 1");
+        Assert.Contains(log, entry => entry.LogMessage == "Import into target table integration.tDatev_Mandantendaten finished. Imported rows: 1");
     }
 
     [Fact]
@@ -127,7 +70,7 @@ public class DatevContainerTests : IClassFixture<SqlServerStandIn>, IDisposable
         File.WriteAllLines(Path.Combine(this.folder, "Mandantenliste.csv"), ["Berater;Mandant;Jahr;Name", "4711;1;2024;\"Alpha KG\"", "4711;2;2024;\"Beta KG\""]);
         File.WriteAllLines(Path.Combine(this.folder, "4711_1_Mandantendaten_2024.csv"), ["Berater;Mandant;Name;Kontenrahmen;Sachkontenlaenge;WJBeginn", "4711;1;\"Alpha; KG\";SKR03;4;01.01.2024"]);
 
-        var (status, _) = await this.Run(new DatevImportStepDetails
+        var (status, _) = await this.app.RunStep(new DatevImportStepDetails
         {
             DatevSourceType = "LocaleFileSystem", PathToFiles = this.folder, SelectedCompanies = ["4711_1"], PeriodStart = "2024", PeriodEnd = "2024"
         });
@@ -139,28 +82,28 @@ public class DatevContainerTests : IClassFixture<SqlServerStandIn>, IDisposable
     [Fact]
     public async Task YearWithoutDataFailsWithTheKrExportProtocol()
     {
-        var (status, log) = await this.Run(new DatevImportStepDetails
+        var (status, log) = await this.app.RunStep(new DatevImportStepDetails
         {
             DatevSourceType = "DatevDirect", KrExportPath = KrExportPath(), StagingFolderPath = this.folder,
             SelectedCompanies = ["29098_10002"], PeriodStart = "2024", PeriodEnd = "2025"
         });
 
         Assert.Equal("Error", status);
-        Assert.Contains(log, entry => entry.Level == "ERROR" && entry.Message.StartsWith("29098_10002_Mandantendaten_2024.csv: KRExport ended with code 1.")
-            && entry.Message.Contains("Mandant 29098/10002 hat kein Wirtschaftsjahr 2024."));
+        Assert.Contains(log, entry => entry.LogLevelCODE == "ERROR" && entry.LogMessage.StartsWith("29098_10002_Mandantendaten_2024.csv: KRExport ended with code 1.")
+            && entry.LogMessage.Contains("Mandant 29098/10002 hat kein Wirtschaftsjahr 2024."));
         Assert.Equal(["29098|10002|Bäckerei Süd KG|SKR04|5|01.07.2025"], this.DatevRows());
     }
 
     [Fact]
     public async Task FolderWithoutMandantenlisteFails()
     {
-        var (status, log) = await this.Run(new DatevImportStepDetails
+        var (status, log) = await this.app.RunStep(new DatevImportStepDetails
         {
             DatevSourceType = "LocaleFileSystem", PathToFiles = this.folder, SelectedCompanies = ["4711_1"]
         });
 
         Assert.Equal("Error", status);
-        Assert.Contains(log, entry => entry.Level == "ERROR" && entry.Message == $"Mandantenliste.csv not found in \"{this.folder}\".");
+        Assert.Contains(log, entry => entry.LogLevelCODE == "ERROR" && entry.LogMessage == $"Mandantenliste.csv not found in \"{this.folder}\".");
     }
 
     private static ContainerStepDetails ContainerStep(string storageDataSourceID) => new()
@@ -188,19 +131,19 @@ public class DatevContainerTests : IClassFixture<SqlServerStandIn>, IDisposable
                 new AzureStorageDataSource { DataSourceID = "AZ1", DataSourceName = "exports", StorageAccountName = "devstoreaccount1", StorageAccessKey = "a2V5" });
         }
 
-        var (status, log) = await this.Run(ContainerStep("AZ1"));
+        var (status, log) = await this.app.RunStep(ContainerStep("AZ1"));
 
         Assert.Equal("Error", status);
-        Assert.Contains(log, entry => entry.Level == "ERROR" && entry.Message.StartsWith("DefaultAzureCredential failed to retrieve a token"));
+        Assert.Contains(log, entry => entry.LogLevelCODE == "ERROR" && entry.LogMessage.StartsWith("DefaultAzureCredential failed to retrieve a token"));
     }
 
     [Fact]
     public async Task ContainerStepWithAnUnknownStorageIsRefusedBeforeAzure()
     {
-        var (status, log) = await this.Run(ContainerStep("NONE"));
+        var (status, log) = await this.app.RunStep(ContainerStep("NONE"));
 
         Assert.Equal("Error", status);
-        Assert.Contains(log, entry => entry.Level == "ERROR" && entry.Message.Contains("Azure Storage DataSourceID"));
-        Assert.DoesNotContain(log, entry => entry.Message.Contains("DefaultAzureCredential"));
+        Assert.Contains(log, entry => entry.LogLevelCODE == "ERROR" && entry.LogMessage.Contains("Azure Storage DataSourceID"));
+        Assert.DoesNotContain(log, entry => entry.LogMessage.Contains("DefaultAzureCredential"));
     }
 }

@@ -1,22 +1,14 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Mvc.Testing;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using MimeKit;
-using RENLAREL.Models;
 using RENLAREL.Models.Emails;
-using RENLAREL.Models.Integration.Pipelines;
 using RENLAREL.Models.Integration.StepDetails;
 using RENLAREL.Models.Integration.StepDetails.EmailStepDetails;
 using RENLAREL.Models.Parameters;
 using RENLAREL.Services.Emails;
-using RENLAREL.Services.Integration.Pipelines;
-using RENLAREL.Services.Integration.Pipelines.PipelineHandler;
 using RENLAREL.Services.Schedulers.EmailScheduler;
 using Xunit;
+using static RENLAREL.Tests.StandInApp;
 
 namespace RENLAREL.Tests;
 
@@ -33,21 +25,9 @@ public sealed class SmtpListenerStandIn : IDisposable
 
     public SmtpListenerStandIn()
     {
-        var free = new TcpListener(IPAddress.Loopback, 0);
-        free.Start();
-        this.Port = ((IPEndPoint)free.LocalEndpoint).Port;
-        free.Stop();
+        this.Port = FreePort();
         this.Folder = Path.Combine(Path.GetTempPath(), "renlarel-mail-" + this.Port);
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "RENLAREL.sln")))
-            root = Path.GetDirectoryName(root);
-        var listener = Directory.GetFiles(Path.Combine(root, "stubs", "SmtpListener", "bin"), "SmtpListener.dll", SearchOption.AllDirectories).First();
-        this.process = Process.Start(new ProcessStartInfo("dotnet")
-        {
-            ArgumentList = { listener, "--port", this.Port.ToString(), "--folder", this.Folder, "--user", User, "--password", Password },
-            RedirectStandardOutput = true
-        });
-        this.process.StandardOutput.ReadLine();
+        this.process = StartStub("SmtpListener", this.Port, "--folder", this.Folder, "--user", User, "--password", Password);
     }
 
     public int Port { get; }
@@ -88,35 +68,9 @@ public sealed class SmtpListenerStandIn : IDisposable
 /// </summary>
 public class EmailPowerShellTests : IClassFixture<SqlServerStandIn>, IClassFixture<SmtpListenerStandIn>, IDisposable
 {
-    private static readonly ConnectionCredentials Credentials = new()
-    {
-        ServerName = SqlServerStandIn.Server,
-        ClusterName = SqlServerStandIn.Cluster,
-        Username = "anna"
-    };
-
-    /// <summary>
-    /// The app with its own appsettings.json, its database servers replaced by the stand-in, and the given settings.
-    /// </summary>
-    private sealed class App(SqlServerStandIn database, Dictionary<string, string> settings) : WebApplicationFactory<Program>
-    {
-        protected override void ConfigureWebHost(IWebHostBuilder builder)
-        {
-            builder.ConfigureAppConfiguration((context, config) =>
-            {
-                var shipped = new ConfigurationBuilder().AddJsonFile(Path.Combine(context.HostingEnvironment.ContentRootPath, "appsettings.json")).Build()
-                    .AsEnumerable().Where(setting => !setting.Key.Contains(":DatabaseServers"));
-                config.Sources.Clear();
-                config.AddInMemoryCollection(shipped);
-                config.AddConfiguration(database.Configuration);
-                config.AddInMemoryCollection(settings);
-            });
-        }
-    }
-
     private readonly SqlServerStandIn database;
     private readonly SmtpListenerStandIn mail;
-    private readonly List<App> apps = new();
+    private readonly List<StandInApp> apps = new();
 
     public EmailPowerShellTests(SqlServerStandIn database, SmtpListenerStandIn mail)
     {
@@ -130,11 +84,11 @@ public class EmailPowerShellTests : IClassFixture<SqlServerStandIn>, IClassFixtu
     }
 
     /// <summary>
-    /// The services of the app sending through the SMTP stand-in; the PowerShell step also needs the file system (its script goes to a temporary file).
+    /// The app sending through the SMTP stand-in; the PowerShell step also needs the file system (its script goes to a temporary file).
     /// </summary>
-    private IServiceProvider Services(string smtpPassword = SmtpListenerStandIn.Password, bool powershellEnabled = true)
+    private StandInApp App(string smtpPassword = SmtpListenerStandIn.Password, bool powershellEnabled = true)
     {
-        var app = new App(this.database, new Dictionary<string, string>
+        var app = new StandInApp(this.database, new Dictionary<string, string>
         {
             ["AppConfiguration:EmailConfig:SmtpPort"] = this.mail.Port.ToString(),
             ["AppConfiguration:EmailConfig:SmtpUser"] = SmtpListenerStandIn.User,
@@ -143,26 +97,7 @@ public class EmailPowerShellTests : IClassFixture<SqlServerStandIn>, IClassFixtu
             ["AppConfiguration:CoreSettings:FileSystemAccessEnabled"] = "true"
         });
         this.apps.Add(app);
-        return app.Services.CreateScope().ServiceProvider;
-    }
-
-    /// <summary>
-    /// Runs a pipeline of one step; gives its status and its step log.
-    /// </summary>
-    private static async Task<(string Status, List<PipelineStepLog> Log)> RunStep(IServiceProvider services, string name, IStepDetails details)
-    {
-        var pipelineID = (await services.GetRequiredService<IPipelineService>().PostPipeline(Credentials, new Pipeline { PipelineName = name }))
-            .Output[SqlCommandOutputParams.OutputID];
-        await services.GetRequiredService<IPipelineStepService>().PostPipelineStep(Credentials,
-            new PipelineStep { PipelineID = pipelineID, StepName = name, Active = true, StepDetails = details });
-
-        var status = await services.GetRequiredService<PipelineHandler>()
-            .RunPipeline(TaskSettings.CreateManualTask(Credentials.ServerName, Credentials.ClusterName, pipelineID, "anna"), new CancellationTokenSource());
-
-        var executionID = (await services.GetRequiredService<IPipelineLogService>().GetAllPipelineLogs(Credentials)).First(l => l.PipelineID == pipelineID).ExecutionID;
-        var log = await services.GetRequiredService<IPipelineStepLogService>()
-            .GetPipelineExecutionStepLogs(Credentials, new GetPipelineStepLogsModel { PipelineID = pipelineID, ExecutionID = executionID });
-        return (status, log.Data.ToList());
+        return app;
     }
 
     private static PowerShellScriptStepDetails Script(string script, params StepDetailsParameter[] parameters) => new()
@@ -184,7 +119,7 @@ public class EmailPowerShellTests : IClassFixture<SqlServerStandIn>, IClassFixtu
             Attachments = { new SqlScriptAttachment { Name = "Figures", Script = "SELECT 'A1' AS Code, 42 AS Amount", FileName = "figures", ExportType = SqlScriptEmailAttachmentExportType.CSV } }
         };
 
-        var (status, log) = await RunStep(this.Services(), "Mail figures", details);
+        var (status, log) = await this.App().RunStep(details, "Mail figures");
         var message = await this.mail.Receive("Monthly figures");
 
         Assert.Equal("Success", status);
@@ -201,7 +136,7 @@ public class EmailPowerShellTests : IClassFixture<SqlServerStandIn>, IClassFixtu
     [Fact]
     public async Task EmailSchedulerSendsAPendingMailAndMarksItSent()
     {
-        var services = this.Services();
+        var services = this.App().Services.CreateScope().ServiceProvider;
         var emails = services.GetRequiredService<IEmailService>();
         var emailID = await emails.CreateEmail(Credentials, new Email { EmailRecipients = "carl@example.com", EmailSubject = "Due mail", EmailText = "Hello" });
 
@@ -217,7 +152,7 @@ public class EmailPowerShellTests : IClassFixture<SqlServerStandIn>, IClassFixtu
     {
         var details = new EmailStepDetails { To = new[] { "anna@example.com" }, Subject = "Never sent", Text = "x" };
 
-        var (status, log) = await RunStep(this.Services(smtpPassword: "wrong"), "Mail nowhere", details);
+        var (status, log) = await this.App(smtpPassword: "wrong").RunStep(details, "Mail nowhere");
 
         Assert.Equal("Error", status);
         Assert.Contains(log, entry => entry.LogLevelCODE == "ERROR" && entry.LogMessage.StartsWith("Couldn't connect to the SMTP server"));
@@ -230,7 +165,7 @@ public class EmailPowerShellTests : IClassFixture<SqlServerStandIn>, IClassFixtu
             new StepDetailsParameter { Name = "Name", Value = "big \"world\"", Type = "text" },
             new StepDetailsParameter { Name = "Count", Value = "41", Type = "numeric" });
 
-        var (status, log) = await RunStep(this.Services(), "Greeting", details);
+        var (status, log) = await this.App().RunStep(details, "Greeting");
 
         Assert.Equal("Success", status);
         Assert.Contains(log, entry => entry.LogLevelCODE == "INFO" && entry.LogMessage == "Hello big \"world\", 42");
@@ -239,7 +174,7 @@ public class EmailPowerShellTests : IClassFixture<SqlServerStandIn>, IClassFixtu
     [Fact]
     public async Task PowerShellStepFailsOnANonZeroExitCode()
     {
-        var (status, log) = await RunStep(this.Services(), "Exit 3", Script("Write-Output 'before exit'\nexit 3"));
+        var (status, log) = await this.App().RunStep(Script("Write-Output 'before exit'\nexit 3"), "Exit 3");
 
         Assert.Equal("Error", status);
         Assert.Contains(log, entry => entry.LogMessage == "before exit");
@@ -248,7 +183,7 @@ public class EmailPowerShellTests : IClassFixture<SqlServerStandIn>, IClassFixtu
     [Fact]
     public async Task PowerShellStepIsRefusedWhenDisabled()
     {
-        var (status, log) = await RunStep(this.Services(powershellEnabled: false), "Refused", Script("Write-Output 'never'"));
+        var (status, log) = await this.App(powershellEnabled: false).RunStep(Script("Write-Output 'never'"), "Refused");
 
         Assert.Equal("Error", status);
         Assert.Contains(log, entry => entry.LogLevelCODE == "ERROR" && entry.LogMessage == "Powershell step execution has been disabled by the administrators");

@@ -1,24 +1,16 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using Azure.Storage.Blobs;
 using Azure.Storage.Sas;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Mvc.Testing;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using RENLAREL.Exceptions;
-using RENLAREL.Models;
 using RENLAREL.Models.AzureStorage;
 using RENLAREL.Models.Integration.DataSources;
-using RENLAREL.Models.Integration.Pipelines;
 using RENLAREL.Models.Integration.StepDetails.FileImportStepDetails;
-using RENLAREL.Services;
 using RENLAREL.Services.Integration.BulkLoad;
 using RENLAREL.Services.Integration.DataSources;
 using RENLAREL.Services.Integration.Pipelines;
-using RENLAREL.Services.Integration.Pipelines.PipelineHandler;
 using Xunit;
+using static RENLAREL.Tests.StandInApp;
 
 namespace RENLAREL.Tests;
 
@@ -34,13 +26,6 @@ public class FileImportStepTests : IClassFixture<SqlServerStandIn>, IClassFixtur
     private const string Key = "Eby8vdM02xNOcqFlqUwJPLlmEtlCDXJ1OUzFT50uSRZ6IFsuFq2UVErCz4I6tq/K1SZFPTOtr/KBHBeksoGMGw==";
     private const string BlobUrl = "http://127.0.0.1:10000/" + Account;
 
-    private static readonly ConnectionCredentials Credentials = new()
-    {
-        ServerName = SqlServerStandIn.Server,
-        ClusterName = SqlServerStandIn.Cluster,
-        Username = "anna"
-    };
-
     /// <summary>
     /// The Azure file share stand-in on a free loopback port, serving the shares (folders) of <see cref="Root"/>.
     /// </summary>
@@ -50,19 +35,10 @@ public class FileImportStepTests : IClassFixture<SqlServerStandIn>, IClassFixtur
 
         public FileShares()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            var port = FreePort();
             this.Url = $"http://127.0.0.1:{port}/{Account}";
             this.Root = Directory.CreateTempSubdirectory("renlarel-shares").FullName;
-
-            var root = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "RENLAREL.sln")))
-                root = Path.GetDirectoryName(root);
-            var server = Directory.GetFiles(Path.Combine(root, "stubs", "AzureFileShare", "bin"), "AzureFileShare.dll", SearchOption.AllDirectories).First();
-            this.process = Process.Start(new ProcessStartInfo("dotnet") { ArgumentList = { server, "--port", port.ToString(), "--root", this.Root }, RedirectStandardOutput = true });
-            this.process.StandardOutput.ReadLine();
+            this.process = StartStub("AzureFileShare", port, "--root", this.Root);
         }
 
         public string Url { get; }
@@ -76,33 +52,14 @@ public class FileImportStepTests : IClassFixture<SqlServerStandIn>, IClassFixtur
         }
     }
 
-    /// <summary>
-    /// The app with its own appsettings.json, its database servers replaced by the stand-in, its file system access as given.
-    /// </summary>
-    private sealed class App(SqlServerStandIn database, bool fileSystemAccess) : WebApplicationFactory<Program>
-    {
-        protected override void ConfigureWebHost(IWebHostBuilder builder)
-        {
-            builder.ConfigureAppConfiguration((context, config) =>
-            {
-                var settings = new ConfigurationBuilder().AddJsonFile(Path.Combine(context.HostingEnvironment.ContentRootPath, "appsettings.json")).Build()
-                    .AsEnumerable().Where(setting => !setting.Key.Contains(":DatabaseServers"));
-                config.Sources.Clear();
-                config.AddInMemoryCollection(settings);
-                config.AddConfiguration(database.Configuration);
-                config.AddInMemoryCollection(new Dictionary<string, string> { ["AppConfiguration:CoreSettings:FileSystemAccessEnabled"] = fileSystemAccess.ToString() });
-            });
-        }
-    }
-
     private readonly SqlServerStandIn database;
-    private readonly App app;
+    private readonly StandInApp app;
     private readonly FileShares shares;
 
     public FileImportStepTests(SqlServerStandIn database, FileShares shares)
     {
         this.database = database;
-        this.app = new App(database, true);
+        this.app = App(database, true);
         this.shares = shares;
     }
 
@@ -110,6 +67,12 @@ public class FileImportStepTests : IClassFixture<SqlServerStandIn>, IClassFixtur
     {
         this.app.Dispose();
     }
+
+    /// <summary>
+    /// The app on the stand-in, its file system access as given.
+    /// </summary>
+    private static StandInApp App(SqlServerStandIn database, bool fileSystemAccess) =>
+        new(database, new Dictionary<string, string> { ["AppConfiguration:CoreSettings:FileSystemAccessEnabled"] = fileSystemAccess.ToString() });
 
     private static FileImportStepDetails Details(string table, string fileName) => new()
     {
@@ -131,28 +94,21 @@ public class FileImportStepTests : IClassFixture<SqlServerStandIn>, IClassFixtur
     /// As the user does: the target table made from the file's columns, then a pipeline with the step, run; answers the run's status,
     /// its step log and the rows of the target table.
     /// </summary>
-    private async Task<(string Status, List<string> Log, IReadOnlyCollection<IDictionary<string, object>> Rows)> Run(FileImportStepDetails details, bool createTable = true, App app = null)
+    private async Task<(string Status, List<string> Log, IReadOnlyCollection<IDictionary<string, object>> Rows)> Run(FileImportStepDetails details, bool createTable = true, StandInApp app = null)
     {
-        using var scope = (app ?? this.app).Services.CreateScope();
+        app ??= this.app;
+        using var scope = app.Services.CreateScope();
         var services = scope.ServiceProvider;
         var import = services.GetRequiredService<IFileImportService>();
         if (createTable)
             await import.CreateTargetTable(Credentials, details);
         await services.GetRequiredService<IDataSourceService>().PostDataSource(Credentials,
             new AzureStorageDataSource { DataSourceID = "AZ1", DataSourceName = "Storage", StorageAccountName = Account, StorageAccessKey = Key });
-        var pipelineID = (await services.GetRequiredService<IPipelineService>().PostPipeline(Credentials, new Pipeline { PipelineName = details.TableName }))
-            .Output[SqlCommandOutputParams.OutputID];
-        await services.GetRequiredService<IPipelineStepService>().PostPipelineStep(Credentials,
-            new PipelineStep { PipelineID = pipelineID, StepName = "Import", Active = true, StepDetails = details });
 
-        var status = await services.GetRequiredService<PipelineHandler>()
-            .RunPipeline(TaskSettings.CreateManualTask(Credentials.ServerName, Credentials.ClusterName, pipelineID, "anna"), new CancellationTokenSource());
+        var (status, log) = await app.RunStep(details, "Import");
 
-        var executionID = (await services.GetRequiredService<IPipelineLogService>().GetAllPipelineLogs(Credentials)).First(l => l.PipelineID == pipelineID).ExecutionID;
-        var log = await services.GetRequiredService<IPipelineStepLogService>()
-            .GetPipelineExecutionStepLogs(Credentials, new GetPipelineStepLogsModel { PipelineID = pipelineID, ExecutionID = executionID });
         var rows = createTable ? (await import.GetTargetTableData(Credentials, details, CancellationToken.None)).Data : null;
-        return (status, log.Data.Select(entry => entry.LogMessage).ToList(), rows);
+        return (status, log.Select(entry => entry.LogMessage).ToList(), rows);
     }
 
     private static async Task<BlobContainerClient> NewContainer()
@@ -235,7 +191,7 @@ public class FileImportStepTests : IClassFixture<SqlServerStandIn>, IClassFixtur
     [Fact]
     public async Task ALocalFolderIsRefusedWhileFileSystemAccessIsOff()
     {
-        using var closed = new App(this.database, false);
+        using var closed = App(this.database, false);
         var details = Details("dbo.Refused", "*.csv");
         details.IsLocalFileSystem = true;
         details.FolderPath = Path.GetTempPath();

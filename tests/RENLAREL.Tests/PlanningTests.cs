@@ -26,6 +26,7 @@ using RENLAREL.Services.Planning.PDT;
 using RENLAREL.Services.Planning.PDT.Generators;
 using RENLAREL.Services.Planning.PDT.PowerLoader;
 using Xunit;
+using static RENLAREL.Tests.StandInApp;
 using Cell = RENLAREL.Models.Planning.PDT.Cell;
 using Row = RENLAREL.Models.Planning.PDT.Row;
 using Sheet = RENLAREL.Models.Planning.PDT.Sheet;
@@ -40,13 +41,6 @@ public class PlanningTests : IClassFixture<SqlServerStandIn>
 {
     private const string Factory = "F1";
     private const string ProductLine = "PL1";
-
-    private static readonly ConnectionCredentials Credentials = new()
-    {
-        ServerName = SqlServerStandIn.Server,
-        ClusterName = SqlServerStandIn.Cluster,
-        Username = "anna"
-    };
 
     private readonly ClusterConnector connector;
     private readonly ProductService products;

@@ -1,21 +1,15 @@
 using System.Net;
 using System.Net.Http.Headers;
 using System.Text;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Mvc.Testing;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using RENLAREL.Models;
 using RENLAREL.Models.Integration.DataSources;
-using RENLAREL.Models.Integration.Pipelines;
 using RENLAREL.Models.Integration.Sap;
 using RENLAREL.Models.Integration.StepDetails;
 using RENLAREL.Models.Users;
 using RENLAREL.Services;
 using RENLAREL.Services.Integration.DataSources;
-using RENLAREL.Services.Integration.Pipelines;
-using RENLAREL.Services.Integration.Pipelines.PipelineHandler;
 using Xunit;
+using static RENLAREL.Tests.StandInApp;
 
 namespace RENLAREL.Tests;
 
@@ -27,36 +21,11 @@ public class SapTests : IClassFixture<SqlServerStandIn>, IDisposable
 {
     private const string LicenceMessage = "License has expired. Please check your license key or contact support.";
 
-    private static readonly ConnectionCredentials Credentials = new()
-    {
-        ServerName = SqlServerStandIn.Server,
-        ClusterName = SqlServerStandIn.Cluster,
-        Username = "anna"
-    };
-
-    /// <summary>
-    /// The app with its own appsettings.json (no ERPConnect key), its database servers replaced by the stand-in.
-    /// </summary>
-    private sealed class App(SqlServerStandIn database) : WebApplicationFactory<Program>
-    {
-        protected override void ConfigureWebHost(IWebHostBuilder builder)
-        {
-            builder.ConfigureAppConfiguration((context, config) =>
-            {
-                var settings = new ConfigurationBuilder().AddJsonFile(Path.Combine(context.HostingEnvironment.ContentRootPath, "appsettings.json")).Build()
-                    .AsEnumerable().Where(setting => !setting.Key.Contains(":DatabaseServers"));
-                config.Sources.Clear();
-                config.AddInMemoryCollection(settings);
-                config.AddConfiguration(database.Configuration);
-            });
-        }
-    }
-
-    private readonly App app;
+    private readonly StandInApp app;
 
     public SapTests(SqlServerStandIn database)
     {
-        this.app = new App(database);
+        this.app = new StandInApp(database);
     }
 
     public void Dispose()
@@ -77,24 +46,18 @@ public class SapTests : IClassFixture<SqlServerStandIn>, IDisposable
     [Fact]
     public async Task SapStepFailsWithTheLicenceMessage()
     {
-        using var scope = this.app.Services.CreateScope();
-        var services = scope.ServiceProvider;
-        await PostSapDataSource(services);
-        var pipelineID = (await services.GetRequiredService<IPipelineService>().PostPipeline(Credentials, new Pipeline { PipelineName = "SAP companies" }))
-            .Output[SqlCommandOutputParams.OutputID];
+        using (var scope = this.app.Services.CreateScope())
+        {
+            await PostSapDataSource(scope.ServiceProvider);
+        }
+
         var details = new SapStepDetails { DataSourceID = "SAP1", SourceTable = "T001", TargetTable = "dbo.T001", SapExtractionTable = new SapExtractionTable() };
         details.SapExtractionTable.Fields.Add(new SapExtractionTableField { Name = "BUKRS" });
-        await services.GetRequiredService<IPipelineStepService>().PostPipelineStep(Credentials,
-            new PipelineStep { PipelineID = pipelineID, StepName = "T001", Active = true, StepDetails = details });
 
-        var status = await services.GetRequiredService<PipelineHandler>()
-            .RunPipeline(TaskSettings.CreateManualTask(Credentials.ServerName, Credentials.ClusterName, pipelineID, "anna"), new CancellationTokenSource());
+        var (status, log) = await this.app.RunStep(details, "T001");
 
         Assert.Equal("Error", status);
-        var executionID = (await services.GetRequiredService<IPipelineLogService>().GetAllPipelineLogs(Credentials)).First(l => l.PipelineID == pipelineID).ExecutionID;
-        var log = await services.GetRequiredService<IPipelineStepLogService>()
-            .GetPipelineExecutionStepLogs(Credentials, new GetPipelineStepLogsModel { PipelineID = pipelineID, ExecutionID = executionID });
-        Assert.Contains(log.Data, entry => entry.LogLevelCODE == "ERROR" && entry.LogMessage == LicenceMessage && entry.StatusCODE == "Error");
+        Assert.Contains(log, entry => entry.LogLevelCODE == "ERROR" && entry.LogMessage == LicenceMessage && entry.StatusCODE == "Error");
     }
 
     [Fact]

@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Configuration;
 
@@ -19,25 +17,9 @@ public sealed class SqlServerStandIn : IDisposable
 
     public SqlServerStandIn()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        this.Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "RENLAREL.sln")))
-            root = Path.GetDirectoryName(root);
-        var data = Path.Combine(Path.GetTempPath(), "renlarel-db-" + this.Port);
-        var server = Directory.GetFiles(Path.Combine(root, "stubs", "SqlServer", "bin"), "SqlServer.dll", SearchOption.AllDirectories).First();
-
-        this.process = Process.Start(new ProcessStartInfo("dotnet")
-        {
-            ArgumentList = { server, "--port", this.Port.ToString(), "--data", data, "--database-source", Path.Combine(root, "002_RENLAREL", "Database"), "--databases", Cluster },
-            RedirectStandardOutput = true,
-            RedirectStandardError = true
-        });
-        for (var i = 0; i < 100 && !this.Accepts(); i++)
-            Thread.Sleep(100);
+        this.Port = StandInApp.FreePort();
+        this.process = StandInApp.StartStub("SqlServer", this.Port, "--data", Path.Combine(Path.GetTempPath(), "renlarel-db-" + this.Port),
+            "--database-source", Path.Combine(StandInApp.Root, "002_RENLAREL", "Database"), "--databases", Cluster);
     }
 
     public int Port { get; }
@@ -57,19 +39,6 @@ public sealed class SqlServerStandIn : IDisposable
         connection.Open();
         using var command = new SqlCommand(sql, connection);
         command.ExecuteNonQuery();
-    }
-
-    private bool Accepts()
-    {
-        try
-        {
-            using var client = new TcpClient("127.0.0.1", this.Port);
-            return true;
-        }
-        catch (SocketException)
-        {
-            return false;
-        }
     }
 
     public void Dispose()

@@ -4,9 +4,7 @@ using System.Security.Claims;
 using System.Text;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.TestHost;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 using RENLAREL.Models.AppConfiguration;
@@ -23,17 +21,11 @@ public class StartTests : IClassFixture<StartTests.App>
     /// <summary>
     /// The app with its own appsettings.json, less the database servers (the schedulers then reach no SQL Server).
     /// </summary>
-    public class App : WebApplicationFactory<Program>
+    public class App() : StandInApp(null)
     {
         protected override void ConfigureWebHost(IWebHostBuilder builder)
         {
-            builder.ConfigureAppConfiguration((context, config) =>
-            {
-                var settings = new ConfigurationBuilder().AddJsonFile(Path.Combine(context.HostingEnvironment.ContentRootPath, "appsettings.json")).Build()
-                    .AsEnumerable().Where(setting => !setting.Key.Contains(":DatabaseServers"));
-                config.Sources.Clear();
-                config.AddInMemoryCollection(settings);
-            });
+            base.ConfigureWebHost(builder);
             builder.ConfigureTestServices(services => services.AddTransient<IClaimsTransformation, LocalAdministrators>());
         }
     }
