@@ -1,6 +1,8 @@
 using Microsoft.AspNetCore.Http;
 using RENLAREL.Exceptions;
 using RENLAREL.Models;
+using RENLAREL.Models.Planning;
+using RENLAREL.Models.Users;
 
 namespace RENLAREL.Extensions;
 
@@ -45,5 +47,25 @@ public static class HttpContextExtensions
         };
 
         return connectionCredentials;
+    }
+
+    /// <summary>
+    /// The factory or product line (from the route or query) on which a planning right of the given level is checked; null for the cluster.
+    /// </summary>
+    public static PlanningContext GetPlanningContext(this HttpContext httpContext, UserPlanningRights planningRight)
+    {
+        return planningRight switch
+        {
+            UserPlanningRights.FACTORY => new PlanningContext
+            {
+                Factory = httpContext.GetArgument(["factory", "factoryId"])
+            },
+            UserPlanningRights.PRODUCTLINE => new PlanningContext
+            {
+                Factory = httpContext.GetArgument(["factory", "factoryId"]),
+                ProductLine = httpContext.GetArgument(["productline", "productlineId"])
+            },
+            _ => null
+        };
     }
 }

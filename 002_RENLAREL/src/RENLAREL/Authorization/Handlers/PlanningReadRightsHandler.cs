@@ -32,23 +32,7 @@ public class PlanningReadRightsHandler : AuthorizationHandler<PlanningReadRights
 
         var connectionCredentials = httpContext.GetConnectionCredentials();
 
-        PlanningContext? planningContext =  null;
-        switch (requirement.PlanningRight)
-        {
-            case UserPlanningRights.FACTORY:
-                planningContext = new PlanningContext
-                {
-                    Factory = httpContext.GetArgument(["factory", "factoryId"])
-                };
-                break;
-            case UserPlanningRights.PRODUCTLINE:
-                planningContext = new PlanningContext
-                {
-                    Factory = httpContext.GetArgument(["factory", "factoryId"]),
-                    ProductLine = httpContext.GetArgument(["productline", "productlineId"])
-                };
-                break;
-        }
+        var planningContext = httpContext.GetPlanningContext(requirement.PlanningRight);
 
         if (await _userRightsCache.HasReadRightsToPlanningObject(connectionCredentials, planningContext))
         {

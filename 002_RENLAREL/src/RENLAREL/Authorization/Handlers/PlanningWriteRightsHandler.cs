@@ -2,8 +2,6 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using RENLAREL.Authorization.Requirements;
 using RENLAREL.Extensions;
-using RENLAREL.Models.Planning;
-using RENLAREL.Models.Users;
 using RENLAREL.Services.Cache;
 using System;
 using System.Threading.Tasks;
@@ -35,23 +33,7 @@ public class PlanningWriteRightsHandler : AuthorizationHandler<PlanningWriteRigh
 
         var connectionCredentials = httpContext.GetConnectionCredentials();
 
-        PlanningContext? planningContext = null;
-        switch (requirement.PlanningRight)
-        {
-            case UserPlanningRights.FACTORY:
-                planningContext = new PlanningContext
-                {
-                    Factory = httpContext.GetArgument(["factory", "factoryId"])
-                };
-                break;
-            case UserPlanningRights.PRODUCTLINE:
-                planningContext = new PlanningContext
-                {
-                    Factory = httpContext.GetArgument(["factory", "factoryId"]),
-                    ProductLine = httpContext.GetArgument(["productline", "productlineId"])
-                };
-                break;
-        }
+        var planningContext = httpContext.GetPlanningContext(requirement.PlanningRight);
 
         if (await _userRightsCache.HasWriteRightsToPlanningObject(connectionCredentials, planningContext))
         {
