@@ -248,22 +248,7 @@ namespace ERPConnect
 
 		void IXmlPersist.Write(XmlWriter writer)
 		{
-			writer.WriteStartElement("RfcFunction");
-			writer.WriteAttributeString("Name", FunctionName);
-
-			writer.WriteStartElement("Imports");
-			((IXmlPersist)Imports).Write(writer);
-			writer.WriteEndElement();
-
-			writer.WriteStartElement("Exports");
-			((IXmlPersist)Exports).Write(writer);
-			writer.WriteEndElement();
-
-			writer.WriteStartElement("Tables");
-			((IXmlPersist)Tables).Write(writer);
-			writer.WriteEndElement();
-
-			writer.WriteEndElement();
+			XmlHelper.WriteRfcFunction(writer, FunctionName, Imports, Exports, Tables);
 		}
 
 		void IXmlPersist.Read(XmlReader reader)
@@ -286,39 +271,7 @@ namespace ERPConnect
 				throw new ERPException(Messages.NoRfcFunctionnodefound);
 			}
 
-			while (reader.IsStartElement())
-			{
-				if (reader.IsEmptyElement)
-				{
-					reader.ReadStartElement();
-				}
-				else
-				{
-					switch (reader.Name)
-					{
-						case "Imports":
-							reader.ReadStartElement();
-							((IXmlPersist)imports).Read(reader);
-							reader.ReadEndElement();
-							break;
-						case "Exports":
-							reader.ReadStartElement();
-							((IXmlPersist)exports).Read(reader);
-							reader.ReadEndElement();
-							break;
-						case "Tables":
-							reader.ReadStartElement();
-							((IXmlPersist)tables).Read(reader);
-							reader.ReadEndElement();
-							break;
-						default:
-							reader.Skip();
-							break;
-					}
-				}
-			}
-
-			reader.ReadEndElement();
+			XmlHelper.ReadRfcFunctionContent(reader, Imports, Exports, Tables);
 		}
 
 		/// <summary>

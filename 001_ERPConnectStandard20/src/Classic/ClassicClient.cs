@@ -115,15 +115,8 @@ namespace ERPConnect.Classic
 				RFCAPI.PrepareGUI(handle, abapDebug);
 
 			var attributes = RFCAPI.GetConnectionAttributes(handle);
-			connection.KernelRelease = attributes.kernel_rel?.Trim();
-			connection.PartnerRelease = attributes.partner_rel?.Trim();
-			connection.CpicConversationId = attributes.CPIC_convid?.Trim();
-			if (!string.IsNullOrEmpty(attributes.partner_codepage?.Trim()))
-				connection.SAPEncodingInfo = SAPEncodingInfo.Create(attributes.partner_codepage.Trim(), connection);
-			if (!connection.SkipGetSystemInfo && string.IsNullOrEmpty(connection.Language) && !string.IsNullOrEmpty(attributes.language?.Trim()))
-				connection.Language = attributes.language.Trim();
-			if (connection.Logging)
-				connection.Log("Connected to " + attributes.partner_host?.Trim() + " (" + attributes.sysid?.Trim() + ")");
+			PartnerAttributes.Apply(connection, attributes.kernel_rel, attributes.partner_rel, attributes.CPIC_convid,
+				attributes.partner_codepage, attributes.language, attributes.partner_host, attributes.sysid);
 		}
 
 		public void Disconnect()

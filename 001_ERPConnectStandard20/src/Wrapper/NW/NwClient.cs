@@ -81,15 +81,8 @@ namespace ERPConnect.NW
 			connection.IsOpen = true;
 
 			RFC_ATTRIBUTES attributes = NwApi.GetAttributes(handle);
-			connection.KernelRelease = attributes.kernelRel?.Trim();
-			connection.PartnerRelease = attributes.partnerRel?.Trim();
-			connection.CpicConversationId = attributes.cpicConvId?.Trim();
-			if (!string.IsNullOrEmpty(attributes.partnerCodepage?.Trim()))
-				connection.SAPEncodingInfo = SAPEncodingInfo.Create(attributes.partnerCodepage.Trim(), connection);
-			if (!connection.SkipGetSystemInfo && string.IsNullOrEmpty(connection.Language) && !string.IsNullOrEmpty(attributes.language?.Trim()))
-				connection.Language = attributes.language.Trim();
-			if (connection.Logging)
-				connection.Log("Connected to " + attributes.partnerHost?.Trim() + " (" + attributes.sysId?.Trim() + ")");
+			PartnerAttributes.Apply(connection, attributes.kernelRel, attributes.partnerRel, attributes.cpicConvId,
+				attributes.partnerCodepage, attributes.language, attributes.partnerHost, attributes.sysId);
 		}
 
 		public void Disconnect()
