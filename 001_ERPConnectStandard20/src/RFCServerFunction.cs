@@ -248,7 +248,22 @@ namespace ERPConnect
 
 		void IXmlPersist.Write(XmlWriter writer)
 		{
-			XmlHelper.WriteRfcFunction(writer, FunctionName, Imports, Exports, Tables);
+			writer.WriteStartElement("RfcFunction");
+			writer.WriteAttributeString("Name", FunctionName);
+
+			writer.WriteStartElement("Imports");
+			((IXmlPersist)Imports).Write(writer);
+			writer.WriteEndElement();
+
+			writer.WriteStartElement("Exports");
+			((IXmlPersist)Exports).Write(writer);
+			writer.WriteEndElement();
+
+			writer.WriteStartElement("Tables");
+			((IXmlPersist)Tables).Write(writer);
+			writer.WriteEndElement();
+
+			writer.WriteEndElement();
 		}
 
 		void IXmlPersist.Read(XmlReader reader)
@@ -271,7 +286,39 @@ namespace ERPConnect
 				throw new ERPException(Messages.NoRfcFunctionnodefound);
 			}
 
-			XmlHelper.ReadRfcFunctionContent(reader, Imports, Exports, Tables);
+			while (reader.IsStartElement())
+			{
+				if (reader.IsEmptyElement)
+				{
+					reader.ReadStartElement();
+				}
+				else
+				{
+					switch (reader.Name)
+					{
+						case "Imports":
+							reader.ReadStartElement();
+							((IXmlPersist)imports).Read(reader);
+							reader.ReadEndElement();
+							break;
+						case "Exports":
+							reader.ReadStartElement();
+							((IXmlPersist)exports).Read(reader);
+							reader.ReadEndElement();
+							break;
+						case "Tables":
+							reader.ReadStartElement();
+							((IXmlPersist)tables).Read(reader);
+							reader.ReadEndElement();
+							break;
+						default:
+							reader.Skip();
+							break;
+					}
+				}
+			}
+
+			reader.ReadEndElement();
 		}
 
 		/// <summary>

@@ -32,7 +32,23 @@ public class PlanningReadRightsHandler : AuthorizationHandler<PlanningReadRights
 
         var connectionCredentials = httpContext.GetConnectionCredentials();
 
-        var planningContext = httpContext.GetPlanningContext(requirement.PlanningRight);
+        PlanningContext? planningContext =  null;
+        switch (requirement.PlanningRight)
+        {
+            case UserPlanningRights.FACTORY:
+                planningContext = new PlanningContext
+                {
+                    Factory = httpContext.GetArgument(["factory", "factoryId"])
+                };
+                break;
+            case UserPlanningRights.PRODUCTLINE:
+                planningContext = new PlanningContext
+                {
+                    Factory = httpContext.GetArgument(["factory", "factoryId"]),
+                    ProductLine = httpContext.GetArgument(["productline", "productlineId"])
+                };
+                break;
+        }
 
         if (await _userRightsCache.HasReadRightsToPlanningObject(connectionCredentials, planningContext))
         {
