@@ -2,8 +2,9 @@
    dictionary (tables and structures: field descriptions and rows), the interfaces of its function modules and
    the names of its RFC_READ_TABLE-compatible function modules as data (SapSystem.txt beside the library, or
    the file named by SAPNWRFC_STANDIN_DATA), and answers RFC_READ_TABLE (and those names), DDIF_FIELDINFO_GET,
-   RFC_GET_FUNCTION_INTERFACE, RFC_PING and the lookups named by ANSWER lines (the BW metadata BAPIs
-   BAPI_MDPROVIDER_*, IDOCTYPE_READ_COMPLETE) from that data. */
+   RFC_GET_FUNCTION_INTERFACE, RFC_PING, the lookups named by ANSWER lines (the BW metadata BAPIs
+   BAPI_MDPROVIDER_*, IDOCTYPE_READ_COMPLETE) and MDX statements on InfoCubes (BAPI_MDDATASET_*, RSR_MDX_*:
+   aggregated over the cube's fact table) from that data. */
 #define _GNU_SOURCE
 #include <ctype.h>
 #include <dlfcn.h>
@@ -24,7 +25,7 @@ static struct { char name[31]; int width; } functions[16];
 static int nfunctions;
 static struct { char client[4], user[13], password[41]; } users[16];
 typedef struct { char paramclass[2], name[31], tabname[31], exid[2], optional[2], defaultValue[22], text[80]; int leng, decimals; } DParam;
-static struct { char name[31], like[31]; int nparams; DParam params[24]; } interfaces[16];
+static struct { char name[31], like[31]; int nparams; DParam params[24]; } interfaces[32];
 static int ninterfaces;
 static struct { char function[31], param[31], table[31], exception[31]; } answers[32];
 static int nanswers;
@@ -109,7 +110,7 @@ static void load(void)
 		} else if (!strcmp(line, "READ_TABLE") && n >= 2 && nfunctions < 16) {
 			snprintf(functions[nfunctions].name, 31, "%s", parts[0]);
 			functions[nfunctions++].width = atoi(parts[1]);
-		} else if (!strcmp(line, "FUNCTION") && n >= 1 && ninterfaces < 16) {
+		} else if (!strcmp(line, "FUNCTION") && n >= 1 && ninterfaces < 32) {
 			snprintf(interfaces[ninterfaces].name, 31, "%s", parts[0]);
 			snprintf(interfaces[ninterfaces++].like, 31, "%s", n > 1 ? parts[1] : "");
 		} else if (!strcmp(line, "PARAM") && ninterfaces && n >= 9 && interfaces[ninterfaces - 1].nparams < 24) {
@@ -693,6 +694,15 @@ static int structure_row(DTable *s, const char **names, const char **values, int
 	return size;
 }
 
+/* Fills a row (or one parameter) with a row of structure s (see structure_row). */
+static void put_structure(Container *c, DTable *s, const char **names, const char **values, int count)
+{
+	unsigned char *bytes;
+	int size = structure_row(s, names, values, count, &bytes);
+	put_bytes(c, bytes, size);
+	free(bytes);
+}
+
 /* DDIF_FIELDINFO_GET: the fields of a table or structure as rows of DFIES. */
 static RFC_RC fieldinfo_get(Container *f, RFC_ERROR_INFO *e)
 {
@@ -839,6 +849,366 @@ static RFC_RC answer(Connection *c, Container *f, int k, RFC_ERROR_INFO *e)
 	return !found && answers[k].exception[0] ? abap_exception(e, answers[k].exception) : RFC_OK;
 }
 
+/* ---- MDX on InfoCubes (BAPI_MDDATASET_*, RSR_MDX_*): the statements of ERPConnect's MDXExecuter, computed over
+   the cube's fact table /BI0/F<cube> (/BIC/F<cube> for customer cubes), whose fields are named like the cube's
+   characteristics and key figures ---- */
+
+enum { M_END, M_NAME, M_WORD, M_PUNCT };
+typedef struct { int kind; char text[64]; } MToken;
+typedef struct { MToken *t; int pos; } Mdx;
+typedef struct { char variable[64], dimension[64], op[3], low[64], high[64]; int field, exclude; } Filter;
+
+/* A data set: the measures on the columns, the characteristics on the rows and the variables' ranges of the
+   statement; after SELECT_DATA the row tuples (a fact row of each) and the sums of the measures (by cell ordinal). */
+typedef struct {
+	int used, nmeasures, ndims, nfilters, ntuples, measureFields[8], dimFields[8], *tuples;
+	char cube[64], measures[8][64], dims[8][64];
+	Filter filters[8];
+	DTable *facts;
+	double *sums;
+} Dataset;
+static Dataset datasets[8];
+
+static int mdx_tokens(const char *s, MToken *t, int max)
+{
+	int n = 0;
+	while (*s && n < max - 1) {
+		size_t k = 0;
+		if (isspace((unsigned char)*s)) {
+			s++;
+			continue;
+		}
+		if (*s == '[') {
+			for (s++; *s && *s != ']'; s++)
+				t[n].text[k < 63 ? k++ : k] = *s;
+			s += !!*s;
+			t[n].kind = M_NAME;
+		} else if (strchr("{}(),.:<>=", *s)) {
+			t[n].kind = M_PUNCT;
+			do
+				t[n].text[k++] = *s++;
+			while (k < 2 && *s && strchr("<>=", *s) && strchr("<>", t[n].text[0]));
+		} else {
+			t[n].kind = M_WORD;
+			for (; *s && !isspace((unsigned char)*s) && !strchr("[]{}(),.:<>=", *s); s++)
+				t[n].text[k < 63 ? k++ : k] = *s;
+		}
+		t[n++].text[k] = 0;
+	}
+	t[n].kind = M_END;
+	return n;
+}
+
+static int is(Mdx *m, const char *text)
+{
+	if (m->t[m->pos].kind == M_END || strcasecmp(m->t[m->pos].text, text))
+		return 0;
+	m->pos++;
+	return 1;
+}
+
+/* A dotted name ([A].[B].WORD): the number of its parts. */
+static int chain(Mdx *m, char parts[][64], int max)
+{
+	int n = 0;
+	do {
+		MToken *t = &m->t[m->pos];
+		if (t->kind != M_NAME && t->kind != M_WORD)
+			return n;
+		if (n < max)
+			snprintf(parts[n++], 64, "%s", t->text);
+		m->pos++;
+	} while (is(m, "."));
+	return n;
+}
+
+/* [DIM].[LEVEL].MEMBERS, or CROSSJOIN(set, set). */
+static int member_set(Mdx *m, Dataset *d)
+{
+	char parts[4][64];
+	if (is(m, "CROSSJOIN"))
+		return is(m, "(") && member_set(m, d) && is(m, ",") && member_set(m, d) && is(m, ")");
+	int n = chain(m, parts, 4);
+	if (n < 2 || strcasecmp(parts[n - 1], "MEMBERS") || d->ndims == 8)
+		return 0;
+	snprintf(d->dims[d->ndims++], 64, "%s", parts[0]);
+	return 1;
+}
+
+/* SELECT {measures} ON COLUMNS [, NON EMPTY set [DIMENSION PROPERTIES ...] ON ROWS] FROM [cube]
+   [SAP VARIABLES [var] INCLUDING|EXCLUDING [op] value[:value] ...]: NULL, or what is wrong. */
+static const char *parse(Dataset *d, MToken *tokens)
+{
+	Mdx m = { tokens, 0 };
+	char parts[4][64];
+	if (!is(&m, "SELECT") || !is(&m, "{"))
+		return "SELECT { expected";
+	while (!is(&m, "}")) {
+		if (chain(&m, parts, 4) != 2 || strcasecmp(parts[0], "Measures") || d->nmeasures == 8)
+			return "[Measures].[key figure] expected";
+		snprintf(d->measures[d->nmeasures++], 64, "%s", parts[1]);
+		is(&m, ",");
+	}
+	if (!is(&m, "ON") || !is(&m, "COLUMNS"))
+		return "ON COLUMNS expected";
+	if (is(&m, ",")) {
+		if (is(&m, "NON") && !is(&m, "EMPTY"))
+			return "NON EMPTY expected";
+		if (!member_set(&m, d))
+			return "members of characteristics expected on the rows";
+		if (is(&m, "DIMENSION") && is(&m, "PROPERTIES"))
+			while (chain(&m, parts, 4) && is(&m, ","))
+				; /* member properties: no part of the cells */
+		if (!is(&m, "ON") || !is(&m, "ROWS"))
+			return "ON ROWS expected";
+	}
+	if (!is(&m, "FROM") || chain(&m, parts, 4) != 1)
+		return "FROM [cube] expected";
+	snprintf(d->cube, 64, "%s", parts[0]);
+	if (is(&m, "SAP") && !is(&m, "VARIABLES"))
+		return "SAP VARIABLES expected";
+	while (m.t[m.pos].kind == M_NAME && d->nfilters < 8) {
+		Filter *f = memset(&d->filters[d->nfilters], 0, sizeof(Filter));
+		snprintf(f->variable, 64, "%s", m.t[m.pos++].text);
+		f->exclude = is(&m, "EXCLUDING");
+		if (!f->exclude && !is(&m, "INCLUDING"))
+			return "INCLUDING or EXCLUDING expected";
+		if (m.t[m.pos].kind == M_PUNCT && strchr("<>=", m.t[m.pos].text[0]))
+			snprintf(f->op, 3, "%.2s", m.t[m.pos++].text);
+		int n = chain(&m, parts, 4);
+		snprintf(f->dimension, 64, "%s", n > 1 ? parts[0] : "");
+		snprintf(f->low, 64, "%s", n ? parts[n - 1] : "");
+		if (is(&m, ":") && (n = chain(&m, parts, 4)))
+			snprintf(f->high, 64, "%s", parts[n - 1]);
+		if (!n)
+			return "value of a variable expected";
+		d->nfilters += f->dimension[0] != 0; /* a member restricts its characteristic; a number restricts no facts */
+	}
+	return m.t[m.pos].kind == M_END ? NULL : "end of statement expected";
+}
+
+/* The fact table of the cube and the fields of the statement's characteristics and key figures. */
+static const char *resolve(Dataset *d)
+{
+	static char message[160];
+	const char *cube = d->cube + (d->cube[0] == '$');
+	snprintf(message, sizeof message, "/BI%c/F%.*s", isdigit((unsigned char)cube[0]) ? '0' : 'C', (int)strcspn(cube, "/"), cube);
+	if (!(d->facts = find_table(message))) {
+		snprintf(message, sizeof message, "InfoCube %s does not exist", d->cube);
+		return message;
+	}
+	for (int i = 0; i < d->nmeasures + d->ndims + d->nfilters; i++) {
+		const char *name = i < d->nmeasures ? d->measures[i] : i < d->nmeasures + d->ndims ? d->dims[i - d->nmeasures]
+			: d->filters[i - d->nmeasures - d->ndims].dimension;
+		int *field = i < d->nmeasures ? &d->measureFields[i] : i < d->nmeasures + d->ndims ? &d->dimFields[i - d->nmeasures]
+			: &d->filters[i - d->nmeasures - d->ndims].field;
+		if ((*field = field_index(d->facts, name)) < 0) {
+			snprintf(message, sizeof message, "%s is no characteristic or key figure of InfoCube %s", name, d->cube);
+			return message;
+		}
+	}
+	return NULL;
+}
+
+static const char *fact(Dataset *d, int row, int field)
+{
+	return d->facts->values[row * d->facts->nfields + field];
+}
+
+/* Orders fact rows by the characteristics on the rows. */
+static int tuple_compare(Dataset *d, int a, int b)
+{
+	int c = 0;
+	for (int i = 0; !c && i < d->ndims; i++)
+		c = compare(d->facts->fields[d->dimFields[i]].type, fact(d, a, d->dimFields[i]), fact(d, b, d->dimFields[i]));
+	return c;
+}
+
+static int in_range(Dataset *d, Filter *f, int row)
+{
+	char type = d->facts->fields[f->field].type;
+	int c = compare(type, fact(d, row, f->field), f->low);
+	if (f->high[0])
+		return c >= 0 && compare(type, fact(d, row, f->field), f->high) <= 0;
+	return !strcmp(f->op, ">") ? c > 0 : !strcmp(f->op, "<") ? c < 0 : !strcmp(f->op, ">=") ? c >= 0
+		: !strcmp(f->op, "<=") ? c <= 0 : !strcmp(f->op, "<>") ? c != 0 : c == 0;
+}
+
+/* A fact row counts if, for each variable, one of its INCLUDING ranges (if it has any) and none of its
+   EXCLUDING ranges holds. */
+static int selected(Dataset *d, int row)
+{
+	for (int i = 0; i < d->nfilters; i++) {
+		int includes = 0, included = 0;
+		for (int k = 0; k < d->nfilters; k++) {
+			Filter *f = &d->filters[k];
+			if (strcmp(f->variable, d->filters[i].variable))
+				continue;
+			int holds = in_range(d, f, row);
+			if (f->exclude && holds)
+				return 0;
+			includes += !f->exclude;
+			included |= !f->exclude && holds;
+		}
+		if (includes && !included)
+			return 0;
+	}
+	return 1;
+}
+
+/* SELECT_DATA: the non-empty tuples of the row characteristics, each with the sums of the measures over its facts. */
+static void select_data(Dataset *d)
+{
+	int *rows = malloc((d->facts->nrows + 1) * sizeof(int)), n = 0, columns = d->nmeasures ? d->nmeasures : 1;
+	for (int r = 0; r < d->facts->nrows; r++) {
+		if (!selected(d, r))
+			continue;
+		int k = n++;
+		for (; k > 0 && tuple_compare(d, rows[k - 1], r) > 0; k--)
+			rows[k] = rows[k - 1];
+		rows[k] = r;
+	}
+	free(d->tuples);
+	free(d->sums);
+	d->tuples = malloc((n + 1) * sizeof(int));
+	d->sums = calloc((size_t)(n + 1) * columns, sizeof(double));
+	d->ntuples = !d->ndims; /* without characteristics on the rows, one tuple: the totals */
+	for (int i = 0; i < n; i++) {
+		if (d->ndims && (!i || tuple_compare(d, rows[i - 1], rows[i])))
+			d->tuples[d->ntuples++] = rows[i];
+		for (int k = 0; k < d->nmeasures; k++)
+			d->sums[(d->ntuples - 1) * d->nmeasures + k] += strtod(fact(d, rows[i], d->measureFields[k]), NULL);
+	}
+	free(rows);
+}
+
+/* The caption of a key figure of the cube (BW_MEASURES), or its name. */
+static const char *caption(Dataset *d, const char *measure)
+{
+	DTable *t = find_table("BW_MEASURES");
+	int cube = t ? field_index(t, "CUBE_NAM") : -1, name = t ? field_index(t, "MES_NAM") : -1, text = t ? field_index(t, "MES_CAP") : -1;
+	for (int r = 0; cube >= 0 && name >= 0 && text >= 0 && r < t->nrows; r++)
+		if (!strcmp(t->values[r * t->nfields + cube], d->cube) && !strcmp(t->values[r * t->nfields + name], measure))
+			return t->values[r * t->nfields + text];
+	return measure;
+}
+
+/* The rows of a table parameter, emptied, and the structure of its rows. */
+static Table *output(Container *f, const char *name, DTable **s)
+{
+	DParam *p = interface_param(f->desc->name, name);
+	Table *t = table_param(f, name);
+	*s = p ? find_table(p->tabname) : NULL;
+	if (t)
+		delete_rows(t);
+	return *s ? t : NULL;
+}
+
+/* GET_AXIS_DATA: the measures on axis 0, the members of the row tuples on axis 1. */
+static void axis_data(Dataset *d, Container *f)
+{
+	DTable *s;
+	Table *out = output(f, "AXIS_DATA", &s);
+	const char *names[] = { "AXIS", "TPL_ORD", "CHANM", "CAPTION", "CHAVL" };
+	char ordinal[16];
+	for (int k = 0; out && k < d->nmeasures; k++) {
+		snprintf(ordinal, sizeof ordinal, "%d", k);
+		const char *values[] = { "0", ordinal, "Measures", caption(d, d->measures[k]), d->measures[k] };
+		put_structure(append_row(out), s, names, values, 5);
+	}
+	for (int i = 0; out && i < d->ntuples && d->ndims; i++)
+		for (int j = 0; j < d->ndims; j++) {
+			const char *member = fact(d, d->tuples[i], d->dimFields[j]);
+			snprintf(ordinal, sizeof ordinal, "%d", i);
+			const char *values[] = { "1", ordinal, d->dims[j], member, member };
+			put_structure(append_row(out), s, names, values, 5);
+		}
+}
+
+/* GET_CELL_DATA: the cells START_ORDINAL..END_ORDINAL (tuple * measures + measure): the sum as a number (VALUE)
+   and with the key figure's decimals (FORMATTED_VALUE). */
+static void cell_data(Dataset *d, Container *f)
+{
+	DTable *s;
+	Table *out = output(f, "CELL_DATA", &s);
+	const char *names[] = { "CELL_ORDINAL", "VALUE", "FORMATTED_VALUE" };
+	char ordinal[16], value[48], formatted[48];
+	int last = get_int(f, "END_ORDINAL");
+	for (int o = get_int(f, "START_ORDINAL"); out && o >= 0 && o <= last && o < d->ntuples * d->nmeasures; o++) {
+		snprintf(ordinal, sizeof ordinal, "%d", o);
+		snprintf(value, sizeof value, "%.15g", d->sums[o]);
+		snprintf(formatted, sizeof formatted, "%.*f", d->facts->fields[d->measureFields[o % d->nmeasures]].decimals, d->sums[o]);
+		const char *values[] = { ordinal, value, formatted };
+		put_structure(append_row(out), s, names, values, 3);
+	}
+}
+
+/* The structure RETURN (BAPIRET2): type and message. */
+static RFC_RC bapi_return(Container *f, const char *type, const char *message)
+{
+	DParam *p = interface_param(f->desc->name, "RETURN");
+	DTable *s = p ? find_table(p->tabname) : NULL;
+	int i = param_index(f, "RETURN");
+	const char *names[] = { "TYPE", "MESSAGE" }, *values[] = { type, message };
+	if (s && i >= 0 && f->cells[i].data) {
+		Container one = { 0, NULL, 1, &f->fields[i], &f->cells[i] };
+		put_structure(&one, s, names, values, 2);
+	}
+	return RFC_OK;
+}
+
+static RFC_RC mdx_dataset(Container *f, const char *operation)
+{
+	static const char *operations[] = { "CREATE_OBJECT", "SELECT_DATA", "GET_AXIS_DATA", "GET_CELL_DATA", "DELETE_OBJECT" };
+	char id[32];
+	int o = 0, i = 0;
+	while (o < 5 && strcmp(operations[o], operation))
+		o++;
+	if (o == 5)
+		return RFC_NOT_FOUND;
+	if (o == 0) { /* the statement from the lines of COMMAND_TEXT */
+		Table *lines = table_param(f, "COMMAND_TEXT");
+		char *mdx = calloc(1, 1);
+		for (unsigned r = 0; lines && r < lines->count; r++) {
+			char *line = line_of(lines->rows[r]);
+			mdx = realloc(mdx, strlen(mdx) + strlen(line) + 1);
+			strcat(mdx, line);
+			free(line);
+		}
+		while (i < 8 && datasets[i].used)
+			i++;
+		MToken *tokens = calloc(1024, sizeof(MToken));
+		Dataset *d = i < 8 ? memset(&datasets[i], 0, sizeof(Dataset)) : NULL;
+		mdx_tokens(mdx, tokens, 1024);
+		const char *error = !d ? "too many data sets" : parse(d, tokens);
+		error = error ? error : resolve(d);
+		free(tokens);
+		free(mdx);
+		if (error)
+			return bapi_return(f, "E", error);
+		d->used = 1;
+		snprintf(id, sizeof id, "MDX_DATASET_%d", i + 1);
+		set_param(f, "DATASET", id);
+		return bapi_return(f, "", "");
+	}
+	get_param(f, "DATASET", id, sizeof id);
+	if (sscanf(id, "MDX_DATASET_%d", &i) != 1 || i < 1 || i > 8 || !datasets[i - 1].used)
+		return bapi_return(f, "E", "data set not found");
+	Dataset *d = &datasets[i - 1];
+	if (o == 1)
+		select_data(d);
+	else if (o == 2)
+		axis_data(d, f);
+	else if (o == 3)
+		cell_data(d, f);
+	else {
+		free(d->tuples);
+		free(d->sums);
+		memset(d, 0, sizeof *d);
+	}
+	return bapi_return(f, "", "");
+}
+
 RFC_RC sap_call(Connection *c, Container *f, RFC_ERROR_INFO *e)
 {
 	const char *name = f->desc->name;
@@ -851,7 +1221,7 @@ RFC_RC sap_call(Connection *c, Container *f, RFC_ERROR_INFO *e)
 		return function_interface(f, e);
 	if (!strcmp(name, "RFC_PING"))
 		return RFC_OK;
-	RFC_RC rc = RFC_NOT_FOUND;
+	RFC_RC rc = !strncmp(name, "BAPI_MDDATASET_", 15) ? mdx_dataset(f, name + 15) : !strncmp(name, "RSR_MDX_", 8) ? mdx_dataset(f, name + 8) : RFC_NOT_FOUND;
 	for (int k = 0; k < nanswers && (rc == RFC_OK || rc == RFC_NOT_FOUND); k++)
 		if (!strcmp(answers[k].function, name))
 			rc = answer(c, f, k, e);

@@ -116,6 +116,33 @@ namespace ERPConnect.Tests
 		}
 
 		[Fact]
+		public void BWCube_Execute_SumsTheFactsOfTheSelectedMembers()
+		{
+			using (var connection = Logon())
+			{
+				var cube = new BWCube(connection);
+				cube.CreateCube("0D_DECU");
+				cube.Dimensions["[0D_CUSTOMER]"].SelectForFlatMDX = true;
+				cube.Dimensions["[0D_MATERIAL]"].SelectForFlatMDX = true;
+				foreach (Dimension measure in cube.Measures)
+					measure.SelectForFlatMDX = true;
+
+				// the variable on the calendar year holds its default, 2024
+				Assert.Equal(new[] { "0D_CUSTOMER 0D_MATERIAL Billed Quantity Net Value", "C100 M-01 8 830.5", "C100 M-02 2 150", "C200 M-02 4 290" }, Lines(cube.Execute()));
+
+				cube.Dimensions["[0D_CUSTOMER]"].SelectForFlatMDX = false;
+				cube.Variables[0].SingleRange.LowValue = "2023";
+				Assert.Equal(new[] { "0D_MATERIAL Billed Quantity Net Value", "M-01 17 1700", "M-02 1 75.25" }, Lines(cube.Execute()));
+			}
+		}
+
+		private static IEnumerable<string> Lines(DataTable table)
+		{
+			return new[] { string.Join(" ", table.Columns.Cast<DataColumn>().Select(c => c.ColumnName)) }
+				.Concat(table.Rows.Cast<DataRow>().Select(r => string.Join(" ", r.ItemArray)));
+		}
+
+		[Fact]
 		public void CreateIdoc_BuildsTheSegmentTreeOfTheBasicType()
 		{
 			using (var connection = Logon())
