@@ -135,7 +135,14 @@ namespace ERPConnect
 				throw new InvalidOperationException("the server is running");
 			if (!LIC.IsValid())
 				throw new ERPException("Licence is not valid");
+			StartListener();
+		}
 
+		/// <summary>
+		/// Registers at the gateway through the library of <see cref="Protocol"/> and listens on a background thread.
+		/// </summary>
+		internal void StartListener()
+		{
 			switch (Protocol)
 			{
 				case ClientProtocol.RFC:

@@ -158,6 +158,7 @@ namespace ERPConnect.NW
 			{
 				server.callFunctionName = NwApi.GetFunctionName(NwApi.DescribeFunction(funcHandle)).TrimEnd('\0', ' ');
 				server.callAttributes = NwApi.GetAttributes(rfcHandle);
+				rfcServer.SAPEncodingInfo = SAPEncodingInfo.Create(server.callAttributes.partnerCodepage, rfcServer.NonUnicodeIsBigEndian);
 				rfcServer.Log("Function '{0}' called", server.callFunctionName);
 				RFCServerFunction function = rfcServer.FindFunction(server.callFunctionName, out bool ignoreCall);
 				if (function == null)
