@@ -1,6 +1,8 @@
-/* Stand-in for SAP's classic RFC library (librfc32.so): exports only the client functions ERPConnect's RFCAPI
-   calls (RfcOpenEx, RfcGetAttributes, RfcCallEx/RfcListen/RfcReceiveEx, RfcLastErrorEx, RfcClose and the
-   internal tables It*). A call is handed to the same SAP stand-in (sapsystem.c) as the NetWeaver library's. */
+/* Stand-in for SAP's classic RFC library (librfc32.so): exports only the functions ERPConnect's RFCAPI calls:
+   as a client (RfcOpenEx, RfcGetAttributes, RfcCallEx/RfcListen/RfcReceiveEx, RfcLastErrorEx, RfcClose and the
+   internal tables It*) and as a registered RFC server (RfcAcceptExt, RfcInstallFunction, RfcListen/RfcDispatch,
+   RfcGetNameEx, RfcGetData/RfcSendData, RfcAbort, RfcRaise). A call is handed to the same SAP stand-in
+   (sapsystem.c) as the NetWeaver library's. */
 #define _GNU_SOURCE
 #include <stdio.h>
 #include <stdlib.h>
@@ -11,7 +13,7 @@
 #define MAGIC_ITAB 0x49544142
 #define MAX_CONNECTIONS 64
 
-enum { C_OK = 0, C_FAILURE = 1, C_EXCEPTION = 2, C_SYS_EXCEPTION = 3, C_RETRY = 7, C_INVALID_HANDLE = 18 };
+enum { C_OK = 0, C_FAILURE = 1, C_EXCEPTION = 2, C_SYS_EXCEPTION = 3, C_RETRY = 7, C_NOT_FOUND = 13, C_INVALID_HANDLE = 18 };
 enum { G_PROGRAM = 101, G_COMMUNICATION = 102, G_LOGON_FAILURE = 103, G_SYSTEM_FAILURE = 104, G_APPLICATION_EXCEPTION = 105 };
 
 typedef struct { const char *name; unsigned nlen, type, leng; void *addr; } RFC_PARAMETER;
@@ -31,6 +33,14 @@ typedef struct { FuncDesc desc; TypeDesc *types; int ntypes; unsigned char **val
 
 static Connection *connections[MAX_CONNECTIONS];
 static Pending *pending[MAX_CONNECTIONS];
+
+/* A call the system sends to a program registered on a handle (RfcDispatch), and the internal tables
+   RfcGetData made for it. */
+typedef struct { SapCall *call; Itab *tables[16]; int ntables; } Incoming;
+static Incoming incoming[MAX_CONNECTIONS];
+typedef unsigned (*RFC_ONCALL)(unsigned handle);
+static struct { char name[31]; RFC_ONCALL function; } installed[16];
+static int ninstalled;
 static __thread RFC_ERROR_INFO_EX lastError;
 static __thread int hasLastError;
 static __thread char exceptionKey[128];
@@ -49,6 +59,16 @@ static void set_last(int group, const SAP_UC *key, const SAP_UC *message)
 static Connection *connection_of(unsigned handle)
 {
 	return handle && handle <= MAX_CONNECTIONS ? connections[handle - 1] : NULL;
+}
+
+static unsigned new_handle(Connection *c)
+{
+	for (unsigned i = 0; c && i < MAX_CONNECTIONS; i++)
+		if (!connections[i]) {
+			connections[i] = c;
+			return i + 1;
+		}
+	return 0;
 }
 
 EXPORT void RfcInit(void)
@@ -84,12 +104,7 @@ EXPORT unsigned RfcOpenEx(const char *connectParam, RFC_ERROR_INFO_EX *errorInfo
 	}
 	RFC_ERROR_INFO e;
 	Connection *c = sap_logon(host, client, user, password, language, &e);
-	unsigned handle = 0;
-	for (unsigned i = 0; c && !handle && i < MAX_CONNECTIONS; i++)
-		if (!connections[i]) {
-			connections[i] = c;
-			handle = i + 1;
-		}
+	unsigned handle = new_handle(c);
 	if (!handle) {
 		set_last(e.group == LOGON_FAILURE ? G_LOGON_FAILURE : G_COMMUNICATION, e.key, e.message);
 		if (c)
@@ -201,11 +216,13 @@ EXPORT unsigned RfcCallEx(unsigned handle, const char *function, RFC_PARAMETER *
 	return C_OK;
 }
 
+/* A client: whether the answer to its call is there; a registered program: whether a call of the system is. */
 EXPORT unsigned RfcListen(unsigned handle)
 {
-	if (!connection_of(handle))
+	Connection *c = connection_of(handle);
+	if (!c)
 		return C_INVALID_HANDLE;
-	return pending[handle - 1] ? C_OK : C_RETRY;
+	return pending[handle - 1] || sap_next_call(c) ? C_OK : C_RETRY;
 }
 
 static Cell *cell_named(Container *f, const char *name, unsigned nlen)
@@ -371,4 +388,150 @@ EXPORT int ItDeleteRow(Itab *it, unsigned line)
 	memmove(it->rows + (size_t)(line - 1) * it->leng, it->rows + (size_t)line * it->leng, (size_t)(it->count - line) * it->leng);
 	it->count--;
 	return 0;
+}
+
+/* ---- RFC server: registered under the program ID (-a), it answers the calls the SAP stand-in sends (its CALL lines) ---- */
+
+/* commandLine: -aPROGRAM_ID -gGATEWAY_HOST -xGATEWAY_SERVICE [...] */
+EXPORT unsigned RfcAcceptExt(const char *commandLine)
+{
+	char program[65] = "", gateway[101] = "";
+	for (const char *p = commandLine ? commandLine : ""; *p; p++)
+		if (*p == '-' && (p[1] == 'a' || p[1] == 'g') && (p == commandLine || p[-1] == ' '))
+			snprintf(p[1] == 'a' ? program : gateway, p[1] == 'a' ? sizeof program : sizeof gateway, "%.*s", (int)strcspn(p + 2, " "), p + 2);
+	RFC_ERROR_INFO e;
+	Connection *c = sap_register(gateway, program, &e);
+	unsigned handle = new_handle(c);
+	if (!handle) {
+		set_last(G_COMMUNICATION, e.key, e.message);
+		free(c);
+	}
+	return handle;
+}
+
+EXPORT void RfcInstallFunction(const char *name, RFC_ONCALL function, const char *docu)
+{
+	(void)docu;
+	if (ninstalled < 16) {
+		snprintf(installed[ninstalled].name, sizeof installed[ninstalled].name, "%s", name);
+		installed[ninstalled++].function = function;
+	}
+}
+
+EXPORT void RfcInstallTransactionControl(void *onCheckTid, void *onCommit, void *onRollback, void *onConfirmTid)
+{
+	(void)onCheckTid; (void)onCommit; (void)onRollback; (void)onConfirmTid; /* the stand-in sends no transactional calls */
+}
+
+EXPORT unsigned RfcSetCodePage(unsigned handle, const char *codepage)
+{
+	return connection_of(handle) && codepage && !strcmp(codepage, "4103") ? C_OK : C_FAILURE; /* a Unicode system */
+}
+
+/* Sends the next call of the system to the program registered on handle: to the function installed under its
+   name, or under %%USER_GLOBAL_SERVER. */
+EXPORT unsigned RfcDispatch(unsigned handle)
+{
+	Connection *c = connection_of(handle);
+	SapCall *call = c ? sap_next_call(c) : NULL;
+	if (!call)
+		return c ? C_RETRY : C_INVALID_HANDLE;
+	call->sent = 1;
+	RFC_ONCALL function = NULL;
+	for (int i = 0; i < ninstalled; i++)
+		if (!strcmp(installed[i].name, call->function) || (!function && !strcmp(installed[i].name, "%%USER_GLOBAL_SERVER")))
+			function = installed[i].function;
+	Incoming *in = &incoming[handle - 1];
+	in->call = call;
+	unsigned rc = function ? function(handle) : C_NOT_FOUND;
+	if (!function)
+		sap_record(call, "", 0, "Function not installed", "SYSTEM_FAILURE");
+	while (in->ntables)
+		ItDelete(in->tables[--in->ntables]);
+	in->call = NULL;
+	return rc;
+}
+
+static SapCall *call_of(unsigned handle)
+{
+	return connection_of(handle) ? incoming[handle - 1].call : NULL;
+}
+
+/* bytes as one fixed-length value of length bytes, for put_line and line_of */
+#define ONE_VALUE(one, bytes, length) \
+	Field field = { "", T_BYTE, length, 0, NULL }; \
+	Cell cell = { bytes, length, NULL, NULL }; \
+	Container one = { 0, NULL, 1, &field, &cell }
+
+/* Records a value (line 0) or table row (line from 1) of the program's answer as characters. */
+static void record(SapCall *call, const char *name, unsigned line, unsigned char *bytes, unsigned length)
+{
+	ONE_VALUE(one, bytes, length);
+	char *value = line_of(&one);
+	sap_record(call, name, line, value, "");
+	free(value);
+}
+
+EXPORT unsigned RfcGetNameEx(unsigned handle, char *name)
+{
+	SapCall *call = call_of(handle);
+	if (!call)
+		return connection_of(handle) ? C_FAILURE : C_INVALID_HANDLE;
+	snprintf(name, 31, "%s", call->function);
+	return C_OK;
+}
+
+/* The call's values in the importing parameters (characters), and new internal tables for its tables. */
+EXPORT unsigned RfcGetData(unsigned handle, RFC_PARAMETER *importing, RFC_TABLE *tables)
+{
+	SapCall *call = call_of(handle);
+	char name[31];
+	if (!call)
+		return connection_of(handle) ? C_FAILURE : C_INVALID_HANDLE;
+	for (RFC_PARAMETER *p = importing; p && p->name; p++)
+		if (p->type == T_BYTE) {
+			ONE_VALUE(one, p->addr, p->leng);
+			snprintf(name, sizeof name, "%.*s", (int)p->nlen, p->name);
+			put_line(&one, sap_import(call, name));
+		}
+	for (RFC_TABLE *t = tables; t && t->name && incoming[handle - 1].ntables < 16; t++)
+		t->ithandle = incoming[handle - 1].tables[incoming[handle - 1].ntables++] = ItCreate(t->name, t->leng, 0, 0);
+	return C_OK;
+}
+
+/* The program's answer: the system records the exporting values and the rows of the tables. */
+EXPORT unsigned RfcSendData(unsigned handle, RFC_PARAMETER *exporting, RFC_TABLE *tables)
+{
+	SapCall *call = call_of(handle);
+	char name[31];
+	if (!call)
+		return connection_of(handle) ? C_FAILURE : C_INVALID_HANDLE;
+	for (RFC_PARAMETER *p = exporting; p && p->name; p++)
+		if (p->type == T_BYTE) {
+			snprintf(name, sizeof name, "%.*s", (int)p->nlen, p->name);
+			record(call, name, 0, p->addr, p->leng);
+		}
+	for (RFC_TABLE *t = tables; t && t->name; t++) {
+		Itab *it = t->ithandle;
+		snprintf(name, sizeof name, "%.*s", (int)t->nlen, t->name);
+		for (unsigned r = 0; it && it->magic == MAGIC_ITAB && r < it->count; r++)
+			record(call, name, r + 1, it->rows + (size_t)r * it->leng, it->leng);
+	}
+	return C_OK;
+}
+
+EXPORT unsigned RfcAbort(unsigned handle, const char *text)
+{
+	SapCall *call = call_of(handle);
+	if (call)
+		sap_record(call, "", 0, text ? text : "", "SYSTEM_FAILURE");
+	return connection_of(handle) ? C_OK : C_INVALID_HANDLE;
+}
+
+EXPORT unsigned RfcRaise(unsigned handle, const char *exception)
+{
+	SapCall *call = call_of(handle);
+	if (call)
+		sap_record(call, "", 0, "", exception ? exception : "");
+	return connection_of(handle) ? C_OK : C_INVALID_HANDLE;
 }

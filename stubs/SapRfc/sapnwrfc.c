@@ -1,6 +1,7 @@
-/* Stand-in for SAP's NetWeaver RFC library (libsapnwrfc.so): exports only the client functions ERPConnect's
-   NwApi calls (connection, function and type descriptions, data containers, tables, RfcInvoke, trace).
-   The "SAP system" behind RfcOpenConnection/RfcInvoke is the small stand-in in sapsystem.c. */
+/* Stand-in for SAP's NetWeaver RFC library (libsapnwrfc.so): exports only the functions ERPConnect's NwApi
+   calls: as a client (connection, function and type descriptions, data containers, tables, RfcInvoke, trace) and
+   as a registered RFC server (RfcRegisterServer, RfcInstallGenericServerFunction, RfcListenAndDispatch).
+   The "SAP system" behind them is the small stand-in in sapsystem.c. */
 #define _GNU_SOURCE
 #include <stdio.h>
 #include <stdlib.h>
@@ -100,7 +101,7 @@ EXPORT RFC_RC RfcAddParameter(FuncDesc *d, const RFC_PARAMETER_DESC *p, RFC_ERRO
 		set_error(e, RFC_INVALID_PARAMETER, EXTERNAL_RUNTIME_FAILURE, "RFC_INVALID_PARAMETER", "no description");
 		return RFC_INVALID_PARAMETER;
 	}
-	add_field(&d->fields, &d->count, &d->cap, p->name, p->type, p->ucLength, p->typeDescHandle);
+	add_field(&d->fields, &d->count, &d->cap, p->name, p->type, p->ucLength, p->typeDescHandle)->direction = p->direction;
 	return RFC_OK;
 }
 
@@ -481,19 +482,24 @@ EXPORT RFC_RC RfcGetRowCount(Table *t, unsigned *count, RFC_ERROR_INFO *e)
 
 /* ---- connection and call ---- */
 
-EXPORT Connection *RfcOpenConnection(const RFC_CONNECTION_PARAMETER *params, unsigned count, RFC_ERROR_INFO *e)
+/* The value of the connection parameter named (or of the other name), "" if none. */
+static char *parameter(const RFC_CONNECTION_PARAMETER *params, unsigned count, const char *wanted, const char *other, char *value)
 {
-	char host[101] = "", client[101] = "", user[101] = "", password[101] = "", language[101] = "", name[32], value[101];
+	char name[32];
+	value[0] = 0;
 	for (unsigned i = 0; i < count; i++) {
 		from_uc(name, sizeof name, params[i].name);
-		from_uc(value, sizeof value, params[i].value);
-		if (!strcasecmp(name, "ASHOST") || !strcasecmp(name, "MSHOST")) strcpy(host, value);
-		else if (!strcasecmp(name, "CLIENT")) snprintf(client, sizeof client, "%s", value);
-		else if (!strcasecmp(name, "USER")) snprintf(user, sizeof user, "%s", value);
-		else if (!strcasecmp(name, "PASSWD")) snprintf(password, sizeof password, "%s", value);
-		else if (!strcasecmp(name, "LANG")) snprintf(language, sizeof language, "%s", value);
+		if (!strcasecmp(name, wanted) || (other && !strcasecmp(name, other)))
+			from_uc(value, 101, params[i].value);
 	}
-	Connection *c = sap_logon(host, client, user, password, language, e);
+	return value;
+}
+
+EXPORT Connection *RfcOpenConnection(const RFC_CONNECTION_PARAMETER *params, unsigned count, RFC_ERROR_INFO *e)
+{
+	char host[101], client[101], user[101], password[101], language[101];
+	Connection *c = sap_logon(parameter(params, count, "ASHOST", "MSHOST", host), parameter(params, count, "CLIENT", NULL, client),
+		parameter(params, count, "USER", NULL, user), parameter(params, count, "PASSWD", NULL, password), parameter(params, count, "LANG", NULL, language), e);
 	if (c) {
 		c->magic = MAGIC_CONNECTION;
 		set_error(e, RFC_OK, GROUP_OK, "", "");
@@ -510,10 +516,8 @@ EXPORT RFC_RC RfcCloseConnection(Connection *c, RFC_ERROR_INFO *e)
 	return RFC_OK;
 }
 
-EXPORT RFC_RC RfcGetConnectionAttributes(Connection *c, RFC_ATTRIBUTES *a, RFC_ERROR_INFO *e)
+static void attributes(Connection *c, RFC_ATTRIBUTES *a)
 {
-	if (bad(c, MAGIC_CONNECTION, e))
-		return RFC_INVALID_HANDLE;
 	memset(a, 0, sizeof *a);
 	char one[2] = { c->language[0] ? c->language[0] : 'E', 0 };
 	to_uc(a->host, 101, "localhost");
@@ -528,7 +532,7 @@ EXPORT RFC_RC RfcGetConnectionAttributes(Connection *c, RFC_ATTRIBUTES *a, RFC_E
 	to_uc(a->partnerCodepage, 5, "4103");
 	to_uc(a->partnerSystemCodepage, 5, "4103");
 	to_uc(a->partnerBytesPerChar, 2, "2");
-	to_uc(a->rfcRole, 2, "C");
+	to_uc(a->rfcRole, 2, c->program[0] ? "S" : "C");
 	to_uc(a->type, 2, "E");
 	to_uc(a->partnerType, 2, "3");
 	to_uc(a->rel, 5, "753");
@@ -536,6 +540,13 @@ EXPORT RFC_RC RfcGetConnectionAttributes(Connection *c, RFC_ATTRIBUTES *a, RFC_E
 	to_uc(a->kernelRel, 5, sap_value("RELEASE"));
 	to_uc(a->cpicConvId, 9, "00000001");
 	to_uc(a->partnerIP, 16, "127.0.0.1");
+}
+
+EXPORT RFC_RC RfcGetConnectionAttributes(Connection *c, RFC_ATTRIBUTES *a, RFC_ERROR_INFO *e)
+{
+	if (bad(c, MAGIC_CONNECTION, e))
+		return RFC_INVALID_HANDLE;
+	attributes(c, a);
 	return RFC_OK;
 }
 
@@ -557,4 +568,104 @@ EXPORT RFC_RC RfcSetCpicTraceLevel(unsigned level, RFC_ERROR_INFO *e)
 {
 	(void)level; (void)e;
 	return RFC_OK;
+}
+
+/* ---- RFC server: registered under the program ID, it answers the calls the SAP stand-in sends (its CALL lines) ---- */
+
+typedef RFC_RC (*RFC_SERVER_FUNCTION)(Connection *rfcHandle, Container *funcHandle, RFC_ERROR_INFO *e);
+typedef RFC_RC (*RFC_FUNC_DESC_CALLBACK)(const SAP_UC *functionName, RFC_ATTRIBUTES attributes, FuncDesc **funcDescHandle);
+static RFC_SERVER_FUNCTION genericServerFunction;
+static RFC_FUNC_DESC_CALLBACK describeFunction;
+
+EXPORT RFC_RC RfcInstallGenericServerFunction(RFC_SERVER_FUNCTION serverFunction, RFC_FUNC_DESC_CALLBACK funcDescProvider, RFC_ERROR_INFO *e)
+{
+	genericServerFunction = serverFunction;
+	describeFunction = funcDescProvider;
+	set_error(e, RFC_OK, GROUP_OK, "", "");
+	return RFC_OK;
+}
+
+EXPORT RFC_RC RfcInstallTransactionHandlers(const SAP_UC *sysId, void *onCheck, void *onCommit, void *onRollback, void *onConfirm, RFC_ERROR_INFO *e)
+{
+	(void)sysId; (void)onCheck; (void)onCommit; (void)onRollback; (void)onConfirm; /* the stand-in sends no transactional calls */
+	set_error(e, RFC_OK, GROUP_OK, "", "");
+	return RFC_OK;
+}
+
+EXPORT Connection *RfcRegisterServer(const RFC_CONNECTION_PARAMETER *params, unsigned count, RFC_ERROR_INFO *e)
+{
+	char gateway[101], program[101];
+	Connection *c = sap_register(parameter(params, count, "GWHOST", NULL, gateway), parameter(params, count, "PROGRAM_ID", NULL, program), e);
+	if (c) {
+		c->magic = MAGIC_CONNECTION;
+		set_error(e, RFC_OK, GROUP_OK, "", "");
+	}
+	return c;
+}
+
+EXPORT FuncDesc *RfcDescribeFunction(Container *f, RFC_ERROR_INFO *e)
+{
+	return bad(f, MAGIC_FUNCTION, e) ? NULL : f->desc;
+}
+
+EXPORT RFC_RC RfcGetFunctionName(FuncDesc *d, SAP_UC *name, RFC_ERROR_INFO *e)
+{
+	if (!d) {
+		set_error(e, RFC_INVALID_HANDLE, EXTERNAL_RUNTIME_FAILURE, "RFC_INVALID_HANDLE", "no function description");
+		return RFC_INVALID_HANDLE;
+	}
+	to_uc(name, 31, d->name);
+	return RFC_OK;
+}
+
+/* Sends the next call of the system to the registered program: its description from the generic description
+   callback, the call's values in the import parameters; the system records the exporting parameters and tables
+   the server function answers, or the exception. A function without description is a SYSTEM_FAILURE. */
+EXPORT RFC_RC RfcListenAndDispatch(Connection *c, int timeout, RFC_ERROR_INFO *e)
+{
+	(void)timeout; /* nothing arrives while waiting: the calls are there from the start */
+	if (bad(c, MAGIC_CONNECTION, e))
+		return RFC_INVALID_HANDLE;
+	SapCall *call = sap_next_call(c);
+	if (!call) {
+		set_error(e, RFC_RETRY, GROUP_OK, "RFC_RETRY", "no call arrived");
+		return RFC_RETRY;
+	}
+	call->sent = 1;
+	SAP_UC name[31];
+	RFC_ATTRIBUTES a;
+	FuncDesc *d = NULL;
+	to_uc(name, 31, call->function);
+	attributes(c, &a);
+	if (!describeFunction || describeFunction(name, a, &d) != RFC_OK || !d || !genericServerFunction) {
+		char message[128];
+		snprintf(message, sizeof message, "Function %s not found", call->function);
+		sap_record(call, "", 0, message, "SYSTEM_FAILURE");
+		set_error(e, RFC_NOT_FOUND, ABAP_RUNTIME_FAILURE, "RFC_NOT_FOUND", message);
+		return RFC_NOT_FOUND;
+	}
+	Container *f = new_container(MAGIC_FUNCTION, d, d->fields, d->count);
+	for (int i = 0; i < f->count; i++)
+		if ((f->fields[i].direction & 1) && f->cells[i].data) {
+			Container one = { 0, NULL, 1, &f->fields[i], &f->cells[i] };
+			put_line(&one, sap_import(call, f->fields[i].name));
+		}
+	set_error(e, RFC_OK, GROUP_OK, "", "");
+	RFC_RC rc = genericServerFunction(c, f, e);
+	char key[128], message[512];
+	from_uc(key, sizeof key, e->key);
+	from_uc(message, sizeof message, e->message);
+	if (rc != RFC_OK)
+		sap_record(call, "", 0, rc == RFC_ABAP_EXCEPTION ? "" : message, rc == RFC_ABAP_EXCEPTION ? key : "SYSTEM_FAILURE");
+	for (int i = 0; rc == RFC_OK && i < f->count; i++) {
+		Cell *cell = &f->cells[i];
+		Container one = { 0, NULL, 1, &f->fields[i], cell };
+		for (unsigned r = 0; (f->fields[i].direction & 2) && r < (cell->table ? cell->table->count : cell->data != NULL); r++) {
+			char *value = line_of(cell->table ? cell->table->rows[r] : &one);
+			sap_record(call, f->fields[i].name, cell->table ? r + 1 : 0, value, "");
+			free(value);
+		}
+	}
+	free_container(f);
+	return rc;
 }

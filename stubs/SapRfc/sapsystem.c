@@ -4,7 +4,8 @@
    the file named by SAPNWRFC_STANDIN_DATA), and answers RFC_READ_TABLE (and those names), DDIF_FIELDINFO_GET,
    RFC_GET_FUNCTION_INTERFACE, RFC_PING, the lookups named by ANSWER lines (the BW metadata BAPIs
    BAPI_MDPROVIDER_*, IDOCTYPE_READ_COMPLETE) and MDX statements on InfoCubes (BAPI_MDDATASET_*, RSR_MDX_*:
-   aggregated over the cube's fact table) from that data. */
+   aggregated over the cube's fact table) from that data. It sends the calls of its CALL lines to the programs
+   registered under their program IDs and records their answers in the table RFC_SERVER_ANSWERS. */
 #define _GNU_SOURCE
 #include <ctype.h>
 #include <dlfcn.h>
@@ -30,8 +31,11 @@ static int ninterfaces;
 static struct { char function[31], param[31], table[31], exception[31]; } answers[32];
 static int nanswers;
 static int nusers;
+static SapCall calls[16];
+static int ncalls;
 static char sysid[9] = "NPL", host[101] = "localhost", release[5] = "750", loaded[512];
 static pthread_once_t once = PTHREAD_ONCE_INIT;
+static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER; /* one call at a time, and answers recorded between them */
 
 /* ---- the data file ---- */
 
@@ -62,6 +66,17 @@ static int split(char *s, char **parts, int max)
 }
 
 static DTable *find_table(const char *name);
+
+static void add_row(DTable *t, char **parts, int n)
+{
+	if (t->nrows == t->caprows) {
+		t->caprows = t->caprows ? 2 * t->caprows : 16;
+		t->values = realloc(t->values, (size_t)t->caprows * t->nfields * sizeof(char *));
+	}
+	for (int i = 0; i < t->nfields; i++)
+		t->values[t->nrows * t->nfields + i] = strdup(i < n ? parts[i] : "");
+	t->nrows++;
+}
 
 static char abap_type(const char *datatype)
 {
@@ -151,13 +166,19 @@ static void load(void)
 			f->key = parts[4][0] == 'X';
 			snprintf(f->text, 61, "%s", parts[5]);
 		} else if (!strcmp(line, "ROW") && t) {
-			if (t->nrows == t->caprows) {
-				t->caprows = t->caprows ? 2 * t->caprows : 16;
-				t->values = realloc(t->values, (size_t)t->caprows * t->nfields * sizeof(char *));
+			add_row(t, parts, n);
+		} else if (!strcmp(line, "CALL") && n >= 2 && ncalls < 16) {
+			SapCall *call = &calls[ncalls++];
+			snprintf(call->program, sizeof call->program, "%s", parts[0]);
+			snprintf(call->function, sizeof call->function, "%s", parts[1]);
+			for (int i = 2; i < n && call->nvalues < 8; i++) {
+				char *equals = strchr(parts[i], '=');
+				if (!equals)
+					continue;
+				*equals = 0;
+				snprintf(call->names[call->nvalues], 31, "%s", trim(parts[i]));
+				snprintf(call->values[call->nvalues++], 256, "%s", trim(equals + 1));
 			}
-			for (int i = 0; i < t->nfields; i++)
-				t->values[t->nrows * t->nfields + i] = strdup(i < n ? parts[i] : "");
-			t->nrows++;
 		}
 	}
 	fclose(file);
@@ -189,19 +210,28 @@ const char *sap_value(const char *what)
 	return !strcmp(what, "SYSID") ? sysid : !strcmp(what, "HOST") ? host : release;
 }
 
-Connection *sap_logon(const char *partner, const char *client, const char *user, const char *password, const char *language, RFC_ERROR_INFO *e)
+/* Whether the system (its data) is there and partner names its host. */
+static int reached(const char *partner, RFC_ERROR_INFO *e)
 {
 	char message[256];
 	pthread_once(&once, load);
 	if (!*loaded) {
 		set_error(e, RFC_COMMUNICATION_FAILURE, COMMUNICATION_FAILURE, "RFC_COMMUNICATION_FAILURE", "SAP stand-in: no SapSystem.txt beside the library (or at SAPNWRFC_STANDIN_DATA)");
-		return NULL;
+		return 0;
 	}
 	if (*partner && strcasecmp(partner, host)) {
 		snprintf(message, sizeof message, "partner '%s:sapgw00' not reached", partner);
 		set_error(e, RFC_COMMUNICATION_FAILURE, COMMUNICATION_FAILURE, "RFC_COMMUNICATION_FAILURE", message);
-		return NULL;
+		return 0;
 	}
+	return 1;
+}
+
+Connection *sap_logon(const char *partner, const char *client, const char *user, const char *password, const char *language, RFC_ERROR_INFO *e)
+{
+	char message[256];
+	if (!reached(partner, e))
+		return NULL;
 	int clientKnown = 0;
 	for (int i = 0; i < nusers; i++) {
 		if (strcmp(users[i].client, client))
@@ -236,7 +266,7 @@ static int param_index(Container *f, const char *name)
 }
 
 /* The characters of all fixed-length fields of a container, one after the other (malloc'd). */
-static char *line_of(Container *c)
+char *line_of(Container *c)
 {
 	unsigned length = 0, k = 0;
 	for (int i = 0; i < c->count; i++)
@@ -253,7 +283,7 @@ static char *line_of(Container *c)
 	return s;
 }
 
-static void put_line(Container *c, const char *s)
+void put_line(Container *c, const char *s)
 {
 	size_t n = strlen(s), k = 0;
 	for (int i = 0; i < c->count; i++) {
@@ -1209,7 +1239,63 @@ static RFC_RC mdx_dataset(Container *f, const char *operation)
 	return bapi_return(f, "", "");
 }
 
-RFC_RC sap_call(Connection *c, Container *f, RFC_ERROR_INFO *e)
+/* ---- RFC server programs: registered under their program IDs, called with the CALL lines of the data ---- */
+
+Connection *sap_register(const char *gateway, const char *program, RFC_ERROR_INFO *e)
+{
+	if (!reached(gateway, e))
+		return NULL;
+	if (!*program) {
+		set_error(e, RFC_INVALID_PARAMETER, EXTERNAL_RUNTIME_FAILURE, "RFC_INVALID_PARAMETER", "no program ID to register");
+		return NULL;
+	}
+	Connection *c = calloc(1, sizeof *c);
+	snprintf(c->program, sizeof c->program, "%s", program);
+	snprintf(c->language, sizeof c->language, "EN");
+	return c;
+}
+
+SapCall *sap_next_call(Connection *c)
+{
+	for (int i = 0; c->program[0] && i < ncalls; i++)
+		if (!calls[i].sent && !strcmp(calls[i].program, c->program))
+			return &calls[i];
+	return NULL;
+}
+
+const char *sap_import(SapCall *call, const char *name)
+{
+	for (int i = 0; i < call->nvalues; i++)
+		if (!strcmp(call->names[i], name))
+			return call->values[i];
+	return "";
+}
+
+/* Records in RFC_SERVER_ANSWERS an exporting value or table row (line from 1) the program answered, or the
+   exception that ended the call (value: its message). */
+void sap_record(SapCall *call, const char *parameter, unsigned line, const char *value, const char *exception)
+{
+	DTable *t = find_table("RFC_SERVER_ANSWERS");
+	char number[16], *text = strdup(value), *parts[MAX_FIELDS];
+	for (char *end = text + strlen(text); end > text && end[-1] == ' '; )
+		*--end = 0;
+	snprintf(number, sizeof number, "%u", line);
+	const char *names[] = { "PROGRAM_ID", "FUNCNAME", "PARAMETER", "LINE", "VALUE", "EXCEPTION" };
+	const char *values[] = { call->program, call->function, parameter, number, text, exception };
+	for (int i = 0; t && i < t->nfields; i++) {
+		parts[i] = "";
+		for (int k = 0; k < 6; k++)
+			if (!strcmp(t->fields[i].name, names[k]))
+				parts[i] = (char *)values[k];
+	}
+	pthread_mutex_lock(&lock);
+	if (t)
+		add_row(t, parts, t->nfields);
+	pthread_mutex_unlock(&lock);
+	free(text);
+}
+
+static RFC_RC dispatch(Connection *c, Container *f, RFC_ERROR_INFO *e)
 {
 	const char *name = f->desc->name;
 	for (int i = 0; i < nfunctions; i++)
@@ -1231,4 +1317,12 @@ RFC_RC sap_call(Connection *c, Container *f, RFC_ERROR_INFO *e)
 	snprintf(message, sizeof message, "Function module \"%s\" not found", name);
 	set_error(e, RFC_ABAP_RUNTIME_FAILURE, ABAP_RUNTIME_FAILURE, "CALL_FUNCTION_NOT_FOUND", message);
 	return RFC_ABAP_RUNTIME_FAILURE;
+}
+
+RFC_RC sap_call(Connection *c, Container *f, RFC_ERROR_INFO *e)
+{
+	pthread_mutex_lock(&lock);
+	RFC_RC rc = dispatch(c, f, e);
+	pthread_mutex_unlock(&lock);
+	return rc;
 }

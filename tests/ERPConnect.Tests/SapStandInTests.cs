@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using System.Threading;
 using ERPConnect.BW;
 using ERPConnect.Classic;
 using ERPConnect.NW;
@@ -140,6 +141,54 @@ namespace ERPConnect.Tests
 		{
 			return new[] { string.Join(" ", table.Columns.Cast<DataColumn>().Select(c => c.ColumnName)) }
 				.Concat(table.Rows.Cast<DataRow>().Select(r => string.Join(" ", r.ItemArray)));
+		}
+
+		[Theory]
+		[InlineData(ClientProtocol.NWRFC)]
+		[InlineData(ClientProtocol.RFC)]
+		public void RfcServer_AnswersTheSystemsCall_UnknownFunctionIsSystemFailure(ClientProtocol protocol)
+		{
+			var server = new RFCServer { Protocol = protocol, ProgramID = "ZORDER_SERVER", GatewayHost = "sap01", GatewayService = "sapgw00" };
+			RFCServerFunction function = server.RegisteredFunctions.Add("Z_ORDER_STATUS");
+			function.Imports.Add("ORDER_NO", RFCTYPE.CHAR, 20);
+			function.Imports.Add("PLANT", RFCTYPE.CHAR, 8);
+			function.Exports.Add("STATUS", RFCTYPE.CHAR, 20);
+			function.Tables.Add("ITEMS").Columns.Add("MATNR", 36, RFCTYPE.CHAR);
+			string received = null;
+			server.IncomingCall += (sender, call) =>
+			{
+				received = call.Imports["ORDER_NO"].ParamValue + "/" + call.Imports["PLANT"].ParamValue;
+				call.Exports["STATUS"].ParamValue = "SHIPPED";
+				call.Tables["ITEMS"].AddRow()["MATNR"] = "100-100";
+				call.Tables["ITEMS"].AddRow()["MATNR"] = "100-200";
+			};
+
+			using (var connection = Logon(protocol: protocol))
+			{
+				var answers = new List<string>();
+				server.StartListener();
+				try
+				{
+					for (int i = 0; i < 250 && answers.Count < 4; i++)
+					{
+						Thread.Sleep(20);
+						var readTable = new ReadTable(connection) { TableName = "RFC_SERVER_ANSWERS", WhereClause = "PROGRAM_ID = 'ZORDER_SERVER'" };
+						readTable.Run();
+						answers = readTable.Result.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray.Skip(1))).ToList();
+					}
+				}
+				finally
+				{
+					server.Stop();
+				}
+
+				Assert.Equal("4711/1000", received);
+				Assert.Equal(new[]
+				{
+					"Z_ORDER_STATUS|STATUS|000000|SHIPPED|", "Z_ORDER_STATUS|ITEMS|000001|100-100|", "Z_ORDER_STATUS|ITEMS|000002|100-200|",
+					"Z_ORDER_CANCEL||000000|Function Z_ORDER_CANCEL not found|SYSTEM_FAILURE",
+				}, answers);
+			}
 		}
 
 		[Fact]
