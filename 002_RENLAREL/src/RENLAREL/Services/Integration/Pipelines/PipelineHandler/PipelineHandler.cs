@@ -169,7 +169,8 @@ namespace RENLAREL.Services.Integration.Pipelines.PipelineHandler
             {
                 ServerName = settings.ServerName,
                 ClusterName = settings.ClusterName,
-                Username = settings.StartedBy
+                // a scheduled run connects as the schedulers do; its starter ("Scheduler 'ID'") goes to the log only
+                Username = settings.IsScheduled ? "SQL" : settings.StartedBy
             };
 
             var pipeline = await pipelineService.GetPipeline(connectionCredentials, settings.PipelineID);
