@@ -1,14 +1,9 @@
 using System.Net;
 using System.Net.Http.Headers;
-using System.Security.Claims;
 using System.Text;
-using Microsoft.AspNetCore.Authentication;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 using RENLAREL.Models.AppConfiguration;
-using RENLAREL.Services;
 using Xunit;
 
 namespace RENLAREL.Tests;
@@ -19,29 +14,10 @@ namespace RENLAREL.Tests;
 public class StartTests : IClassFixture<StartTests.App>
 {
     /// <summary>
-    /// The app with its own appsettings.json, less the database servers (the schedulers then reach no SQL Server).
+    /// The app with its own appsettings.json, less the database servers (the schedulers then reach no SQL Server); the sign-in
+    /// stand-in counts "admin" among the local Administrators.
     /// </summary>
-    public class App() : StandInApp(null)
-    {
-        protected override void ConfigureWebHost(IWebHostBuilder builder)
-        {
-            base.ConfigureWebHost(builder);
-            builder.ConfigureTestServices(services => services.AddTransient<IClaimsTransformation, LocalAdministrators>());
-        }
-    }
-
-    /// <summary>
-    /// What Windows sign-in tells of "admin": a member of the local Administrators group.
-    /// </summary>
-    private sealed class LocalAdministrators : IClaimsTransformation
-    {
-        public Task<ClaimsPrincipal> TransformAsync(ClaimsPrincipal principal)
-        {
-            if (principal.Identity?.Name == "admin")
-                ((ClaimsIdentity)principal.Identity).AddClaim(new Claim(ClaimTypes.GroupSid, UserService.AdministratorsGroupSid));
-            return Task.FromResult(principal);
-        }
-    }
+    public class App() : StandInApp(null, new Dictionary<string, string> { ["WindowsSignIn:LocalAdministrators:0"] = "admin" });
 
     private readonly App app;
 
