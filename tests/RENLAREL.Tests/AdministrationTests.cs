@@ -9,8 +9,10 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Abstractions;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Microsoft.AspNetCore.Routing;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
+using Newtonsoft.Json.Linq;
 using RENLAREL.Authorization.Handlers;
 using RENLAREL.Authorization.Requirements;
 using RENLAREL.Exceptions;
@@ -148,6 +150,31 @@ public class AdministrationTests
         var errors = await LicenseService(programData).CheckRENLARELLicense(new ConnectionCredentials { ServerName = "SQL01", ClusterName = "OTHER" });
 
         Assert.Equal(new[] { RENLARELLicenseCheckErrors.DatabaseNotLicensed, RENLARELLicenseCheckErrors.LicenseInvalid }, errors);
+    }
+
+    [Fact]
+    public async Task SavingTheConfigurationKeepsWhatItWasNotGiven()
+    {
+        var programData = Directory.CreateTempSubdirectory().FullName;
+        var userSettings = Path.Combine(programData, "appsettings.user.json");
+        await File.WriteAllTextAsync(userSettings, "{\"AppConfiguration\":{\"CoreSettings\":{\"FileSystemAccessEnabled\":true}}}");
+        using var app = new StandInApp(null, new Dictionary<string, string>
+        {
+            ["AppConfiguration:CoreSettings:ProgramDataPath"] = programData,
+            ["WindowsSignIn:LocalAdministrators:0"] = "admin"
+        }, "Production");
+        var client = app.CreateClient();
+        client.DefaultRequestHeaders.Authorization = new("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("admin:secret")));
+        var configuration = JObject.Parse(await client.GetStringAsync("api/Configuration"));
+        configuration["coreSettings"]["carteServiceURL"] = "http://127.0.0.1:8082";
+
+        var response = await client.PostAsync("api/Configuration", new StringContent(configuration.ToString(), Encoding.UTF8, "application/json"));
+
+        // read as the program reads its settings: appsettings.json, then the user's file
+        var saved = new ConfigurationBuilder().AddJsonFile(Path.Combine(Root, "002_RENLAREL", "appsettings.json")).AddJsonFile(userSettings).Build();
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Equal("RENLAREL", saved["AppConfiguration:AppName"]);
+        Assert.Equal("http://127.0.0.1:8082", saved["AppConfiguration:CoreSettings:CarteServiceURL"]);
     }
 
     /// <summary>

@@ -1,8 +1,12 @@
+using Newtonsoft.Json;
+
 namespace RENLAREL.Models.AppConfiguration;
 
 /// <summary>
-/// The "AppConfiguration" section of appsettings.json (written back to appsettings.user.json).
+/// The "AppConfiguration" section of appsettings.json (written back to appsettings.user.json; a member without a value is
+/// left out there, so that appsettings.json's value stays).
 /// </summary>
+[JsonObject(ItemNullValueHandling = NullValueHandling.Ignore)]
 public class AppConfiguration
 {
     public string AppName { get; set; }
