@@ -4,6 +4,7 @@ using System.Text;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 using RENLAREL.Models.AppConfiguration;
+using RENLAREL.Services;
 using Xunit;
 
 namespace RENLAREL.Tests;
@@ -52,6 +53,19 @@ public class StartTests : IClassFixture<StartTests.App>
 
         Assert.Equal("RENLAREL-TEST", settings.ServiceName);
         Assert.Equal(programData, settings.ProgramDataPath);
+    }
+
+    [Fact]
+    public void StagingFolderLiesInTheClustersProgramDataFolder()
+    {
+        var programData = Directory.CreateTempSubdirectory("renlarel-start-test").FullName;
+        using var host = Program.CreateHostBuilder(["--serviceName=RENLAREL-TEST", "--programDataPath=" + programData]).Build();
+        using var scope = host.Services.CreateScope();
+
+        var path = scope.ServiceProvider.GetRequiredService<IProgramDataService>().GetStagingPath("LOCAL", "RENLAREL");
+
+        Assert.Equal(Path.Combine(programData, "LOCAL", "RENLAREL", "Staging"), path);
+        Assert.True(Directory.Exists(path));
     }
 
     [Theory]
