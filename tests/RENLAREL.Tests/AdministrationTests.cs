@@ -127,10 +127,27 @@ public class AdministrationTests
         Assert.False(await IsDatabaseAdministrator("anna"));
     }
 
-    private static RENLARELLicenseService LicenseService(string programData) =>
+    private static RENLARELLicenseService LicenseService(string programData, string licenseServerUrl = null) =>
         new(Fake<IProgramDataService>.Create((method, _) => method.Name == nameof(IProgramDataService.GetRENLARELLicenseFilePath) ? Path.Combine(programData, "RENLAREL.lic") : null),
             new ServiceCollection().AddHttpClient().BuildServiceProvider().GetRequiredService<IHttpClientFactory>(),
-            new Snapshot<CoreSettings>(new CoreSettings { LicenseServerUrl = $"http://127.0.0.1:{FreePort()}/" }));
+            new Snapshot<CoreSettings>(new CoreSettings { LicenseServerUrl = licenseServerUrl ?? $"http://127.0.0.1:{FreePort()}" }));
+
+    /// <summary>
+    /// A licence server on 127.0.0.1 that refuses (404) the one request it takes, and gives that request's first line.
+    /// </summary>
+    private static async Task<string> RefuseOneLicence(TcpListener listener)
+    {
+        using var client = await listener.AcceptTcpClientAsync();
+        using var stream = client.GetStream();
+        using var reader = new StreamReader(stream, Encoding.ASCII);
+        var requestLine = await reader.ReadLineAsync();
+        while (!string.IsNullOrEmpty(await reader.ReadLineAsync()))
+        {
+        }
+
+        await stream.WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 404 Not Found\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"));
+        return requestLine;
+    }
 
     [Fact]
     public async Task LicenceCheckReportsAMissingLicence()
@@ -146,9 +163,16 @@ public class AdministrationTests
     {
         var programData = Directory.CreateTempSubdirectory().FullName;
         await File.WriteAllTextAsync(Path.Combine(programData, "RENLAREL.lic"), "{\"LicenseKey\":\"unconfirmed\",\"Databases\":[\"PLANNING\"]}");
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var server = RefuseOneLicence(listener);
 
-        var errors = await LicenseService(programData).CheckRENLARELLicense(new ConnectionCredentials { ServerName = "SQL01", ClusterName = "OTHER" });
+        var errors = await LicenseService(programData, $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}")
+            .CheckRENLARELLicense(new ConnectionCredentials { ServerName = "SQL01", ClusterName = "OTHER" });
+        var request = await server;
+        listener.Stop();
 
+        Assert.Equal("GET /license/validate/unconfirmed HTTP/1.1", request);
         Assert.Equal(new[] { RENLARELLicenseCheckErrors.DatabaseNotLicensed, RENLARELLicenseCheckErrors.LicenseInvalid }, errors);
     }
 

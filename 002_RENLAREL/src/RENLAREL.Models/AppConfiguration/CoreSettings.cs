@@ -34,7 +34,7 @@ public class CoreSettings
     public string ContentServerUrl { get; set; }
 
     /// <summary>
-    /// Address of the licence server that confirms the key of the RENLAREL licence file.
+    /// Base address of the licence server that confirms the key of the RENLAREL licence file (GET license/validate/KEY).
     /// </summary>
     public string LicenseServerUrl { get; set; }
 }

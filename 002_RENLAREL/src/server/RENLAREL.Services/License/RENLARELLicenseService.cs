@@ -1,4 +1,3 @@
-using System.Net.Http.Json;
 using Microsoft.Extensions.Options;
 using Newtonsoft.Json;
 using RENLAREL.Models;
@@ -13,11 +12,6 @@ namespace RENLAREL.Services.License
     /// </summary>
     public class RENLARELLicenseService : IOCTLicenseService
     {
-        /// <summary>
-        /// Licence server used when CoreSettings:LicenseServerUrl is not set (this machine).
-        /// </summary>
-        public const string DefaultLicenseServerUrl = "http://127.0.0.1:5990/api/license/verify";
-
         private readonly IProgramDataService _programDataService;
         private readonly IHttpClientFactory _httpClientFactory;
         private readonly CoreSettings _coreSettings;
@@ -87,21 +81,27 @@ namespace RENLAREL.Services.License
         }
 
         /// <summary>
-        /// Asks the licence server whether it issued the key; any failure to get a "yes" counts as no.
+        /// Asks the licence server at CoreSettings:LicenseServerUrl whether it issued the key: GET license/validate/KEY,
+        /// a success status means yes. No server set, and any failure to get a "yes", count as no.
         /// </summary>
         private async Task<bool> IsConfirmedByLicenseServer(RENLARELLicense license)
         {
-            var licenseServerUrl = string.IsNullOrEmpty(_coreSettings.LicenseServerUrl) ? DefaultLicenseServerUrl : _coreSettings.LicenseServerUrl;
+            if (string.IsNullOrEmpty(_coreSettings.LicenseServerUrl))
+            {
+                return false;
+            }
+
+            var licenseServerUrl = $"{_coreSettings.LicenseServerUrl.TrimEnd('/')}/license/validate/{Uri.EscapeDataString(license.LicenseKey)}";
 
             try
             {
                 using var client = _httpClientFactory.CreateClient("HttpClient");
                 client.Timeout = TimeSpan.FromSeconds(10);
-                using var response = await client.PostAsJsonAsync(licenseServerUrl, new { license.LicenseKey, license.LicensedTo, license.ValidUntil, license.Databases });
+                using var response = await client.GetAsync(licenseServerUrl);
 
-                return response.IsSuccessStatusCode && await response.Content.ReadFromJsonAsync<bool>();
+                return response.IsSuccessStatusCode;
             }
-            catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException)
+            catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException)
             {
                 Serilog.Log.Warning(exception, "The licence server {LicenseServerUrl} did not confirm the licence", licenseServerUrl);
                 return false;
