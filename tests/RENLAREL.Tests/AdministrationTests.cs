@@ -9,8 +9,10 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Abstractions;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Microsoft.AspNetCore.Routing;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
+using Newtonsoft.Json.Linq;
 using RENLAREL.Authorization.Handlers;
 using RENLAREL.Authorization.Requirements;
 using RENLAREL.Exceptions;
@@ -125,10 +127,27 @@ public class AdministrationTests
         Assert.False(await IsDatabaseAdministrator("anna"));
     }
 
-    private static RENLARELLicenseService LicenseService(string programData) =>
+    private static RENLARELLicenseService LicenseService(string programData, string licenseServerUrl = null) =>
         new(Fake<IProgramDataService>.Create((method, _) => method.Name == nameof(IProgramDataService.GetRENLARELLicenseFilePath) ? Path.Combine(programData, "RENLAREL.lic") : null),
             new ServiceCollection().AddHttpClient().BuildServiceProvider().GetRequiredService<IHttpClientFactory>(),
-            new Snapshot<CoreSettings>(new CoreSettings { LicenseServerUrl = $"http://127.0.0.1:{FreePort()}/" }));
+            new Snapshot<CoreSettings>(new CoreSettings { LicenseServerUrl = licenseServerUrl ?? $"http://127.0.0.1:{FreePort()}" }));
+
+    /// <summary>
+    /// A licence server on 127.0.0.1 that refuses (404) the one request it takes, and gives that request's first line.
+    /// </summary>
+    private static async Task<string> RefuseOneLicence(TcpListener listener)
+    {
+        using var client = await listener.AcceptTcpClientAsync();
+        using var stream = client.GetStream();
+        using var reader = new StreamReader(stream, Encoding.ASCII);
+        var requestLine = await reader.ReadLineAsync();
+        while (!string.IsNullOrEmpty(await reader.ReadLineAsync()))
+        {
+        }
+
+        await stream.WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 404 Not Found\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"));
+        return requestLine;
+    }
 
     [Fact]
     public async Task LicenceCheckReportsAMissingLicence()
@@ -144,10 +163,42 @@ public class AdministrationTests
     {
         var programData = Directory.CreateTempSubdirectory().FullName;
         await File.WriteAllTextAsync(Path.Combine(programData, "RENLAREL.lic"), "{\"LicenseKey\":\"unconfirmed\",\"Databases\":[\"PLANNING\"]}");
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var server = RefuseOneLicence(listener);
 
-        var errors = await LicenseService(programData).CheckRENLARELLicense(new ConnectionCredentials { ServerName = "SQL01", ClusterName = "OTHER" });
+        var errors = await LicenseService(programData, $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}")
+            .CheckRENLARELLicense(new ConnectionCredentials { ServerName = "SQL01", ClusterName = "OTHER" });
+        var request = await server;
+        listener.Stop();
 
+        Assert.Equal("GET /license/validate/unconfirmed HTTP/1.1", request);
         Assert.Equal(new[] { RENLARELLicenseCheckErrors.DatabaseNotLicensed, RENLARELLicenseCheckErrors.LicenseInvalid }, errors);
+    }
+
+    [Fact]
+    public async Task SavingTheConfigurationKeepsWhatItWasNotGiven()
+    {
+        var programData = Directory.CreateTempSubdirectory().FullName;
+        var userSettings = Path.Combine(programData, "appsettings.user.json");
+        await File.WriteAllTextAsync(userSettings, "{\"AppConfiguration\":{\"CoreSettings\":{\"FileSystemAccessEnabled\":true}}}");
+        using var app = new StandInApp(null, new Dictionary<string, string>
+        {
+            ["AppConfiguration:CoreSettings:ProgramDataPath"] = programData,
+            ["WindowsSignIn:LocalAdministrators:0"] = "admin"
+        }, "Production");
+        var client = app.CreateClient();
+        client.DefaultRequestHeaders.Authorization = new("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("admin:secret")));
+        var configuration = JObject.Parse(await client.GetStringAsync("api/Configuration"));
+        configuration["coreSettings"]["carteServiceURL"] = "http://127.0.0.1:8082";
+
+        var response = await client.PostAsync("api/Configuration", new StringContent(configuration.ToString(), Encoding.UTF8, "application/json"));
+
+        // read as the program reads its settings: appsettings.json, then the user's file
+        var saved = new ConfigurationBuilder().AddJsonFile(Path.Combine(Root, "002_RENLAREL", "appsettings.json")).AddJsonFile(userSettings).Build();
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Equal("RENLAREL", saved["AppConfiguration:AppName"]);
+        Assert.Equal("http://127.0.0.1:8082", saved["AppConfiguration:CoreSettings:CarteServiceURL"]);
     }
 
     /// <summary>
