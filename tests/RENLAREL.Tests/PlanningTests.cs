@@ -48,6 +48,7 @@ public class PlanningTests : IClassFixture<SqlServerStandIn>
     public PlanningTests(SqlServerStandIn database)
     {
         this.connector = new ClusterConnector(new MsSqlService(), database.Configuration);
+        database.Execute($"INSERT OR IGNORE INTO system.UserRight VALUES ('{Credentials.Username}', '{Factory}', '', 'Write');");
         var cellGenerator = new CellGenerator();
         this.products = new ProductService(this.connector, new VerticalPDTGenerator(cellGenerator),
             new HorizontalPDTGenerator(cellGenerator), new PDTParserService(), new PropertiesService(this.connector));
