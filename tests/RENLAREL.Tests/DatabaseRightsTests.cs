@@ -1,5 +1,12 @@
+using System.Net;
 using System.Net.Http.Headers;
+using System.Security.Claims;
 using System.Text;
+using Microsoft.AspNetCore.Authentication;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using RENLAREL.Extensions;
 using RENLAREL.Services;
@@ -10,21 +17,44 @@ namespace RENLAREL.Tests;
 
 /// <summary>
 /// What the app's database answers for the signed-in user, through the web app over the SQL Server stand-in: the planning
-/// objects a user may see and his right on them, and PowerLoad of what he may write.
+/// objects a user may see and his right on them, PowerLoad of what he may write, the database test's user check, and
+/// what the database keeps for values a caller leaves out.
 /// </summary>
 public class DatabaseRightsTests : IClassFixture<SqlServerStandIn>, IDisposable
 {
     private const string Admin = @"DOMAIN\boss";
     private const string Cluster = SqlServerStandIn.Server + "/" + SqlServerStandIn.Cluster;
 
+    /// <summary>
+    /// The app over the stand-in, where Windows sign-in tells of <see cref="Admin"/>: a member of the local Administrators group.
+    /// </summary>
+    private sealed class App(SqlServerStandIn database) : StandInApp(database)
+    {
+        protected override void ConfigureWebHost(IWebHostBuilder builder)
+        {
+            base.ConfigureWebHost(builder);
+            builder.ConfigureTestServices(services => services.AddTransient<IClaimsTransformation, LocalAdministrators>());
+        }
+    }
+
+    private sealed class LocalAdministrators : IClaimsTransformation
+    {
+        public Task<ClaimsPrincipal> TransformAsync(ClaimsPrincipal principal)
+        {
+            if (principal.Identity?.Name == Admin)
+                ((ClaimsIdentity)principal.Identity).AddClaim(new Claim(ClaimTypes.GroupSid, UserService.AdministratorsGroupSid));
+            return Task.FromResult(principal);
+        }
+    }
+
     private readonly SqlServerStandIn database;
-    private readonly StandInApp app;
+    private readonly App app;
     private readonly ClusterConnector connector;
 
     public DatabaseRightsTests(SqlServerStandIn database)
     {
         this.database = database;
-        this.app = new StandInApp(database);
+        this.app = new App(database);
         this.connector = new ClusterConnector(new MsSqlService(), database.Configuration);
         database.Execute($"INSERT OR IGNORE INTO system.[User] (UserName, IsDatabaseAdmin) VALUES (N'{Admin}', 1), ('writer', 0), ('reader', 0), ('nobody', 0);");
     }
@@ -37,6 +67,8 @@ public class DatabaseRightsTests : IClassFixture<SqlServerStandIn>, IDisposable
         client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":x")));
         return client;
     }
+
+    private static StringContent Json(object body) => new(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
 
     /// <summary>
     /// A product of time type YH with the value series VS1 (2 in 2025) and VS2 (the given formula); with a time ID 2025 unless none is wanted.
@@ -118,5 +150,18 @@ public class DatabaseRightsTests : IClassFixture<SqlServerStandIn>, IDisposable
         Assert.Empty(hidden["items"]);
         Assert.Equal(new[] { "RF2 Read" }, await V6("reader"));
         Assert.Empty(await V6("nobody"));
+    }
+
+    [Fact]
+    public async Task DatabaseTestFindsOnlyUsersTheDatabaseHolds()
+    {
+        var server = new { ConnectionString = this.database.Configuration[$"AppConfiguration:CoreSettings:DatabaseServers:{SqlServerStandIn.Server}:ConnectionString"], RegisteredDatabases = new[] { new { Name = SqlServerStandIn.Cluster } } };
+
+        var response = await this.Client(Admin).PostAsync($"api/Configuration/connection/{SqlServerStandIn.Server}/databases", Json(new { DatabaseServer = server, Users = new[] { "reader", "stranger" } }));
+
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        var results = JArray.Parse(await response.Content.ReadAsStringAsync());
+        Assert.Equal(new[] { "reader True", "stranger False", "RENLARELService True" }, results.Select(r => $"{r["userName"]} {r["userExists"]["isSuccessful"]}"));
+        Assert.Equal("User does not exist in the database", (string)results[1]["userExists"]["errorMessage"]);
     }
 }

@@ -1078,7 +1078,7 @@ public class ClusterConnector : IClusterConnector
     {
         SqlCommand command = await PrepareCommand(connectionCredentials, connection, operation, parameters, commandTimeout, ct);
 
-        if (!String.IsNullOrEmpty(username))
+        if (!String.IsNullOrEmpty(username) && !command.Parameters.Contains("@Username"))
         {
             command.Parameters.Add(new SqlParameter("@Username", username));
         }
