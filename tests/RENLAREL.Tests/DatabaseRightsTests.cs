@@ -164,4 +164,32 @@ public class DatabaseRightsTests : IClassFixture<SqlServerStandIn>, IDisposable
         Assert.Equal(new[] { "reader True", "stranger False", "RENLARELService True" }, results.Select(r => $"{r["userName"]} {r["userExists"]["isSuccessful"]}"));
         Assert.Equal("User does not exist in the database", (string)results[1]["userExists"]["errorMessage"]);
     }
+
+    [Fact]
+    public async Task ActionSavedWithoutAConditionIsListedWithAnEmptyOne()
+    {
+        var client = this.Client(Admin);
+
+        var posted = await client.PostAsync($"api/Action/{Cluster}", Json(new { Name = "Refresh", ActionSQL = "SELECT 1" }));
+        var actions = await client.GetAsync($"api/Action/{Cluster}");
+
+        Assert.Equal(HttpStatusCode.OK, posted.StatusCode);
+        Assert.Equal(HttpStatusCode.OK, actions.StatusCode);
+        var action = JObject.Parse(await actions.Content.ReadAsStringAsync())["data"].Single(a => (string)a["name"] == "Refresh");
+        Assert.Equal("", (string)action["condition"]);
+    }
+
+    [Fact]
+    public async Task TimeIdAddedWithoutAFormatGivesAProductDataTable()
+    {
+        await this.Product("TF", "TL", "TP", timeId: false);
+        var client = this.Client(Admin);
+
+        var posted = await client.PostAsync($"api/Product/{Cluster}/TF/TL/TP/timeid", Json(new[] { new { FactoryID = "TF", ProductLineID = "TL", ProductID = "TP", TimeID = 20250101 } }));
+        var pdt = await client.GetAsync($"api/Product/{Cluster}/TF/TL/TP/pdt/en-US");
+
+        Assert.Equal(HttpStatusCode.OK, posted.StatusCode);
+        Assert.Equal(HttpStatusCode.OK, pdt.StatusCode);
+        Assert.Equal(new[] { "VS1", "VS2" }, JObject.Parse(await pdt.Content.ReadAsStringAsync())["data"]["valueSeries"].Select(vs => (string)vs["valueSeriesID"]));
+    }
 }

@@ -11,6 +11,6 @@ BEGIN
     IF NOT EXISTS (SELECT 1 FROM planning.Product WHERE FactoryID = @FactoryID AND ProductLineID = @ProductLineID AND ProductID = @ProductID)
         RETURN 404;
     DELETE FROM planning.TimeID WHERE FactoryID = @FactoryID AND ProductLineID = @ProductLineID AND ProductID = @ProductID AND TimeID = @TimeID;
-    INSERT INTO planning.TimeID (FactoryID, ProductLineID, ProductID, TimeID, FormatID) VALUES (@FactoryID, @ProductLineID, @ProductID, @TimeID, @FormatID);
+    INSERT INTO planning.TimeID (FactoryID, ProductLineID, ProductID, TimeID, FormatID) VALUES (@FactoryID, @ProductLineID, @ProductID, @TimeID, COALESCE(@FormatID, ''));
     RETURN 200;
 END

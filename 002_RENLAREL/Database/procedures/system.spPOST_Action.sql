@@ -29,7 +29,7 @@ BEGIN
         ListSQL, ListLayout, SetCellValueAsFilter, ReloadListAfterChangingFilter, ActionSQL, ApplyFromField, SaveBeforeAction,
         SaveAfterAction, ReloadTreeAfterAction, ReloadDetailsAfterAction)
     VALUES (@id, COALESCE(@orderIndex, 0), COALESCE(@active, 1), @name, @description, COALESCE(@requiresClusterWriteRights, 0),
-        COALESCE(@requiresWriteRights, 0), @condition, @listSql, @listLayout, COALESCE(@setCellValueAsFilter, 0),
+        COALESCE(@requiresWriteRights, 0), COALESCE(@condition, ''), @listSql, @listLayout, COALESCE(@setCellValueAsFilter, 0),
         COALESCE(@reloadFilterAfterChange, 0), @actionSql, @applyFromField, COALESCE(@saveBeforeAction, 0), COALESCE(@saveAfterAction, 0),
         COALESCE(@reloadTreeAfterAction, 0), COALESCE(@reloadDetailsAfterAction, 0));
     SET @OutputID = @id;
