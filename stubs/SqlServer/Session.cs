@@ -1,4 +1,4 @@
-// Stand-in SQL Server: one client connection: PRELOGIN, LOGIN7, SQL batches, RPC, bulk load, transactions, attention.
+// Stand-in SQL Server: one client connection: PRELOGIN (and TLS), LOGIN7, SQL batches, RPC, bulk load, transactions, attention.
 using System.Text;
 
 namespace SqlServerStandIn;
@@ -6,10 +6,13 @@ namespace SqlServerStandIn;
 public sealed class Session
 {
     private const byte Batch = 0x01, Rpc = 0x03, Reply = 0x04, Attention = 0x06, BulkLoad = 0x07, Transaction = 0x0E, Login7 = 0x10, PreLogin = 0x12;
+    private const byte EncryptOff = 0x00, EncryptOn = 0x01, EncryptNotSupported = 0x02;
     private static int nextSpid = 51;
 
-    private readonly Stream stream;
+    private readonly Stream network;
     private readonly Engine engine;
+    private Stream stream;
+    private bool loginOnly;
     private readonly int spid = Interlocked.Increment(ref nextSpid);
     private int packetSize = 4096;
     private Db? db;
@@ -17,7 +20,7 @@ public sealed class Session
 
     public Session(Stream stream, Engine engine)
     {
-        this.stream = stream;
+        this.network = this.stream = stream;
         this.engine = engine;
     }
 
@@ -34,7 +37,16 @@ public sealed class Session
                 var w = new TdsWriter();
                 switch (type)
                 {
-                    case PreLogin: this.PreLoginReply(w); break;
+                    case PreLogin:
+                        byte encryption = this.PreLoginReply(new TdsReader(payload), w);
+                        await this.SendAsync(w);
+                        if (encryption != EncryptNotSupported)
+                        {
+                            this.stream = await Tls.AcceptAsync(this.network);
+                            this.loginOnly = encryption == EncryptOff;
+                            Engine.Log(this.loginOnly ? "TLS for the login" : "TLS for the session");
+                        }
+                        continue;
                     case Login7:
                         if (!this.Login(new TdsReader(payload), w))
                         {
@@ -58,13 +70,33 @@ public sealed class Session
         }
     }
 
-    private void PreLoginReply(TdsWriter w)
+    /// <summary>
+    /// Answers the client's PRELOGIN and gives the encryption agreed on: ENCRYPT_OFF (only the login is encrypted) for a
+    /// client that has it off, ENCRYPT_ON (the whole session) for one that wants or requires it, ENCRYPT_NOT_SUP (none)
+    /// for one that does not support it.
+    /// </summary>
+    private byte PreLoginReply(TdsReader r, TdsWriter w)
     {
-        // options: VERSION, ENCRYPTION (ENCRYPT_NOT_SUP: the stand-in speaks plain TDS), INSTOPT, THREADID, MARS
+        byte client = EncryptOff;
+        while (!r.AtEnd && r.Peek() != 0xFF)
+        {
+            byte token = r.Byte();
+            int at = (r.Byte() << 8) | r.Byte(), size = (r.Byte() << 8) | r.Byte();
+            if (token == 0x01 && size > 0)
+            {
+                int next = r.Pos;
+                r.Pos = at;
+                client = r.Byte();
+                r.Pos = next;
+            }
+        }
+        byte encryption = (client & 0x3F) switch { EncryptOff => EncryptOff, EncryptNotSupported => EncryptNotSupported, _ => EncryptOn };
+
+        // options: VERSION, ENCRYPTION, INSTOPT, THREADID, MARS
         (byte Token, byte[] Data)[] options =
         {
             (0x00, new byte[] { 16, 0, 0x0F, 0xA0, 0, 0 }),
-            (0x01, new byte[] { 0x02 }),
+            (0x01, new byte[] { encryption }),
             (0x02, new byte[] { 0 }),
             (0x03, Array.Empty<byte>()),
             (0x04, new byte[] { 0 }),
@@ -79,6 +111,7 @@ public sealed class Session
         }
         w.Byte(0xFF);
         foreach ((_, byte[] data) in options) w.Bytes(data);
+        return encryption;
     }
 
     private bool Login(TdsReader r, TdsWriter w)
@@ -322,6 +355,12 @@ public sealed class Session
             byte[] body = new byte[length - 8];
             if (!await this.ReadExactAsync(body)) return null;
             payload.Write(body);
+            if (this.loginOnly)
+            {
+                // only the login's first packet comes encrypted; the client goes on in plain TDS
+                this.loginOnly = false;
+                this.stream = this.network;
+            }
             if ((header[1] & 0x01) != 0) return (header[0], header[1], payload.ToArray());
         }
     }

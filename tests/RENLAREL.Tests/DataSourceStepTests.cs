@@ -20,7 +20,8 @@ namespace RENLAREL.Tests;
 
 /// <summary>
 /// Pipeline steps and data sources that read from outside the app's database: ODBC through the unixODBC driver manager with
-/// the Debian SQLite ODBC driver (packages unixodbc, libsqliteodbc), Oracle (none can be had: stopped at the connection),
+/// the Debian SQLite ODBC driver (packages unixodbc, libsqliteodbc), SQL Server (the stand-in, over TLS as a form-entered
+/// source connects), Oracle (none can be had: stopped at the connection),
 /// and the SQL data transfer and Powerload steps, each run through the app's pipeline against the SQL Server stand-in.
 /// </summary>
 public class DataSourceStepTests : IClassFixture<SqlServerStandIn>, IDisposable
@@ -141,6 +142,34 @@ public class DataSourceStepTests : IClassFixture<SqlServerStandIn>, IDisposable
         Assert.Equal(HttpStatusCode.OK, ok.StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, bad.StatusCode);
         Assert.Contains("Data source name not found", await bad.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task SqlServerSourceEnteredInTheFormConnectsOverTlsWhenItTrustsTheServerCertificate()
+    {
+        this.Connector("MSSQL", "CO",
+            ("GetCompanies", "SELECT DISTINCT Company AS CompanyID, 'Company ' + Company AS CompanyName FROM dbo.Journal"),
+            ("Journal", "SELECT Account, Amount FROM dbo.Journal WHERE Company = '#COMPANY#'"));
+        this.database.Execute("CREATE TABLE dbo.Journal (Company NVARCHAR(10), Account NVARCHAR(20), Amount FLOAT); INSERT INTO dbo.Journal VALUES ('C1', '4000', 12.5), ('C2', '4100', 3);" +
+            "CREATE TABLE integration.tCO_Journal (DataSourceID NVARCHAR(50), CompanyID NVARCHAR(50), Account NVARCHAR(20), Amount FLOAT);");
+        object Form(bool trust) => new
+        {
+            SourceType = "MSSQL", DataSourceID = "SQL1", DataSourceName = "SQL1", Servername = "127.0.0.1", IsPortSelected = true, PortOrInstance = this.database.Port.ToString(),
+            Username = "sa", Password = "x", Database = SqlServerStandIn.Cluster, TrustServerCertificate = trust
+        };
+        var client = await this.Designer();
+        var route = $"api/DataSource/{SqlServerStandIn.Server}/{SqlServerStandIn.Cluster}/test-connection";
+
+        var trusted = await client.PostAsync(route, Json(Form(true)));
+        var untrusted = await client.PostAsync(route, Json(Form(false)));
+        var source = JsonConvert.DeserializeObject<MSSQLDataSource>(JsonConvert.SerializeObject(Form(true)));
+        var (status, log) = await this.Run(Etl("SQL1", "MSSQL", "CO"), source, "C1");
+
+        Assert.Equal(HttpStatusCode.OK, trusted.StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, untrusted.StatusCode);
+        Assert.Contains("error occurred during the pre-login handshake", await untrusted.Content.ReadAsStringAsync());
+        Assert.True(status == "Success", string.Join("\n", log.Select(l => l.LogMessage)));
+        Assert.Equal(new[] { "SQL1 C1 4000 12.5" }, await this.Rows("SELECT DataSourceID, CompanyID, Account, Amount FROM integration.tCO_Journal"));
     }
 
     [Fact]
