@@ -39,7 +39,7 @@ public static class Program
 
         var listener = new TcpListener(IPAddress.Loopback, port);
         listener.Start();
-        Console.WriteLine($"SQL Server stand-in listening on 127.0.0.1:{port}, data in {Path.GetFullPath(data)}");
+        Console.WriteLine($"SQL Server stand-in listening on 127.0.0.1:{port}, data in {Path.GetFullPath(data)}, TLS certificate {Tls.Certificate.Subject} ({Tls.Certificate.Thumbprint})");
         while (true)
         {
             TcpClient client = await listener.AcceptTcpClientAsync();

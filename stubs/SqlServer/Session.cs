@@ -11,9 +11,9 @@ public sealed class Session
 
     private readonly Stream network;
     private readonly Engine engine;
+    private readonly int spid = Interlocked.Increment(ref nextSpid);
     private Stream stream;
     private bool loginOnly;
-    private readonly int spid = Interlocked.Increment(ref nextSpid);
     private int packetSize = 4096;
     private Db? db;
     private BulkTarget? bulk;

@@ -10,18 +10,20 @@ namespace SqlServerStandIn;
 public static class Tls
 {
     /// <summary>A self-signed certificate in the server's name, made once per run.</summary>
-    public static readonly Lazy<X509Certificate2> Certificate = new(() =>
+    public static X509Certificate2 Certificate { get; } = MakeCertificate();
+
+    private static X509Certificate2 MakeCertificate()
     {
         using RSA key = RSA.Create(2048);
         var request = new CertificateRequest($"CN={Program.ServerName}", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(new OidCollection { new Oid("1.3.6.1.5.5.7.3.1") }, false));
         using X509Certificate2 certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
         return X509CertificateLoader.LoadPkcs12(certificate.Export(X509ContentType.Pfx), null);
-    });
+    }
 
     /// <summary>
     /// Runs the server side of the TLS handshake over the client connection, the handshake in TDS PRELOGIN packets
-    /// (TLS 1.2: TDS 7.x carries no later version), and gives the stream that encrypts from then on.
+    /// (TLS 1.2, the version TDS 7.x clients negotiate), and gives the stream that encrypts from then on.
     /// </summary>
     public static async Task<SslStream> AcceptAsync(Stream network)
     {
@@ -29,7 +31,7 @@ public static class Tls
         var ssl = new SslStream(carrier, leaveInnerStreamOpen: true);
         await ssl.AuthenticateAsServerAsync(new SslServerAuthenticationOptions
         {
-            ServerCertificate = Certificate.Value,
+            ServerCertificate = Certificate,
             EnabledSslProtocols = SslProtocols.Tls12
         });
         carrier.Handshaking = false;
