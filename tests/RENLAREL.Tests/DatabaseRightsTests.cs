@@ -1,10 +1,6 @@
 using System.Net;
 using System.Net.Http.Headers;
-using System.Security.Claims;
 using System.Text;
-using Microsoft.AspNetCore.Authentication;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -28,24 +24,8 @@ public class DatabaseRightsTests : IClassFixture<SqlServerStandIn>, IDisposable
     /// <summary>
     /// The app over the stand-in, where Windows sign-in tells of <see cref="Admin"/>: a member of the local Administrators group.
     /// </summary>
-    private sealed class App(SqlServerStandIn database) : StandInApp(database)
-    {
-        protected override void ConfigureWebHost(IWebHostBuilder builder)
-        {
-            base.ConfigureWebHost(builder);
-            builder.ConfigureTestServices(services => services.AddTransient<IClaimsTransformation, LocalAdministrators>());
-        }
-    }
-
-    private sealed class LocalAdministrators : IClaimsTransformation
-    {
-        public Task<ClaimsPrincipal> TransformAsync(ClaimsPrincipal principal)
-        {
-            if (principal.Identity?.Name == Admin)
-                ((ClaimsIdentity)principal.Identity).AddClaim(new Claim(ClaimTypes.GroupSid, UserService.AdministratorsGroupSid));
-            return Task.FromResult(principal);
-        }
-    }
+    private sealed class App(SqlServerStandIn database)
+        : StandInApp(database, new Dictionary<string, string> { ["WindowsSignIn:LocalAdministrators:0"] = Admin });
 
     private readonly SqlServerStandIn database;
     private readonly App app;
