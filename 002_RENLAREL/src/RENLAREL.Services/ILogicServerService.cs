@@ -8,6 +8,6 @@ namespace RENLAREL.Services
     /// </summary>
     public interface ILogicServerService
     {
-        LogicServerConfig GetLogicServerConfig(ConnectionCredentials connectionCredentials);
+        Task<LogicServerConfig> GetLogicServerConfig(ConnectionCredentials connectionCredentials);
     }
 }

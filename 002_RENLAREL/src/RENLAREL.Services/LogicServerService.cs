@@ -15,9 +15,9 @@ namespace RENLAREL.Services
             _userPreferenceService = userPreferenceService;
             _logicServerConfigFromApp = appConfiguration.Value.LogicServerConfig;
         }
-        public LogicServerConfig GetLogicServerConfig(ConnectionCredentials connectionCredentials)
+        public async Task<LogicServerConfig> GetLogicServerConfig(ConnectionCredentials connectionCredentials)
         {
-            LogicServerSettings logicServerSettings = _userPreferenceService.GetUserPreferences(connectionCredentials)?.LogicServerSettings;
+            LogicServerSettings logicServerSettings = (await _userPreferenceService.GetUserPreferences(connectionCredentials))?.LogicServerSettings;
             if (!CanOverrideDefaultConfiguration(logicServerSettings))
             {
                 return _logicServerConfigFromApp;

@@ -22,4 +22,5 @@ public class UserPreferences
     public string SidebarUrl { get; set; }
     public bool MaintenanceMode { get; set; }
     public string DBVersion { get; set; }
+    public AppConfiguration.LogicServerSettings LogicServerSettings { get; set; }
 }
