@@ -10,4 +10,5 @@ public class ProcessLog
     public string LogMessage { get; set; }
     public DateTime? StartTime { get; set; }
     public DateTime? EndTime { get; set; }
+    public DateTime? Timestamp { get; set; }
 }

@@ -19,8 +19,8 @@ namespace RENLAREL.Services.Integration
 
         public async Task<List<ProcessLog>> GetAllProcessLogs(ConnectionCredentials connectionCredentials)
         {
-            var processLogs = await _clusterConnector.GetAsync<ProcessLog>(connectionCredentials, storedProcedureName: "system.spGET_ProcessLog", parameters: new { Top = 1000 })
-                .OrderBy(pl => pl.Timestamp).ToListAsync();
+            var processLogs = (await _clusterConnector.GetCollection<ProcessLog>(connectionCredentials, operation: "system.spGET_ProcessLog", parameters: new { Top = 1000 })).Data
+                .OrderBy(pl => pl.Timestamp).ToList();
 
             return processLogs;
         }
