@@ -5,6 +5,7 @@ namespace RENLAREL.Validators
     {
         public IEnumerable<string> DataSourceIds { get; set; }
         public IEnumerable<Connector> Connectors { get; set; }
+        public bool UseConnectorsFromDatabase { get; set; }
 
         public ValidationPayload()
         {

@@ -1,6 +1,7 @@
 using FluentValidation;
 using RENLAREL.Models.Integration.Pipelines;
 using RENLAREL.Models.Integration.StepDetails;
+using RENLAREL.Models.Integration.StepDetails.Etl;
 using System.Linq;
 
 namespace RENLAREL.Validators.Integration.StepDetails;
