@@ -4,5 +4,6 @@ namespace RENLAREL.Services
 	{
 		string GetSharedSkeletonJob();
 		string GetTransformationContent(string transformation);
+		string GetIntegrationFolderPath(string server, string cluster);
 	}
 }

@@ -55,6 +55,11 @@ public class RepositoryConnector : IRepositoryConnector
         return transformationContent;
     }
 
+    public string GetIntegrationFolderPath(string server, string cluster)
+    {
+        return _fileSystem.Path.Combine(_programDataService.GetRepositoryPath(server, cluster), INTEGRATION_FOLDER);
+    }
+
     public string GetSharedIntegrationFolderPath()
     {
         string sharedRepositoryPath = _programDataService.GetSharedRepositoryPath();

@@ -183,7 +183,7 @@ namespace RENLAREL.Services.Integration
         {
             var dataSource = await _dataSourceService.GetDataSource(connectionCredentials, dataSourceID);
 
-            return _dataSourceResolver.DeserializeDataSourceConnection(dataSource.SourceType, dataSource.ConnectionValuesJSON) as DatevDataSource;
+            return (await _dataSourceResolver.DeserializeDataSourceConnection(connectionCredentials, dataSource.SourceType, dataSource.ConnectionValuesJSON)) as DatevDataSource;
         }
 
         public string PreparePowerShellCommand(ConnectionCredentials connectionCredentials, DatevDataSource dataSource, Company company, KrexpFile file, string year)
