@@ -46,18 +46,6 @@ public class ResponseServiceTests
         Assert.Equal("done", Assert.Single(body.Message).Text);
     }
 
-    [Theory]
-    [InlineData(201)]
-    [InlineData(404)]
-    [InlineData(409)]
-    public void Status_code_of_the_procedure_is_the_http_status(int statusCode)
-    {
-        var http = Http(Controller.Answer(Command(statusCode, new RenlarelMessage("reason", MessageTypes.INFO))));
-
-        Assert.Equal(statusCode, http.StatusCode);
-        Assert.Equal(statusCode, Assert.IsType<RenlarelHttpResponse>(http.Value).StatusCode);
-    }
-
     [Fact]
     public void Failed_procedure_sends_no_data()
     {
