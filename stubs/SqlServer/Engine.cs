@@ -429,17 +429,20 @@ public sealed partial class Db : IDisposable
         foreach (Variable p in parameters) variables[p.Name] = p;
         string savepoint = "proc" + Environment.TickCount64;
         bool outerNoCount = this.noCount;
-        this.Run($"SAVEPOINT {savepoint}");
+        // outside a transaction the procedure takes the write lock before it reads: a deferred one that read first could not
+        // write once another session had written (its snapshot outdated, SQLite answers busy until the command times out)
+        bool own = SQLitePCL.raw.sqlite3_get_autocommit(this.Connection.Handle) != 0;
+        this.Run(own ? "BEGIN IMMEDIATE" : $"SAVEPOINT {savepoint}");
         try
         {
             int status = this.ExecuteProcedureText(File.ReadAllText(file), variables, w);
-            this.Run($"RELEASE {savepoint}");
+            this.Run(own ? "COMMIT" : $"RELEASE {savepoint}");
             return status;
         }
         catch (Exception ex) // a failed conversion too: the savepoint must not stay open
         {
-            this.Run($"ROLLBACK TO {savepoint}");
-            this.Run($"RELEASE {savepoint}");
+            this.Run(own ? "ROLLBACK" : $"ROLLBACK TO {savepoint}");
+            if (!own) this.Run($"RELEASE {savepoint}");
             if (ex is SqlError e && e.Procedure.Length == 0) e.Procedure = $"{schema}.{name}";
             throw;
         }
