@@ -412,6 +412,9 @@ public class ServiceManager : ServiceBase, IWebService
             }
             else
             {
+                // read the redirected output (and drop it): a full pipe would block the web app, which logs to its file too
+                this.webHost.BeginOutputReadLine();
+                this.webHost.BeginErrorReadLine();
                 result = new Result<string>() { Success = true };
             }
         }
