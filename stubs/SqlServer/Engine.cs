@@ -184,6 +184,7 @@ public sealed partial class Db : IDisposable
         this.Connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = Path.Combine(folder, "dbo.db"), DefaultTimeout = 60, Pooling = false }.ToString());
         this.Connection.Open();
         this.Run("PRAGMA journal_mode=WAL");
+        this.Run("PRAGMA busy_timeout=60000"); // a session waits for another's lock in SQLite's own short steps, not the driver's coarser retries
         var schemas = new HashSet<string>(engine.SourceSchemas(), StringComparer.OrdinalIgnoreCase);
         foreach (string file in Directory.GetFiles(folder, "*.db").Where(f => f.EndsWith(".db", StringComparison.Ordinal)))
         {
