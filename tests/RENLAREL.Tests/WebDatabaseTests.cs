@@ -83,18 +83,21 @@ public class WebDatabaseTests : IClassFixture<WebDatabaseTests.App>
         var (stepsPosted, _) = await this.Send(HttpMethod.Post, $"PipelineStep/{Cluster}/{id}", new[] { step });
 
         var (started, _) = await this.Send(HttpMethod.Patch, $"Pipeline/{Cluster}/{id}/start");
-        JToken run = null;
-        for (var i = 0; i < 300 && (string)run?["statusCODE"] is null or "Running"; i++)
+        bool Logged(JToken log) => log?["data"]?.Any(entry => (string)entry["logLevelCODE"] == "INFO" && ((string)entry["logMessage"]).StartsWith("web step ran")) == true;
+        JToken run = null, log = null;
+        // the step's messages are logged as they come, beside the run's own entries: the run may end before its last message is written
+        for (var i = 0; i < 300 && ((string)run?["statusCODE"] is null or "Running" || !Logged(log)); i++)
         {
             await Task.Delay(100);
             run = (await this.Send(HttpMethod.Get, $"PipelineLogTable/{Cluster}?dateFrom=2000-01-01")).Body.FirstOrDefault(e => (string)e["pipelineID"] == id && (string)e["executionID"] != "-1");
+            if ((string)run?["statusCODE"] is not (null or "Running"))
+                log = (await this.Send(HttpMethod.Get, $"PipelineStepLog/{Cluster}?PipelineID={id}&ExecutionID={run["executionID"]}")).Body;
         }
-        var (_, log) = await this.Send(HttpMethod.Get, $"PipelineStepLog/{Cluster}?PipelineID={id}&ExecutionID={run?["executionID"]}");
 
         Assert.Equal(HttpStatusCode.OK, stepsPosted);
         Assert.Equal(HttpStatusCode.OK, started);
         Assert.Equal("Success", (string)run?["statusCODE"]);
-        Assert.Contains(log["data"], entry => (string)entry["logLevelCODE"] == "INFO" && ((string)entry["logMessage"]).StartsWith("web step ran"));
+        Assert.True(Logged(log));
     }
 
     [Fact]
