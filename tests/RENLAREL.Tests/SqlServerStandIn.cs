@@ -14,11 +14,12 @@ public sealed class SqlServerStandIn : IDisposable
     public const string Cluster = "TESTCLUSTER";
 
     private readonly Process process;
+    private readonly string folder = Path.Combine(Path.GetTempPath(), "renlarel-db-" + Guid.NewGuid().ToString("N"));
 
     public SqlServerStandIn()
     {
         this.Port = StandInApp.FreePort();
-        this.process = StandInApp.StartStub("SqlServer", this.Port, "--data", Path.Combine(Path.GetTempPath(), "renlarel-db-" + this.Port),
+        this.process = StandInApp.StartStub("SqlServer", this.Port, "--data", this.folder,
             "--database-source", Path.Combine(StandInApp.Root, "002_RENLAREL", "Database"), "--databases", Cluster);
     }
 
@@ -45,5 +46,6 @@ public sealed class SqlServerStandIn : IDisposable
     {
         this.process.Kill();
         this.process.WaitForExit();
+        Directory.Delete(this.folder, true);
     }
 }
