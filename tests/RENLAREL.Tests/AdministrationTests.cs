@@ -187,8 +187,7 @@ public class AdministrationTests
             ["AppConfiguration:CoreSettings:ProgramDataPath"] = programData,
             ["WindowsSignIn:LocalAdministrators:0"] = "admin"
         }, "Production");
-        var client = app.CreateClient();
-        client.DefaultRequestHeaders.Authorization = new("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("admin:secret")));
+        var client = app.Client("admin");
         var configuration = JObject.Parse(await client.GetStringAsync("api/Configuration"));
         configuration["coreSettings"]["carteServiceURL"] = "http://127.0.0.1:8082";
 

@@ -69,12 +69,8 @@ public class DataSourceStepTests : IClassFixture<SqlServerStandIn>, IDisposable
             await scope.ServiceProvider.GetRequiredService<IUserService>().UpdateUser(Credentials, new User { UserName = "designer", IntegrationRights = "DESIGNER" });
         }
 
-        var client = this.app.CreateClient();
-        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("designer:secret")));
-        return client;
+        return this.app.Client("designer");
     }
-
-    private static StringContent Json(object body) => new(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
 
     private static ODBCDataSource Odbc(string id, string connectionString) =>
         new(null, 0) { DataSourceID = id, DataSourceName = id, CustomConnectionString = connectionString };

@@ -41,15 +41,6 @@ public class DatabaseRightsTests : IClassFixture<SqlServerStandIn>, IDisposable
 
     public void Dispose() => this.app.Dispose();
 
-    private HttpClient Client(string user)
-    {
-        var client = this.app.CreateClient();
-        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":x")));
-        return client;
-    }
-
-    private static StringContent Json(object body) => new(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
-
     /// <summary>
     /// A product of time type YH with the value series VS1 (2 in 2025) and VS2 (the given formula); with a time ID 2025 unless none is wanted.
     /// </summary>
@@ -92,7 +83,7 @@ public class DatabaseRightsTests : IClassFixture<SqlServerStandIn>, IDisposable
         await this.Product("PR", "PR1", "P3", "=R19*2");
         this.database.Execute("INSERT INTO system.UserRight VALUES ('writer', 'PW', '', 'Write'), ('writer', 'PR', '', 'Read');" +
             "INSERT INTO system.Setting (SettingID, DataTypeCODE, ValueInt) VALUES ('SidebarPreferencesPowerload', 'INT', 1);");
-        var client = this.Client("writer");
+        var client = this.app.Client("writer");
 
         var factory = await client.GetStringAsync($"PowerLoader/{Cluster}/PW");
         var recalculated = (await this.Vs2("PW", "PW1", "P1"), await this.Vs2("PW", "PW2", "P2"));
@@ -113,15 +104,15 @@ public class DatabaseRightsTests : IClassFixture<SqlServerStandIn>, IDisposable
         string Node(JToken node) => $"{node["id"]} {node["right"]}";
         async Task<string[]> V6(string user)
         {
-            var answer = await this.Client(user).PostAsync("api/v6", new StringContent($"{SqlServerStandIn.Server}\u001e{SqlServerStandIn.Cluster}\u001esx_pf_GET_Factories"));
+            var answer = await this.app.Client(user).PostAsync("api/v6", new StringContent($"{SqlServerStandIn.Server}\u001e{SqlServerStandIn.Cluster}\u001esx_pf_GET_Factories"));
             var fields = (await answer.Content.ReadAsStringAsync()).TrimStart('\uFEFF').Split('\u001e');
             var columns = int.Parse(fields[0]);
             return fields.Skip(1 + 3 * columns).SkipLast(2).Chunk(columns).Select(row => $"{row[0]} {row[^1]}").ToArray();
         }
 
-        var factory = JObject.Parse(await this.Client("reader").GetStringAsync($"api/Cluster/{Cluster}/factories/RF2"));
-        var tree = JObject.Parse(await this.Client("reader").GetStringAsync($"api/TreeView/{Cluster}/planning"));
-        var hidden = JObject.Parse(await this.Client("nobody").GetStringAsync($"api/TreeView/{Cluster}/planning"));
+        var factory = JObject.Parse(await this.app.Client("reader").GetStringAsync($"api/Cluster/{Cluster}/factories/RF2"));
+        var tree = JObject.Parse(await this.app.Client("reader").GetStringAsync($"api/TreeView/{Cluster}/planning"));
+        var hidden = JObject.Parse(await this.app.Client("nobody").GetStringAsync($"api/TreeView/{Cluster}/planning"));
 
         Assert.Equal("RF2 Read", $"{factory["data"]["factoryID"]} {factory["data"]["right"]}");
         Assert.Equal(new[] { "RF2 Read" }, tree["items"].Select(Node));
@@ -137,7 +128,7 @@ public class DatabaseRightsTests : IClassFixture<SqlServerStandIn>, IDisposable
     {
         var server = new { ConnectionString = this.database.Configuration[$"AppConfiguration:CoreSettings:DatabaseServers:{SqlServerStandIn.Server}:ConnectionString"], RegisteredDatabases = new[] { new { Name = SqlServerStandIn.Cluster } } };
 
-        var response = await this.Client(Admin).PostAsync($"api/Configuration/connection/{SqlServerStandIn.Server}/databases", Json(new { DatabaseServer = server, Users = new[] { "reader", "stranger" } }));
+        var response = await this.app.Client(Admin).PostAsync($"api/Configuration/connection/{SqlServerStandIn.Server}/databases", Json(new { DatabaseServer = server, Users = new[] { "reader", "stranger" } }));
 
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         var results = JArray.Parse(await response.Content.ReadAsStringAsync());
@@ -148,7 +139,7 @@ public class DatabaseRightsTests : IClassFixture<SqlServerStandIn>, IDisposable
     [Fact]
     public async Task ActionSavedWithoutAConditionIsListedWithAnEmptyOne()
     {
-        var client = this.Client(Admin);
+        var client = this.app.Client(Admin);
 
         var posted = await client.PostAsync($"api/Action/{Cluster}", Json(new { Name = "Refresh", ActionSQL = "SELECT 1" }));
         var actions = await client.GetAsync($"api/Action/{Cluster}");
@@ -163,7 +154,7 @@ public class DatabaseRightsTests : IClassFixture<SqlServerStandIn>, IDisposable
     public async Task TimeIdAddedWithoutAFormatGivesAProductDataTable()
     {
         await this.Product("TF", "TL", "TP", timeId: false);
-        var client = this.Client(Admin);
+        var client = this.app.Client(Admin);
 
         var posted = await client.PostAsync($"api/Product/{Cluster}/TF/TL/TP/timeid", Json(new[] { new { FactoryID = "TF", ProductLineID = "TL", ProductID = "TP", TimeID = 20250101 } }));
         var pdt = await client.GetAsync($"api/Product/{Cluster}/TF/TL/TP/pdt/en-US");

@@ -36,13 +36,6 @@ public class SapTests : IClassFixture<SqlServerStandIn>, IDisposable
     private static Task PostSapDataSource(IServiceProvider services) => services.GetRequiredService<IDataSourceService>().PostDataSource(Credentials,
         new SapDirectDataSource { DataSourceID = "SAP1", DataSourceName = "NPL", Host = "sap01", Instance = "00", Client = "800", Username = "ALICE", Password = "secret" });
 
-    private HttpClient Client(string user)
-    {
-        var client = this.app.CreateClient();
-        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":secret")));
-        return client;
-    }
-
     [Fact]
     public async Task SapStepFailsWithTheLicenceMessage()
     {
@@ -63,7 +56,7 @@ public class SapTests : IClassFixture<SqlServerStandIn>, IDisposable
     [Fact]
     public async Task ErpConnectLicenceIsReportedMissing()
     {
-        var response = await this.Client("anna").GetAsync("api/ExternalLicenses/wellanoERPConnect/check");
+        var response = await this.app.Client("anna").GetAsync("api/ExternalLicenses/wellanoERPConnect/check");
 
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         Assert.Equal("false", await response.Content.ReadAsStringAsync());
@@ -78,7 +71,7 @@ public class SapTests : IClassFixture<SqlServerStandIn>, IDisposable
             await scope.ServiceProvider.GetRequiredService<IUserService>().UpdateUser(Credentials, new User { UserName = "designer", IntegrationRights = "DESIGNER" });
         }
 
-        var response = await this.Client("designer").GetAsync($"api/Sap/{SqlServerStandIn.Server}/{SqlServerStandIn.Cluster}/SAP1/tables");
+        var response = await this.app.Client("designer").GetAsync($"api/Sap/{SqlServerStandIn.Server}/{SqlServerStandIn.Cluster}/SAP1/tables");
 
         Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
         Assert.Contains(LicenceMessage, await response.Content.ReadAsStringAsync());

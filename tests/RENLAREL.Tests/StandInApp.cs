@@ -1,10 +1,13 @@
 using System.Diagnostics;
 using System.Net;
+using System.Net.Http.Headers;
 using System.Net.Sockets;
+using System.Text;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json;
 using RENLAREL.Models;
 using RENLAREL.Models.Integration.Pipelines;
 using RENLAREL.Models.Integration.StepDetails;
@@ -32,6 +35,18 @@ public class StandInApp(SqlServerStandIn database, Dictionary<string, string> se
     public static string Root { get; } = FindRoot(AppContext.BaseDirectory);
 
     private static string FindRoot(string folder) => File.Exists(Path.Combine(folder, "RENLAREL.sln")) ? folder : FindRoot(Path.GetDirectoryName(folder));
+
+    /// <summary>A client of the app, signed in through Windows sign-in as the given user (its password is not checked); anonymous for none.</summary>
+    public HttpClient Client(string user = null)
+    {
+        var client = this.CreateClient();
+        if (user != null)
+            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":x")));
+        return client;
+    }
+
+    /// <summary>A JSON request body.</summary>
+    public static StringContent Json(object body) => new(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
 
     /// <summary>A loopback port free at the moment.</summary>
     public static int FreePort()

@@ -27,18 +27,10 @@ public class StartTests : IClassFixture<StartTests.App>
         this.app = app;
     }
 
-    private HttpClient Client(string user = null)
-    {
-        var client = this.app.CreateClient();
-        if (user != null)
-            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":secret")));
-        return client;
-    }
-
     [Fact]
     public async Task PingAnswersAnonymously()
     {
-        var response = await this.Client().GetAsync("api/ping");
+        var response = await this.app.Client().GetAsync("api/ping");
 
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
     }
@@ -74,7 +66,7 @@ public class StartTests : IClassFixture<StartTests.App>
     [InlineData("admin", HttpStatusCode.OK)]
     public async Task ApplicationAdministratorRightDecidesOverTheSignedInUser(string user, HttpStatusCode expected)
     {
-        var response = await this.Client(user).GetAsync("api/applicationlog");
+        var response = await this.app.Client(user).GetAsync("api/applicationlog");
 
         Assert.Equal(expected, response.StatusCode);
     }
@@ -85,7 +77,7 @@ public class StartTests : IClassFixture<StartTests.App>
     [InlineData("pipelineloghub")]
     public async Task HubsNegotiate(string hub)
     {
-        var response = await this.Client("anna").PostAsync(hub + "/negotiate?negotiateVersion=1", null);
+        var response = await this.app.Client("anna").PostAsync(hub + "/negotiate?negotiateVersion=1", null);
 
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         Assert.Contains("connectionToken", await response.Content.ReadAsStringAsync());
