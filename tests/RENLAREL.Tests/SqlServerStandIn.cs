@@ -46,6 +46,8 @@ public sealed class SqlServerStandIn : IDisposable
     {
         this.process.Kill();
         this.process.WaitForExit();
-        Directory.Delete(this.folder, true);
+        // an app fixture may dispose its stand-in twice (on DisposeAsync and Dispose)
+        if (Directory.Exists(this.folder))
+            Directory.Delete(this.folder, true);
     }
 }
