@@ -13,6 +13,8 @@ namespace RENLAREL.Tests;
 /// <summary>
 /// A pipeline schedule stored in the app's database (on the SQL Server stand-in), picked up by the pipeline scheduler and run on time.
 /// </summary>
+// the pipeline queue is one per process, and an app runs whatever is queued: the test classes whose apps queue runs take turns
+[Collection("Pipeline queue")]
 public class PipelineScheduleTests : IClassFixture<SqlServerStandIn>
 {
     private readonly SqlServerStandIn database;

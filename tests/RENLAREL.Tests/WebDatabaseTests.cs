@@ -14,6 +14,8 @@ namespace RENLAREL.Tests;
 /// The web app through HTTP, against its database served by the SQL Server stand-in, signed in as a database administrator.
 /// Answers are camelCase JSON, as the web client reads them. No controller adds factories: the planning test adds its own with SQL.
 /// </summary>
+// the pipeline queue is one per process, and an app runs whatever is queued: the test classes whose apps queue runs take turns
+[Collection("Pipeline queue")]
 public class WebDatabaseTests : IClassFixture<WebDatabaseTests.App>
 {
     private const string Admin = @"DOMAIN\webadmin";
