@@ -1,6 +1,7 @@
 // Stand-in for DevExpress Reporting (not served): the report, the report storage base class, the designer and
-// query-builder controllers and their controller services (registered by AddDevExpressControls). The controller services
-// answer 501: this stand-in renders no report and builds no query.
+// query-builder controllers and their controller services (registered by AddDevExpressControls). The designer's service
+// hands its storage requests (list, open, save, save as new) to the app's ReportStorageWebExtension; everything else
+// answers 501: this stand-in renders no report and builds no query.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -11,6 +12,7 @@ using DevExpress.AspNetCore.Reporting.QueryBuilder.Native.Services;
 using DevExpress.AspNetCore.Reporting.ReportDesigner.Native.Services;
 using DevExpress.XtraReports.Native;
 using DevExpress.XtraReports.UI;
+using DevExpress.XtraReports.Web.Extensions;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.DependencyInjection;
@@ -20,11 +22,22 @@ namespace DevExpress.XtraReports.UI
     public class XtraReport
     {
         /// <summary>
-        /// Writes the report's layout as XML.
+        /// The layout the report was loaded from (as the designer sent it); none for a new report.
+        /// </summary>
+        internal byte[] Layout { get; set; }
+
+        /// <summary>
+        /// Writes the report's layout as XML: the layout it was loaded from, else an empty report's.
         /// </summary>
         public void SaveLayoutToXml(Stream stream)
         {
             ArgumentNullException.ThrowIfNull(stream);
+            if (this.Layout != null)
+            {
+                stream.Write(this.Layout);
+                return;
+            }
+
             ReportLayout.ToXml(this).Save(stream);
         }
     }
@@ -80,9 +93,52 @@ namespace DevExpress.AspNetCore.Reporting.ReportDesigner.Native.Services
         Task<IActionResult> Invoke();
     }
 
+    /// <summary>
+    /// Answers the designer's storage requests, named by the query's <c>action</c> (<c>list</c>, <c>open</c>, <c>save</c>,
+    /// <c>saveNew</c>) with the report's <c>url</c>, the layout being the request body, through the request's
+    /// <see cref="ReportStorageWebExtension"/>; other requests (preview, rendering) answer 501.
+    /// </summary>
     internal sealed class ReportDesignerMvcControllerService : IReportDesignerMvcControllerService
     {
-        public Task<IActionResult> Invoke() => NotRendered.Result("report designer");
+        private readonly IHttpContextAccessor httpContextAccessor;
+
+        public ReportDesignerMvcControllerService(IHttpContextAccessor httpContextAccessor)
+        {
+            this.httpContextAccessor = httpContextAccessor;
+        }
+
+        public async Task<IActionResult> Invoke()
+        {
+            var request = this.httpContextAccessor.HttpContext.Request;
+            var storage = request.HttpContext.RequestServices.GetRequiredService<ReportStorageWebExtension>();
+            string url = request.Query["url"];
+            switch ((string)request.Query["action"])
+            {
+                case "list":
+                    return new OkObjectResult(storage.GetUrls());
+                case "open":
+                    return new FileContentResult(storage.GetData(url) ?? Array.Empty<byte>(), "application/xml");
+                case "save":
+                    if (!storage.IsValidUrl(url) || !storage.CanSetData(url))
+                    {
+                        return new BadRequestObjectResult($"The report '{url}' cannot be saved.");
+                    }
+
+                    storage.SetData(await ReadReport(request), url);
+                    return new OkResult();
+                case "saveNew":
+                    return new OkObjectResult(storage.SetNewData(await ReadReport(request), url));
+                default:
+                    return await NotRendered.Result("report designer's preview");
+            }
+        }
+
+        private static async Task<XtraReport> ReadReport(HttpRequest request)
+        {
+            using var layout = new MemoryStream();
+            await request.Body.CopyToAsync(layout);
+            return new XtraReport { Layout = layout.ToArray() };
+        }
     }
 }
 
@@ -104,6 +160,7 @@ namespace DevExpress.AspNetCore
         /// </summary>
         public static IServiceCollection AddDevExpressControls(this IServiceCollection services)
         {
+            services.AddHttpContextAccessor();
             services.AddSingleton<IReportDesignerMvcControllerService, ReportDesignerMvcControllerService>();
             services.AddSingleton<IQueryBuilderMvcControllerService, QueryBuilderMvcControllerService>();
             return services;
