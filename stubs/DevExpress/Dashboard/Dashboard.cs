@@ -1,11 +1,18 @@
 // Stand-in for DevExpress Dashboard (not served): the configurator holds the storage, connection provider and
-// event handlers it is given; no dashboard is rendered, so nothing raises the events.
+// event handlers it is given, and the dashboard controller base hands the requests to them: the storage's dashboards,
+// the connection names, and a data connection as ConfigureDataConnection and CustomParameters leave it. No dashboard is
+// rendered and no query runs: those requests answer 501.
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 using DevExpress.DashboardCommon;
+using DevExpress.DashboardWeb;
 using DevExpress.DataAccess.ConnectionParameters;
 using DevExpress.DataAccess.Web;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
 
 namespace DevExpress.DashboardCommon
 {
@@ -73,11 +80,26 @@ namespace DevExpress.DashboardWeb
         private IEditableDashboardStorage dashboardStorage;
         private IDataSourceWizardConnectionStringsProvider connectionStringsProvider;
 
-#pragma warning disable CS0067 // Raised by the dashboard renderer, which this stand-in does not have.
         public event EventHandler<ConfigureDataConnectionWebEventArgs> ConfigureDataConnection;
 
         public event EventHandler<CustomParametersWebEventArgs> CustomParameters;
-#pragma warning restore CS0067
+
+        internal IEditableDashboardStorage DashboardStorage => this.dashboardStorage;
+
+        internal IDataSourceWizardConnectionStringsProvider ConnectionStringsProvider => this.connectionStringsProvider;
+
+        /// <summary>
+        /// The provider's parameters of the named connection as <see cref="ConfigureDataConnection"/> leaves them, and the
+        /// dashboard parameters <see cref="CustomParameters"/> gives.
+        /// </summary>
+        internal (DataConnectionParametersBase Connection, IList<DashboardParameter> Parameters) GetDataConnection(string connectionName)
+        {
+            var connection = new ConfigureDataConnectionWebEventArgs(connectionName, this.connectionStringsProvider.GetDataConnectionParameters(connectionName));
+            this.ConfigureDataConnection?.Invoke(this, connection);
+            var parameters = new CustomParametersWebEventArgs();
+            this.CustomParameters?.Invoke(this, parameters);
+            return (connection.ConnectionParameters, parameters.Parameters);
+        }
 
         public void SetDashboardStorage(IEditableDashboardStorage storage)
         {
@@ -88,5 +110,54 @@ namespace DevExpress.DashboardWeb
         {
             this.connectionStringsProvider = provider ?? throw new ArgumentNullException(nameof(provider));
         }
+    }
+}
+
+namespace DevExpress.DashboardAspNetCore
+{
+    /// <summary>
+    /// Serves the dashboard requests under the derived controller's route from the request's configurator: the storage's
+    /// dashboards (<c>dashboards</c>, <c>dashboards/{id}</c>; a layout is the XML body), the data source wizard's
+    /// connection names (<c>connections</c>) and a data connection (<c>connections/{name}</c>); anything else answers 501.
+    /// </summary>
+    public abstract class DashboardController : Controller
+    {
+        protected DashboardController(DashboardConfigurator configurator)
+        {
+            this.Configurator = configurator;
+        }
+
+        protected DashboardConfigurator Configurator { get; }
+
+        [HttpGet("dashboards")]
+        public IActionResult GetDashboards() => this.Ok(this.Configurator.DashboardStorage.GetAvailableDashboardsInfo());
+
+        [HttpGet("dashboards/{id}")]
+        public IActionResult LoadDashboard(string id) => this.Content(this.Configurator.DashboardStorage.LoadDashboard(id).ToString(), "application/xml");
+
+        [HttpPost("dashboards")]
+        public async Task<IActionResult> AddDashboard([FromQuery] string name) =>
+            this.Ok(this.Configurator.DashboardStorage.AddDashboard(await XDocument.LoadAsync(this.Request.Body, LoadOptions.None, this.HttpContext.RequestAborted), name));
+
+        [HttpPut("dashboards/{id}")]
+        public async Task<IActionResult> SaveDashboard(string id)
+        {
+            this.Configurator.DashboardStorage.SaveDashboard(id, await XDocument.LoadAsync(this.Request.Body, LoadOptions.None, this.HttpContext.RequestAborted));
+            return this.Ok();
+        }
+
+        [HttpGet("connections")]
+        public IActionResult GetConnections() => this.Ok(this.Configurator.ConnectionStringsProvider.GetConnectionDescriptions());
+
+        [HttpGet("connections/{name}")]
+        public IActionResult GetDataConnection(string name)
+        {
+            var (connection, parameters) = this.Configurator.GetDataConnection(name);
+            return this.Ok(new { ConnectionName = name, ConnectionParameters = connection, Parameters = parameters.ToDictionary(p => p.Name, p => p.Value) });
+        }
+
+        [Route("{**request}")]
+        public IActionResult NotRendered() => this.StatusCode(StatusCodes.Status501NotImplemented,
+            "The dashboard is not available: the DevExpress stand-in runs no query and renders nothing.");
     }
 }

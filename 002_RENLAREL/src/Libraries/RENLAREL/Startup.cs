@@ -78,6 +78,7 @@ using DevExpress.DataAccess.Web;
 using DevExpress.XtraReports.Web.Extensions;
 using RENLAREL.Services.Reports;
 using RENLAREL.Services.Dashboard;
+using RENLAREL.Helpers;
 
 namespace RENLAREL
 {
@@ -166,6 +167,7 @@ namespace RENLAREL
                 ForceUserLogin(app, coreSettings);
             }
 
+            app.UseDashboardAuthorization();
             app.UseAuthentication();
             app.UseAuthorization();
 
@@ -383,6 +385,7 @@ namespace RENLAREL
             services.AddScoped<IConnectionProviderFactory, ReportConnectionProviderFactory>();
             services.AddScoped<IDashboardService, DashboardService>();
             services.AddScoped<IDashboardConfiguratorService, DashboardConfiguratorService>();
+            services.AddScoped(serviceProvider => serviceProvider.GetRequiredService<IDashboardConfiguratorService>().RegisterDashboardConfigurator());
         }
         private void ConfigureHttpClient(IServiceCollection services)
         {

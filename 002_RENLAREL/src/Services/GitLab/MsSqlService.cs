@@ -333,8 +333,8 @@ namespace RENLAREL.Services
             Models.AppConfiguration.DatabaseDefinition? database = Array.Find(databaseServer.RegisteredDatabases,
                 db => db.Name.Equals(connectionCredentials.ClusterName, StringComparison.OrdinalIgnoreCase));
 
-            string username = database.Username;
-            string password = database.Password;
+            string username = database?.Username;
+            string password = database?.Password;
         
             if (!string.IsNullOrWhiteSpace(username) && !string.IsNullOrWhiteSpace(password))
             {
