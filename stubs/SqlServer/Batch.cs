@@ -468,6 +468,7 @@ public sealed partial class Db
         this.selectTypes = SelectItemTypes(t);
         RewriteCasts(t);
         RewriteTop(t);
+        RewriteOutput(t);
         this.RewriteConcat(t, ctx);
         var sb = new StringBuilder();
         for (int i = 0; i < t.Count; i++)
@@ -590,7 +591,7 @@ public sealed partial class Db
             }
             byte wire = MapDeclared(string.Join(" ", type.Select(x => x.Text)), null).Type;
             var replacement = new List<Tok>();
-            if (wire is TypeInfo.DateTimeN or TypeInfo.DateTime2N or TypeInfo.DateN or TypeInfo.TimeN or TypeInfo.GuidN)
+            if (wire is TypeInfo.DateTimeN or TypeInfo.DateTime2N or TypeInfo.DateTimeOffsetN or TypeInfo.DateN or TypeInfo.TimeN or TypeInfo.GuidN)
             {
                 replacement.Add(new Tok(TokKind.Op, "("));
                 replacement.AddRange(expr);
@@ -640,6 +641,25 @@ public sealed partial class Db
             t.Insert(end, new Tok(TokKind.Word, "LIMIT"));
             t.InsertRange(end + 1, limit);
         }
+    }
+
+    /// <summary>INSERT/UPDATE/DELETE ... OUTPUT list ... (as EF Core writes them) becomes ... RETURNING list, without INSERTED./DELETED.</summary>
+    private static void RewriteOutput(List<Tok> t)
+    {
+        int output = FindTop(t, 1, "OUTPUT");
+        if (output < 0 || !(t[0].Is("INSERT") || t[0].Is("UPDATE") || t[0].Is("DELETE"))) return;
+        int end = output + 1;
+        while (end < t.Count && !(t[end].Is("VALUES") || t[end].Is("WHERE") || t[end].Is("SELECT") || t[end].Is("DEFAULT") || t[end].Is("FROM") || t[end].Is(";"))) end++;
+        var list = new List<Tok>();
+        for (int i = output + 1; i < end; i++)
+        {
+            if ((t[i].Is("INSERTED") || t[i].Is("DELETED")) && t[i + 1].Is(".")) i++;
+            else list.Add(t[i]);
+        }
+        t.RemoveRange(output, end - output);
+        int tail = t[^1].Is(";") ? t.Count - 1 : t.Count;
+        t.Insert(tail, new Tok(TokKind.Word, "RETURNING"));
+        t.InsertRange(tail + 1, list);
     }
 
     /// <summary>T-SQL '+' concatenates where an operand is a string: every '+' of such an expression becomes '||'.</summary>

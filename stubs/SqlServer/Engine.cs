@@ -560,7 +560,8 @@ public sealed partial class Db : IDisposable
         if (d.Contains("CHAR") || d.Contains("TEXT") || d.Contains("CLOB") || d.Contains("XML") || d.Contains("SYSNAME"))
             return TypeInfo.NVarCharOf(length ?? -1);
         if (d.Contains("BINARY") || d.Contains("BLOB") || d.Contains("IMAGE") || d.Contains("ROWVERSION")) return TypeInfo.VarBinaryOf(length ?? -1);
-        if (d.Contains("DATETIME2") || d.Contains("DATETIMEOFFSET")) return TypeInfo.DateTime2();
+        if (d.Contains("DATETIMEOFFSET")) return TypeInfo.DateTimeOffset();
+        if (d.Contains("DATETIME2")) return TypeInfo.DateTime2();
         if (d.Contains("DATETIME")) return TypeInfo.DateTime();
         if (d.StartsWith("DATE")) return TypeInfo.Date();
         if (d.StartsWith("TIME")) return TypeInfo.Time();

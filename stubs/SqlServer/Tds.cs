@@ -29,6 +29,7 @@ public sealed class TypeInfo
     public static TypeInfo Decimal(int precision, int scale) => new() { Type = DecimalN, MaxLen = 17, Precision = (byte)precision, Scale = (byte)scale };
     public static TypeInfo DateTime() => new() { Type = DateTimeN, MaxLen = 8 };
     public static TypeInfo DateTime2() => new() { Type = DateTime2N, Scale = 7 };
+    public static TypeInfo DateTimeOffset() => new() { Type = DateTimeOffsetN, Scale = 7 };
     public static TypeInfo Date() => new() { Type = DateN };
     public static TypeInfo Time() => new() { Type = TimeN, Scale = 7 };
     public static TypeInfo Guid() => new() { Type = GuidN, MaxLen = 16 };
@@ -83,7 +84,7 @@ public sealed class TypeInfo
     {
         IntN => this.MaxLen switch { 1 => "tinyint", 2 => "smallint", 8 => "bigint", _ => "int" },
         BitN => "bit", FltN => "float", DecimalN or NumericN => $"decimal({this.Precision},{this.Scale})", DateTimeN => "datetime",
-        DateN => "date", TimeN => "time", DateTime2N => "datetime2", GuidN => "uniqueidentifier",
+        DateN => "date", TimeN => "time", DateTime2N => "datetime2", DateTimeOffsetN => "datetimeoffset", GuidN => "uniqueidentifier",
         VarBinary or Binary => this.MaxLen == 0xFFFF ? "varbinary(max)" : $"varbinary({this.MaxLen})",
         _ => this.IsString ? (this.MaxLen == 0xFFFF ? "nvarchar(max)" : $"nvarchar({this.MaxLen / 2})") : $"type 0x{this.Type:X2}",
     };
@@ -270,6 +271,12 @@ public sealed class TypeInfo
                     w.Byte(8); WriteTime(w, dt.TimeOfDay); WriteDate(w, dt);
                     return;
                 }
+            case DateTimeOffsetN:
+                {
+                    DateTimeOffset dto = Values.ToDateTimeOffset(value);
+                    w.Byte(10); WriteTime(w, dto.UtcDateTime.TimeOfDay); WriteDate(w, dto.UtcDateTime); w.UShort((ushort)(short)dto.Offset.TotalMinutes);
+                    return;
+                }
             case GuidN: w.Byte(16); w.Bytes(Values.ToGuid(value).ToByteArray()); return;
             default: throw new NotSupportedException($"TDS type 0x{this.Type:X2} cannot be sent by the stand-in.");
         }
@@ -313,6 +320,14 @@ public static class Values
         string s => DateTime.Parse(s, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces),
         double d => DateTime.FromOADate(d - 2415018.5),
         _ => throw new InvalidCastException($"Conversion failed when converting '{v}' to date and/or time."),
+    };
+
+    /// <summary>A date and time with its offset; one without an offset is taken as UTC.</summary>
+    public static DateTimeOffset ToDateTimeOffset(object v) => v switch
+    {
+        DateTimeOffset dto => dto,
+        string s => DateTimeOffset.Parse(s, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal),
+        _ => new DateTimeOffset(DateTime.SpecifyKind(ToDateTime(v), DateTimeKind.Utc)),
     };
 
     public static Guid ToGuid(object v) => v switch
