@@ -1,12 +1,13 @@
 // Stand-in for IdentityServer8's registration (not served): AddIdentityServer and its builder, the stores,
-// ASP.NET Identity and profile-service hooks, UseIdentityServer, and the Bearer-token check (which is handed to
-// ASP.NET Core's JwtBearer handler).
+// ASP.NET Identity and profile-service hooks, the signing credential, UseIdentityServer (which adds the protocol
+// endpoints), and the Bearer-token check (which is handed to ASP.NET Core's JwtBearer handler).
 using System;
 using System.Security.Cryptography.X509Certificates;
 using IdentityServer8;
 using IdentityServer8.Configuration;
 using IdentityServer8.EntityFramework.DbContexts;
 using IdentityServer8.EntityFramework.Options;
+using IdentityServer8.Hosting;
 using IdentityServer8.Services;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;
@@ -98,7 +99,7 @@ namespace Microsoft.Extensions.DependencyInjection
         }
 
         /// <summary>
-        /// Registers the key that tokens would be signed with (this stand-in issues none).
+        /// Registers the key that access tokens are signed with and that the key set publishes.
         /// </summary>
         public static IIdentityServerBuilder AddSigningCredential(this IIdentityServerBuilder builder, SigningCredentials credential)
         {
@@ -131,17 +132,17 @@ namespace Microsoft.AspNetCore.Builder
     public static class IdentityServerApplicationBuilderExtensions
     {
         /// <summary>
-        /// Checks that AddIdentityServer was called. The stand-in has no protocol endpoints to add to the pipeline.
+        /// Checks that AddIdentityServer was called and adds the protocol endpoints: discovery, keys and token.
         /// </summary>
         public static IApplicationBuilder UseIdentityServer(this IApplicationBuilder app)
         {
             ArgumentNullException.ThrowIfNull(app);
-            if (app.ApplicationServices.GetService<IIdentityServerInteractionService>() == null)
+            if (app.ApplicationServices.GetService<IServiceProviderIsService>()?.IsService(typeof(IIdentityServerInteractionService)) != true)
             {
                 throw new InvalidOperationException("Call services.AddIdentityServer() before app.UseIdentityServer().");
             }
 
-            return app;
+            return app.UseMiddleware<ProtocolEndpoints>();
         }
     }
 }
