@@ -65,6 +65,10 @@ namespace RENLAREL.IdentityServer.Extensions
                     options.CallbackPath = $"/signin-{provider.Scheme}";
                     options.SaveTokens = true;
                 });
+
+                // as for the sign-in service's own authority: an http address only in Development
+                services.AddOptions<OpenIdConnectOptions>(provider.Scheme)
+                    .Configure<IWebHostEnvironment>((options, env) => options.RequireHttpsMetadata = !env.IsDevelopment());
             }
 
             return services;
