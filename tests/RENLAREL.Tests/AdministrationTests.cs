@@ -191,7 +191,7 @@ public class AdministrationTests
         var configuration = JObject.Parse(await client.GetStringAsync("api/Configuration"));
         configuration["coreSettings"]["carteServiceURL"] = "http://127.0.0.1:8082";
 
-        var response = await client.PostAsync("api/Configuration", new StringContent(configuration.ToString(), Encoding.UTF8, "application/json"));
+        var response = await client.PostAsync("api/Configuration", Json(configuration));
 
         // read as the program reads its settings: appsettings.json, then the user's file
         var saved = new ConfigurationBuilder().AddJsonFile(Path.Combine(Root, "002_RENLAREL", "appsettings.json")).AddJsonFile(userSettings).Build();

@@ -1,10 +1,4 @@
 using System.Net;
-using System.Net.Http.Headers;
-using System.Text;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Mvc.Testing;
-using Microsoft.Extensions.Configuration;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -24,19 +18,19 @@ public class WebDatabaseTests : IClassFixture<WebDatabaseTests.App>
     /// <summary>
     /// The app with its database servers pointed at the stand-in, whose cluster knows <see cref="Admin"/>.
     /// </summary>
-    public sealed class App : WebApplicationFactory<Program>
+    public sealed class App : StandInApp
     {
-        public SqlServerStandIn Database { get; } = new();
-
-        public App()
+        public App() : this(new SqlServerStandIn())
         {
+        }
+
+        private App(SqlServerStandIn database) : base(database)
+        {
+            this.Database = database;
             this.Database.Execute($"INSERT INTO system.[User] (UserName, FullName, IsDatabaseAdmin) VALUES (N'{Admin}', N'Web Admin', 1);");
         }
 
-        protected override void ConfigureWebHost(IWebHostBuilder builder)
-        {
-            builder.ConfigureAppConfiguration((context, config) => config.AddConfiguration(this.Database.Configuration));
-        }
+        public SqlServerStandIn Database { get; }
 
         protected override void Dispose(bool disposing)
         {
@@ -51,15 +45,14 @@ public class WebDatabaseTests : IClassFixture<WebDatabaseTests.App>
     public WebDatabaseTests(App app)
     {
         this.app = app;
-        this.client = app.CreateClient();
-        this.client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(Admin + ":x")));
+        this.client = app.Client(Admin);
     }
 
     private async Task<(HttpStatusCode Status, JToken Body)> Send(HttpMethod method, string route, object body = null)
     {
         var request = new HttpRequestMessage(method, "api/" + route);
         if (body != null)
-            request.Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
+            request.Content = StandInApp.Json(body);
         var response = await this.client.SendAsync(request);
         var text = await response.Content.ReadAsStringAsync();
         return (response.StatusCode, text.Length == 0 ? null : JToken.Parse(text));
