@@ -188,7 +188,22 @@ namespace ERPConnect
 
 		void IXmlPersist.Write(XmlWriter writer)
 		{
-			XmlHelper.WriteRfcFunction(writer, Name, Imports, Exports, Tables);
+			writer.WriteStartElement("RfcFunction");
+			writer.WriteAttributeString("Name", Name);
+
+			writer.WriteStartElement("Imports");
+			((IXmlPersist)Imports).Write(writer);
+			writer.WriteEndElement();
+
+			writer.WriteStartElement("Exports");
+			((IXmlPersist)Exports).Write(writer);
+			writer.WriteEndElement();
+
+			writer.WriteStartElement("Tables");
+			((IXmlPersist)Tables).Write(writer);
+			writer.WriteEndElement();
+
+			writer.WriteEndElement();
 		}
 
 		void IXmlPersist.Read(XmlReader reader)
@@ -207,7 +222,36 @@ namespace ERPConnect
 			}
 			reader.ReadStartElement();
 
-			XmlHelper.ReadRfcFunctionContent(reader, Imports, Exports, Tables);
+			while (reader.IsStartElement())
+			{
+				if (reader.IsEmptyElement)
+				{
+					reader.ReadStartElement();
+					continue;
+				}
+				switch (reader.Name)
+				{
+					case "Imports":
+						reader.ReadStartElement();
+						((IXmlPersist)Imports).Read(reader);
+						reader.ReadEndElement();
+						break;
+					case "Exports":
+						reader.ReadStartElement();
+						((IXmlPersist)Exports).Read(reader);
+						reader.ReadEndElement();
+						break;
+					case "Tables":
+						reader.ReadStartElement();
+						((IXmlPersist)Tables).Read(reader);
+						reader.ReadEndElement();
+						break;
+					default:
+						reader.Skip();
+						break;
+				}
+			}
+			reader.ReadEndElement();
 		}
 
 		/// <summary>

@@ -26,51 +26,6 @@ namespace ERPConnect
 			XmlResolver = null
 		};
 
-		/// <summary>Writes a function as an RfcFunction element: its name and its Imports, Exports and Tables.</summary>
-		internal static void WriteRfcFunction(XmlWriter writer, string name, RFCParameterCollection imports, RFCParameterCollection exports, RFCTableCollection tables)
-		{
-			writer.WriteStartElement("RfcFunction");
-			writer.WriteAttributeString("Name", name);
-			WriteElement(writer, "Imports", imports);
-			WriteElement(writer, "Exports", exports);
-			WriteElement(writer, "Tables", tables);
-			writer.WriteEndElement();
-		}
-
-		private static void WriteElement(XmlWriter writer, string name, IXmlPersist content)
-		{
-			writer.WriteStartElement(name);
-			content.Write(writer);
-			writer.WriteEndElement();
-		}
-
-		/// <summary>
-		/// Reads the Imports, Exports and Tables of an RfcFunction element whose start element has been read, then its end element;
-		/// other elements are skipped.
-		/// </summary>
-		internal static void ReadRfcFunctionContent(XmlReader reader, RFCParameterCollection imports, RFCParameterCollection exports, RFCTableCollection tables)
-		{
-			while (reader.IsStartElement())
-			{
-				IXmlPersist content = reader.Name == "Imports" ? imports : reader.Name == "Exports" ? exports : reader.Name == "Tables" ? tables : null;
-				if (reader.IsEmptyElement)
-				{
-					reader.ReadStartElement();
-				}
-				else if (content == null)
-				{
-					reader.Skip();
-				}
-				else
-				{
-					reader.ReadStartElement();
-					content.Read(reader);
-					reader.ReadEndElement();
-				}
-			}
-			reader.ReadEndElement();
-		}
-
 		internal static XmlNode FindNodeInNode(XmlNode node, string NodeName)
 		{
 			if (node.Name.Trim() == NodeName || node.Name.Trim() == ("rfc:" + NodeName))
