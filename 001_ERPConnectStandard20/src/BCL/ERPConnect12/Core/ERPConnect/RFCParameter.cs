@@ -179,6 +179,10 @@ namespace ERPConnect
 					case RFCTYPE.XSTRING:
 						success = value is byte[];
 						break;
+					case RFCTYPE.DECF16:
+					case RFCTYPE.DECF34:
+						success = value is byte[];
+						break;
 					case RFCTYPE.UTCLONG:
 						success = value is UtcLong;
 
