@@ -242,7 +242,10 @@ namespace ERPConnect.Classic
 			{
 				server.Log("CheckTID: '{0}'", tid);
 				server.rfcServer.LastTID = tid;
-				return server.rfcServer.FireTRFCCheckTID() ? 0 : 1;
+				bool unknown = server.rfcServer.FireTRFCCheckTID();
+				if (!unknown)
+					Monitor.Exit(server.callLock);	//no commit or rollback follows in this case
+				return unknown ? 0 : 1;
 			}
 			catch
 			{
