@@ -61,13 +61,13 @@ namespace ERPConnect
 			var fetchedCount = checked(nleft - decimalsCount);
 			if (28 < fetchedCount) {
 				var skip = checked(fetchedCount - 28);
-				Skip(skip);
+				Skip(skip / 2);
 				toberead = checked(nleft - skip);
 				fetchedCount = 28;
 				high = 0 == skip % 2;
 			}
 			var stagecount = (decimal)Math.Pow(10, checked(fetchedCount - 1));
-			byte value = 0;
+			byte value = high ? (byte)0 : Read();
 			var result = new decimal(0);
 			for (var i = 0; toberead > i; i = checked(i + 1)) {
 				if (high) {
