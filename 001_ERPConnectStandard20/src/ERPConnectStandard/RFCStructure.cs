@@ -494,19 +494,19 @@ namespace ERPConnect
                     break;
                 case RFCTYPE.INT1:
                     if (string.IsNullOrEmpty(xmlValue))
-                        values[index] = 0;
+                        values[index] = (byte)0;
                     else
                         values[index] = Convert.ToByte(xmlValue, StringHelper.DecimalFormatDot);
                     break;
                 case RFCTYPE.INT2:
                     if (string.IsNullOrEmpty(xmlValue))
-                        values[index] = 0;
+                        values[index] = (short)0;
                     else
                         values[index] = Convert.ToInt16(xmlValue, StringHelper.DecimalFormatDot);
                     break;
                 case RFCTYPE.INT8:
                     if (string.IsNullOrEmpty(xmlValue))
-                        values[index] = 0;
+                        values[index] = 0L;
                     else
                         values[index] = Convert.ToInt64(xmlValue, StringHelper.DecimalFormatDot);
                     break;
