@@ -319,6 +319,12 @@ namespace Wellano.Json
             {
                 switch (read)
                 {
+                    case JsonReadResult.EOF:
+                        throw new JsonException("unexpected EOF");
+                    case JsonReadResult.Number:
+                        if (this.tokenBuilder.Length == 0)
+                            throw new JsonException("illegal character");
+                        break;
                     case JsonReadResult.StartObject:
                         SkipObject();
                         break;
@@ -336,6 +342,12 @@ namespace Wellano.Json
             {
                 switch (read)
                 {
+                    case JsonReadResult.EOF:
+                        throw new JsonException("unexpected EOF");
+                    case JsonReadResult.Number:
+                        if (this.tokenBuilder.Length == 0)
+                            throw new JsonException("illegal character");
+                        break;
                     case JsonReadResult.StartObject:
                         SkipObject();
                         break;
@@ -692,6 +704,7 @@ namespace Wellano.Json
             {
                 return Decimal.Parse(
                     this.tokenBuilder.ToString(),
+                    NumberStyles.Float,
                     CultureInfo.InvariantCulture
                 );
             }
@@ -720,6 +733,7 @@ namespace Wellano.Json
                         result.Add(
                             Decimal.Parse(
                                 this.tokenBuilder.ToString(),
+                                NumberStyles.Float,
                                 CultureInfo.InvariantCulture
                             )
                         );
