@@ -650,6 +650,8 @@ namespace ERPConnect
 
             fixed (byte* pFixedTID = fixedTID)
             {
+                LockAPI();
+
                 try
                 {
                     var rc = NativeMethods.RfcIndirectCallEx(connectionHandle, functionName, exporting, tables, pFixedTID);
@@ -661,6 +663,10 @@ namespace ERPConnect
                 catch (Exception exception) when (IsLibraryException(exception))
                 {
                     throw NewLibraryException(exception);
+                }
+                finally
+                {
+                    UnlockAPI();
                 }
             }
         }
