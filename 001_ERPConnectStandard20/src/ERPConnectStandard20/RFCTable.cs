@@ -163,7 +163,7 @@ namespace ERPConnect
                 case RFCTYPE.INT8:
                     return typeof(long);
                 case RFCTYPE.UTCLONG:
-                    return typeof(DateTime?);
+                    return typeof(DateTime);
                 default:
                     throw new ERPException(string.Format(CultureInfo.InvariantCulture, Messages.CannotconvertRFCtype_0_toascalarsystemtype, rfcType));
             }
