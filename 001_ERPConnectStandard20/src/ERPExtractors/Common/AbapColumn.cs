@@ -183,6 +183,7 @@ namespace Wellano.Extractors.Common
             { AbapType.EightByteInteger, LengthUnit.Byte },
             { AbapType.DecimalFloatingPoint16, LengthUnit.Byte },
             { AbapType.DecimalFloatingPoint34, LengthUnit.Byte },
+            { AbapType.TimeStamp, LengthUnit.Byte },
         };
 
         private static readonly Dictionary<AbapType, int> ToUnicodeByteLengthMap = new Dictionary<AbapType, int>
