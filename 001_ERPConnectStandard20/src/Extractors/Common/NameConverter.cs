@@ -87,7 +87,7 @@ namespace Wellano.Extractors.Common
                 return name;
             }
 
-            int charactersToKeep = maxLength.Value / 2 - (maxLength.Value - 1) % 2;
+            int charactersToKeep = (maxLength.Value - 2) / 2;
 
             return name.Substring(0, charactersToKeep) + "__" + name.Substring(nameLength - charactersToKeep);
         }
