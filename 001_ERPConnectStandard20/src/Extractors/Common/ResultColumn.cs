@@ -220,7 +220,9 @@ namespace Wellano.Extractors.Common
                     resultType = ResultType.ByteArrayLengthExact;
                     break;
                 case AbapType.CharacterStringOfVariableLength:
+                    break;
                 case AbapType.ByteSequenceOfVariableLength:
+                    resultType = ResultType.ByteArrayLengthUnknown;
                     break;
                 default:
                     throw new ArgumentException($"{abapType} not supported", nameof(abapType));
