@@ -182,6 +182,8 @@ namespace Wellano.Extractors.Table
 			UpdatesMetadata = definition.UpdatesMetadata;
 			HavingClause = definition.HavingClause;
 			RunInBackgroundJob = definition.RunInBackgroundJob;
+			BackgroundJobTimeout = definition.BackgroundJobTimeout;
+			adjustsCurrencyDecimals = definition.adjustsCurrencyDecimals;
 			EncryptedColumns = definition.EncryptedColumns;
 		}
 
