@@ -51,9 +51,12 @@ namespace Wellano.Extractors.Table
             }
             else
             {
-                for (int i = fields.Count, ri = 0; i > ri; ++ri)
+                for (int ri = 0; fieldsCount > ri; ++ri)
                 {
-                    fields[ri].UpdateFromRfcDbFld(rfcFields[ri]);
+                    if (fields.TryGetIndex(Convert.ToString(rfcFields[ri]["FIELDNAME"]).Trim(), out int fi))
+                    {
+                        fields[fi].UpdateFromRfcDbFld(rfcFields[ri]);
+                    }
                 }
             }
         }
