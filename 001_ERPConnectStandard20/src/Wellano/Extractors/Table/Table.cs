@@ -102,7 +102,7 @@ namespace Wellano.Extractors.Table
 				return;
 			}
 
-			for (var i = 0; ourFields.Count > i; i++)
+			for (var i = ourFields.Count - 1; i >= 0; i--)
 			{
 				TableField ourField = ourFields[i];
 				if (!theirFields.TryGetIndex(ourField.Name, out int _))
@@ -286,6 +286,7 @@ namespace Wellano.Extractors.Table
 				IsView = this.IsView
 			};
 
+			if (copy.Fields != null)
 			foreach (TableField field in copy.Fields)
 			{
 				field.Table = copy;
