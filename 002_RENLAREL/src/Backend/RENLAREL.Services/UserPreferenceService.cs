@@ -697,8 +697,9 @@ public class UserPreferenceService : IUserPreferenceService
         {
             await _clusterConnector.ExecuteAsync(connectionCredentials, "system.pPOST_Setting", parameters);
         }
-        catch (Exception)
+        catch (Exception exc)
         {
+            Serilog.Log.Error(exc, "There was an error during saving of TSetting");
             return false;
         }
         return true;
