@@ -263,12 +263,31 @@ namespace RENLAREL.Services.Integration.Pipeline
 						cell.SetFormat(GetExpectedFormat(cellValue));
 						switch (cellValue)
 						{
+							case null:
+								break;
+
 							case decimal realDecimal:
 								cell.SetValue(decimal.ToDouble(realDecimal));
 								break;
 
+							case string text:
+								cell.SetValue(text);
+								break;
+
+							case bool flag:
+								cell.SetValue(flag);
+								break;
+
+							case DateTime date:
+								cell.SetValue(date);
+								break;
+
+							case byte or sbyte or short or ushort or int or uint or long or ulong or float or double:
+								cell.SetValue(Convert.ToDouble((object)cellValue, CultureInfo.InvariantCulture));
+								break;
+
 							default:
-								cell.SetValue(cellValue);
+								cell.SetValue(Convert.ToString((object)cellValue, CultureInfo.InvariantCulture));
 								break;
 						}
 					}
