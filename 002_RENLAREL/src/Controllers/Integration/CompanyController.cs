@@ -78,6 +78,12 @@ namespace RENLAREL.Controllers.Integration
             [FromQuery] bool deleteUnselectedCompanies = true)
         {
             ConnectionCredentials connectionCredentials = GetConnectionCredentials(server, cluster);
+            ValidationResult validationResult = await ValidateCompanies(newCompanyList);
+
+            if (validationResult is not null)
+            {
+                return BadRequest(validationResult);
+            }
 
             if (deleteUnselectedCompanies)
             {
