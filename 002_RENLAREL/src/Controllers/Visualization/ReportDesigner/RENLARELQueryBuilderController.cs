@@ -5,7 +5,7 @@ using Microsoft.AspNetCore.Mvc;
 
 namespace RENLAREL.Controllers.Visualization.ReportDesigner;
 
-[AllowAnonymous]
+[Authorize]
 [ApiExplorerSettings(IgnoreApi = true)]
 [Route("api/ReportDesigner/{server}/{cluster}/DXXQB")]
 public class RENLARELQueryBuilderController : DevExpress.AspNetCore.Reporting.QueryBuilder.QueryBuilderController
