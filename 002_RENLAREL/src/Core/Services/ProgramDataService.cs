@@ -139,7 +139,7 @@ public class ProgramDataService : IProgramDataService
         return new FileMetadata
         {
             Name = directoryInfo.Name,
-            HasSubDirectories = subDirectories.Length == 0,
+            HasSubDirectories = subDirectories.Length > 0,
             IsDirectory = true,
             Items = items,
             DateModified = directoryInfo.LastWriteTimeUtc
@@ -164,6 +164,11 @@ public class ProgramDataService : IProgramDataService
     public byte[] DownloadDatabaseFiles(string server, string cluster, string path, List<string> files)
     {
         var fullPath = GetProgramDataClusterFilePath(server, cluster, path);
+
+        foreach (var file in files)
+        {
+            GetProgramDataClusterFilePath(server, cluster, Path.Combine(path ?? string.Empty, file));
+        }
 
         if (files.Count == 1 && !IsDirectory(Path.Combine(fullPath, files[0])))
         {
