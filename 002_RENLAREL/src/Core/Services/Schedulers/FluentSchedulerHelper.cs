@@ -41,7 +41,14 @@ namespace RENLAREL.Services.Schedulers
 
         public static void RemoveAllSchedules()
         {
-            allSchedules.Clear();
+            lock (allSchedules)
+            {
+                foreach (var schedule in allSchedules.Values)
+                {
+                    schedule.Stop();
+                }
+                allSchedules.Clear();
+            }
         }
     }
 }
