@@ -40,6 +40,7 @@ public static class SqlParameterExtensions
             or SqlDbType.Date
             or SqlDbType.Time
             or SqlDbType.DateTime2
+            or SqlDbType.UniqueIdentifier
             or SqlDbType.DateTimeOffset => "'" + sqlParameter.Value.ToString().Replace("'", "''") + "'",
 
             SqlDbType.Bit => sqlParameter.Value.ToBoolOrDefault(false) ? "1" : "0",
