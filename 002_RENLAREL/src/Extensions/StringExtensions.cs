@@ -26,7 +26,7 @@ public static class StringExtensions
 
     public static string ObfuscateConnectionStringPassword(this string value)
     {
-        return Regex.Replace(value, @"(Password=)[^;]+", "Password=******");
+        return Regex.Replace(value, @"((?:Password|Pwd)\s*=)[^;]+", "$1******", RegexOptions.IgnoreCase);
     }
 
     public static bool IsLessThanOrEqual(this string @string, string value)
