@@ -228,7 +228,7 @@ namespace RENLAREL.Services.Integration
 
             string month = !company.FinancialYearBegin.HasValue ? "01" : $"{company.FinancialYearBegin}";
             month = month.Length < 2 ? "0" + month : month;
-            string day = company.CompanyID.Split('_').GetValue(2) as string;
+            string day = company.CompanyID.Split('_').ElementAtOrDefault(2);
             day = day?.Substring(2) ?? "01";
 
             var financialYears = Enumerable.Range(startYear, endYear - startYear + 1).Select(year => $"{year}{month}{day}");
