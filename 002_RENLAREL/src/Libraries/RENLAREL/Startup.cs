@@ -325,8 +325,8 @@ namespace RENLAREL
             services.AddScoped<ITabService, TabService>();
             services.AddScoped<IPropertiesService, PropertiesService>();
             services.AddScoped<IPipelineLogHubService, PipelineLogHubService>();
-            services.AddSingleton<PipelineLogHub>();
-            services.AddSingleton<PDTHub>();
+            services.AddTransient<PipelineLogHub>();
+            services.AddTransient<PDTHub>();
             services.AddScoped<IMaintenanceHubService, MaintenanceHubService>();
             services.AddScoped<MaintenanceHub>();
             services.AddScoped<ITreeViewService, TreeViewService>();
@@ -394,7 +394,7 @@ namespace RENLAREL
             if (proxySettings.ProxyEnabled)
             {
                 services.AddHttpClient("HttpClient")
-                    .ConfigurePrimaryHttpMessageHandler(() =>
+                    .ConfigurePrimaryHttpMessageHandler(sp =>
                     {
                         var handler = new HttpClientHandler
                         {
@@ -404,7 +404,8 @@ namespace RENLAREL
 
                         if (proxySettings.AuthenticationEnabled)
                         {
-                            var serviceProvider = services.BuildServiceProvider();
+                            using var scope = sp.CreateScope();
+                            var serviceProvider = scope.ServiceProvider;
                             var credentialsService = serviceProvider.GetService<ICredentialsService>();
                             var credentials = credentialsService.GetCredentials("RENLARELProxyCredentials");
 
