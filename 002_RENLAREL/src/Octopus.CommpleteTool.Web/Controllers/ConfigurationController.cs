@@ -288,6 +288,9 @@ namespace RENLAREL.Controllers
         [HttpPost("ProxyCredentials")]
         public IActionResult SaveProxyCredentials([FromBody] CredentialsDto newSaveCredentialsDto)
         {
+            if (!_userService.IsApplicationAdmin())
+                return Unauthorized();
+
             try
             {
                 _credentialsService.SaveCredentials(
