@@ -114,6 +114,7 @@ namespace RENLAREL.Services.Integration.BulkLoad
 
                             if (archiveProcessedFiles)
                             {
+                                streamReader.Dispose();
                                 ArchiveFile(stepDetails, filePath);
                             }
                         }
@@ -179,9 +180,9 @@ namespace RENLAREL.Services.Integration.BulkLoad
                 Path.GetFileName(filePath);
 
             var sourcePath = Path.GetDirectoryName(filePath);
-            var folderPath = Path.GetDirectoryName(stepDetails.ArchiveFolderPath);
+            var folderPath = Path.TrimEndingDirectorySeparator(stepDetails.ArchiveFolderPath);
 
-            if (stepDetails.IncludeSubdirectories && IsSubdirectory(sourcePath, folderPath))
+            if (stepDetails.IncludeSubdirectories && IsSubdirectory(folderPath, sourcePath))
             {
                 throw new Exception("The folder with the archive versions of the files cannot be a subfolder of the source folder.");
             }
