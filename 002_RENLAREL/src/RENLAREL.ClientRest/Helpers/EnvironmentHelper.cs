@@ -14,7 +14,7 @@ public static class EnvironmentHelper
         // https://github.com/dotnet/aspnetcore/issues/25601
 
         // Get environment variables directly from the system, not instance
-        IDictionary environmentVariables = Environment.GetEnvironmentVariables(EnvironmentVariableTarget.Machine);
+        IDictionary environmentVariables = Environment.GetEnvironmentVariables(OperatingSystem.IsWindows() ? EnvironmentVariableTarget.Machine : EnvironmentVariableTarget.Process);
 
         // Replace each system environment key in original name
         foreach (DictionaryEntry environmentVariable in environmentVariables)
