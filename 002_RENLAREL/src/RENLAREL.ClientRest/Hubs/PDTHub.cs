@@ -14,8 +14,8 @@ namespace RENLAREL.Hubs
     /// </summary>
     public class PDTHub : Hub<IPDTHub>
     {
-        private readonly Dictionary<string, HashSet<PDTHubUser>> allPDTUsers = new();
-        private readonly HashSet<string> allConnections = new();
+        private static readonly Dictionary<string, HashSet<PDTHubUser>> allPDTUsers = new();
+        private static readonly HashSet<string> allConnections = new();
 
         /// <summary>
         /// When server receives the connection
@@ -97,9 +97,12 @@ namespace RENLAREL.Hubs
             {
                 username = Context.User.Identity.Name;
                 var group = GetPDTGroupName(productContext);
-                var groupUsers = allPDTUsers[group];
-
                 await Groups.RemoveFromGroupAsync(Context.ConnectionId, group);
+
+                if (!allPDTUsers.TryGetValue(group, out var groupUsers))
+                {
+                    return;
+                }
 
                 var usersToRemove = groupUsers.Where(user => PDTHubUserEquals(user, username)).ToList();
 
