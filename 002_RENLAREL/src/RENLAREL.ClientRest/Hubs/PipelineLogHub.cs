@@ -9,12 +9,14 @@ namespace RENLAREL.Hubs
     public class PipelineLogHub : Hub<IPipelineLogHub>
     {
         private static readonly ConcurrentDictionary<string, TaskCompletionSource<bool>> ClientConnections = new();
+        private static readonly ConcurrentDictionary<string, string> ConnectionGroups = new();
 
         public override async Task OnDisconnectedAsync(Exception exception)
         {
-            foreach (var kvp in ClientConnections)
+            if (ConnectionGroups.TryRemove(Context.ConnectionId, out var groupName)
+                && ClientConnections.TryGetValue(groupName, out var tcs))
             {
-                kvp.Value.TrySetResult(false);
+                tcs.TrySetResult(false);
             }
 
             await base.OnDisconnectedAsync(exception);
@@ -55,6 +57,7 @@ namespace RENLAREL.Hubs
             var groupName = GetPipelineLogGroupName(server, cluster);
 
             await Groups.AddToGroupAsync(Context.ConnectionId, groupName);
+            ConnectionGroups[Context.ConnectionId] = groupName;
 
             if (!ClientConnections.TryGetValue(groupName, out var tcs))
             {
