@@ -243,6 +243,7 @@ namespace RENLAREL.Controllers.Configuration
         }
 
         [HttpPost("connection/external-service")]
+        [RequiresApplicationAdministratorRight()]
         public async Task<ActionResult<bool>> TestConnectionToExternalService([FromBody()] TestHttpConnectionModel model)
         {
             string serviceDescription = model.ServiceType.ToDescription();
