@@ -18,11 +18,11 @@ public class ODataDynamicModelBinder : IModelBinder
             using var reader = new StreamReader(request.Body);
 
             var body = await reader.ReadToEndAsync();
-            if (request.ContentType == "application/json")
+            if (IsMediaType(request.ContentType, "application/json"))
             {
                 await BindJsonBody(bindingContext, body);
             }
-            else if (request.ContentType == "text/plain")
+            else if (IsMediaType(request.ContentType, "text/plain"))
             {
                 bindingContext.Result = ModelBindingResult.Success(body);
             }
@@ -32,6 +32,12 @@ public class ODataDynamicModelBinder : IModelBinder
                 bindingContext.Result = ModelBindingResult.Failed();
             }
         }
+    }
+
+    private static bool IsMediaType(string contentType, string mediaType)
+    {
+        return contentType is not null
+            && string.Equals(contentType.Split(';')[0].Trim(), mediaType, StringComparison.OrdinalIgnoreCase);
     }
 
     private static Task BindJsonBody(ModelBindingContext bindingContext, string body)
