@@ -85,7 +85,7 @@ public class PipelineScheduler : IScheduler
 
         foreach (var schedule in allSchedules)
         {
-            FluentSchedulerHelper.RemoveJobFromScheduler(GetScheduleName(connectionCredentials, schedule));
+            RemovePipelineExecutionJobFromScheduler(connectionCredentials, schedule);
 
             if (schedule.Active)
             {
@@ -251,6 +251,19 @@ public class PipelineScheduler : IScheduler
     {
         var scheduleName = GetScheduleName(connectionCredentials, schedule);
         FluentSchedulerHelper.RemoveJobFromScheduler(scheduleName);
+
+        List<string> suffixedScheduleNames;
+        lock (FluentSchedulerHelper.GetAllSchedules())
+        {
+            suffixedScheduleNames = FluentSchedulerHelper.GetAllSchedules().Keys
+                .Where(name => name.StartsWith(scheduleName + "_", StringComparison.Ordinal))
+                .ToList();
+        }
+
+        foreach (var suffixedScheduleName in suffixedScheduleNames)
+        {
+            FluentSchedulerHelper.RemoveJobFromScheduler(suffixedScheduleName);
+        }
     }
 
     public async Task<List<ScheduleDto>> GetAllClusterPipelineExecutionSchedules(
