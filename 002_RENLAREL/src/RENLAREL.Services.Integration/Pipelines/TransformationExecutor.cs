@@ -189,10 +189,10 @@ public class TransformationExecutor : ITransformationExecutor
         {
             transformationResult = await GetPentahoTransformationStatusAsync(transformationId);
             status = (string)transformationResult["transStatus"]!;
-        } while (status == "Running");
+        } while (status is "Running" or "Waiting" or "Initializing" or "Preparing executing" or "Halting" or "Paused");
 
         var log = (string)transformationResult["logText"]!;
-        if (status == "Error")
+        if (status != "Finished")
             throw new RenlarelException(log);
     }
 
