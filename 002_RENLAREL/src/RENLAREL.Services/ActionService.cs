@@ -498,7 +498,7 @@ namespace RENLAREL.Services
                     .Remove(0, 1);
                 var shortCode = key
                     .ToUpperInvariant().StartsWith("LIST_", StringComparison.OrdinalIgnoreCase)
-                    ? key.Split('_').GetValue(1)?.ToString() ?? key : key;
+                    ? key.Substring("LIST_".Length) : key;
 
                 var placeholderValue = placeholdersToProcess.TryGetValue(shortCode, out var value)
                     ? value : null;
