@@ -26,7 +26,7 @@ public class AzureFileStorageService : IAzureFileStorageService
         var allFilePaths = new List<string>();
         await foreach (var item in fileItems)
         {
-            if (item.IsDirectory)
+            if (item.IsDirectory && (string.IsNullOrEmpty(subfolder) || string.Equals(item.Name, subfolder, StringComparison.OrdinalIgnoreCase)))
             {
                 allFilePaths.AddRange(await GetAllFilesOfDirectory(shareName, item.Name, connectionString));
             }
