@@ -33,42 +33,42 @@ public class UserRightsCache : IUserRightsCache, IDisposable
 
     public bool IsApplicationAdmin()
     {
-        return GetUserService().IsApplicationAdmin();
+        return UseUserService(s => s.IsApplicationAdmin());
     }
 
     public Task<bool> IsDatabaseAdmin(ConnectionCredentials connectionCredentials)
     {
         ArgumentNullException.ThrowIfNull(connectionCredentials);
         var cacheKey = BuildCacheKey(connectionCredentials, "DatabaseAdministratorRight");
-        return GetOrAddAsync(cacheKey, () => GetUserService().IsDatabaseAdmin(connectionCredentials));
+        return GetOrAddAsync(cacheKey, () => UseUserServiceAsync(s => s.IsDatabaseAdmin(connectionCredentials)));
     }
 
     public Task<bool> UserExists(ConnectionCredentials connectionCredentials, string username)
     {
         ArgumentNullException.ThrowIfNull(connectionCredentials);
-        var cacheKey = BuildCacheKey(connectionCredentials, "DatabaseAccessRight");
-        return GetOrAddAsync(cacheKey, () => GetUserService().UserExists(connectionCredentials, username));
+        var cacheKey = BuildCacheKey(connectionCredentials, $"DatabaseAccessRight:{username}");
+        return GetOrAddAsync(cacheKey, () => UseUserServiceAsync(s => s.UserExists(connectionCredentials, username)));
     }
 
     public Task<bool> HasReadRightsToPlanningObject(ConnectionCredentials connectionCredentials, PlanningContext planningContext)
     {
         ArgumentNullException.ThrowIfNull(connectionCredentials);
         var cacheKey = BuildCacheKey(connectionCredentials, "PlanningReadRight:", planningContext);
-        return GetOrAddAsync(cacheKey, () => GetUserService().HasReadRightsToPlanningObject(connectionCredentials, planningContext));
+        return GetOrAddAsync(cacheKey, () => UseUserServiceAsync(s => s.HasReadRightsToPlanningObject(connectionCredentials, planningContext)));
     }
 
     public Task<bool> HasWriteRightsToPlanningObject(ConnectionCredentials connectionCredentials, PlanningContext planningContext)
     {
         ArgumentNullException.ThrowIfNull(connectionCredentials);
         var cacheKey = BuildCacheKey(connectionCredentials, "PlanningWriteRight:", planningContext);
-        return GetOrAddAsync(cacheKey, () => GetUserService().HasWriteRightsToPlanningObject(connectionCredentials, planningContext));
+        return GetOrAddAsync(cacheKey, () => UseUserServiceAsync(s => s.HasWriteRightsToPlanningObject(connectionCredentials, planningContext)));
     }
 
     public Task<string?> GetIntegrationRights(ConnectionCredentials connectionCredentials)
     {
         ArgumentNullException.ThrowIfNull(connectionCredentials);
         var cacheKey = BuildCacheKey(connectionCredentials, "IntegrationRight:");
-        return GetOrAddAsync(cacheKey, () => GetUserService().GetIntegrationRights(connectionCredentials));
+        return GetOrAddAsync(cacheKey, () => UseUserServiceAsync(s => s.GetIntegrationRights(connectionCredentials)));
     }
 
     public void InvalidateAll()
@@ -103,6 +103,18 @@ public class UserRightsCache : IUserRightsCache, IDisposable
         return cacheKey;
 
         static string ToKeyPart(string? value) => string.IsNullOrEmpty(value) ? string.Empty : $":{value}";
+    }
+
+    private T UseUserService<T>(Func<IUserService, T> call)
+    {
+        using var scope = _serviceProvider.CreateScope();
+        return call(scope.ServiceProvider.GetRequiredService<IUserService>());
+    }
+
+    private async Task<T> UseUserServiceAsync<T>(Func<IUserService, Task<T>> call)
+    {
+        using var scope = _serviceProvider.CreateScope();
+        return await call(scope.ServiceProvider.GetRequiredService<IUserService>());
     }
 
     private IUserService GetUserService()
