@@ -351,7 +351,7 @@ public class ConnectorService(
                 SourceType = connector.Key.SourceSystemType,
                 ShortName = connector.Key.SourceSystemID,
                 Name = connector.Key.SourceSystemID + "(" + connector.Key.SourceSystemType + ")",
-                Modules = connector.Select(module => new RENLAREL.Models.Modules.Module
+                Modules = connector.DistinctBy(module => module.ModuleID).Select(module => new RENLAREL.Models.Modules.Module
                 {
                     ModuleID = module.ModuleID
                 }).ToList()
