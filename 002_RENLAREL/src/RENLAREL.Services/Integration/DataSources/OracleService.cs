@@ -93,7 +93,7 @@ public class OracleService : IOracleService
             _ = script.Append($"\n\t{record.Key} {MapDotNetTypeToDatabaseType(record.Value.GetType().ToString())} NULL,");
         }
 
-        _ = script.Append($"\n\tCONSTRAINT [{primaryKeyName}] PRIMARY KEY CLUSTERED ([RowKey])\n);");
+        _ = script.Append($"\n\tCONSTRAINT {primaryKeyName} PRIMARY KEY (RowKey)\n);");
 
         return script.ToString();
     }
@@ -270,17 +270,25 @@ public class OracleService : IOracleService
     private async Task<List<string>> GetTargetColumnNames(OracleConnection targetConnection, string targetTableName)
     {
         List<string> columnNameList = new List<string>();
+        string ownerName = null;
 
         if (targetTableName.Split('.').Length > 1)
         {
+            ownerName = targetTableName.Split('.')[0];
             targetTableName = targetTableName.Split('.')[1];
         }
 
-        string queryString = "SELECT column_name FROM USER_TAB_COLUMNS WHERE table_name = :tableName";
+        string queryString = ownerName == null
+            ? "SELECT column_name FROM USER_TAB_COLUMNS WHERE table_name = :tableName"
+            : "SELECT column_name FROM ALL_TAB_COLUMNS WHERE owner = :ownerName AND table_name = :tableName";
 
         try
         {
             OracleCommand getTargetTableColumns = new OracleCommand(queryString, targetConnection);
+            if (ownerName != null)
+            {
+                getTargetTableColumns.Parameters.Add(new OracleParameter("ownerName", ownerName.ToUpper()));
+            }
             getTargetTableColumns.Parameters.Add(new OracleParameter("tableName", targetTableName.ToUpper()));
 
             await using DbDataReader reader = await getTargetTableColumns.ExecuteReaderAsync();
