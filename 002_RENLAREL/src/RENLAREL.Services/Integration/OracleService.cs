@@ -28,6 +28,7 @@ namespace RENLAREL.Services.Integration
 
         public async Task<int> BulkCopy(OracleConnection sourceConnection, BulkCopyModel model)
         {
+            bool ownsSourceConnection = sourceConnection == null;
             try
             {
                 int copyedRecords = 0;
@@ -52,9 +53,12 @@ namespace RENLAREL.Services.Integration
                     await sourceConnection.OpenAsync();
                 }
 
+                OracleTransaction transaction = sourceConnection.BeginTransaction();
                 OracleCommand sourceCommand = new(model.SourceSqlScript, sourceConnection);
                 sourceCommand.CommandTimeout = options.Timeout;
+                sourceCommand.Transaction = transaction;
                 await sourceCommand.ExecuteScalarAsync();
+                await transaction.RollbackAsync();
 
                 OracleDataReader reader = sourceCommand.ExecuteReader();
 
@@ -117,6 +121,13 @@ namespace RENLAREL.Services.Integration
             {
                 Log.Error(ex, $"Error when retrieving data from MSSQL data source to the target database {model.TargetConnectionCredentials.ClusterName}: ");
                 throw;
+            }
+            finally
+            {
+                if (ownsSourceConnection)
+                {
+                    sourceConnection?.Dispose();
+                }
             }
         }
     }
