@@ -31,6 +31,8 @@ public class SystemProcessService : ISystemProcessService
 
       process.Start();
 
+      var errorTask = process.StandardError.ReadToEndAsync(cancellationToken);
+
       using var outputReader = process.StandardOutput;
 
       while (!outputReader.EndOfStream)
@@ -49,7 +51,7 @@ public class SystemProcessService : ISystemProcessService
       using (var errorReader = process.StandardError)
       {
         cancellationToken.ThrowIfCancellationRequested();
-        string error = await errorReader.ReadToEndAsync(cancellationToken);
+        string error = await errorTask;
 
         if (!string.IsNullOrEmpty(error))
         {
