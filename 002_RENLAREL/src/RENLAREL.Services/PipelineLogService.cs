@@ -71,7 +71,7 @@ namespace RENLAREL.Services
         {
             var pipelineStepLogs = await _pipelineStepLogService.GetAllPipelineStepLogs(connectionCredentials);
             var stepLogs = pipelineStepLogs.ToLookup(l => l.ExecutionID);
-            return CombineStepLogMessages(stepLogs[executionID]);
+            return stepLogs.Contains(executionID) ? CombineStepLogMessages(stepLogs[executionID]) : string.Empty;
         }
 
         public async Task<List<PipelineLogTableEntry>> GetPipelineLogTableEntries(ConnectionCredentials connectionCredentials,
