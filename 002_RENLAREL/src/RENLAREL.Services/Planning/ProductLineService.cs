@@ -170,8 +170,8 @@ namespace RENLAREL.Services.Planning
                 FactoryID = factoryId,
                 ProductLineID = productLine.ProductLineID,
 
-                ProductLine__NameLong = productLine.NameShort ?? string.Empty,
-                ProductLine__NameShort = productLine.NameLong ?? string.Empty,
+                ProductLine__NameLong = productLine.NameLong ?? string.Empty,
+                ProductLine__NameShort = productLine.NameShort ?? string.Empty,
 
                 ProductLine_Comment__User = productLine.CommentUser ?? string.Empty,
                 ProductLine_Comment__Dev = productLine.CommentDev ?? string.Empty,
