@@ -180,12 +180,30 @@ namespace RENLAREL.Services
 
             return values.Length;
         }
-        public long GetBytes(int i, long fieldOffset, byte[]? buffer, int bufferoffset, int length) => _reader.GetBytes(i, fieldOffset, buffer, bufferoffset, length);
-        public long GetChars(int i, long fieldoffset, char[]? buffer, int bufferoffset, int length) => _reader.GetChars(i, fieldoffset, buffer, bufferoffset, length);
+        public long GetBytes(int i, long fieldOffset, byte[]? buffer, int bufferoffset, int length) => _reader.GetBytes(i - _customColumns.Count, fieldOffset, buffer, bufferoffset, length);
+        public long GetChars(int i, long fieldoffset, char[]? buffer, int bufferoffset, int length) => _reader.GetChars(i - _customColumns.Count, fieldoffset, buffer, bufferoffset, length);
         public DataTable GetSchemaTable()
         {
             var table = _reader.GetSchemaTable();
-            if (_customColumns.Count > 0) foreach (var customColumn in _customColumns) table.Columns.Add(customColumn.Key, customColumn.Value.Item1);
+            if (_customColumns.Count > 0)
+            {
+                table = table.Copy();
+                bool hasOrdinal = table.Columns.Contains(SchemaTableColumn.ColumnOrdinal);
+                if (hasOrdinal) table.Columns[SchemaTableColumn.ColumnOrdinal].ReadOnly = false;
+                if (hasOrdinal)
+                    foreach (DataRow existingRow in table.Rows)
+                        existingRow[SchemaTableColumn.ColumnOrdinal] = Convert.ToInt32(existingRow[SchemaTableColumn.ColumnOrdinal]) + _customColumns.Count;
+
+                int ordinal = 0;
+                foreach (var customColumn in _customColumns)
+                {
+                    var row = table.NewRow();
+                    if (table.Columns.Contains(SchemaTableColumn.ColumnName)) row[SchemaTableColumn.ColumnName] = customColumn.Key;
+                    if (hasOrdinal) row[SchemaTableColumn.ColumnOrdinal] = ordinal;
+                    if (table.Columns.Contains(SchemaTableColumn.DataType)) row[SchemaTableColumn.DataType] = customColumn.Value.Item1;
+                    table.Rows.InsertAt(row, ordinal++);
+                }
+            }
             return table;
         }
 
