@@ -37,6 +37,7 @@ namespace RENLAREL.Services.Integration.Pipelines
         private System.Timers.Timer _timer;
         private System.Timers.ElapsedEventHandler _handler;
         private string _pentahoJobId;
+        private readonly SemaphoreSlim _syncLock = new SemaphoreSlim(1, 1);
         #region CTOR 
         public EtlPentahoProcessService(IOptionsSnapshot<ETLOptions> etlOptions, IClusterConnector clusterConnector,
                                           IProcessParamBuilder processParamBuilder, IDataDeletionHandler dataDeletionHandler,
@@ -127,7 +128,7 @@ namespace RENLAREL.Services.Integration.Pipelines
             try
             {
                 using var httpClient = new HttpClient();
-                response = await httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
+                response = await httpClient.SendAsync(request);
             }
             catch (System.Net.WebException ex)
             {
@@ -194,8 +195,21 @@ namespace RENLAREL.Services.Integration.Pipelines
 
             if (response.IsSuccessStatusCode)
             {
+                await _syncLock.WaitAsync();
                 StartTimer();
-                await SynchronizePentahoJobStatusAsync();
+                try
+                {
+                    await SynchronizePentahoJobStatusAsync();
+                }
+                catch
+                {
+                    StopTimer();
+                    throw;
+                }
+                finally
+                {
+                    _syncLock.Release();
+                }
             }
             else
             {
@@ -243,6 +257,10 @@ namespace RENLAREL.Services.Integration.Pipelines
             _timer.Interval = 10000;
             _handler = async (object sender, ElapsedEventArgs e) =>
             {
+                if (!await _syncLock.WaitAsync(0))
+                {
+                    return;
+                }
                 try
                 {
                     await this.SynchronizePentahoJobStatusAsync();
@@ -254,6 +272,10 @@ namespace RENLAREL.Services.Integration.Pipelines
                     {
                         await _pipelineStepLogService.UpdatePipelineStepLogStatusAndMessage(_connectionCredentials, _executionID, _step.PipelineID, _step.StepID, ConvertReturnCodeToLogStatus(500), ExceptionHandler.GetFullMessage(ex), false);
                     }
+                }
+                finally
+                {
+                    _syncLock.Release();
                 }
             };
             _timer.Elapsed += _handler;
@@ -284,7 +306,7 @@ namespace RENLAREL.Services.Integration.Pipelines
             {
                 using var httpClient = new HttpClient();
 
-                response = await httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
+                response = await httpClient.SendAsync(request);
             }
             catch (System.Net.WebException ex)
             {
