@@ -64,7 +64,7 @@ namespace RENLAREL.Controllers.PowerLoader
             var factoriesToRecalculate = _powerLoaderService.GetFactoriesToRecalculate(rightsInformations, factories).ToList();
 
             await using var writer = new StreamWriter(Response.Body, Encoding.UTF8);
-            WritePowerloadInfo(writer);
+            await WritePowerloadInfo(writer);
 
             foreach (var factory in factoriesToRecalculate)
             {
@@ -118,7 +118,7 @@ namespace RENLAREL.Controllers.PowerLoader
             var productLinesToRecalculate = _powerLoaderService.GetProductLinesToRecalculate(rightsInformations, productLines).ToList();
 
             await using var writer = new StreamWriter(Response.Body, Encoding.UTF8);
-            WritePowerloadInfo(writer);
+            await WritePowerloadInfo(writer);
 
             foreach (var productLine in productLinesToRecalculate)
             {
@@ -151,7 +151,7 @@ namespace RENLAREL.Controllers.PowerLoader
             }
 
             await using var writer = new StreamWriter(Response.Body, Encoding.UTF8);
-            WritePowerloadInfo(writer);
+            await WritePowerloadInfo(writer);
             var powerloadMessage = await RecalcProducts(connectionCredentials, factoryId, productLineId);
             await writer.WriteAsync(powerloadMessage);
             await writer.FlushAsync();
@@ -192,7 +192,7 @@ namespace RENLAREL.Controllers.PowerLoader
             return powerloadMessage;
         }
 
-        private async void WritePowerloadInfo(StreamWriter writer)
+        private async Task WritePowerloadInfo(StreamWriter writer)
         {
             await writer.WriteLineAsync("> " + CurrentTimestamp + " " + _powerloadingMessage);
             await writer.WriteLineAsync();
