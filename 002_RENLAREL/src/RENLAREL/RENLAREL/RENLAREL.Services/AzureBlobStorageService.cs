@@ -26,6 +26,7 @@ namespace RENLAREL.Services
             {
                 var memoryStream = new MemoryStream();
                 await blobClient.DownloadToAsync(memoryStream);
+                memoryStream.Position = 0;
                 return memoryStream;
             }
             catch (RequestFailedException ex)
