@@ -192,6 +192,7 @@ public class ClusterConnector : IClusterConnector
             connectionCredentials, connection, operation, parameters, connectionCredentials.Username, commandTimeout, ct);
 
         await using SqlDataReader reader = await ExecuteReaderAsync(command, ct);
+        await reader.CloseAsync();
 
         if (!String.IsNullOrEmpty(infoErrorMessage))
         {
@@ -340,10 +341,10 @@ public class ClusterConnector : IClusterConnector
             finally
             {
                 sqlMessages.Clear();
-                await sqlCommand.Connection.CloseAsync();
             }
         }
 
+        await connection.CloseAsync();
         return results;
     }
 
@@ -1418,7 +1419,10 @@ public class ClusterConnector : IClusterConnector
         SqlCommand sqlCommand = this._msSqlService.CreateRENLARELDatabaseSqlCommand(connection, operation, commandTimeout);
         sqlCommand.CommandType = CommandType.Text;
 
-        await OpenConnection(connection, ct);
+        if (connection.State != ConnectionState.Open)
+        {
+            await OpenConnection(connection, ct);
+        }
 
         return sqlCommand;
     }
