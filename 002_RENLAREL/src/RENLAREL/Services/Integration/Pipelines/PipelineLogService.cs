@@ -498,7 +498,7 @@ public class PipelineLogService : IPipelineLogService
     /// <returns>Combined string of log messages for all steps</returns>
     private static string CombineStepLogMessages(IEnumerable<string> logMessages)
     {
-        return logMessages.Aggregate(
+        return logMessages.DefaultIfEmpty(string.Empty).Aggregate(
             (aggLogMessages, nextLogMessage) =>
                 $"{aggLogMessages} \n======================================\n\n {nextLogMessage}");
     }
