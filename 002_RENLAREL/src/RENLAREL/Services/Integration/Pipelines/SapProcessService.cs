@@ -213,7 +213,7 @@ namespace RENLAREL.Services.Integration.Pipelines
 
         private void LoadAndTransformDataToTargetTable(ERPConnect.Utils.ReadTable read, DataTable dataTable)
         {
-            ThrowIfCancellationRequested().WaitAsync(_cancellationTokenSource.Token);
+            ThrowIfCancellationRequested().GetAwaiter().GetResult();
 
             var targetTableName = _stepDetails.TargetTable;
             var extractionFields = _stepDetails.SapExtractionTable.Fields;
@@ -225,7 +225,7 @@ namespace RENLAREL.Services.Integration.Pipelines
                 _totalExtractedRows += rowsCopied;
 
                 PostPipelineStepLog($"Received SAP data chunk. Current row count: {_totalExtractedRows}", PipelineStepLogLevel.DEBUG).WaitAsync(_cancellationTokenSource.Token);
-                ThrowIfCancellationRequested().WaitAsync(_cancellationTokenSource.Token);
+                ThrowIfCancellationRequested().GetAwaiter().GetResult();
             }
         }
 
