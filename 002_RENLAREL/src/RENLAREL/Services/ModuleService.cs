@@ -517,7 +517,7 @@ public class ModuleService : IModuleService
     }
 
     /// <summary>
-    /// Returns all activated modules which type is integration, ordered and distinct by module id
+    /// Returns all activated modules of the given source system which type is integration, ordered and distinct by module id
     /// </summary>
     public async Task<List<Module>> GetModules(ConnectionCredentials connectionCredentials, string sourceSystem, string sourceType)
     {
@@ -536,7 +536,8 @@ public class ModuleService : IModuleService
                 return new List<Module>();
             }
 
-            var installedIntegrationModules = activatedModules.Where(module => module.ModuleType == "integration");
+            var installedIntegrationModules = activatedModules.Where(module => module.ModuleType == "integration"
+                && integrationModules.Any(integrationModule => integrationModule.ModuleID == module.ModuleID));
 
             modules = installedIntegrationModules.OrderBy(module => module.ModuleID).DistinctBy(module => module.ModuleID).ToList();
         }
