@@ -139,8 +139,13 @@ namespace RENLAREL.Services
                     }
                     else
                     {
+                        // Check for start of line comment
+                        if (multiLineCommentDepth == 0 && c == '-' && i + 1 < line.Length && line[i + 1] == '-')
+                        {
+                            break;
+                        }
                         // Check for start of string
-                        if (c == '\'' || c == '\"')
+                        else if (multiLineCommentDepth == 0 && (c == '\'' || c == '\"'))
                         {
                             inString = true;
                             stringChar = c;
@@ -367,7 +372,10 @@ namespace RENLAREL.Services
 
         private static string GetTableColumnDefinitionDynamicSQLQuery(string tableNameParamName)
             => "DECLARE @sqlSubsStr nvarchar(max) " +
-               "\n SET @sqlSubsStr = N'SELECT * FROM ' + " + tableNameParamName + " + ' WHERE 1 = 0' " +
+               "\n SET @sqlSubsStr = N'SELECT * FROM ' + " +
+               "ISNULL(QUOTENAME(PARSENAME(" + tableNameParamName + ", 3)) + '.', '') + " +
+               "ISNULL(QUOTENAME(PARSENAME(" + tableNameParamName + ", 2)) + '.', '') + " +
+               "QUOTENAME(PARSENAME(" + tableNameParamName + ", 1)) + ' WHERE 1 = 0' " +
                "\n EXECUTE sp_executesql @sqlSubsStr";
 
         private static string GeneratePermanentColumns()
