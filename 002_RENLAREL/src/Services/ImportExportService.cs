@@ -175,7 +175,7 @@ namespace RENLAREL.Services
 
         public async Task<string> ExportActionsToJSON(ConnectionCredentials connectionCredentials, string actionIds)
         {
-            string exportedActions = await ExportObject(connectionCredentials, "system.spEXPORT_Action", new { ActionIDs = actionIds, OutputForSqlServer = ExportObjectFileTypes.JSON });
+            string exportedActions = await ExportObject(connectionCredentials, "system.spEXPORT_Action", new { ActionIDs = actionIds, OutputForSqlServer = ExportObjectFileTypes.JSON.ToString() });
             
             return exportedActions;
         }
