@@ -144,9 +144,15 @@ public class OdbcService : IOdbcService
 
         stringBuilder.Append($"CREATE TABLE {targetTableName}\n(\n");
 
+        if (!resultRecordSet.ContainsKey("RowKey"))
+        {
+            stringBuilder.Append("\n\t[RowKey] [INT] IDENTITY(1,1) NOT NULL,");
+        }
+
         foreach (var record in resultRecordSet)
         {
-            stringBuilder.Append($"\n\t[{record.Key}] {MapDotNetTypeToDatabaseType(record.Value.GetType().ToString())} NULL,");
+            var nullability = record.Key == "RowKey" ? "NOT NULL" : "NULL";
+            stringBuilder.Append($"\n\t[{record.Key}] {MapDotNetTypeToDatabaseType(record.Value.GetType().ToString())} {nullability},");
         }
 
         stringBuilder.Append($"\n\tCONSTRAINT [{primaryKey}] PRIMARY KEY CLUSTERED ([RowKey])\n);");
@@ -164,12 +170,13 @@ public class OdbcService : IOdbcService
     public async Task<(DbConnection dbConnection, DbDataReader dbDataReader)> GetDBDataReader(BulkCopyModel bulkCopyModel, CancellationToken cancellationToken)
     {
         OdbcTransaction? transaction = null;
+        OdbcConnection? sourceConnection = null;
 
         try
         {
             var options = bulkCopyModel.Options ?? new BulkCopyOptions() { Timeout = Constants.ClusterConnector.CommandTimeoutInSeconds };
 
-            var sourceConnection = new OdbcConnection(bulkCopyModel.SourceConnectionString);
+            sourceConnection = new OdbcConnection(bulkCopyModel.SourceConnectionString);
 
             Func<OdbcInfoMessageEventArgs, Task>? messageHandler = bulkCopyModel.OdbcInfoMessageHandler ?? OdbcInfoMessageHandler;
 
@@ -206,8 +213,16 @@ public class OdbcService : IOdbcService
         {
             Log.Error(ex, "Error when creating the data reader for the ODBC data source: ");
 
-            if (transaction != null)
-                await transaction.RollbackAsync(cancellationToken);
+            try
+            {
+                if (transaction != null)
+                    await transaction.RollbackAsync(cancellationToken);
+            }
+            finally
+            {
+                if (sourceConnection != null)
+                    await sourceConnection.DisposeAsync();
+            }
 
             throw;
         }
@@ -247,7 +262,7 @@ public class OdbcService : IOdbcService
                 insertStatement += new StringBuilder().Insert(0, "?,", renlarelDataReader.FieldCount - 1);
                 insertStatement += "?), ";
 
-                for (int cnt = 0; cnt < dataReader.FieldCount; cnt++)
+                for (int cnt = 0; cnt < renlarelDataReader.FieldCount; cnt++)
                 {
                     var param = new OdbcParameter($"Param{cnt}{numberOfInsertedRows}", renlarelDataReader[cnt]);
 
