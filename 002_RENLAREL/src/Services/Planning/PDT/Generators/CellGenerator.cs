@@ -66,15 +66,23 @@ namespace RENLAREL.Services.Planning.PDT.Generators
 
                     if (!string.IsNullOrEmpty(value.ValueText) && value.ValueText.StartsWith("{"))
                     {
-                        dynamic command = JObject.Parse(Regex.Replace(value.ValueText, "\"+", "\"").Replace("\\", "\\\\"));
-
-                        if (command.execute.run.command == "AppOpenUri")
+                        try
                         {
-                            model.Value = command.execute.caption;
-                            model.Link = (string)command.execute.run.args.uri;
-                            model.Color = null;
-                            model.Underline = true;
-                            model.Command = "AppOpenUri";
+                            dynamic command = JObject.Parse(Regex.Replace(value.ValueText, "\"+", "\"").Replace("\\", "\\\\"));
+
+                            if (command.execute.run.command == "AppOpenUri")
+                            {
+                                string link = (string)command.execute.run.args.uri;
+                                model.Value = command.execute.caption;
+                                model.Link = link;
+                                model.Color = null;
+                                model.Underline = true;
+                                model.Command = "AppOpenUri";
+                            }
+                        }
+                        catch (Exception)
+                        {
+                            // Not a command: keep the plain text value
                         }
                     }
                 }
