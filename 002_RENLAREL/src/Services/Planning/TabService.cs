@@ -266,11 +266,11 @@ public class TabService : ITabService
         var layoutsToSync = layouts;
         var currentLayoutObject = JObject.Parse(syncTabLayoutsModel.Layout.LayoutJSON).DeepClone();
         var calculatedFields = currentLayoutObject["calculatedFields"] as JArray;
-        var calculatedFieldNames = calculatedFields?.Select(field => field["dataField"]?.Value<string>());
+        var calculatedFieldNames = calculatedFields?.Select(field => field["dataField"]?.Value<string>()) ?? Enumerable.Empty<string>();
         var fields = currentLayoutObject["pivotState"]?["fields"] as JArray;
-        var relatedFields = fields.Where(field => calculatedFieldNames.Contains(field["dataField"]?.Value<string>())).ToList();
+        var relatedFields = fields?.Where(field => calculatedFieldNames.Contains(field["dataField"]?.Value<string>())).ToList() ?? new List<JToken>();
         var pivotFields = currentLayoutObject["pivotFields"] as JArray;
-        var relatedPivotFields = pivotFields.Where(field => calculatedFieldNames.Contains(field["dataField"]?.Value<string>())).ToList();
+        var relatedPivotFields = pivotFields?.Where(field => calculatedFieldNames.Contains(field["dataField"]?.Value<string>())).ToList() ?? new List<JToken>();
 
         foreach (var layout in layoutsToSync)
         {
@@ -319,6 +319,11 @@ public class TabService : ITabService
     private static void UpdatePivotGridFieldsCollection(JArray originalFields,
         IEnumerable<JToken> calculatedFields)
     {
+        if (originalFields == null)
+        {
+            return;
+        }
+
         foreach (var field in calculatedFields)
         {
             var fieldName = field["dataField"]?.Value<string>();
@@ -375,8 +380,8 @@ public class TabService : ITabService
 
     private static JObject SyncFlexmonsterCalculatedFields(JObject updatedLayout, JObject layoutToSynchronize)
     {
-        var measures = (JArray)layoutToSynchronize["slice"]?["measures"];
-        var updatedMeasures = ((JArray)updatedLayout["slice"]?["measures"]).Where(item => item["formula"] is not null)
+        var measures = (JArray)layoutToSynchronize["slice"]?["measures"] ?? new JArray();
+        var updatedMeasures = ((JArray)updatedLayout["slice"]?["measures"] ?? new JArray()).Where(item => item["formula"] is not null)
             .ToList();
 
         foreach (var field in measures)
@@ -402,7 +407,10 @@ public class TabService : ITabService
             measures.Add(formula);
         }
         
-        layoutToSynchronize["slice"]["measures"] = measures;
+        if (layoutToSynchronize["slice"] is JObject slice)
+        {
+            slice["measures"] = measures;
+        }
         return layoutToSynchronize;
     }
 
