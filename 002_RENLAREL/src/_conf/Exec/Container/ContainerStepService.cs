@@ -26,6 +26,7 @@ namespace RENLAREL.Services.Integration.Pipelines
         private readonly IDataSourceService _dataSourceService;
         private readonly IPipelineValidationService _pipelineValidationService;
         private bool _logsContainedErrorKeywords;
+        private bool _containerRunFailed;
         private const string VolumeMountPath = "/mnt/storage/";
         private readonly string[] _errorKeywords = ["error", "rollback"];
         private string _previousLogs = string.Empty;
@@ -71,7 +72,7 @@ namespace RENLAREL.Services.Integration.Pipelines
 
             await DeployContainer();
 
-            result.ExecutionStatus = _logsContainedErrorKeywords ? "Error"
+            result.ExecutionStatus = _logsContainedErrorKeywords || _containerRunFailed ? "Error"
                                                                  : "Success";
             return result;
         }
@@ -161,19 +162,24 @@ namespace RENLAREL.Services.Integration.Pipelines
             {
                 if (containerGroup != null)
                 {
-                    await containerGroup.StopAsync(_cancellationTokenSource.Token);
+                    try
+                    {
+                        await containerGroup.StopAsync(CancellationToken.None);
 
-                    await PostPipelineStepLog(
-                        $"Container group '{containerGroupName}' has been stopped",
-                        PipelineStepLogLevel.INFO);
+                        await PostPipelineStepLog(
+                            $"Container group '{containerGroupName}' has been stopped",
+                            PipelineStepLogLevel.INFO);
+                    }
+                    finally
+                    {
+                        await containerGroup.DeleteAsync(
+                            WaitUntil.Completed,
+                            CancellationToken.None);
 
-                    await containerGroup.DeleteAsync(
-                        WaitUntil.Completed,
-                        _cancellationTokenSource.Token);
-
-                    await PostPipelineStepLog(
-                        $"Container group '{containerGroupName}' has been removed from the resource group '{resourceGroupName}'",
-                        PipelineStepLogLevel.INFO);
+                        await PostPipelineStepLog(
+                            $"Container group '{containerGroupName}' has been removed from the resource group '{resourceGroupName}'",
+                            PipelineStepLogLevel.INFO);
+                    }
                 }
             }
         }
@@ -359,6 +365,7 @@ namespace RENLAREL.Services.Integration.Pipelines
                         $"Container '{containerName}' not found in the container group.",
                         PipelineStepLogLevel.ERROR);
 
+                    _containerRunFailed = true;
                     break;
                 }
 
@@ -384,6 +391,7 @@ namespace RENLAREL.Services.Integration.Pipelines
                         await PostPipelineStepLog(
                             $"Container '{containerName}' execution failed.",
                             PipelineStepLogLevel.ERROR);
+                        _containerRunFailed = true;
                         break;
                     }
 
@@ -392,6 +400,7 @@ namespace RENLAREL.Services.Integration.Pipelines
                         await PostPipelineStepLog(
                             $"Container '{containerName}' execution terminated with ExitCode: {containerState.ExitCode}",
                             GetPipelineLogLevelBasedOnContainerState(containerState));
+                        _containerRunFailed = GetPipelineLogLevelBasedOnContainerState(containerState) == PipelineStepLogLevel.ERROR;
                         break;
                     }
 
@@ -406,6 +415,7 @@ namespace RENLAREL.Services.Integration.Pipelines
 
                     if (logLevel == PipelineStepLogLevel.ERROR)
                     {
+                        _containerRunFailed = true;
                         break;
                     }
                 }
