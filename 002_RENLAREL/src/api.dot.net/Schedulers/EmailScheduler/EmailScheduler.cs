@@ -134,7 +134,15 @@ public class EmailScheduler : IEmailScheduler
 
         foreach (var email in emailsToResend)
         {
-            await SendSingleEmail(connectionCredentials, email);
+            try
+            {
+                await SendSingleEmail(connectionCredentials, email);
+            }
+            catch (Exception ex) when (ex is not Microsoft.Data.SqlClient.SqlException)
+            {
+                Log.Error(ex, "Error while trying to resend an email, ID: {EmailID} Error: {GetFullMessage}",
+                    email.EmailID, ex.GetFullMessage());
+            }
         }
     }
 
