@@ -83,6 +83,7 @@ namespace RENLAREL.Services.Integration
 
         public async Task<int> BulkCopy(OdbcConnection sourceConnection, BulkCopyModel model)
         {
+            OdbcConnection ownedConnection = null;
             try
             {
                 var result = 0;
@@ -94,7 +95,7 @@ namespace RENLAREL.Services.Integration
                 }
 
                 if (sourceConnection == null)
-                    sourceConnection = new OdbcConnection(model.SourceConnectionString);               
+                    sourceConnection = ownedConnection = new OdbcConnection(model.SourceConnectionString);               
 
                 var messageHandler = model.SqlInfoMessageHandler ?? this.SqlInfoMessageHandler;
                 if (messageHandler != null)
@@ -105,7 +106,6 @@ namespace RENLAREL.Services.Integration
 
                 var command = new OdbcCommand(model.SourceSqlScript, sourceConnection);
                 command.CommandTimeout = options.Timeout;
-                await command.ExecuteScalarAsync();
 
                 using (var dataReader = command.ExecuteReader())
                 {
@@ -147,6 +147,10 @@ namespace RENLAREL.Services.Integration
             {
                 Log.Error(ex, $"Error when retrieving data from MSSQL data source to the target database {model.TargetConnectionCredentials.ClusterName}: ");
                 throw;
+            }
+            finally
+            {
+                ownedConnection?.Dispose();
             }
         }
     }
