@@ -66,7 +66,7 @@ namespace RENLAREL.WPF.ViewModel
             {
                 username = value;
                 OnPropertyChanged(nameof(Username));
-                if (onPropertyChangedExecCount == 0) Accounts.Refresh();
+                if (onPropertyChangedExecCount == 0) Accounts?.Refresh();
             }
         }
 
@@ -206,6 +206,7 @@ namespace RENLAREL.WPF.ViewModel
 
         private void SetAccounts(ObservableCollection<Account> data)
         {
+            if (accounts == null) return;
             accounts.Source = allAccounts;
             OnPropertyChanged(nameof(Accounts));
         }
