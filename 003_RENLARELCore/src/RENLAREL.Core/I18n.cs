@@ -89,8 +89,8 @@ namespace RENLAREL.Core
 
             //Add Assembly name to key so that there is no conflict between the key names of different assemblies.
             key = assemblyName + "-" + key.ToLower();
-            string defaultValue = defaultLanguage[key];
-            if (selectedLanguage!.ContainsKey(key))
+            string defaultValue = defaultLanguage?.GetValueOrDefault(key) ?? selectedLanguage?.GetValueOrDefault(key) ?? String.Empty;
+            if (selectedLanguage != null && selectedLanguage.ContainsKey(key))
                 mergeResult = MergeLanguage(defaultValue, selectedLanguage![key]);
             else
                 mergeResult = MergeLanguage(defaultValue, defaultValue);
@@ -273,8 +273,8 @@ namespace RENLAREL.Core
                 }
             }
 
-            if (selectedLanguage == null)
-                SetLanguage(selectedCultureInfo!);
+            if (selectedCultureInfo != null)
+                SetLanguage(selectedCultureInfo);
         }
 
     }
