@@ -36,6 +36,7 @@ namespace RENLAREL.Core.Task
                             FileName = fileName,
                             Arguments = arguments,
                             RedirectStandardOutput = true,
+                            RedirectStandardError = true,
                             UseShellExecute = false,
                             CreateNoWindow = true,
                             WorkingDirectory = workingDir
@@ -71,6 +72,7 @@ namespace RENLAREL.Core.Task
                             logger.LogError(data);
                         }
                     });
+                    proc.BeginErrorReadLine();
 
                     proc.WaitForExit();
 
