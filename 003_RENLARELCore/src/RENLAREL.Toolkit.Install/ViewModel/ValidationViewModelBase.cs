@@ -60,7 +60,7 @@ namespace RENLAREL.WPF.ViewModel
                 }
             }
 
-            bool isValid = String.IsNullOrEmpty(result);
+            bool isValid = String.IsNullOrEmpty(result) && invalidProperties.Count == 0;
             if (isValid != IsValid)
                 IsValid = isValid;
 
