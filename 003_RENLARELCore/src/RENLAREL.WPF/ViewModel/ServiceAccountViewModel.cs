@@ -466,12 +466,11 @@ namespace RENLAREL.WPF.ViewModel
         private string CreateUserAccount(DirectoryEntry dirEntry, string userName, string userPassword)
         {            
             DirectoryEntry newUser = dirEntry.Children.Add(userName, "user");
-            newUser.CommitChanges();
-
-            string guid = newUser.Guid.ToString();
             newUser.Invoke("SetPassword", new object[] { userPassword });
             newUser.Invoke("Put", new object[] { "UserFlags", 65536 });
             newUser.CommitChanges();
+
+            string guid = newUser.Guid.ToString();
 
             dirEntry.Close();
             newUser.Close();
