@@ -65,7 +65,7 @@ namespace RENLAREL.WPF.ViewModel.Validation
                 else
                 {
                     string selectedIpAddress = addr;
-                    var by = endPoints.Where(ep => ep.Address.ToString().Equals(selectedIpAddress));
+                    var by = endPoints.Where(ep => ep.Address.ToString().Equals(selectedIpAddress) || ep.Address.Equals(IPAddress.Any) || ep.Address.Equals(IPAddress.IPv6Any));
                     if (!by.All(ep => ep.Port != portAsInt))
                         context.AddFailure("Port", r.PortNotFreeMessage);
                 }
