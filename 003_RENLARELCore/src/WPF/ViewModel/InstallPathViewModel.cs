@@ -58,6 +58,7 @@ namespace RENLAREL.WPF.ViewModel {
             set {
                 application.MsiProperty.ProgramDataPath = value;
                 OnPropertyChanged(nameof(ProgramDataPath));
+                CheckInstallPath();
             }
         }
 
