@@ -34,7 +34,7 @@ namespace RENLAREL.CA
                 Settings settings = SettingsHelper.GetSettings();
 
                 session.Log($"{logPzrefix} populating ProgramData directory");
-                PopulateProgramDataDirectory(settings, session).Wait();
+                if (!PopulateProgramDataDirectory(settings, session).Result) throw new Exception("Populating ProgramData directory failed!");
 
                 session.Log($"{logPzrefix} replacing company brand files");
                 bool success = SetWebAppLogoAndFavicon(settings, session);
