@@ -11,11 +11,11 @@ namespace RENLAREL.CA.Runtime
         private static extern bool IsValidSid(IntPtr pSid);
 
         [DllImport("advapi32.dll", SetLastError = true)]
-        private static extern long LsaAddAccountRights(
+        private static extern uint LsaAddAccountRights(
             IntPtr PolicyHandle,
             IntPtr AccountSid,
             LSA_UNICODE_STRING[] UserRights,
-            Int64 CountOfRights);
+            UInt32 CountOfRights);
 
         [DllImport("advapi32")]
         private static extern uint LsaOpenPolicy(
@@ -35,7 +35,7 @@ namespace RENLAREL.CA.Runtime
                 [In, Out] ref Int32 use);
 
         [DllImport("advapi32.dll")]
-        private static extern long LsaNtStatusToWinError(long status);
+        private static extern uint LsaNtStatusToWinError(uint status);
 
         [DllImport("advapi32")]
         private static extern long LsaClose(IntPtr ObjectHandle);
@@ -154,7 +154,7 @@ namespace RENLAREL.CA.Runtime
                     userRights[0].Length = (UInt16)(right.Length * UnicodeEncoding.CharSize);
                     userRights[0].MaximumLength = (UInt16)((right.Length + 1) * UnicodeEncoding.CharSize);
 
-                    Int64 retVal = LsaAddAccountRights(policyHandle, sid, userRights, 1);
+                    uint retVal = LsaAddAccountRights(policyHandle, sid, userRights, 1);
 
                     lngRes = LsaNtStatusToWinError(retVal);
 
