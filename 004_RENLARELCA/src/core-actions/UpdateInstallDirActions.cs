@@ -18,7 +18,7 @@ namespace RENLAREL.CA
                 var baseInstallDirId = session["BaseInstallDirId"];
                 session.Log("BaseInstallDirId=" + baseInstallDirId);
 
-                session.SetTargetPath("BaseInstallDirId", "Data");
+                session.SetTargetPath("BaseInstallDirId", baseInstallDirId);
             }
             catch (Exception ex)
             {
