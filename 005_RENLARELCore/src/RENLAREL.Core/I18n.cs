@@ -45,8 +45,8 @@ namespace RENLAREL.Core
             string result;
             string? assemblyName = assembly.FullName?.Split(',')[0];
             key = assemblyName + "-" + key.ToLower();
-            string? @default = defaultLanguage[key];
-            if (selectedLanguage.ContainsKey(key)) result = MergeLanguage(@default, selectedLanguage[key]); else result=MergeLanguage(@default,@default);
+            string @default = defaultLanguage?.GetValueOrDefault(key) ?? selectedLanguage?.GetValueOrDefault(key) ?? string.Empty;
+            if (selectedLanguage != null && selectedLanguage.ContainsKey(key)) result = MergeLanguage(@default, selectedLanguage[key]); else result=MergeLanguage(@default,@default);
             return result;
         }
         public void SetLanguage(CultureInfo cultureInfo)
@@ -105,7 +105,8 @@ namespace RENLAREL.Core
                 {
                     var key = pair.Key;
                     var value = localDictionary.ContainsKey(pair.Key) ? localDictionary[key].Trim() : defaultDictionary[key];
-                    writer.WriteString(key, InsertQuotes(GetTextWithoutQuotes(value)));
+                    var text = value.StartsWith("\"") ? JsonSerializer.Deserialize<string>(value) ?? string.Empty : GetTextWithoutQuotes(value);
+                    writer.WriteString(key, InsertQuotes(text));
                 }
                 writer.WriteEndObject();
                 writer.Flush();
@@ -167,7 +168,7 @@ namespace RENLAREL.Core
                     }
                 }
             }
-            if (selectedLanguage == null)
+            if (selectedCultureInfo != null)
                 SetLanguage(selectedCultureInfo); 
         }
     }
