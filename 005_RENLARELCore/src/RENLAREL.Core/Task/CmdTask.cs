@@ -35,6 +35,7 @@ namespace RENLAREL.Core.Task
                             FileName = fileName,
                             Arguments = arguments,
                             RedirectStandardOutput = true,
+                            RedirectStandardError = true,
                             UseShellExecute = false,
                             CreateNoWindow = true,
                             WorkingDirectory = workingDir
@@ -70,6 +71,7 @@ namespace RENLAREL.Core.Task
                             logger.LogError(data);
                         }
                     };
+                    proc.BeginErrorReadLine();
                     proc.WaitForExit();
                     if (proc.ExitCode == 0)
                         result = new Status();
