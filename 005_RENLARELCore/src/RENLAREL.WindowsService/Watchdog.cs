@@ -31,6 +31,8 @@ public class Watchdog : IDisposable
         {
             watchdog.isExecutingOnTimerFired = true;
 
+            try
+            {
             var isAlive = watchdog.webService.CheckIsAliveAsync().Result;
 
             if (!isAlive)
@@ -67,8 +69,16 @@ public class Watchdog : IDisposable
             }
             else
                 watchdog.counter = 0;
-
-            watchdog.isExecutingOnTimerFired = false;
+            }
+            catch (Exception ex)
+            {
+                watchdog.logger?.LogError(ex, "Watchdog check failed.");
+                watchdog.counter++;
+            }
+            finally
+            {
+                watchdog.isExecutingOnTimerFired = false;
+            }
         }
     }
 
