@@ -80,6 +80,31 @@ namespace ERPConnect.Tests
 		}
 
 		[Fact]
+		public void RfcReadTableExtractor_UpdatesMetadata_OfTheSelectedFieldsOnly()
+		{
+			using (var connection = Logon())
+			{
+				var table = new Table("MARA");
+				table.RetrieveAllFields(connection, false);
+				table.Fields["MATNR"].IsSelected = true;
+				table.Fields["BRGEW"].IsSelected = true;
+				var definition = new TableExtractionDefinition(table, true) { WhereClause = "MATNR = '100-200'" };
+				var values = new List<object>();
+
+				definition.NewExtractor(connection).Run(result =>
+				{
+					result.SelectedRowIndex = 0;
+					values.Add(result.GetValue(0));
+					values.Add(result.GetValue(1));
+				}, null);
+
+				Assert.Equal(new object[] { "100-200", 8.25m }, values);
+				Assert.Equal(new[] { "MANDT", "MATNR", "ERSDA", "MTART", "MATKL", "MEINS", "BRGEW", "GEWEI" }, table.Fields.Select(f => f.Name));
+				Assert.Equal("Gross Weight", table.Fields["BRGEW"].Description);
+			}
+		}
+
+		[Fact]
 		public void RfcFunction_FromDataDictionary_SendsImportsReceivesExportsAndTable()
 		{
 			using (var connection = Logon())
