@@ -67,6 +67,21 @@ namespace ERPConnect.Tests
 		}
 
 		[Fact]
+		public void PackedNumber_OfMoreThan28Digits_RoundTrips()
+		{
+			var columns = new RFCTableColumnCollection { { "AMOUNT", 16, 0, RFCTYPE.BCD }, { "UNIT", 3, RFCTYPE.CHAR } };
+			columns.Align(false);
+			var source = new RFCStructure(columns);
+			source["AMOUNT"] = -1234567m;
+			source["UNIT"] = "KG";
+
+			var target = RoundTrip(source, SAPEncodingInfo.DefaultLittleEndian, out _);
+
+			Assert.Equal(-1234567m, target["AMOUNT"]);
+			Assert.Equal("KG", target["UNIT"]);
+		}
+
+		[Fact]
 		public void Codepage1160_WritesWindows1252()
 		{
 			var columns = new RFCTableColumnCollection { { "TEXT", 2, RFCTYPE.CHAR } };
