@@ -250,6 +250,9 @@ namespace RENLAREL.Controllers
         [HttpPost("connection/external-service")]
         public async Task<ActionResult<bool>> TestConnectionToExternalService([FromBody] TestHttpConnectionModel model)
         {
+            if (!_userService.IsApplicationAdmin())
+                return Unauthorized();
+
             var serviceDescription = model.ServiceType.ToDescription();
             var lowercaseDescription = serviceDescription.ToLower();
 
