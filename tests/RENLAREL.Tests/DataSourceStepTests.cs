@@ -235,4 +235,18 @@ public class DataSourceStepTests : IClassFixture<SqlServerStandIn>, IDisposable
         Assert.Contains("> Factory: 'PF' => ProductLine: 'PPL' with 1 product(s) has been recalculated.", log.Select(l => l.LogMessage));
         Assert.Contains("> Factory: 'PF' has been recalculated (ProductLines: 1 recalculated, 0 skipped).", log.Select(l => l.LogMessage));
     }
+
+    [Fact]
+    public async Task CompanyListThatFailsValidationLeavesTheStoredCompanies()
+    {
+        this.database.Execute("INSERT INTO global.Company (DataSourceID, CompanyID, CompanyName) VALUES ('CO1', '1000', 'Werk Nord'), ('CO1', '2000', 'Werk Süd');");
+        var client = await this.Designer();
+
+        // a financial year beginning in month 13 is refused; company 2000, left out of the list, is one the post would delete
+        var response = await client.PostAsync($"api/Company/{SqlServerStandIn.Server}/{SqlServerStandIn.Cluster}/CO1",
+            Json(new[] { new { DataSourceID = "CO1", CompanyID = "1000", CompanyName = "Werk Nord", FinancialYearBegin = 13 } }));
+
+        Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+        Assert.Equal(new[] { "CO1 1000", "CO1 2000" }, await this.Rows("SELECT DataSourceID, CompanyID FROM global.Company WHERE DataSourceID = 'CO1' ORDER BY CompanyID"));
+    }
 }
