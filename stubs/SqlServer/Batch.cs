@@ -28,7 +28,7 @@ public sealed partial class Db
 
     private static readonly HashSet<string> StringFunctions = new(StringComparer.OrdinalIgnoreCase)
     {
-        "QUOTENAME", "OBJECT_NAME", "OBJECT_SCHEMA_NAME", "CONCAT", "LTRIM", "RTRIM", "TRIM", "UPPER", "LOWER", "REPLACE", "SUBSTRING",
+        "QUOTENAME", "PARSENAME", "OBJECT_NAME", "OBJECT_SCHEMA_NAME", "CONCAT", "LTRIM", "RTRIM", "TRIM", "UPPER", "LOWER", "REPLACE", "SUBSTRING",
         "LEFT", "RIGHT", "DB_NAME", "SUSER_SNAME", "SUSER_NAME", "FORMAT", "STR", "CHAR", "NCHAR", "REPLICATE", "STRING_AGG", "NEWID",
     };
 

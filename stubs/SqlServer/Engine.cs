@@ -317,6 +317,7 @@ public sealed partial class Db : IDisposable
         c.CreateFunction("DATEADD", (string part, long n, object? date) => date == null ? null : Now(DateAdd(part, n, Values.ToDateTime(date))), true);
         c.CreateFunction("DATEDIFF", (string part, object? a, object? b) => a == null || b == null ? (long?)null : DateDiff(part, Values.ToDateTime(a), Values.ToDateTime(b)), true);
         c.CreateFunction("QUOTENAME", (string? s) => s == null ? null : "[" + s.Replace("]", "]]") + "]", true);
+        c.CreateFunction("PARSENAME", (string? s, long? part) => s == null || part == null ? null : ParseName(s, (int)part.Value), true);
         c.CreateFunction("DB_NAME", () => this.Name, true);
         c.CreateFunction("SUSER_SNAME", () => this.User, true);
         c.CreateFunction("SUSER_NAME", () => this.User, true);
@@ -335,6 +336,37 @@ public sealed partial class Db : IDisposable
         c.CreateFunction("OBJECT_NAME", (long? id) => id == null ? null : this.engine.ObjectName(id.Value)?.Name, false);
         c.CreateFunction("OBJECT_SCHEMA_NAME", (long? id) => id == null ? null : this.engine.ObjectName(id.Value)?.Schema, false);
         c.CreateFunction("OBJECTPROPERTY", (long? id, string? property) => id == null ? null : this.ObjectProperty(id.Value, property ?? ""), false);
+    }
+
+    /// <summary>PARSENAME: part 1 (object), 2 (schema), 3 (database) or 4 (server) of a dotted name whose parts may be [bracketed] or "quoted".</summary>
+    private static string? ParseName(string name, int part)
+    {
+        var parts = new List<string>();
+        int i = 0;
+        while (i <= name.Length)
+        {
+            var current = new System.Text.StringBuilder();
+            if (i < name.Length && (name[i] == '[' || name[i] == '"'))
+            {
+                char close = name[i] == '[' ? ']' : '"';
+                for (i++; i < name.Length; i++)
+                {
+                    if (name[i] == close && i + 1 < name.Length && name[i + 1] == close) { current.Append(close); i++; }
+                    else if (name[i] == close) { i++; break; }
+                    else current.Append(name[i]);
+                }
+                if (i < name.Length && name[i] != '.') return null;
+            }
+            else
+            {
+                while (i < name.Length && name[i] != '.') current.Append(name[i++]);
+            }
+            parts.Add(current.ToString());
+            i++;
+        }
+        if (parts.Count > 4 || part < 1 || part > parts.Count) return null;
+        string result = parts[parts.Count - part];
+        return result.Length == 0 ? null : result;
     }
 
     private static DateTime DateAdd(string part, long n, DateTime d) => part.ToLowerInvariant() switch
