@@ -26,7 +26,7 @@ namespace RENLAREL.Services
 
             await foreach (var item in items)
             {
-                if (item.IsDirectory)
+                if (item.IsDirectory && (string.IsNullOrEmpty(subfolder) || string.Equals(item.Name, subfolder, StringComparison.OrdinalIgnoreCase)))
                 {
                     allFilePaths.AddRange(await GetAllFilesOfDirectory(shareName, item.Name, connectionString));
                 }
