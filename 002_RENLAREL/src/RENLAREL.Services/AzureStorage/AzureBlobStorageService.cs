@@ -21,6 +21,7 @@ public class AzureBlobStorageService : IAzureBlobStorageService
         {
             var memoryStream = new MemoryStream();
             await blobClient.DownloadToAsync(memoryStream);
+            memoryStream.Position = 0;
             return memoryStream;
         }
         catch (RequestFailedException exception)
