@@ -187,7 +187,15 @@ namespace RENLAREL.Services.Integration.Pipelines
             if (response.IsSuccessStatusCode)
             {
                 StartTimer();
-                await SynchronizePentahoJobStatusAsync();
+                try
+                {
+                    await SynchronizePentahoJobStatusAsync();
+                }
+                catch
+                {
+                    StopTimer();
+                    throw;
+                }
             }
             else
             {
