@@ -203,6 +203,20 @@ public class PlanningTests : IClassFixture<SqlServerStandIn>
     }
 
     [Fact]
+    public async Task ProductLineKeepsItsShortAndLongNameWhenSaved()
+    {
+        await this.connector.ExecuteAsync(Credentials, "sx_pf_POST_Factory", new { FactoryID = Factory });
+        var productLines = new ProductLineService(this.connector, this.products);
+
+        await productLines.PostProductLine(Credentials, Factory,
+            new RENLAREL.Models.Planning.ProductLine.ProductLine { ProductLineID = "PL-N", NameShort = "Bikes", NameLong = "Bikes and accessories" });
+
+        var saved = (await productLines.GetProductLine(Credentials, Factory, "PL-N")).Data;
+        Assert.Equal("Bikes", saved.NameShort);
+        Assert.Equal("Bikes and accessories", saved.NameLong);
+    }
+
+    [Fact]
     public async Task PowerloadingNeedsASignedInUser()
     {
         var context = new AuthorizationFilterContext(
