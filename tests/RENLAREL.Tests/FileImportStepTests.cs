@@ -170,6 +170,23 @@ public class FileImportStepTests : IClassFixture<SqlServerStandIn>, IClassFixtur
     }
 
     [Fact]
+    public async Task ASubfolderOfAnAzureFileShareImportsOnlyItsOwnFiles()
+    {
+        Directory.CreateDirectory(Path.Combine(this.shares.Root, "sales", "in"));
+        Directory.CreateDirectory(Path.Combine(this.shares.Root, "sales", "inbox"));
+        File.WriteAllText(Path.Combine(this.shares.Root, "sales", "in", "orders.csv"), "OrderNo;Customer\n1;Alpha\n");
+        File.WriteAllText(Path.Combine(this.shares.Root, "sales", "inbox", "orders.csv"), "OrderNo;Customer\n9;Draft\n");
+        var details = AzureDetails("dbo.ShareOrders", "orders*.csv", "FileStorage", this.shares.Url);
+        details.AzureStorageConnectionDetails.ShareName = "sales";
+        details.AzureStorageConnectionDetails.Subfolder = "in";
+
+        var (status, log, rows) = await this.Run(details);
+
+        Assert.True(status == "Success", string.Join("\n", log));
+        Assert.Equal("Alpha", Assert.Single(rows)["Customer"]);
+    }
+
+    [Fact]
     public async Task FilesOfALocalFolderArriveInTheTargetTableAndMoveToTheArchive()
     {
         var folder = Directory.CreateTempSubdirectory("renlarel-import").FullName;
