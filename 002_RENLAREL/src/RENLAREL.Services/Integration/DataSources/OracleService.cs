@@ -101,11 +101,12 @@ public class OracleService : IOracleService
     public async Task<(DbConnection dbConnection, DbDataReader dbDataReader)> GetDBDataReader(BulkCopyModel bulkCopyModel, CancellationToken cancellationToken)
     {
         OracleTransaction transaction = null;
+        OracleConnection sourceConnection = null;
         try
         {
             BulkCopyOptions options = bulkCopyModel.Options ?? new() { Timeout = Constants.ClusterConnector.CommandTimeoutInSeconds };
 
-            OracleConnection sourceConnection = new OracleConnection(bulkCopyModel.SourceConnectionString);
+            sourceConnection = new OracleConnection(bulkCopyModel.SourceConnectionString);
 
             if (bulkCopyModel.OracleInfoMessageHandler != null ||
                 OracleInfoMessageHandler != null)
@@ -145,9 +146,19 @@ public class OracleService : IOracleService
         {
             Serilog.Log.Error(ex, "Error when creating the data reader for the Oracle data source: ");
 
-            if (transaction != null)
+            try
             {
-                await transaction.RollbackAsync(cancellationToken);
+                if (transaction != null)
+                {
+                    await transaction.RollbackAsync(cancellationToken);
+                }
+            }
+            finally
+            {
+                if (sourceConnection != null)
+                {
+                    await sourceConnection.DisposeAsync();
+                }
             }
 
             throw;
