@@ -1176,11 +1176,12 @@ public class ClusterConnector : IClusterConnector
     public async Task<(DbConnection, DbDataReader)> GetDBDataReader(BulkCopyModel model, CancellationToken ct)
     {
         SqlTransaction? transaction = null;
+        SqlConnection? sourceConnection = null;
         try
         {
             BulkCopyOptions options = model.Options ?? new BulkCopyOptions { Timeout = RENLAREL.Constants.ClusterConnector.CommandTimeoutInSeconds };
 
-            SqlConnection sourceConnection = await _msSqlService.CreateSqlConnectionAsync(model.SourceConnectionString!);
+            sourceConnection = await _msSqlService.CreateSqlConnectionAsync(model.SourceConnectionString!);
 
             Func<SqlInfoMessageEventArgs, Task>? messageHandler = model.SqlInfoMessageHandler ?? sqlInfoMessageHandler;
             if (messageHandler != null)
@@ -1214,9 +1215,19 @@ public class ClusterConnector : IClusterConnector
         catch (Exception ex)
         {
             Log.Error(ex, $"Error when creating the data reader for the MSSQL data source: ");
-            if (transaction != null)
+            try
             {
-                await transaction.RollbackAsync(ct);
+                if (transaction != null)
+                {
+                    await transaction.RollbackAsync(ct);
+                }
+            }
+            finally
+            {
+                if (sourceConnection != null)
+                {
+                    await sourceConnection.DisposeAsync();
+                }
             }
 
             throw;
