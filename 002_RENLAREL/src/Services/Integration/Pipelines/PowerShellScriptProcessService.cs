@@ -143,7 +143,7 @@ namespace RENLAREL.Services.Integration.Pipelines
         private static string GetParameterValue(StepDetailsParameter parameter, IEnumerable<Parameter> globalParameters)
         {
             string userValue = null;
-            if (parameter.Value.StartsWith(ParameterValuePrefix, StringComparison.OrdinalIgnoreCase))
+            if (parameter.Value != null && parameter.Value.StartsWith(ParameterValuePrefix, StringComparison.OrdinalIgnoreCase))
             {
                 var globalParameter = globalParameters?.FirstOrDefault(x => ParameterValuePrefix + x?.ParameterID == parameter.Value);
                 userValue = Convert.ToString(globalParameter?.Values?.FirstOrDefault(x => x.Active)?.Value);
