@@ -140,7 +140,7 @@ namespace RENLAREL.Services.Integration.Pipelines
 
         private object GetParameterValue(StepDetailsParameter parameter, IEnumerable<Parameter> globalParameters)
         {
-            if (!parameter.Value.StartsWith(ParameterValuePrefix))
+            if (parameter.Value == null || !parameter.Value.StartsWith(ParameterValuePrefix))
             {
                 return GetValue(parameter);
             }
