@@ -219,6 +219,36 @@ public class DataSourceStepTests : IClassFixture<SqlServerStandIn>, IDisposable
     }
 
     [Fact]
+    public async Task PreSqlWhoseTransactionSpansItsBatchesKeepsItsWork()
+    {
+        this.database.Execute("CREATE TABLE dbo.Payments (PaymentNo INT, Amount FLOAT); INSERT INTO dbo.Payments VALUES (1, 10), (2, 30);" +
+            "CREATE TABLE dbo.LargePayments (PaymentNo INT, Amount FLOAT); INSERT INTO dbo.LargePayments VALUES (99, 1);");
+        var details = new SqlDataTransferStepDetails
+        {
+            SourceDataSourceID = "0", TargetDataSourceID = "0", TargetTable = "dbo.LargePayments",
+            PreSql = "BEGIN TRANSACTION\nDELETE FROM dbo.LargePayments\nGO\nCOMMIT TRANSACTION",
+            Sql = "SELECT PaymentNo, Amount FROM dbo.Payments WHERE Amount > 20"
+        };
+
+        var (status, log) = await this.Run(details);
+
+        Assert.True(status == "Success", string.Join("\n", log.Select(l => l.LogMessage)));
+        Assert.Equal(new[] { "2 30" }, await this.Rows("SELECT PaymentNo, Amount FROM dbo.LargePayments ORDER BY PaymentNo"));
+    }
+
+    [Fact]
+    public void ScriptWithAnApostropheInALineCommentIsSplitAtItsGo()
+    {
+        using var scope = this.app.Services.CreateScope();
+
+        var batches = scope.ServiceProvider.GetRequiredService<IMsSqlService>().GetSqlCommands(
+            "-- remove last month's rows\nDELETE FROM dbo.LargeInvoices\nGO\nINSERT INTO dbo.LargeInvoices VALUES (50, 25)");
+
+        Assert.Equal(2, batches.Count);
+        Assert.Equal("INSERT INTO dbo.LargeInvoices VALUES (50, 25)", batches.Last());
+    }
+
+    [Fact]
     public async Task PowerloadStepRecalculatesTheProductsOfAFactory()
     {
         using var scope = this.app.Services.CreateScope();
