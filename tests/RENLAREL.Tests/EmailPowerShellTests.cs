@@ -148,6 +148,21 @@ public class EmailPowerShellTests : IClassFixture<SqlServerStandIn>, IClassFixtu
     }
 
     [Fact]
+    public async Task EmailSchedulerSendsTheLaterMailsWhenAnOlderOneCannotBeSent()
+    {
+        var services = this.App().Services.CreateScope().ServiceProvider;
+        var emails = services.GetRequiredService<IEmailService>();
+        await emails.CreateEmail(Credentials, new Email { EmailRecipients = "dora@example.com", EmailSubject = "Report with a removed file", EmailText = "See the file", EmailAttachments = "removed-report" });
+        await Task.Delay(50);
+        var emailID = await emails.CreateEmail(Credentials, new Email { EmailRecipients = "eve@example.com", EmailSubject = "Later mail", EmailText = "Hello" });
+
+        await services.GetRequiredService<IEmailScheduler>().RunInitialJob(Credentials);
+
+        Assert.Equal(EmailStatus.Sent, (await emails.GetAllEmails(Credentials)).Single(e => e.EmailID == emailID).EmailStatus);
+        Assert.Equal("eve@example.com", (await this.mail.Receive("Later mail")).To.Mailboxes.Single().Address);
+    }
+
+    [Fact]
     public async Task EmailStepFailsWhenTheSmtpServerRefusesTheLogin()
     {
         var details = new EmailStepDetails { To = new[] { "anna@example.com" }, Subject = "Never sent", Text = "x" };
