@@ -174,7 +174,8 @@ namespace RENLAREL.Core
                 {
                     string key = d.Key;
                     string value = appendNames.ContainsKey(d.Key) ? appendNames![key].Trim() : existingNames![key];
-                    writer.WriteString(key, InsertQuotes(GetTextWithoutQuotes(value)));
+                    string text = value.StartsWith("\"") ? JsonSerializer.Deserialize<string>(value) ?? String.Empty : GetTextWithoutQuotes(value);
+                    writer.WriteString(key, InsertQuotes(text));
                 }
 
                 writer.WriteEndObject();
