@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.NetworkInformation;
 using FluentValidation.Results;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -62,6 +63,25 @@ namespace RENLAREL.WPF.Tests
 
             vm.Port = "70000";
             Assert.Equal("The port must be a number from 1 to 49151.", OnlyError(validation.Validate(vm)));
+        }
+
+        [Fact]
+        public void Url_PortTakenOnAllAddressesIsRefusedForOneAddress()
+        {
+            var used = IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Select(ep => ep.Port).ToHashSet();
+            int port = Enumerable.Range(22001, 1000).First(p => !used.Contains(p));
+            var listener = new System.Net.Sockets.TcpListener(IPAddress.Any, port);
+            listener.Start();
+            try
+            {
+                var validation = new UrlValidation(i18n);
+                var vm = new UrlViewModel { Protocol = ProtocolType.Http, Hostname = "127.0.0.1", Port = port.ToString() };
+                Assert.Equal("The port is already in use.", OnlyError(validation.Validate(vm)));
+            }
+            finally
+            {
+                listener.Stop();
+            }
         }
 
         [Fact]
