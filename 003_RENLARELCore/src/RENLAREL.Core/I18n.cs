@@ -89,8 +89,8 @@ namespace RENLAREL.Core
 
             //Add Assembly name to key so that there is no conflict between the key names of different assemblies.
             key = assemblyName + "-" + key.ToLower();
-            string defaultValue = defaultLanguage[key];
-            if (selectedLanguage!.ContainsKey(key))
+            string defaultValue = defaultLanguage?.GetValueOrDefault(key) ?? selectedLanguage?.GetValueOrDefault(key) ?? String.Empty;
+            if (selectedLanguage != null && selectedLanguage.ContainsKey(key))
                 mergeResult = MergeLanguage(defaultValue, selectedLanguage![key]);
             else
                 mergeResult = MergeLanguage(defaultValue, defaultValue);
@@ -174,7 +174,8 @@ namespace RENLAREL.Core
                 {
                     string key = d.Key;
                     string value = appendNames.ContainsKey(d.Key) ? appendNames![key].Trim() : existingNames![key];
-                    writer.WriteString(key, InsertQuotes(GetTextWithoutQuotes(value)));
+                    string text = value.StartsWith("\"") ? JsonSerializer.Deserialize<string>(value) ?? String.Empty : GetTextWithoutQuotes(value);
+                    writer.WriteString(key, InsertQuotes(text));
                 }
 
                 writer.WriteEndObject();
@@ -273,8 +274,8 @@ namespace RENLAREL.Core
                 }
             }
 
-            if (selectedLanguage == null)
-                SetLanguage(selectedCultureInfo!);
+            if (selectedCultureInfo != null)
+                SetLanguage(selectedCultureInfo);
         }
 
     }

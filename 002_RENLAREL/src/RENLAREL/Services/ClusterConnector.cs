@@ -192,6 +192,7 @@ public class ClusterConnector : IClusterConnector
             connectionCredentials, connection, operation, parameters, connectionCredentials.Username, commandTimeout, ct);
 
         await using SqlDataReader reader = await ExecuteReaderAsync(command, ct);
+        await reader.CloseAsync();
 
         if (!String.IsNullOrEmpty(infoErrorMessage))
         {
@@ -340,10 +341,10 @@ public class ClusterConnector : IClusterConnector
             finally
             {
                 sqlMessages.Clear();
-                await sqlCommand.Connection.CloseAsync();
             }
         }
 
+        await connection.CloseAsync();
         return results;
     }
 
@@ -1175,11 +1176,12 @@ public class ClusterConnector : IClusterConnector
     public async Task<(DbConnection, DbDataReader)> GetDBDataReader(BulkCopyModel model, CancellationToken ct)
     {
         SqlTransaction? transaction = null;
+        SqlConnection? sourceConnection = null;
         try
         {
             BulkCopyOptions options = model.Options ?? new BulkCopyOptions { Timeout = RENLAREL.Constants.ClusterConnector.CommandTimeoutInSeconds };
 
-            SqlConnection sourceConnection = await _msSqlService.CreateSqlConnectionAsync(model.SourceConnectionString!);
+            sourceConnection = await _msSqlService.CreateSqlConnectionAsync(model.SourceConnectionString!);
 
             Func<SqlInfoMessageEventArgs, Task>? messageHandler = model.SqlInfoMessageHandler ?? sqlInfoMessageHandler;
             if (messageHandler != null)
@@ -1213,9 +1215,19 @@ public class ClusterConnector : IClusterConnector
         catch (Exception ex)
         {
             Log.Error(ex, $"Error when creating the data reader for the MSSQL data source: ");
-            if (transaction != null)
+            try
             {
-                await transaction.RollbackAsync(ct);
+                if (transaction != null)
+                {
+                    await transaction.RollbackAsync(ct);
+                }
+            }
+            finally
+            {
+                if (sourceConnection != null)
+                {
+                    await sourceConnection.DisposeAsync();
+                }
             }
 
             throw;
@@ -1418,7 +1430,10 @@ public class ClusterConnector : IClusterConnector
         SqlCommand sqlCommand = this._msSqlService.CreateRENLARELDatabaseSqlCommand(connection, operation, commandTimeout);
         sqlCommand.CommandType = CommandType.Text;
 
-        await OpenConnection(connection, ct);
+        if (connection.State != ConnectionState.Open)
+        {
+            await OpenConnection(connection, ct);
+        }
 
         return sqlCommand;
     }
