@@ -629,9 +629,9 @@ namespace ERPConnect.BW
 				var variableType = ToBWVariableType((string) rows[i, "VAR_TYPE"]);
 				var name = RemoveBrackets((string) rows[i, "VAR_NAM"], "[");
 				var referenceDimensionName = ((string) rows[i, "REF_DIM"]);
-				var braitels = referenceDimensionName + ".[";
-				var low = RemoveBrackets((string) rows[i, "DFLT_LOW"], braitels);
-				var high = RemoveBrackets((string) rows[i, "DFLT_HIGH"], braitels);
+				var referenceDimensionPrefix = referenceDimensionName + ".[";
+				var low = RemoveBrackets((string) rows[i, "DFLT_LOW"], referenceDimensionPrefix);
+				var high = RemoveBrackets((string) rows[i, "DFLT_HIGH"], referenceDimensionPrefix);
 
 				var required = !"0".Equals((string) rows[i, "VAR_ENTRY_TYPE"], StringComparison.Ordinal);
 
