@@ -1280,13 +1280,13 @@ namespace ERPConnect.BW
 				XmlHelper.AppendXMLString(b, col[i].SelectForFlatMDX ? "X" : "");
 				b.Append("\">");
 				b.Append("<HierarchyLevels>");
-				HierarchLevelyCollectionToXML(b, col[i].Levels);
+				HierarchyLevelCollectionToXML(b, col[i].Levels);
 				b.Append("</HierarchyLevels>");
 				b.Append("</Hierarchy>");
 			}
 		}
 
-		static void HierarchLevelyCollectionToXML(StringBuilder b, HierarchyLevelCollection col)
+		static void HierarchyLevelCollectionToXML(StringBuilder b, HierarchyLevelCollection col)
 		{
 			for (var i = 0; i < col.Count; i = checked(i + 1))
 			{
