@@ -607,11 +607,11 @@ namespace ERPConnect
                 try
                 {
                     //Deserialize
-                    IRfcSerializable serializeers = this.values[i] as IRfcSerializable;
-                    if (serializeers == null)
+                    IRfcSerializable serializable = this.values[i] as IRfcSerializable;
+                    if (serializable == null)
                         values[i] = rfcReader.Read(columnLength, column.Decimals, column.Type);
                     else
-                        serializeers.Read(rfcReader, position);
+                        serializable.Read(rfcReader, position);
                 }
                 catch (Exception e)
                 {
