@@ -52,9 +52,9 @@ namespace ERPConnect
 			throw new ERPException("Could not find attribute '" + AttributeName + "' in node '" + node.Name + "'");
 		}
 
-		internal static string OriginalNameToXmlName(string origninalName)
+		internal static string OriginalNameToXmlName(string originalName)
 		{
-			string ret = origninalName;
+			string ret = originalName;
 			if (ret.StartsWith("___", StringComparison.Ordinal))
 				ret = "_US-" + ret;
 			else if (Regex.IsMatch(ret, "^[0-9].*", RegexOptions.Compiled))
