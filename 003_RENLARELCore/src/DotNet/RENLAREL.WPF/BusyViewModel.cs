@@ -16,7 +16,7 @@ namespace RENLAREL.WPF.ViewModel
         private bool isBusy = false;
         private string message = string.Empty;
         private Visibility isCancelCmdVisibe;
-        private ICommand canelCmd = null;
+        private ICommand cancelCmd = null;
 
         #endregion
 
@@ -83,10 +83,10 @@ namespace RENLAREL.WPF.ViewModel
 
         public ICommand CancelCmd
         {
-            get => canelCmd;
+            get => cancelCmd;
             set
             {
-                canelCmd = value;
+                cancelCmd = value;
                 OnPropertyChanged(nameof(CancelCmd));
             }
         }
