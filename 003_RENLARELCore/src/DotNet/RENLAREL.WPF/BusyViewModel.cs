@@ -15,7 +15,7 @@ namespace RENLAREL.WPF.ViewModel
         private Resource r = null;
         private bool isBusy = false;
         private string message = string.Empty;
-        private Visibility isCancelCmdVisibe;
+        private Visibility isCancelCmdVisible;
         private ICommand cancelCmd = null;
 
         #endregion
@@ -71,10 +71,10 @@ namespace RENLAREL.WPF.ViewModel
 
         public Visibility IsCancelCmdVisibe
         {
-            get => isCancelCmdVisibe;
+            get => isCancelCmdVisible;
             set
             {
-                isCancelCmdVisibe = value;
+                isCancelCmdVisible = value;
                 OnPropertyChanged(nameof(IsCancelCmdVisibe));
             }
         }
