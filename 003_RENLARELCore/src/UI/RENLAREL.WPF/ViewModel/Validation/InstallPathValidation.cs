@@ -61,9 +61,9 @@ namespace RENLAREL.WPF.ViewModel.Validation
         private void InstallPathAndProgramDataPathAreTheSame(string instPath, ValidationContext<InstallPathViewModel> context)
         {
             InstallPathViewModel model = context.InstanceToValidate;
-            string fix = model.InstallPath;
-            string fpdp = model.ProgramDataPath;
-            if (!string.IsNullOrEmpty(fix) && !string.IsNullOrEmpty(fpdp) && (fix.Equals(fpdp, StringComparison.OrdinalIgnoreCase)))
+            string installPath = model.InstallPath;
+            string programDataPath = model.ProgramDataPath;
+            if (!string.IsNullOrEmpty(installPath) && !string.IsNullOrEmpty(programDataPath) && (installPath.Equals(programDataPath, StringComparison.OrdinalIgnoreCase)))
             {
                 context.AddFailure("InstallPath", r.InstallPathAndProgramDataPathAreTheSameMessage);
                 context.AddFailure("ProgramDataPath", r.InstallPathAndProgramDataPathAreTheSameMessage);
