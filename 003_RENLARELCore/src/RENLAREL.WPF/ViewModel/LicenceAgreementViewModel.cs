@@ -105,7 +105,7 @@ namespace RENLAREL.WPF.ViewModel
             this.logger = logger;
 
             R = application.Language.GetDeserializeJson<Resource>(nameof(LicenceAgreementViewModel), logger);
-            Validator = new LinceAgreementValidation(application.Language);
+            Validator = new LicenceAgreementValidation(application.Language);
 
             application.Title = R.Title;
             application.Subtitle = R.Subtitle;

@@ -6,11 +6,11 @@ using System;
 
 namespace RENLAREL.WPF.ViewModel.Validation
 {
-    public class LinceAgreementValidation : AbstractValidator<LicenceAgreementViewModel>, IValidate, IDisposable
+    public class LicenceAgreementValidation : AbstractValidator<LicenceAgreementViewModel>, IValidate, IDisposable
     {
         private Resource r;
 
-        public LinceAgreementValidation(II18n i18n)
+        public LicenceAgreementValidation(II18n i18n)
         {
             r = i18n.GetDeserializeJson<Resource>("LinceAgreementValidation");
             RuleFor(x => x.IsAgreed).Equal(true).WithMessage(r.RequiredLicenceAgreeMessage);
