@@ -384,9 +384,9 @@ namespace RENLAREL.CA
         {
             var sharedDir = Path.Combine(programDataPath, "Shared" + "\\Repository\\Integration\\");
             Directory.CreateDirectory(Path.GetDirectoryName(sharedDir));
-            var skelationDestination = Path.Combine(sharedDir, "Skeleton.kjb");
+            var skeletonDestination = Path.Combine(sharedDir, "Skeleton.kjb");
 
-            File.WriteAllText(skelationDestination, settings.SkeletonFile);
+            File.WriteAllText(skeletonDestination, settings.SkeletonFile);
         }
 
         private static void CreateHomePageFile(string programDataPath, Settings settings)
