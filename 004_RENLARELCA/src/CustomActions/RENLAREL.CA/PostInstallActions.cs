@@ -157,10 +157,10 @@ namespace RENLAREL.CA
             return result;
         }
 
-        private static IAddress[] StringToAddresses(List<string> adresses)
+        private static IAddress[] StringToAddresses(List<string> addresses)
         {
             List<IAddress> result = new List<IAddress>();
-            foreach (var address in adresses)
+            foreach (var address in addresses)
             {
                 if (SingleIP.TryParse(address, out var ip))
                 {
