@@ -160,12 +160,12 @@ namespace RENLAREL.CA
             var desktopFolderPath = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
 
             var shortcutFileName = $"{settings.ApplicationName} ({settings.ServiceName})";
-            var fullShortCutPAth = Path.Combine(desktopFolderPath, shortcutFileName + ".lnk");
-            if (File.Exists(fullShortCutPAth))
+            var fullShortcutPath = Path.Combine(desktopFolderPath, shortcutFileName + ".lnk");
+            if (File.Exists(fullShortcutPath))
             {
                 try
                 {
-                    File.Delete(fullShortCutPAth);
+                    File.Delete(fullShortcutPath);
                 }
                 catch (Exception ex)
                 {
