@@ -20,7 +20,7 @@ namespace RENLAREL.CA.Data
         public const int TrustedForDelegation = 0x00080000;
         public const int NotDelegated = 0x00100000;
         public const int UseDesKeyOnly = 0x00200000;
-        public const int DontRrequirePreauth = 0x00400000;
+        public const int DontRequirePreauth = 0x00400000;
         public const int PasswordExpired = 0x00800000;
         public const int TrustedToAuthForDelegation = 0x01000000;
     }
