@@ -11,7 +11,7 @@ public class Watchdog : IDisposable
     private IWebService webService;
     private ILogger logger;
     private Timer timer;
-    private int watchdogMiliseconds;
+    private int watchdogMilliseconds;
     private int counter = 1;
     private int maxRetry = 4;
     private bool isExecutingOnTimerFired = false;
@@ -20,7 +20,7 @@ public class Watchdog : IDisposable
     {
         this.webService = webService;
         this.logger = logger;
-        this.watchdogMiliseconds = options.WatchdogSeconds * 1000;
+        this.watchdogMilliseconds = options.WatchdogSeconds * 1000;
     }
 
     private void OnTimerFiredCallback(object state)
@@ -91,7 +91,7 @@ public class Watchdog : IDisposable
     public void Start()
     {
         this.counter = 0;
-        this.timer = new Timer(this.OnTimerFiredCallback, this, this.watchdogMiliseconds, this.watchdogMiliseconds);
+        this.timer = new Timer(this.OnTimerFiredCallback, this, this.watchdogMilliseconds, this.watchdogMilliseconds);
     }
 
     public void Dispose()
