@@ -323,13 +323,13 @@ namespace RENLAREL.Services.Planning.PDT
             var productContext = new PlanningContext { Factory = model.FactoryID, ProductLine = model.ProductLineID, Product = model.ProductID };
             List<MoveValueSeriesData> moveValueSeriesData = model.MoveValueSeriesData;
             var targetValueSeries = moveValueSeriesData.Select(vs => vs.TargetValueSerieID).ToList();
-            var newValueSerieesWithReplacementNeed = moveValueSeriesData.Where(vs => targetValueSeries.Contains(vs.SourceValueSerieID)).ToList();
-            var valueSerieesWithExclusiveReplacing = newValueSerieesWithReplacementNeed.Select(nvs => new MoveValueSeriesDataWithTempID(nvs)).ToList();
-            var restOfTheNewValueSeriesToMove = moveValueSeriesData.Except(newValueSerieesWithReplacementNeed).ToList();
+            var newValueSeriesWithReplacementNeed = moveValueSeriesData.Where(vs => targetValueSeries.Contains(vs.SourceValueSerieID)).ToList();
+            var valueSeriesWithExclusiveReplacing = newValueSeriesWithReplacementNeed.Select(nvs => new MoveValueSeriesDataWithTempID(nvs)).ToList();
+            var restOfTheNewValueSeriesToMove = moveValueSeriesData.Except(newValueSeriesWithReplacementNeed).ToList();
 
-            if (valueSerieesWithExclusiveReplacing.Count > 0)
+            if (valueSeriesWithExclusiveReplacing.Count > 0)
             {
-                await MoveValueSeriesWithSwap(connectionCredentials, productContext, valueSerieesWithExclusiveReplacing);
+                await MoveValueSeriesWithSwap(connectionCredentials, productContext, valueSeriesWithExclusiveReplacing);
             }
             if (restOfTheNewValueSeriesToMove.Count > 0)
             {
