@@ -13,7 +13,7 @@ namespace RENLAREL.Services.Reports
 		private readonly IHttpContextAccessor _httpContextAccessor;
 		private readonly IReportService _reportService;
 
-		private const string _epmtyReportId = " ";
+		private const string _emptyReportId = " ";
 
 		public CustomReportStorageWebExtension(
 			IHttpContextAccessor httpContextAccessor,
@@ -37,7 +37,7 @@ namespace RENLAREL.Services.Reports
 
 		public override byte[]? GetData(string url)
 		{
-			if (url == _epmtyReportId)
+			if (url == _emptyReportId)
 			{
 				// Default empty report definition (for the first time you open a non-existent (a new) report)
 				return GetEmptyReportData();
