@@ -57,13 +57,13 @@ namespace RENLAREL.Services.Integration.Pipelines
             XmlElement rootElement = xmlDoc.CreateElement("job_configuration");
             xmlDoc.AppendChild(rootElement);
 
-            XmlDocumentFragment xfrag2 = xmlDoc.CreateDocumentFragment();
+            XmlDocumentFragment skeletonJobFragment = xmlDoc.CreateDocumentFragment();
 
             // Use XmlDocumentFragment.InnerXml to make it easy to add raw xml
-            xfrag2.InnerXml = _repositoryConnector.GetSharedSkeletonJob();
+            skeletonJobFragment.InnerXml = _repositoryConnector.GetSharedSkeletonJob();
 
             // Append the fragment to the root element
-            xmlDoc.SelectSingleNode("job_configuration").AppendChild(xfrag2);
+            xmlDoc.SelectSingleNode("job_configuration").AppendChild(skeletonJobFragment);
 
             // Create the <job_execution_configuration> element
             XmlElement executionElement = xmlDoc.CreateElement("job_execution_configuration");
