@@ -147,11 +147,11 @@ public sealed partial class Db
                 return run ? Math.Max(after, this.ExecStatement(t, condEnd, ctx, false)) : this.ExecStatement(t, condEnd, ctx, false);
             }
             bool c = run && this.EvalBool(cond, ctx);
-            int j2 = this.ExecStatement(t, condEnd, ctx, run && c);
-            int k = j2;
+            int end = this.ExecStatement(t, condEnd, ctx, run && c);
+            int k = end;
             while (k < t.Count && t[k].Is(";")) k++;
-            if (k < t.Count && t[k].Is("ELSE")) j2 = this.ExecStatement(t, k + 1, ctx, run && !c);
-            return j2;
+            if (k < t.Count && t[k].Is("ELSE")) end = this.ExecStatement(t, k + 1, ctx, run && !c);
+            return end;
         }
         int stmtEnd = StatementEnd(t, i);
         if (run) this.ExecSimple(t.GetRange(i, stmtEnd - i), ctx);
