@@ -68,7 +68,7 @@ public class DatabaseRightsTests : IClassFixture<SqlServerStandIn>, IDisposable
         });
     }
 
-    private async Task<double> Vs2(string factory, string productLine, string product)
+    private async Task<double> FormulaValue(string factory, string productLine, string product)
     {
         var values = await this.connector.GetDyn(Credentials, "sx_pf_GET_ProductDataTableValues", new { FactoryID = factory, ProductLineID = productLine, ProductID = product }).ToData();
         return Convert.ToDouble(values.Single(v => (string)v["ValueSeriesID"] == "VS2")["ValueInt"]);
@@ -86,13 +86,13 @@ public class DatabaseRightsTests : IClassFixture<SqlServerStandIn>, IDisposable
         var client = this.app.Client("writer");
 
         var factory = await client.GetStringAsync($"PowerLoader/{Cluster}/PW");
-        var recalculated = (await this.Vs2("PW", "PW1", "P1"), await this.Vs2("PW", "PW2", "P2"));
+        var recalculated = (await this.FormulaValue("PW", "PW1", "P1"), await this.FormulaValue("PW", "PW2", "P2"));
         var cluster = await client.GetStringAsync($"PowerLoader/{Cluster}");
 
         Assert.Contains("Factory: 'PW' has been recalculated (ProductLines: 2 recalculated, 0 skipped).", factory);
         Assert.Equal((7.0, 3.0), recalculated);
         Assert.Contains($"Cluster: '{SqlServerStandIn.Cluster}' has been recalculated (Factories: 1 recalculated, 1 skipped).", cluster);
-        Assert.Equal(0.0, await this.Vs2("PR", "PR1", "P3"));
+        Assert.Equal(0.0, await this.FormulaValue("PR", "PR1", "P3"));
     }
 
     [Fact]
@@ -102,7 +102,7 @@ public class DatabaseRightsTests : IClassFixture<SqlServerStandIn>, IDisposable
         await this.Product("RF2", "RL2", "RP2");
         this.database.Execute("INSERT INTO system.UserRight VALUES ('reader', 'RF2', '', 'Read');");
         string Node(JToken node) => $"{node["id"]} {node["right"]}";
-        async Task<string[]> V6(string user)
+        async Task<string[]> FactoriesOverApiV6(string user)
         {
             var answer = await this.app.Client(user).PostAsync("api/v6", new StringContent($"{SqlServerStandIn.Server}\u001e{SqlServerStandIn.Cluster}\u001esx_pf_GET_Factories"));
             var fields = (await answer.Content.ReadAsStringAsync()).TrimStart('\uFEFF').Split('\u001e');
@@ -119,8 +119,8 @@ public class DatabaseRightsTests : IClassFixture<SqlServerStandIn>, IDisposable
         Assert.Equal(new[] { "RL2 Read" }, tree["items"][0]["items"].Select(Node));
         Assert.Equal(new[] { "RP2 Read" }, tree["items"][0]["items"][0]["items"].Select(Node));
         Assert.Empty(hidden["items"]);
-        Assert.Equal(new[] { "RF2 Read" }, await V6("reader"));
-        Assert.Empty(await V6("nobody"));
+        Assert.Equal(new[] { "RF2 Read" }, await FactoriesOverApiV6("reader"));
+        Assert.Empty(await FactoriesOverApiV6("nobody"));
     }
 
     [Fact]
