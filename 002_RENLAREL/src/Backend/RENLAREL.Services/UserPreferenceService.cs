@@ -759,13 +759,13 @@ public class UserPreferenceService : IUserPreferenceService
 
     private async Task<int> GetBulkCopyBatchSize(ConnectionCredentials connectionCredentials)
     {
-        var bulkCopyBatchSize = await GetNumberSetting(connectionCredentials, "IntegrationPreferencesBulkCopyBatchSize", 250000);
+        var bulkCopyBatchSize = await GetNumberSetting(connectionCredentials, "IntegrationPreferencesBulkCopyBatchSize", Constants.ClusterConnector.BulkCopyBatchSize);
         return (int)bulkCopyBatchSize;
     }
 
     public async Task<int> GetCommandTimeoutInMinutes(ConnectionCredentials connectionCredentials)
     {
-        var timeout = await GetNumberSetting(connectionCredentials, "PlanningPreferencesCommandTimeoutPeriodMin", 2);
+        var timeout = await GetNumberSetting(connectionCredentials, "PlanningPreferencesCommandTimeoutPeriodMin", Constants.ClusterConnector.CommandTimeoutInMin);
         return (int)timeout;
     }
 
@@ -778,7 +778,7 @@ public class UserPreferenceService : IUserPreferenceService
 
     public async Task<int> GetIntegrationTimeoutInMinutes(ConnectionCredentials connectionCredentials)
     {
-        var timeout = await GetNumberSetting(connectionCredentials, "IntegrationPreferencesIntegrationTimeoutPeriodMin", 120);
+        var timeout = await GetNumberSetting(connectionCredentials, "IntegrationPreferencesIntegrationTimeoutPeriodMin", Constants.ClusterConnector.IntegrationTimeoutInMin);
         return (int)timeout;
     }
 
@@ -855,7 +855,7 @@ public class UserPreferenceService : IUserPreferenceService
 
     public async Task<long> GetProductFileSizeLimitInMegabytes(ConnectionCredentials connectionCredentials)
     {
-        var fileLimit = await GetNumberSetting(connectionCredentials, "PlanningPreferencesProductFileSizeLimit", 10);
+        var fileLimit = await GetNumberSetting(connectionCredentials, "PlanningPreferencesProductFileSizeLimit", Constants.Planning.ProductFileSizeLimitInMB);
         return fileLimit;
     }
 

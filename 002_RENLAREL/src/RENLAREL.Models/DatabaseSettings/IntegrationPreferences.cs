@@ -9,7 +9,7 @@ public class IntegrationPreferences
     public long IntegrationTimeoutPeriodMin { get; set; } = 60;
     public bool SchedulerEnabled { get; set; }
     public string SchedulerOwnerServer { get; set; }
-    public long BulkCopyBatchSize { get; set; } = 250000;
+    public long BulkCopyBatchSize { get; set; } = Constants.ClusterConnector.BulkCopyBatchSize;
     public long EmailAttachmentFileSizeLimit { get; set; } = 10;
     public string EtlLogLevel { get; set; }
     public bool PipelineQueueEnabled { get; set; }

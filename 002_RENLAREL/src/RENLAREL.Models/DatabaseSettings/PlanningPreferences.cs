@@ -10,7 +10,7 @@ public class PlanningPreferences
     public string ClusterIcon { get; set; }
     public bool ConcurrentUsers { get; set; }
     public string[] ProductFileExtensions { get; set; } = Array.Empty<string>();
-    public long ProductFileSizeLimit { get; set; } = 10;
+    public long ProductFileSizeLimit { get; set; } = Constants.Planning.ProductFileSizeLimitInMB;
     public bool PDTHighlightChangedValues { get; set; }
     public string PDTChangedValuesHighlightColor { get; set; }
 }

@@ -9,10 +9,10 @@ namespace RENLAREL.Validators.UserPreferences
         {
             RuleFor(preferences => preferences.BulkCopyBatchSize)
                 .GreaterThanOrEqualTo(0)
-                .LessThanOrEqualTo(1000000);
+                .LessThanOrEqualTo(Constants.ClusterConnector.MaxBulkCopyBatchSize);
             RuleFor(preferences => preferences.IntegrationTimeoutPeriodMin)
                 .GreaterThanOrEqualTo(0)
-                .LessThanOrEqualTo(7 * 24 * 60); // a week in minutes
+                .LessThanOrEqualTo(Constants.ClusterConnector.MaxIntegrationTimeoutInMin); // a week in minutes
             RuleFor(preferences => preferences.EmailAttachmentFileSizeLimit)
                 .GreaterThanOrEqualTo(0)
                 .LessThanOrEqualTo(1024); // 1Gb

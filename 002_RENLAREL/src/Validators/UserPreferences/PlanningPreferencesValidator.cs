@@ -9,10 +9,10 @@ namespace RENLAREL.Validators.UserPreferences
         {
             RuleFor(preferences => preferences.ProductFileSizeLimit)
                 .GreaterThanOrEqualTo(0)
-                .LessThanOrEqualTo(1024); // 1Gb
+                .LessThanOrEqualTo(Constants.Planning.MaxProductFileSizeLimitInMB); // 1Gb
             RuleFor(preferences => preferences.CommandTimeoutPeriodMin)
                 .GreaterThanOrEqualTo(0)
-                .LessThanOrEqualTo(60 * 10); // 10 hours in minutes
+                .LessThanOrEqualTo(Constants.ClusterConnector.MaxCommandTimeoutInMin); // 10 hours in minutes
         }
     }
 }
