@@ -772,8 +772,7 @@ public class UserPreferenceService : IUserPreferenceService
     public async Task<int> GetCommandTimeoutInSeconds(ConnectionCredentials connectionCredentials)
     {
         var minutes = await GetCommandTimeoutInMinutes(connectionCredentials);
-        var seconds = minutes * 60;
-        return seconds;
+        return minutes * 60;
     }
 
     public async Task<int> GetIntegrationTimeoutInMinutes(ConnectionCredentials connectionCredentials)
@@ -785,8 +784,7 @@ public class UserPreferenceService : IUserPreferenceService
     public async Task<int> GetIntegrationTimeoutInSeconds(ConnectionCredentials connectionCredentials)
     {
         var minutes = await GetIntegrationTimeoutInMinutes(connectionCredentials);
-        var seconds = minutes * 60;
-        return seconds;
+        return minutes * 60;
     }
 
     public async Task<bool> GetSchedulerEnabled(ConnectionCredentials connectionCredentials)
@@ -855,8 +853,7 @@ public class UserPreferenceService : IUserPreferenceService
 
     public async Task<long> GetProductFileSizeLimitInMegabytes(ConnectionCredentials connectionCredentials)
     {
-        var fileLimit = await GetNumberSetting(connectionCredentials, "PlanningPreferencesProductFileSizeLimit", Constants.Planning.ProductFileSizeLimitInMB);
-        return fileLimit;
+        return await GetNumberSetting(connectionCredentials, "PlanningPreferencesProductFileSizeLimit", Constants.Planning.ProductFileSizeLimitInMB);
     }
 
     private UserPreferences GetDefaultUserPreferences()
