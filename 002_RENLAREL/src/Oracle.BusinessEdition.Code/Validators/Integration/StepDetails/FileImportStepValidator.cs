@@ -6,6 +6,6 @@ namespace RENLAREL.Validators.Integration.StepDetails;
 
 public class FileImportStepValidator : AbstractValidator<PipelineStep> {
   public FileImportStepValidator(ValidationPayload payload) {
-    this.RuleFor<FileImportStepDetails>((Expression<Func<PipelineStep, FileImportStepDetails>>) (step => step.StepDetails as FileImportStepDetails)).SetValidator((IValidator<FileImportStepDetails>) new FileImportStepDetailsValidator(payload));
+    this.RuleFor<FileImportStepDetails>(step => step.StepDetails as FileImportStepDetails).SetValidator(new FileImportStepDetailsValidator(payload));
   }
 }

@@ -6,6 +6,6 @@ namespace RENLAREL.Validators.Integration.StepDetails;
 
 public class NotSupportedStepValidator : AbstractValidator<PipelineStep> {
   public NotSupportedStepValidator(ValidationPayload payload) {
-    this.RuleFor<IStepDetails>((Expression<Func<PipelineStep, IStepDetails?>>) (x => x.StepDetails)).Custom((item, context) => context.AddFailure("Step is no longer supported"));
+    this.RuleFor<IStepDetails>(x => x.StepDetails).Custom((item, context) => context.AddFailure("Step is no longer supported"));
   }
 }

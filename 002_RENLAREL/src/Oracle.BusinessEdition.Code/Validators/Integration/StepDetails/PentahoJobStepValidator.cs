@@ -6,6 +6,6 @@ namespace RENLAREL.Validators.Integration.StepDetails;
 
 public class PentahoJobStepValidator : AbstractValidator<PipelineStep> {
   public PentahoJobStepValidator(ValidationPayload payload) {
-    this.RuleFor<PentahoJobStepDetails>((Expression<Func<PipelineStep, PentahoJobStepDetails>>) (step => step.StepDetails as PentahoJobStepDetails)).SetValidator((IValidator<PentahoJobStepDetails>) new PentahoJobStepDetailsValidator(payload));
+    this.RuleFor<PentahoJobStepDetails>(step => step.StepDetails as PentahoJobStepDetails).SetValidator(new PentahoJobStepDetailsValidator(payload));
   }
 }

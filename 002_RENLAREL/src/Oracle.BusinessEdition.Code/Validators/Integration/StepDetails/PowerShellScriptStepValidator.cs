@@ -6,6 +6,6 @@ namespace RENLAREL.Validators.Integration.StepDetails;
 
 public class PowerShellScriptStepValidator : AbstractValidator<PipelineStep> {
   public PowerShellScriptStepValidator(ValidationPayload payload) {
-    this.RuleFor<PowerShellScriptStepDetails>((Expression<Func<PipelineStep, PowerShellScriptStepDetails>>) (step => step.StepDetails as PowerShellScriptStepDetails)).SetValidator((IValidator<PowerShellScriptStepDetails>) new PowerShellScriptStepDetailsValidator(payload));
+    this.RuleFor<PowerShellScriptStepDetails>(step => step.StepDetails as PowerShellScriptStepDetails).SetValidator(new PowerShellScriptStepDetailsValidator(payload));
   }
 }

@@ -5,5 +5,5 @@ namespace RENLAREL.Validators.Integration.StepDetails;
 
 public class PowerloadStepDetailsValidator : AbstractValidator<PowerloadStepDetails>
 {
-    public PowerloadStepDetailsValidator(ValidationPayload payload) => ((AbstractValidator<PowerloadStepDetails>) this).RuleFor<string>((Expression<Func<PowerloadStepDetails, string>>) (details => details.Cluster)).NotEmpty<PowerloadStepDetails, string>();
+    public PowerloadStepDetailsValidator(ValidationPayload payload) => this.RuleFor<string>(details => details.Cluster).NotEmpty<PowerloadStepDetails, string>();
 }

@@ -6,6 +6,6 @@ namespace RENLAREL.Validators.Integration.StepDetails;
 
 public class PowerloadStepValidator : AbstractValidator<PipelineStep> {
   public PowerloadStepValidator(ValidationPayload payload) {
-    this.RuleFor<PowerloadStepDetails>((Expression<Func<PipelineStep, PowerloadStepDetails>>) (step => step.StepDetails as PowerloadStepDetails)).SetValidator((IValidator<PowerloadStepDetails>) new PowerloadStepDetailsValidator(payload));
+    this.RuleFor<PowerloadStepDetails>(step => step.StepDetails as PowerloadStepDetails).SetValidator(new PowerloadStepDetailsValidator(payload));
   }
 }
