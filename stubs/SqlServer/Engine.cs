@@ -633,7 +633,7 @@ public sealed partial class Db : IDisposable
                 this.rowCount = Math.Max(reader.RecordsAffected, 0);
                 string verb = sql.TrimStart().Split(' ', 2)[0].ToUpperInvariant();
                 ushort curCmd = verb switch { "INSERT" => 0xC3, "DELETE" => 0xC4, "UPDATE" => 0xC5, _ => 0xC6 };
-                if (!this.noCount && assign == null) w.Done(inProc ? (byte)0xFF : (byte)0xFD, (ushort)(TdsWriter.DoneMore | TdsWriter.DoneCount), this.rowCount, curCmd);
+                if (!this.noCount && assign == null) w.Done(inProc ? (byte)0xFF : (byte)0xFD, TdsWriter.DoneMore | TdsWriter.DoneCount, this.rowCount, curCmd);
                 return;
             }
             var names = Enumerable.Range(0, reader.FieldCount).Select(reader.GetName).ToList();

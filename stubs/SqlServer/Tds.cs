@@ -130,7 +130,7 @@ public sealed class TypeInfo
         }
         switch (this.Type)
         {
-            case IntN: return len switch { 1 => (long)r.Byte(), 2 => (long)(short)r.UShort(), 4 => (long)r.Int(), _ => r.Long() };
+            case IntN: return len switch { 1 => r.Byte(), 2 => (short)r.UShort(), 4 => r.Int(), _ => r.Long() };
             case BitN: return r.Byte() != 0;
             case FltN: return len == 4 ? BitConverter.Int32BitsToSingle(r.Int()) : BitConverter.Int64BitsToDouble(r.Long());
             case MoneyN: return ReadMoney(r, len);

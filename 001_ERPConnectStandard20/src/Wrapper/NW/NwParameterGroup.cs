@@ -119,7 +119,7 @@ namespace ERPConnect.NW
 						break;
 					case NwParameterType.Xstring:
 						byte[] value = xstrings[xstringIndex++] ?? new byte[0];
-						parameter.ParamValue = parameter.Type == RFCTYPE.STRING ? (object)Encoding.UTF8.GetString(value) : value;
+						parameter.ParamValue = parameter.Type == RFCTYPE.STRING ? Encoding.UTF8.GetString(value) : value;
 						break;
 					case NwParameterType.Xml:
 						NwValues.ToTable(xmlValues[xmlIndex++], (RFCTable)parameter.ParamValue);

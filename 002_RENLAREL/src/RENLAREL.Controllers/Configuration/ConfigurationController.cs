@@ -114,7 +114,7 @@ namespace RENLAREL.Controllers.Configuration
 
             if (!ModelState.IsValid || !uploadedFileExtensionValid)
             {
-                return (ActionResult)BadRequest(
+                return BadRequest(
                     "There was an error while importing the configuration. \n\n " +
                     $"Configuration file requirements: \n\n Allowed Extensions: [ {string.Join(", ", AllowedConfigurationExtensions)} ]");
             }

@@ -51,7 +51,7 @@ namespace RENLAREL.Services.Integration.Pipelines
             var selectedParam = Array.Find(globalParameters, gp => gp.ParameterID.Equals(parameterName))?.
                                       Values?.FirstOrDefault(param => param.Active)?.Value;
 
-            return (string)(selectedParam?.ToString() ?? string.Empty);
+            return selectedParam?.ToString() ?? string.Empty;
         }
     }
 }
