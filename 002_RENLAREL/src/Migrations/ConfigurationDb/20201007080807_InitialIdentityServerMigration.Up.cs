@@ -2,7 +2,7 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace RENLAREL.Migrations.ConfigurationDb
 {
-    // The generated half of this partial migration (Up/Down and the model snapshot) is not in the first commit.
+    // The Up half of this partial migration.
     // The configuration store it migrates (IdentityServer8 stand-in ConfigurationDbContext) holds no tables, so there is nothing to create.
     public partial class InitialIdentityServerMigration
     {
