@@ -759,34 +759,32 @@ public class UserPreferenceService : IUserPreferenceService
 
     private async Task<int> GetBulkCopyBatchSize(ConnectionCredentials connectionCredentials)
     {
-        var bulkCopyBatchSize = await GetNumberSetting(connectionCredentials, "IntegrationPreferencesBulkCopyBatchSize", 250000);
+        var bulkCopyBatchSize = await GetNumberSetting(connectionCredentials, "IntegrationPreferencesBulkCopyBatchSize", Constants.ClusterConnector.BulkCopyBatchSize);
         return (int)bulkCopyBatchSize;
     }
 
     public async Task<int> GetCommandTimeoutInMinutes(ConnectionCredentials connectionCredentials)
     {
-        var timeout = await GetNumberSetting(connectionCredentials, "PlanningPreferencesCommandTimeoutPeriodMin", 2);
+        var timeout = await GetNumberSetting(connectionCredentials, "PlanningPreferencesCommandTimeoutPeriodMin", Constants.ClusterConnector.CommandTimeoutInMin);
         return (int)timeout;
     }
 
     public async Task<int> GetCommandTimeoutInSeconds(ConnectionCredentials connectionCredentials)
     {
         var minutes = await GetCommandTimeoutInMinutes(connectionCredentials);
-        var seconds = minutes * 60;
-        return seconds;
+        return minutes * 60;
     }
 
     public async Task<int> GetIntegrationTimeoutInMinutes(ConnectionCredentials connectionCredentials)
     {
-        var timeout = await GetNumberSetting(connectionCredentials, "IntegrationPreferencesIntegrationTimeoutPeriodMin", 120);
+        var timeout = await GetNumberSetting(connectionCredentials, "IntegrationPreferencesIntegrationTimeoutPeriodMin", Constants.ClusterConnector.IntegrationTimeoutInMin);
         return (int)timeout;
     }
 
     public async Task<int> GetIntegrationTimeoutInSeconds(ConnectionCredentials connectionCredentials)
     {
         var minutes = await GetIntegrationTimeoutInMinutes(connectionCredentials);
-        var seconds = minutes * 60;
-        return seconds;
+        return minutes * 60;
     }
 
     public async Task<bool> GetSchedulerEnabled(ConnectionCredentials connectionCredentials)
@@ -855,8 +853,7 @@ public class UserPreferenceService : IUserPreferenceService
 
     public async Task<long> GetProductFileSizeLimitInMegabytes(ConnectionCredentials connectionCredentials)
     {
-        var fileLimit = await GetNumberSetting(connectionCredentials, "PlanningPreferencesProductFileSizeLimit", 10);
-        return fileLimit;
+        return await GetNumberSetting(connectionCredentials, "PlanningPreferencesProductFileSizeLimit", Constants.Planning.ProductFileSizeLimitInMB);
     }
 
     private UserPreferences GetDefaultUserPreferences()

@@ -157,10 +157,10 @@ namespace RENLAREL.CA
             return result;
         }
 
-        private static IAddress[] StringToAddresses(List<string> adresses)
+        private static IAddress[] StringToAddresses(List<string> addresses)
         {
             List<IAddress> result = new List<IAddress>();
-            foreach (var address in adresses)
+            foreach (var address in addresses)
             {
                 if (SingleIP.TryParse(address, out var ip))
                 {
@@ -384,9 +384,9 @@ namespace RENLAREL.CA
         {
             var sharedDir = Path.Combine(programDataPath, "Shared" + "\\Repository\\Integration\\");
             Directory.CreateDirectory(Path.GetDirectoryName(sharedDir));
-            var skelationDestination = Path.Combine(sharedDir, "Skeleton.kjb");
+            var skeletonDestination = Path.Combine(sharedDir, "Skeleton.kjb");
 
-            File.WriteAllText(skelationDestination, settings.SkeletonFile);
+            File.WriteAllText(skeletonDestination, settings.SkeletonFile);
         }
 
         private static void CreateHomePageFile(string programDataPath, Settings settings)

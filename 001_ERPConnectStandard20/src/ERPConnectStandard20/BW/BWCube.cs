@@ -629,9 +629,9 @@ namespace ERPConnect.BW
 				var variableType = ToBWVariableType((string) rows[i, "VAR_TYPE"]);
 				var name = RemoveBrackets((string) rows[i, "VAR_NAM"], "[");
 				var referenceDimensionName = ((string) rows[i, "REF_DIM"]);
-				var braitels = referenceDimensionName + ".[";
-				var low = RemoveBrackets((string) rows[i, "DFLT_LOW"], braitels);
-				var high = RemoveBrackets((string) rows[i, "DFLT_HIGH"], braitels);
+				var referenceDimensionPrefix = referenceDimensionName + ".[";
+				var low = RemoveBrackets((string) rows[i, "DFLT_LOW"], referenceDimensionPrefix);
+				var high = RemoveBrackets((string) rows[i, "DFLT_HIGH"], referenceDimensionPrefix);
 
 				var required = !"0".Equals((string) rows[i, "VAR_ENTRY_TYPE"], StringComparison.Ordinal);
 
@@ -1280,13 +1280,13 @@ namespace ERPConnect.BW
 				XmlHelper.AppendXMLString(b, col[i].SelectForFlatMDX ? "X" : "");
 				b.Append("\">");
 				b.Append("<HierarchyLevels>");
-				HierarchLevelyCollectionToXML(b, col[i].Levels);
+				HierarchyLevelCollectionToXML(b, col[i].Levels);
 				b.Append("</HierarchyLevels>");
 				b.Append("</Hierarchy>");
 			}
 		}
 
-		static void HierarchLevelyCollectionToXML(StringBuilder b, HierarchyLevelCollection col)
+		static void HierarchyLevelCollectionToXML(StringBuilder b, HierarchyLevelCollection col)
 		{
 			for (var i = 0; i < col.Count; i = checked(i + 1))
 			{

@@ -15,8 +15,8 @@ namespace RENLAREL.WPF.ViewModel
         private Resource r = null;
         private bool isBusy = false;
         private string message = string.Empty;
-        private Visibility isCancelCmdVisibe;
-        private ICommand canelCmd = null;
+        private Visibility isCancelCmdVisible;
+        private ICommand cancelCmd = null;
 
         #endregion
 
@@ -71,10 +71,10 @@ namespace RENLAREL.WPF.ViewModel
 
         public Visibility IsCancelCmdVisibe
         {
-            get => isCancelCmdVisibe;
+            get => isCancelCmdVisible;
             set
             {
-                isCancelCmdVisibe = value;
+                isCancelCmdVisible = value;
                 OnPropertyChanged(nameof(IsCancelCmdVisibe));
             }
         }
@@ -83,10 +83,10 @@ namespace RENLAREL.WPF.ViewModel
 
         public ICommand CancelCmd
         {
-            get => canelCmd;
+            get => cancelCmd;
             set
             {
-                canelCmd = value;
+                cancelCmd = value;
                 OnPropertyChanged(nameof(CancelCmd));
             }
         }
