@@ -117,12 +117,6 @@ public class UserRightsCache : IUserRightsCache, IDisposable
         return await call(scope.ServiceProvider.GetRequiredService<IUserService>());
     }
 
-    private IUserService GetUserService()
-    {
-        using var scope = _serviceProvider.CreateScope();
-        return scope.ServiceProvider.GetRequiredService<IUserService>();
-    }
-
     protected virtual void Dispose(bool disposing)
     {
         if (_disposed)
