@@ -189,10 +189,12 @@ namespace RENLAREL.Services
             {
                 table = table.Copy();
                 bool hasOrdinal = table.Columns.Contains(SchemaTableColumn.ColumnOrdinal);
-                if (hasOrdinal) table.Columns[SchemaTableColumn.ColumnOrdinal].ReadOnly = false;
                 if (hasOrdinal)
+                {
+                    table.Columns[SchemaTableColumn.ColumnOrdinal].ReadOnly = false;
                     foreach (DataRow existingRow in table.Rows)
                         existingRow[SchemaTableColumn.ColumnOrdinal] = Convert.ToInt32(existingRow[SchemaTableColumn.ColumnOrdinal]) + _customColumns.Count;
+                }
 
                 int ordinal = 0;
                 foreach (var customColumn in _customColumns)
