@@ -153,14 +153,21 @@ public sealed class Engine
     /// <summary>Parses "name", "schema.name", "db.schema.name" with [brackets] or "quotes".</summary>
     public static (string Schema, string Name) SplitName(string text)
     {
+        var parts = NameParts(text);
+        string name = parts.Count > 0 ? parts[^1] : text;
+        string schema = parts.Count > 1 && parts[^2].Length > 0 ? parts[^2] : "dbo";
+        return (schema, name);
+    }
+
+    /// <summary>The parts of a dotted name, each without its [brackets] or "quotes"; an empty part stays as "".</summary>
+    public static List<string> NameParts(string text)
+    {
         var parts = new List<string>();
         foreach (Match m in Regex.Matches(text.Trim(), @"\[((?:[^\]]|\]\])*)\]|""((?:[^""]|"""")*)""|([^.\[\]""]+)|(?<=\.)(?=\.)"))
         {
             parts.Add(m.Groups[1].Success ? m.Groups[1].Value.Replace("]]", "]") : m.Groups[2].Success ? m.Groups[2].Value : m.Groups[3].Value.Trim());
         }
-        string name = parts.Count > 0 ? parts[^1] : text;
-        string schema = parts.Count > 1 && parts[^2].Length > 0 ? parts[^2] : "dbo";
-        return (schema, name);
+        return parts;
     }
 }
 
@@ -341,32 +348,8 @@ public sealed partial class Db : IDisposable
     /// <summary>PARSENAME: part 1 (object), 2 (schema), 3 (database) or 4 (server) of a dotted name whose parts may be [bracketed] or "quoted".</summary>
     private static string? ParseName(string name, int part)
     {
-        var parts = new List<string>();
-        int i = 0;
-        while (i <= name.Length)
-        {
-            var current = new System.Text.StringBuilder();
-            if (i < name.Length && (name[i] == '[' || name[i] == '"'))
-            {
-                char close = name[i] == '[' ? ']' : '"';
-                for (i++; i < name.Length; i++)
-                {
-                    if (name[i] == close && i + 1 < name.Length && name[i + 1] == close) { current.Append(close); i++; }
-                    else if (name[i] == close) { i++; break; }
-                    else current.Append(name[i]);
-                }
-                if (i < name.Length && name[i] != '.') return null;
-            }
-            else
-            {
-                while (i < name.Length && name[i] != '.') current.Append(name[i++]);
-            }
-            parts.Add(current.ToString());
-            i++;
-        }
-        if (parts.Count > 4 || part < 1 || part > parts.Count) return null;
-        string result = parts[parts.Count - part];
-        return result.Length == 0 ? null : result;
+        var parts = Engine.NameParts(name);
+        return parts.Count > 4 || part < 1 || part > parts.Count || parts[^part].Length == 0 ? null : parts[^part];
     }
 
     private static DateTime DateAdd(string part, long n, DateTime d) => part.ToLowerInvariant() switch
