@@ -151,6 +151,39 @@ public class DatabaseRightsTests : IClassFixture<SqlServerStandIn>, IDisposable
     }
 
     [Fact]
+    public async Task ActionAndItsListTakeTheSelectedRowAndTheSearchStringAsTheyAre()
+    {
+        await this.connector.ExecuteAsync(Credentials, "sx_pf_POST_Factory", new { FactoryID = "AF" });
+        var client = this.app.Client(Admin);
+        var posted = await client.PostAsync($"api/Action/{Cluster}", Json(new
+        {
+            Name = "Rename",
+            Active = true,
+            ActionSQL = "UPDATE planning.Factory SET NameLong = '{NAME}' WHERE FactoryID = {LIST_ID}",
+            ListSQL = "SELECT FactoryID FROM planning.Factory WHERE NameLong LIKE '%{SEARCHSTRING}%'"
+        }));
+        var actionId = (string)JObject.Parse(await posted.Content.ReadAsStringAsync())["data"];
+        var context = new { Level = "Cluster", Area = "Planning", PlanningContext = new { }, ActionMetadataContext = new { SearchString = "O'B" } };
+
+        var executed = await client.PostAsync($"api/Action/{Cluster}/action-sql/execute",
+            Json(new { ActionId = actionId, ContextPayload = context, Data = new { NAME = "O'Brien", ID = "AF" } }));
+        var listed = await client.PostAsync($"api/Action/{Cluster}/list-sql/execute", Json(new { ActionId = actionId, ContextPayload = context }));
+
+        Assert.Equal(HttpStatusCode.OK, executed.StatusCode);
+        Assert.Equal(HttpStatusCode.OK, listed.StatusCode);
+        Assert.Equal("AF", (string)JObject.Parse(await listed.Content.ReadAsStringAsync())["data"].Single()["FactoryID"]);
+    }
+
+    [Fact]
+    public async Task FactoryGridWithARowThatCannotBeSavedAnswersItsError()
+    {
+        var response = await this.app.Client(Admin).PatchAsync($"api/Cluster/{Cluster}/factories/grid",
+            Json(new[] { new { FactoryID = "GF", NameShort = "Grid" }, new { FactoryID = "", NameShort = "No ID" } }));
+
+        Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+    }
+
+    [Fact]
     public async Task TimeIdAddedWithoutAFormatGivesAProductDataTable()
     {
         await this.Product("TF", "TL", "TP", timeId: false);

@@ -239,10 +239,11 @@ namespace RENLAREL.Services
             var context = await GetActionContext(connectionCredentials, executeActionModel.ContextPayload);
 
             var sqlWithoutComments = _msSqlService.RemoveCommentsFromSqlScript(action.ActionSQL);
-            var sqlSelectedRow = ReplacePlaceholdersWithSelectedRowData(sqlWithoutComments!, executeActionModel.Data);
-            var sqlCommand = ReplacePlaceholdersWithContextData(sqlSelectedRow, context.ToDictionary());
+            var parameters = new Dictionary<string, object>();
+            var sqlSelectedRow = ReplacePlaceholdersWithSelectedRowData(sqlWithoutComments!, executeActionModel.Data, parameters);
+            var sqlCommand = ReplacePlaceholdersWithContextData(sqlSelectedRow, context.ToDictionary(), parameters: parameters);
 
-            var executionResult = await _clusterConnector.ExecuteNonQueryAsync(connectionCredentials, sqlCommand);
+            var executionResult = await _clusterConnector.ExecuteNonQueryAsync(connectionCredentials, sqlCommand, parameters: parameters);
             await PostActionLogEntry(connectionCredentials, action.ActionID!, "ACTION", context, sqlCommand);
 
             return executionResult;
@@ -281,8 +282,9 @@ namespace RENLAREL.Services
             var context = await GetActionContext(connectionCredentials, executeActionModel.ContextPayload);
 
             var sqlWithoutComments = _msSqlService.RemoveCommentsFromSqlScript(action.ListSQL);
-            var sqlCommand = ReplacePlaceholdersWithContextData(sqlWithoutComments!, context.ToDictionary());
-            var result = await _clusterConnector.GetDataSets(connectionCredentials, sqlCommand);
+            var parameters = new Dictionary<string, object>();
+            var sqlCommand = ReplacePlaceholdersWithContextData(sqlWithoutComments!, context.ToDictionary(), parameters: parameters);
+            var result = await _clusterConnector.GetDataSets(connectionCredentials, sqlCommand, parameters: parameters);
 
             if (loggingEnabled)
             {
@@ -445,11 +447,12 @@ namespace RENLAREL.Services
         }
 
         /// <summary>
-        /// Replaces the shortcodes, whereas the data is taken from the actionContext-object.
+        /// Replaces the shortcodes, whereas the data is taken from the actionContext-object (as <paramref name="parameters"/>).
         /// </summary>
         private static string ReplacePlaceholdersWithContextData(string? sqlCommand,
             IDictionary<string, object?>? placeholders,
-            string? defaultValue = null)
+            string? defaultValue = null,
+            IDictionary<string, object>? parameters = null)
         {
             const string regexRule = @"\{.*?\}";
 
@@ -474,8 +477,7 @@ namespace RENLAREL.Services
 
                 placeholderValue ??= string.Empty;
 
-                sqlCommand = sqlCommand!.Replace(match.ToString(), placeholderValue,
-                    StringComparison.OrdinalIgnoreCase);
+                sqlCommand = ReplacePlaceholderWithParameter(sqlCommand!, match.ToString(), placeholderValue, parameters!);
             }
 
             return sqlCommand!;
@@ -483,7 +485,8 @@ namespace RENLAREL.Services
 
         private static string? ReplacePlaceholdersWithSelectedRowData(
             string? sqlCommand,
-            IDictionary<string, object?>? placeholders)
+            IDictionary<string, object?>? placeholders,
+            IDictionary<string, object> parameters)
         {
             const string regexRule = @"\{.*?\}";
 
@@ -508,11 +511,25 @@ namespace RENLAREL.Services
                     continue;
                 }
 
-                sqlCommand = sqlCommand!.Replace(match.ToString(), placeholderValue.ToString()!,
-                    StringComparison.OrdinalIgnoreCase);
+                sqlCommand = ReplacePlaceholderWithParameter(sqlCommand!, match.ToString(), placeholderValue.ToString()!, parameters);
             }
 
             return sqlCommand;
+        }
+
+        /// <summary>
+        /// Replaces the first occurrence of <paramref name="placeholder"/> with a new parameter of <paramref name="value"/>,
+        /// which is concatenated into the string literal that the placeholder stands in.
+        /// </summary>
+        private static string ReplacePlaceholderWithParameter(string sqlCommand, string placeholder, string value,
+            IDictionary<string, object> parameters)
+        {
+            var index = sqlCommand.IndexOf(placeholder, StringComparison.OrdinalIgnoreCase);
+            var name = "@placeholder" + parameters.Count;
+            parameters[name] = value;
+            var isInLiteral = sqlCommand.Take(index).Count(c => c == '\'') % 2 == 1;
+
+            return sqlCommand.Remove(index, placeholder.Length).Insert(index, isInLiteral ? $"' + {name} + '" : name);
         }
 
         private async Task<ExecuteSqlCommandResult> DeleteAction(ConnectionCredentials connectionCredentials,

@@ -52,9 +52,9 @@ public class CachingTimeoutClusterConnector : IClusterConnector
         return await _decorated.ExecuteAsync(connectionCredentials, operation, parameters, outputParameters, await GetRenlarelDatabaseCommandTimeout(connectionCredentials, commandTimeout), ct, useDefaultUsername);
     }
 
-    public async Task<IReadOnlyCollection<ExecuteSqlCommandResult>> ExecuteNonQueryAsync(ConnectionCredentials connectionCredentials, string operation, int? commandTimeout = null, CancellationToken ct = default)
+    public async Task<IReadOnlyCollection<ExecuteSqlCommandResult>> ExecuteNonQueryAsync(ConnectionCredentials connectionCredentials, string operation, int? commandTimeout = null, CancellationToken ct = default, IDictionary<string, object> parameters = null)
     {
-        return await _decorated.ExecuteNonQueryAsync(connectionCredentials, operation, await GetRenlarelDatabaseCommandTimeout(connectionCredentials, commandTimeout), ct);
+        return await _decorated.ExecuteNonQueryAsync(connectionCredentials, operation, await GetRenlarelDatabaseCommandTimeout(connectionCredentials, commandTimeout), ct, parameters);
     }
 
     public async Task<GetStoredProcedureResult<IReadOnlyCollection<IDictionary<string, object>>>> ExecuteQueryAsync(ConnectionCredentials connectionCredentials, string sqlQuery, CancellationToken ct, int? commandTimeout = null)
@@ -62,9 +62,9 @@ public class CachingTimeoutClusterConnector : IClusterConnector
         return await _decorated.ExecuteQueryAsync(connectionCredentials, sqlQuery, ct, await GetRenlarelDatabaseCommandTimeout(connectionCredentials, commandTimeout));
     }
 
-    public async Task<GetStoredProcedureResult<IReadOnlyCollection<DataSet>>> GetDataSets(ConnectionCredentials connectionCredentials, string sqlQuery, CancellationToken ct, int? commandTimeout = null)
+    public async Task<GetStoredProcedureResult<IReadOnlyCollection<DataSet>>> GetDataSets(ConnectionCredentials connectionCredentials, string sqlQuery, CancellationToken ct, int? commandTimeout = null, IDictionary<string, object> parameters = null)
     {
-        return await _decorated.GetDataSets(connectionCredentials, sqlQuery, ct, await GetRenlarelDatabaseCommandTimeout(connectionCredentials, commandTimeout));
+        return await _decorated.GetDataSets(connectionCredentials, sqlQuery, ct, await GetRenlarelDatabaseCommandTimeout(connectionCredentials, commandTimeout), parameters);
     }
 
     public async Task<GetStoredProcedureResult<IReadOnlyCollection<IDictionary<string, object>>>> GetDyn(ConnectionCredentials connectionCredentials, string operation, object parameters, int? commandTimeout = null, CancellationToken ct = default)

@@ -23,11 +23,11 @@ public interface IClusterConnector
 
     Task<IReadOnlyCollection<ExecuteSqlCommandResult>> ExecuteNonQueryAsync(
         ConnectionCredentials connectionCredentials, string operation,
-        int? commandTimeout = null, CancellationToken ct = default);
+        int? commandTimeout = null, CancellationToken ct = default, IDictionary<string, object> parameters = null);
 
     Task<GetStoredProcedureResult<IReadOnlyCollection<IDictionary<string, object>>>> ExecuteQueryAsync(ConnectionCredentials connectionCredentials, string sqlQuery, CancellationToken ct = default, int? commandTimeout = null);
 
-    Task<GetStoredProcedureResult<IReadOnlyCollection<DataSet>>> GetDataSets(ConnectionCredentials connectionCredentials, string sqlQuery, CancellationToken ct = default, int? commandTimeout = null);
+    Task<GetStoredProcedureResult<IReadOnlyCollection<DataSet>>> GetDataSets(ConnectionCredentials connectionCredentials, string sqlQuery, CancellationToken ct = default, int? commandTimeout = null, IDictionary<string, object> parameters = null);
 
     Task<GetStoredProcedureResult<IReadOnlyCollection<IDictionary<string, object>>>> GetDyn(
         ConnectionCredentials connectionCredentials, string operation,

@@ -295,6 +295,9 @@ public class ClusterConnector : IClusterConnector
     ///     whether flag with pending action (request cancellation) has been set to True or False
     ///     (fires event the list of whose subscribers are not empty).
     /// </param>
+    /// <param name="parameters">
+    ///     The parameters (name and value) of the text commands.
+    /// </param>
     /// <exception cref="RenlarelException">
     ///     SqlException: if an error has occurred during query or command execution.
     /// </exception>
@@ -309,7 +312,8 @@ public class ClusterConnector : IClusterConnector
         ConnectionCredentials connectionCredentials,
         string operation,
         int? commandTimeout = null,
-        CancellationToken ct = default)
+        CancellationToken ct = default,
+        IDictionary<string, object> parameters = null)
     {
         await using SqlConnection connection = await this._msSqlService.CreateSqlConnectionAsync(
             GetConnectionString(connectionCredentials));
@@ -330,6 +334,7 @@ public class ClusterConnector : IClusterConnector
         foreach (string command in commands)
         {
             await using SqlCommand sqlCommand = await PrepareTextCommand(connection, command, commandTimeout, ct);
+            parameters?.ToList().ForEach(parameter => sqlCommand.Parameters.AddWithValue(parameter.Key, parameter.Value));
 
             try
             {
@@ -889,7 +894,8 @@ public class ClusterConnector : IClusterConnector
             ConnectionCredentials connectionCredentials,
             string sqlQuery,
             CancellationToken ct,
-            int? commandTimeout = null)
+            int? commandTimeout = null,
+            IDictionary<string, object> parameters = null)
     {
         List<RenlarelMessage> sqlMessages = new();
         List<DataSet> dataSets = new();
@@ -911,6 +917,7 @@ public class ClusterConnector : IClusterConnector
                 foreach (string command in sqlCommands)
                 {
                     await using SqlCommand sqlCommand = _msSqlService.CreateRENLARELDatabaseSqlCommand(connection, command, commandTimeout);
+                    parameters?.ToList().ForEach(parameter => sqlCommand.Parameters.AddWithValue(parameter.Key, parameter.Value));
 
                     await using SqlDataReader reader = await ExecuteReaderAsync(sqlCommand, ct);
 
