@@ -8,6 +8,7 @@ using Microsoft.AspNetCore.Mvc;
 using RENLAREL.Attributes.Authorize;
 using RENLAREL.DTOs.Planning;
 using RENLAREL.Extensions;
+using RENLAREL.Helpers;
 using RENLAREL.Models;
 using RENLAREL.Models.Controllers;
 using RENLAREL.Models.ImportExport;
@@ -198,7 +199,12 @@ public class ProductController : RENLARELController
 
         var connectionCredentials = GetConnectionCredentials(server, cluster);
 
-        await _productService.PostValueSeries(connectionCredentials, models);
+        var results = await _productService.PostValueSeries(connectionCredentials, models);
+
+        if (results.Any(result => !HttpStatusCodeHelper.IsSuccessStatusCode(result.StatusCode)))
+        {
+            return RenlarelResponse(results).Result;
+        }
 
         return Ok(models);
     }
@@ -218,7 +224,12 @@ public class ProductController : RENLARELController
 
         var connectionCredentials = GetConnectionCredentials(server, cluster);
 
-        await _productService.PostTimeIDs(connectionCredentials, timeIDs);
+        var results = await _productService.PostTimeIDs(connectionCredentials, timeIDs);
+
+        if (results.Any(result => !HttpStatusCodeHelper.IsSuccessStatusCode(result.StatusCode)))
+        {
+            return RenlarelResponse(results).Result;
+        }
 
         return Ok(timeIDs);
     }
@@ -262,7 +273,12 @@ public class ProductController : RENLARELController
 
         var connectionCredentials = GetConnectionCredentials(server, cluster);
 
-        await _productService.PostTimeIDs(connectionCredentials, models);
+        var results = await _productService.PostTimeIDs(connectionCredentials, models);
+
+        if (results.Any(result => !HttpStatusCodeHelper.IsSuccessStatusCode(result.StatusCode)))
+        {
+            return RenlarelResponse(results).Result;
+        }
 
         return Ok(timeIDs);
     }

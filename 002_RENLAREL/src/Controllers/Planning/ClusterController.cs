@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Mvc;
 
 using RENLAREL.Attributes.Authorize;
 using RENLAREL.Extensions;
+using RENLAREL.Helpers;
 using RENLAREL.Models;
 using RENLAREL.Models.Controllers;
 using RENLAREL.Models.Planning;
@@ -96,7 +97,12 @@ namespace RENLAREL.Controllers.Planning
 
             foreach (Factory factory in models)
             {
-                await _factoryService.PostFactory(connection, factory);
+                ExecuteSqlCommandResult result = await _factoryService.PostFactory(connection, factory);
+
+                if (!HttpStatusCodeHelper.IsSuccessStatusCode(result.StatusCode))
+                {
+                    return RenlarelResponse(result).Result;
+                }
             }
 
             return Ok(models);

@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using RENLAREL.Attributes.Authorize;
 using RENLAREL.Extensions;
+using RENLAREL.Helpers;
 using RENLAREL.Models;
 using RENLAREL.Models.Controllers;
 using RENLAREL.Models.ImportExport;
@@ -87,7 +88,12 @@ public class FactoryController(
 
         foreach(var model in models)
         {
-            await _productLineService.PostProductLine(credentials, factoryId, model);
+            var result = await _productLineService.PostProductLine(credentials, factoryId, model);
+
+            if (!HttpStatusCodeHelper.IsSuccessStatusCode(result.StatusCode))
+            {
+                return RenlarelResponse(result).Result;
+            }
         }
 
         return Ok(models);

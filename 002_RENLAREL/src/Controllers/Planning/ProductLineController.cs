@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
 using RENLAREL.Attributes.Authorize;
 using RENLAREL.Extensions;
+using RENLAREL.Helpers;
 using RENLAREL.Models.Controllers;
 using RENLAREL.Models.ImportExport;
 using RENLAREL.Models.Planning;
@@ -82,7 +83,12 @@ namespace RENLAREL.Controllers.Planning
             var connection = GetConnectionCredentials(server, cluster);
             foreach (var item in deserializedProducts)
             {
-                await _productService.PostProduct(connection, factoryId, productLineId, item);
+                var result = await _productService.PostProduct(connection, factoryId, productLineId, item);
+
+                if (!HttpStatusCodeHelper.IsSuccessStatusCode(result.StatusCode))
+                {
+                    return RenlarelResponse(result).Result;
+                }
             }
             return Ok(deserializedProducts);
         }
