@@ -1,6 +1,8 @@
 using System.Net;
 using System.Net.Http.Headers;
 using System.Text;
+using Microsoft.AspNetCore.Http.Connections;
+using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 using RENLAREL.Models.AppConfiguration;
@@ -81,5 +83,36 @@ public class StartTests : IClassFixture<StartTests.App>
 
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         Assert.Contains("connectionToken", await response.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task WaitForAPipelineLogClientLastsUntilOneIsInTheGroup()
+    {
+        var left = await this.PipelineLogHub();
+        await left.InvokeAsync("AddToPipelineLogGroup", "S1", "C1");
+        await left.DisposeAsync();
+        await Task.Delay(1000);
+        await using var waiting = await this.PipelineLogHub();
+
+        var wait = waiting.InvokeAsync("WaitForClientConnection", "S1/C1");
+        await Task.Delay(1000);
+        Assert.False(wait.IsCompleted);
+
+        await using var joined = await this.PipelineLogHub();
+        await joined.InvokeAsync("AddToPipelineLogGroup", "S1", "C1");
+        await wait.WaitAsync(TimeSpan.FromSeconds(10));
+    }
+
+    /// <summary>A connection to the pipeline log hub, signed in as "anna".</summary>
+    private async Task<HubConnection> PipelineLogHub()
+    {
+        var connection = new HubConnectionBuilder().WithUrl(new Uri(this.app.Server.BaseAddress, "pipelineloghub"), options =>
+        {
+            options.Transports = HttpTransportType.LongPolling;
+            options.HttpMessageHandlerFactory = _ => this.app.Server.CreateHandler();
+            options.Headers["Authorization"] = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("anna:x"));
+        }).Build();
+        await connection.StartAsync();
+        return connection;
     }
 }

@@ -14,7 +14,8 @@ namespace RENLAREL.Hubs
         public override async Task OnDisconnectedAsync(Exception exception)
         {
             if (ConnectionGroups.TryRemove(Context.ConnectionId, out var groupName)
-                && ClientConnections.TryGetValue(groupName, out var tcs))
+                && !ConnectionGroups.Values.Contains(groupName)
+                && ClientConnections.TryRemove(groupName, out var tcs))
             {
                 tcs.TrySetResult(false);
             }
