@@ -81,6 +81,8 @@ namespace ERPConnect.Classic
             [In, MarshalAs(UnmanagedType.I4)] int sapgui,
             [In, MarshalAs(UnmanagedType.LPStr)] string registerInfo,
             [In] byte* startParam,
+            [In, MarshalAs(UnmanagedType.I4)] int paramLength,
+            [In, MarshalAs(UnmanagedType.U1)] bool hasAnCodePage,
             [In, Out, MarshalAs(UnmanagedType.Struct)] ref RFC_ERROR_INFO_EX errorInfo);
 
         //RFC_RC SAP_API RfcSetCodePage (RFC_HANDLE handle, const SAP_UC *codepage);

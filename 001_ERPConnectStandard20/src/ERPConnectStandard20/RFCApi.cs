@@ -265,7 +265,7 @@ namespace ERPConnect
                 fixed (byte* pStartParameters = startParameters)
                 {
                     RFC_ERROR_INFO_EX errorInfo = new RFC_ERROR_INFO_EX();
-                    RFC_RC rc = NativeMethods.RfcGuiPrepare(connectionHandle, 0, debug ? 1 : 0, debug ? 1 : 0, String.Empty, pStartParameters, ref errorInfo);
+                    RFC_RC rc = NativeMethods.RfcGuiPrepare(connectionHandle, 0, debug ? 1 : 0, debug ? 1 : 0, String.Empty, pStartParameters, startParameters.Length, false, ref errorInfo);
                     if (RFC_RC.RFC_OK != rc)
                     {
                         throw MakeException("RfcGuiPrepare failed", rc, errorInfo);
