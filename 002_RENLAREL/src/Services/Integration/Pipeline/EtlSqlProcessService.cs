@@ -176,7 +176,7 @@ namespace RENLAREL.Services.Integration.Pipeline
                         PipelineStep = step,
                         ExecutionID = _executionID,
                         IsDeltaloadBool = etlStepDetails.DeltaLoadEnabled
-                    }, _connectionCredentials, step, _executionID),
+                    }, _connectionCredentials, step, _executionID, _cancellationTokenSource.Token),
                     () => SQLDataExtractionAsync(etlStepDetails, moduleName, companyIds))
                 : await SQLDataExtractionAsync(etlStepDetails, moduleName, companyIds);
         }

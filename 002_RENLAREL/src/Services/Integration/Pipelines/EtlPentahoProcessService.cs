@@ -235,7 +235,7 @@ namespace RENLAREL.Services.Integration.Pipelines
                 await _pipelineStepLogService.UpdatePipelineStepLogMessage(_connectionCredentials, _executionID, _step.PipelineID, _step.StepID, logText, true);
                 if (_genericDeleteEnabled)
                 {
-                    await DeleteIntegrationData(async delegate { return await _dataDeletionHandler.DeleteIntegrationData(_jsonParameter, _connectionCredentials, _step, _executionID); },
+                    await DeleteIntegrationData(async delegate { return await _dataDeletionHandler.DeleteIntegrationData(_jsonParameter, _connectionCredentials, _step, _executionID, _cancellationTokenSource.Token); },
                        delegate { return ExecuteBulkLoadAsync(); });
                 }
                 else
